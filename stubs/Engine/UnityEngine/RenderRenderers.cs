@@ -13,7 +13,7 @@ namespace UnityEngine
         Material[] _materials = new Material[0];
         bool _instanced;
         MaterialPropertyBlock _block;
-        Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
+        readonly Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
