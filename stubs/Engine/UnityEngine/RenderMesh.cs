@@ -66,8 +66,7 @@ namespace UnityEngine
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
-            if (submesh < 0) return;
-            if (submesh >= _subs.Count) subMeshCount = submesh + 1;
+            if (submesh < 0 || submesh >= _subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
             foreach (int i in indices)
                 if (i < 0 || i >= _vertices.Length) { Debug.LogError($"Mesh.SetIndices: index {i} out of range (vertex count {_vertices.Length})"); return; }
             _subs[submesh] = (indices.ToArray(), topology);
