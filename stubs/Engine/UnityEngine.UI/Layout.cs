@@ -1,0 +1,150 @@
+// Stand-in for UnityEngine.UI's layout parts (layout groups, fitters, ScrollRect, CanvasScaler, GraphicRaycaster): values held.
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public abstract class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+
+        // 1 is the top and 0 the bottom: the content moves up by the part of its height that does not fit.
+        public float verticalNormalizedPosition
+        {
+            get
+            {
+                float hidden = Hidden();
+                return hidden <= 0f ? 0f : 1f - content.anchoredPosition.y / hidden;
+            }
+            set
+            {
+                if (content == null) return;
+                float hidden = Hidden();
+                content.anchoredPosition = new Vector2(content.anchoredPosition.x, hidden > 0f ? (1f - value) * hidden : 0f);
+            }
+        }
+
+        private float Hidden()
+        {
+            if (content == null) return 0f;
+            RectTransform view = viewport != null ? viewport : transform as RectTransform;
+            return content.rect.height - (view != null ? view.rect.height : 0f);
+        }
+    }
+
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+
+        public ScaleMode uiScaleMode { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
+
+        // The canvas scale for a screen of this size, by Unity's rules for each mode.
+        public float ScaleFor(int width, int height)
+        {
+            if (uiScaleMode != ScaleMode.ScaleWithScreenSize || referenceResolution.x <= 0f || referenceResolution.y <= 0f) return scaleFactor;
+            float w = width / referenceResolution.x, h = height / referenceResolution.y;
+            switch (screenMatchMode)
+            {
+                case ScreenMatchMode.Expand: return Mathf.Min(w, h);
+                case ScreenMatchMode.Shrink: return Mathf.Max(w, h);
+                default: return Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(w, 2f), Mathf.Log(h, 2f), matchWidthOrHeight));
+            }
+        }
+    }
+
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        public bool ignoreReversedGraphics { get; set; } = true;
+
+        private Canvas Canvas => GetComponent<Canvas>();
+
+        public override Camera eventCamera
+        {
+            get { Canvas c = Canvas; return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; }
+        }
+
+        public override int sortOrderPriority
+        {
+            get { Canvas c = Canvas; return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : int.MinValue; }
+        }
+
+        // Every active raycast target on the canvas whose box holds the point and is not inside a group that blocks no rays.
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            Canvas canvas = Canvas;
+            if (canvas == null) return;
+            Camera cam = eventCamera;
+            int depth = 0;
+            foreach (Graphic g in GetComponentsInChildren<Graphic>())
+            {
+                depth++;
+                if (!g.enabled || !g.raycastTarget || g.rectTransform == null || !Blocks(g.transform)) continue;
+                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
+                resultAppendList.Add(new RaycastResult
+                {
+                    gameObject = g.gameObject, module = this, depth = depth, sortingOrder = canvas.sortingOrder,
+                    screenPosition = eventData.position,
+                });
+            }
+        }
+
+        private static bool Blocks(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled)
+                {
+                    if (!group.blocksRaycasts) return false;
+                    if (group.ignoreParentGroups) return true;
+                }
+            }
+            return true;
+        }
+    }
+}
