@@ -11,6 +11,7 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         // A listener set up on the object itself (as a scene or prefab would): target, method name and an optional fixed argument.
+        [Serializable]
         private sealed class PersistentCall
         {
             public Object Target;
@@ -19,7 +20,8 @@ namespace UnityEngine.Events
             public object Argument;
         }
 
-        private readonly List<PersistentCall> _persistent = new List<PersistentCall>();
+        // Copied with the object on Instantiate; runtime listeners are not.
+        private List<PersistentCall> _persistent = new List<PersistentCall>();
 
         public int GetPersistentEventCount() => _persistent.Count;
         public Object GetPersistentTarget(int index) => _persistent[index].Target;
@@ -63,7 +65,7 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
-        private readonly List<UnityAction> _calls = new List<UnityAction>();
+        [NonSerialized] private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _calls.Add(call);
         public void RemoveListener(UnityAction call) => _calls.Remove(call);
@@ -79,7 +81,7 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent<T0> : UnityEventBase
     {
-        private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
+        [NonSerialized] private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);

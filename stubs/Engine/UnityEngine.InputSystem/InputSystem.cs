@@ -11,6 +11,9 @@ namespace UnityEngine.InputSystem
         private static readonly List<InputDevice> _devices = new List<InputDevice>();
         private static readonly List<(InputDevice device, object state)> _queue = new List<(InputDevice, object)>();
 
+        // The frame loop runs Update once a frame before the scripts' Update.
+        static InputSystem() => EngineLoop.EarlyUpdate += Update;
+
         public static IReadOnlyList<InputDevice> devices => _devices;
 
         internal static void Register(InputDevice device) => _devices.Add(device);
@@ -19,7 +22,7 @@ namespace UnityEngine.InputSystem
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1)
             where TState : struct, IInputStateTypeInfo => _queue.Add((device, state));
 
-        // Called by the frame loop once a frame before Update: the last frame's state becomes the previous
+        // Once a frame before Update: the last frame's state becomes the previous
         // one, queued events are applied in order, and "this frame" presses and releases follow from the two.
         public static void Update()
         {

@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
@@ -22,6 +23,7 @@ namespace UnityEngine.UI
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
@@ -30,6 +32,7 @@ namespace UnityEngine.UI
         public FitMode verticalFit { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
@@ -41,12 +44,14 @@ namespace UnityEngine.UI
         public float flexibleHeight { get; set; } = -1f;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
+        public float scrollSensitivity { get; set; } = 1f;
 
         // 1 is the top and 0 the bottom: the content moves up by the part of its height that does not fit.
         public float verticalNormalizedPosition
@@ -72,6 +77,7 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
@@ -97,6 +103,7 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
         public bool ignoreReversedGraphics { get; set; } = true;

@@ -33,6 +33,7 @@ namespace UnityEngine
         public bool ignoreParentGroups { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
