@@ -37,7 +37,6 @@ namespace TMPro
         public Material fontSharedMaterial { get; set; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMax { get; set; } = 72f;
-        public float fontSizeMin { get; set; } = 18f;
         public bool enableAutoSizing { get; set; }
         public bool enableWordWrapping { get; set; } = true;
         public bool richText { get; set; } = true;
@@ -54,8 +53,6 @@ namespace TMPro
             set { Color c = color; c.a = value; color = c; }
         }
 
-        public Vector2 GetPreferredValues() => GetPreferredValues(text);
-
         // The unwrapped size of the text, rich-text tags left out, without the margins.
         public Vector2 GetPreferredValues(string text)
         {
@@ -66,9 +63,6 @@ namespace TMPro
             float height = lines.Length * fontSize * LineHeight + (lines.Length - 1) * fontSize * lineSpacing / 100f;
             return new Vector2(longest * fontSize * Advance, height);
         }
-
-        public float preferredWidth => GetPreferredValues().x;
-        public float preferredHeight => GetPreferredValues().y;
 
         // Nothing is drawn, so there is no mesh to rebuild.
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }

@@ -21,8 +21,6 @@ namespace UnityEngine.EventSystems
         public BaseEventData(EventSystem eventSystem) => _system = eventSystem;
 
         public BaseInputModule currentInputModule => _system != null ? _system.currentInputModule : null;
-        public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public class PointerEventData : BaseEventData
@@ -34,22 +32,15 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
-        public int clickCount { get; set; }
     }
 
     public struct RaycastResult
     {
         public GameObject gameObject;
         public BaseRaycaster module;
-        public float distance;
         public int depth;
         public int sortingOrder;
-        public Vector2 screenPosition;
-
-        public bool isValid => module != null && gameObject != null;
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -76,9 +67,6 @@ namespace UnityEngine.EventSystems
         }
 
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
-        public GameObject currentSelectedGameObject { get; private set; }
-
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         protected virtual void OnEnable() => _systems.Add(this);
         protected virtual void OnDisable() => _systems.Remove(this);

@@ -39,7 +39,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public string displayName { get; }
         public InputDevice device { get; }
-        public string path => device == null || device == this ? "/" + name : "/" + device.name + "/" + name;
 
         public InputControl(string name, string displayName, InputDevice device)
         {
@@ -47,8 +46,6 @@ namespace UnityEngine.InputSystem
             this.displayName = displayName;
             this.device = device ?? this as InputDevice;
         }
-
-        public override string ToString() => path;
     }
 
     public abstract class InputDevice : InputControl
@@ -57,8 +54,6 @@ namespace UnityEngine.InputSystem
         private readonly List<ButtonControl> _buttons = new List<ButtonControl>();
 
         protected InputDevice(string name) : base(name, name, null) => InputSystem.Register(this);
-
-        public IReadOnlyList<InputControl> allControls => _controls;
 
         protected T Add<T>(T control) where T : InputControl
         {
@@ -105,8 +100,6 @@ namespace UnityEngine.InputSystem
             ctrlKey = Add(new ButtonControl("ctrl", "Control", this));
             altKey = Add(new ButtonControl("alt", "Alt", this));
         }
-
-        public void MakeCurrent() => current = this;
 
         public KeyControl this[Key key] => _keys[(int)key];
         public IReadOnlyList<KeyControl> allKeys => _all;
@@ -158,8 +151,6 @@ namespace UnityEngine.InputSystem
             rightButton = Add(new ButtonControl("rightButton", "Right Button", this));
             middleButton = Add(new ButtonControl("middleButton", "Middle Button", this));
         }
-
-        public void MakeCurrent() => current = this;
 
         public Vector2Control position { get; }
         public Vector2Control delta { get; }

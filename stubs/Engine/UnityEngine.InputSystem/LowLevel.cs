@@ -30,9 +30,6 @@ namespace UnityEngine.InputSystem.LowLevel
             else _high = state ? _high | mask : _high & ~mask;
         }
 
-        public void Press(Key key, bool state = true) => Set(key, state);
-        public void Release(Key key) => Set(key, false);
-
         public bool Get(Key key)
         {
             int bit = (int)key;

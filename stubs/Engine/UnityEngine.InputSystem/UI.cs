@@ -28,7 +28,6 @@ namespace UnityEngine.InputSystem.UI
             for (Transform t = top != null ? top.transform : null; t != null; t = t.parent) now.Add(t.gameObject);
             foreach (GameObject old in _hovered)
                 if (old != null && !now.Contains(old)) ExecuteEvents.Execute(old, data, ExecuteEvents.pointerExitHandler);
-            data.pointerEnter = top;
             foreach (GameObject go in now)
                 if (!_hovered.Contains(go)) ExecuteEvents.Execute(go, data, ExecuteEvents.pointerEnterHandler);
             _hovered.Clear();
@@ -41,8 +40,6 @@ namespace UnityEngine.InputSystem.UI
                 GameObject released = ExecuteEvents.GetEventHandler<IPointerClickHandler>(top);
                 if (_pressed != null && released == _pressed)
                 {
-                    data.pointerPress = _pressed;
-                    data.clickCount = 1;
                     ExecuteEvents.Execute(_pressed, data, ExecuteEvents.pointerClickHandler);
                 }
                 _pressed = null;

@@ -14,14 +14,10 @@ namespace UnityEngine.UI
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
-        public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
-        public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
@@ -36,12 +32,6 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -49,7 +39,6 @@ namespace UnityEngine.UI
     {
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
 
@@ -81,33 +70,23 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-
         public ScaleMode uiScaleMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
 
-        // The canvas scale for a screen of this size, by Unity's rules for each mode.
+        // The canvas scale for a screen of this size: with ScaleWithScreenSize, width and height ratios blended in log space.
         public float ScaleFor(int width, int height)
         {
             if (uiScaleMode != ScaleMode.ScaleWithScreenSize || referenceResolution.x <= 0f || referenceResolution.y <= 0f) return scaleFactor;
             float w = width / referenceResolution.x, h = height / referenceResolution.y;
-            switch (screenMatchMode)
-            {
-                case ScreenMatchMode.Expand: return Mathf.Min(w, h);
-                case ScreenMatchMode.Shrink: return Mathf.Max(w, h);
-                default: return Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(w, 2f), Mathf.Log(h, 2f), matchWidthOrHeight));
-            }
+            return Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(w, 2f), Mathf.Log(h, 2f), matchWidthOrHeight));
         }
     }
 
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public bool ignoreReversedGraphics { get; set; } = true;
-
         private Canvas Canvas => GetComponent<Canvas>();
 
         public override Camera eventCamera
@@ -120,7 +99,7 @@ namespace UnityEngine.UI
             get { Canvas c = Canvas; return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : int.MinValue; }
         }
 
-        // Every active raycast target on the canvas whose box holds the point and is not inside a group that blocks no rays.
+        // Every active, enabled raycast target on the canvas whose box holds the point.
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             Canvas canvas = Canvas;
@@ -130,28 +109,13 @@ namespace UnityEngine.UI
             foreach (Graphic g in GetComponentsInChildren<Graphic>())
             {
                 depth++;
-                if (!g.enabled || !g.raycastTarget || g.rectTransform == null || !Blocks(g.transform)) continue;
+                if (!g.enabled || !g.raycastTarget || g.rectTransform == null) continue;
                 if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
                 resultAppendList.Add(new RaycastResult
                 {
                     gameObject = g.gameObject, module = this, depth = depth, sortingOrder = canvas.sortingOrder,
-                    screenPosition = eventData.position,
                 });
             }
-        }
-
-        private static bool Blocks(Transform t)
-        {
-            for (; t != null; t = t.parent)
-            {
-                CanvasGroup group = t.GetComponent<CanvasGroup>();
-                if (group != null && group.enabled)
-                {
-                    if (!group.blocksRaycasts) return false;
-                    if (group.ignoreParentGroups) return true;
-                }
-            }
-            return true;
         }
     }
 }

@@ -30,29 +30,11 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
-
         public bool interactable { get; set; } = true;
-        public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
-        // Off when switched off itself or under a CanvasGroup that is not interactable.
-        public virtual bool IsInteractable()
-        {
-            if (!interactable) return false;
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                CanvasGroup group = t.GetComponent<CanvasGroup>();
-                if (group != null && group.enabled)
-                {
-                    if (!group.interactable) return false;
-                    if (group.ignoreParentGroups) break;
-                }
-            }
-            return true;
-        }
+        public virtual bool IsInteractable() => interactable;
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -83,8 +65,6 @@ namespace UnityEngine.UI
             get => _isOn;
             set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); }
         }
-
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {

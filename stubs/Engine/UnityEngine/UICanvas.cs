@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Canvas, CanvasGroup and CanvasRenderer: values held; a root canvas fits its box to the screen.
+// Stand-in for UnityEngine's Canvas and CanvasRenderer (+ RenderMode, TextAnchor, RectOffset): values held; a root canvas fits its box to the screen.
 using UnityEngine.UI;
 
 namespace UnityEngine
@@ -19,19 +19,9 @@ namespace UnityEngine
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public sealed class CanvasRenderer : Component { }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
-    }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
@@ -40,7 +30,6 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
 
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
