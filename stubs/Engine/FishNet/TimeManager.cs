@@ -3,6 +3,6 @@ namespace FishNet.Managing.Timing
 {
     public sealed class TimeManager
     {
-        public long RoundTripTime { get; internal set; }
+        public long RoundTripTime { get; }
     }
 }
