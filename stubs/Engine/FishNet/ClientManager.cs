@@ -95,7 +95,7 @@ namespace FishNet.Managing.Client
             {
                 T copy = BroadcastCarrier.Carry(message, _manager);
                 try { ((Action<T>)handler)(copy); }
-                catch (Exception e) { Debug.LogError(e.ToString()); }
+                catch (Exception e) { Debug.LogException(e); }
             }
         }
     }

@@ -105,7 +105,7 @@ namespace FishNet.Object
             }
             PooledReader reader = ReaderPool.Retrieve(methodWriter.GetArraySegment(), manager);
             try { handler(reader, channel, manager.ClientManager.Connection); }
-            catch (Exception e) { Debug.LogError(e.ToString()); }
+            catch (Exception e) { Debug.LogException(e); }
             finally { reader.Store(); }
         }
 
@@ -131,7 +131,7 @@ namespace FishNet.Object
             }
             PooledReader reader = ReaderPool.Retrieve(methodWriter.GetArraySegment(), manager);
             try { handler(reader, channel); }
-            catch (Exception e) { Debug.LogError(e.ToString()); }
+            catch (Exception e) { Debug.LogException(e); }
             finally { reader.Store(); }
         }
     }

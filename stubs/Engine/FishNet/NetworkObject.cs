@@ -66,12 +66,16 @@ namespace FishNet.Object
 
         public void Despawn() => ServerManager?.Despawn(this);
 
-        internal void SpawnOnServer(NetworkManager manager, int objectId, NetworkConnection owner)
+        internal void Assign(NetworkManager manager, int objectId, NetworkConnection owner)
         {
             _manager = manager;
             _objectId = objectId;
             _owner = owner;
             owner?.Objects.Add(this);
+        }
+
+        internal void StartOnServer()
+        {
             NetworkBehaviour[] behaviours = NetworkBehaviours;
             foreach (NetworkBehaviour behaviour in behaviours) behaviour.Initialize();
             foreach (NetworkBehaviour behaviour in behaviours) behaviour.OnStartNetwork();

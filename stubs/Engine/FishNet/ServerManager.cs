@@ -76,8 +76,10 @@ namespace FishNet.Managing.Server
             foreach (NetworkObject child in nob.GetComponentsInChildren<NetworkObject>(true))
             {
                 if (child.IsSpawned) continue;
-                child.SpawnOnServer(_manager, _nextObjectId++, ownerConnection);
-                Objects.Spawned[child.ObjectId] = child;
+                int objectId = _nextObjectId++;
+                child.Assign(_manager, objectId, ownerConnection);
+                Objects.Spawned[objectId] = child;
+                child.StartOnServer();
             }
             foreach (NetworkObject child in nob.GetComponentsInChildren<NetworkObject>(true))
                 _manager.ClientManager.Observe(child);
@@ -142,7 +144,7 @@ namespace FishNet.Managing.Server
             {
                 T copy = BroadcastCarrier.Carry(message, _manager);
                 try { ((Action<NetworkConnection, T>)handler)(sender, copy); }
-                catch (Exception e) { Debug.LogError(e.ToString()); }
+                catch (Exception e) { Debug.LogException(e); }
             }
         }
     }
