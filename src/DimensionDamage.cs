@@ -121,7 +121,7 @@ namespace PortalGun
             var oneself = shooter != null
                 ? victim.transform.root == shooter.transform.root
                 : IsLocal(victim);
-            return DamageRule.Of(from, doors, KindOf(weapon), Reach.Direct, Dimensions.Of(victim.gameObject), oneself);
+            return DamageRule.Of(from, doors, KindOf(weapon), Reach.None, Dimensions.Of(victim.gameObject), oneself);
         }
 
         // The same for a collider: anything not on the player layer is a plain hit

@@ -432,10 +432,10 @@ namespace PortalGun
             for (int i = 0; i < ids.Length; i++) ids[i] = LocalStash[i].Item1;
 
             // Told to the host, then dropped locally.
-            foreach (int objectId in ids) ModeNet.SendRequest(ModeRequest.StashWeapon, objectId);
+            foreach (int objectId in ids) ModeNet.SendRequest(ModeRequest.DoorStash, objectId);
             if (ids.Length > 0) ModeClient.DropSilently(ids);
             foreach (int objectId in ids) DimensionItems.SetStashed(objectId, true, "stashed by the local player");
-            ModeNet.SendRequest(ModeRequest.OpenDimensionWeapon);
+            ModeNet.SendRequest(ModeRequest.DoorKeyDown);
             _state = KeyState.Waiting;
             // The client waits as long as the host keeps an unclaimed Gun, 6 s.
             _deadline = Time.time + GiveTimeout;
@@ -471,7 +471,7 @@ namespace PortalGun
                 NetworkObject gun = body.playerPickupScript.sync___get_value_objInHand().GetComponent<NetworkObject>();
                 if (gun != null) ModeClient.DropSilently(new[] { gun.ObjectId });
             }
-            ModeNet.SendRequest(ModeRequest.ClosePortalGunKey);
+            ModeNet.SendRequest(ModeRequest.DoorKeyUp);
             foreach (System.ValueTuple<int, bool> stashed in LocalStash)
             {
                 // The stashed mark is cleared at once; picking the weapons up again waits for

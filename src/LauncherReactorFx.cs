@@ -93,8 +93,8 @@ namespace PortalGun
         private void Awake()
         {
             _block = new MaterialPropertyBlock();
-            _charges[0].Colour = PortalVisuals.ColourFor(isA: true, isB: false);
-            _charges[1].Colour = PortalVisuals.ColourFor(isA: true, isB: true);
+            _charges[0].Colour = PortalVisuals.ColourFor(ownedByViewer: true, isB: false);
+            _charges[1].Colour = PortalVisuals.ColourFor(ownedByViewer: true, isB: true);
 
             // Includes inactive children, so parts hidden at spawn are still found. Names must
             // match exactly. A missing part leaves its field null, and every use below checks for

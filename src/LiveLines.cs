@@ -49,7 +49,7 @@ namespace PortalGun
         // A line on the shared solid material, with a constant width.
         public static LineRenderer Line(Transform holder, float width)
         {
-            var l = Bolts.NewLine(holder, withGlow: false, width: width);
+            var l = Bolts.NewLine(holder, worldSpace: false, width: width);
             l.sharedMaterial = Solid;
             // A constant curve keeps the width the same along the whole line.
             l.widthCurve = AnimationCurve.Constant(0f, 1f, width);

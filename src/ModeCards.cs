@@ -98,12 +98,12 @@ internal static class ModeCards
         {
             // A fresh Take of a Portal World that is already loaded: the next intro card is a
             // full one, and waits for the rig even when the scene did not change.
-            if (modeNow != PortalModeKind.None && body != null && !_pendingIntro)
+            if (modeNow != PortalModeKind.Off && body != null && !_pendingIntro)
             { _pendingIntro = true; _pendingSince = Time.unscaledTime; }
             _lastMode = modeNow;
         }
 
-        if (_pendingIntro && ModeClient.State.Mode != PortalModeKind.None)
+        if (_pendingIntro && ModeClient.State.Mode != PortalModeKind.Off)
         {
             _pendingIntro = false;
             // The key is the scene name plus the mode. A different key from the last intro means a
@@ -130,7 +130,7 @@ internal static class ModeCards
 
         // The card is up: if your role changed since it was made (a new Hider list, your
         // side of the Border), redo the words so the colours match the screen behind it.
-        if (_introUp && ModeClient.State.Mode != PortalModeKind.None && RoleKey() != _introRole)
+        if (_introUp && ModeClient.State.Mode != PortalModeKind.Off && RoleKey() != _introRole)
         {
             _introRole = RoleKey();
             // Only the words are redone; the card keeps its original show time and end time.

@@ -26,7 +26,7 @@ internal static class ModeStats
     /// </summary>
     private static readonly HashSet<int> TakeHiders = new();   // everyone who started as a Hider, even one who was caught
 
-    private static PortalModeKind _mode = PortalModeKind.None;
+    private static PortalModeKind _mode = PortalModeKind.Off;
     private static int _forcedTaunts;
     private static string _reason;
     private static bool _sent;
@@ -208,7 +208,7 @@ internal static class ModeStats
     public static void TakeDecided(int winningTeam, int[] drawPlayers)
     {
         // _sent is set first, so only the first decision of a Take sends a card.
-        if (_sent || !ModeNet.IsServer || _mode == PortalModeKind.None || PortalModes.Active == null) return;
+        if (_sent || !ModeNet.IsServer || _mode == PortalModeKind.Off || PortalModes.Active == null) return;
         _sent = true;
         string card = Build(winningTeam, drawPlayers);
         ModeNet.SendCommand(ModeCommand.Summary, -1, null, card);

@@ -55,6 +55,7 @@ namespace PortalGun
             All.Clear();
             Add(config, "Dimensions", "Dimensions", "DoorGunHoldKey", "Door Gun: hold", eitherAlt: true);
             Add(config, "Dimensions", "Dimensions", "DoorGunToggleKey", "Door Gun: toggle");
+            Add(config, "Dimensions", "Dimensions", "DoorGunToggleKeyWithPocketPortals", "Toggle with Pocket Portals");
             Add(config, "Pocket Portals", "Portal modes", "PocketPortalKey", "Pocket Portal");
             Add(config, "Hide and Seek", "Portal modes", "PoseWheelKey", "Pose wheel (hold)");
             Add(config, "Hide and Seek", "Portal modes", "SelfViewKey", "Self view (hold)");

@@ -94,7 +94,7 @@ internal sealed class PortalClose : MonoBehaviour
 
         // The scorch left behind, following the surface with its own probe.
         int fissureSeed = random.Next();
-        _fissure = PortalMarks.New("PortalFissure", pose.Position, pose.Rotation);
+        _fissure = PortalMarks.New("PortalFissure", pose.Position, pose.Rotation, null);
         // New can return null (the log calls this Reduce VFX), and then no scorch is left.
         if (_fissure != null)
         {

@@ -128,8 +128,8 @@ namespace PortalGun
 
             // Debug giving (F8):
             //   F8                   portal gun
-            //   Shift+F8             portal bullet
-            //   Ctrl/Alt+F8          laser bullet
+            //   Shift+F8             portal launcher
+            //   Ctrl/Alt+F8          portal rail
             //   F9                   door (needs debug commands on)
             // None give into the hands.
             var kb = UnityEngine.InputSystem.Keyboard.current;
@@ -137,10 +137,10 @@ namespace PortalGun
             // first.
             if (kb != null && kb.f8Key.wasPressedThisFrame)
             {
-                // Shift is tested first, so Shift+Ctrl+F8 gives Bullet. Plain F8 with no modifier
+                // Shift is tested first, so Shift+Ctrl+F8 gives the Launcher. Plain F8 with no modifier
                 // gives Door.
-                PortalGunKind kind = kb.shiftKey.isPressed ? PortalGunKind.Bullet
-                    : (kb.ctrlKey.isPressed || kb.altKey.isPressed) ? PortalGunKind.Laser
+                PortalGunKind kind = kb.shiftKey.isPressed ? PortalGunKind.Launcher
+                    : (kb.ctrlKey.isPressed || kb.altKey.isPressed) ? PortalGunKind.Rail
                     : PortalGunKind.Door;
                 DebugGive.TryGive(kind, inHand: false);
             }

@@ -450,8 +450,8 @@ namespace PortalGun
                                 : ""));
 
                         var dims = Dimensions.Of(owner);
-                        PortalManager.Place(owner, isB: false, standard, forced: true, smallWay, dims);
-                        PortalManager.Place(owner, isB: true, mine, forced: true, smallWayMirrored, dims);
+                        PortalManager.Place(owner, isB: false, standard, minePortal: true, smallWay, dims);
+                        PortalManager.Place(owner, isB: true, mine, minePortal: true, smallWayMirrored, dims);
 
                         MinePull.Opened(owner);
                         break;
@@ -551,7 +551,7 @@ namespace PortalGun
             // removed.
             Remove(id);
             PortalFizzle.Spawn(mine.Pose.Position, mine.Pose.Normal,
-                PortalVisuals.ColourFor(IsOwnedHere(mine.Owner), mine.IsB), mega: true);
+                PortalVisuals.ColourFor(IsOwnedHere(mine.Owner), mine.IsB), plain: false);
             Plugin.Log.LogInfo($"Primed Mine {(mine.IsB ? "B" : "A")} {why}");
         }
 

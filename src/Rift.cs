@@ -137,7 +137,7 @@ internal static class LuckyRift
         normal = Vector3.up;
         surface = null;
 
-        int solid = PortalPlacement.SolidMask();
+        int solid = PortalPlacement.SolidMask(null);
         float best = float.PositiveInfinity;
 
         // Straight down first, then up and the four horizontals, then the four downward
@@ -183,7 +183,7 @@ internal static class LuckyRift
         Camera cam = local != null ? local.playerCamera : null;
         if (cam == null) return "error: no local player";
 
-        int mask = PortalPlacement.SolidMask();
+        int mask = PortalPlacement.SolidMask(null);
         Vector3 eye = cam.transform.position;
         if (!Physics.Raycast(eye, cam.transform.forward, out RaycastHit hit, 12f, mask, QueryTriggerInteraction.Ignore))
             return "error: aim at a surface within 12 m";
@@ -500,7 +500,7 @@ internal sealed class LuckyRiftHole : MonoBehaviour
         }
 
         CrackleBurst.Spawn(transform.position, _normal, RiftFamily.Violet,
-            count: 8, min: 20f, max: 80f, lifeMin: 0.3f, lifeMax: 0.7f, scaleMin: 0.035f, scaleMax: 0.35f);
+            count: 8, minAngle: 20f, maxAngle: 80f, minLength: 0.3f, maxLength: 0.7f, width: 0.035f, life: 0.35f);
         RiftLook.Sound(transform.position, RiftLook.SoundKind.Open);
     }
 
@@ -570,7 +570,7 @@ internal sealed class LuckyRiftHole : MonoBehaviour
     {
         // The burst is at the hole itself.
         CrackleBurst.Spawn(transform.position + _normal * 0.05f, _normal, RiftFamily.Violet,
-            count: 6, min: 5f, max: 45f, lifeMin: 0.3f, lifeMax: 0.6f, scaleMin: 0.03f, scaleMax: 0.3f);
+            count: 6, minAngle: 5f, maxAngle: 45f, minLength: 0.3f, maxLength: 0.6f, width: 0.03f, life: 0.3f);
         RiftLook.Sound(transform.position, RiftLook.SoundKind.Eject);
         // Every peer runs this, since the hole lives on every peer. Only the host spawns anything,
         // and a slot is used up even when the host skips it or nothing spawns.
@@ -581,10 +581,10 @@ internal sealed class LuckyRiftHole : MonoBehaviour
     {
         // On a surface the crack fizzles out like a portal; in mid-air it only crackles.
         if (_surface != null)
-            PortalFizzle.Spawn(transform.position, _normal, RiftFamily.Violet, escaped: false);
+            PortalFizzle.Spawn(transform.position, _normal, RiftFamily.Violet, plain: false);
         else
             CrackleBurst.Spawn(transform.position, _normal, RiftFamily.Violet,
-                count: 6, min: 0f, max: 180f, lifeMin: 0.15f, lifeMax: 0.35f, scaleMin: 0.025f, scaleMax: 0.3f);
+                count: 6, minAngle: 0f, maxAngle: 180f, minLength: 0.15f, maxLength: 0.35f, width: 0.025f, life: 0.3f);
         RiftLook.Sound(transform.position, RiftLook.SoundKind.Seal);
         UnityEngine.Object.Destroy(gameObject);
     }

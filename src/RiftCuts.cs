@@ -80,7 +80,7 @@ namespace PortalGun
             Transform look = cam.transform;
             Vector3 forward = look.forward;
             float reach = Reach;
-            int mask = PortalPlacement.SolidMask();
+            int mask = PortalPlacement.SolidMask(null);
             // Hits on the attacker's own colliders are ignored, so the cut is not pulled in
             // against their own body.
             if (Physics.Raycast(look.position, forward, out RaycastHit hit, 1.8f, mask,

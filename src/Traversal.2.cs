@@ -190,8 +190,8 @@ namespace PortalGun
                         continue;
                     }
 
-                    // A door Portal refuses a local player in Upside while locked.
-                    if (portal.IsDoor && Dimensions.OfLocal == Dimension.Upside && Dimensions.LocalLocked)
+                    // A door Portal refuses a local player in Real while locked.
+                    if (portal.IsDoor && Dimensions.OfLocal == Dimension.Real && Dimensions.LocalLocked)
                     {
                         DimensionHud.Refuse();
                         continue;

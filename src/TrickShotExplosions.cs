@@ -440,7 +440,7 @@ internal static class TrickShotExplosions
             }
             try
             {
-                Wanted[target] = (rays, markArgument, accepted, carried);
+                Wanted[target] = (overlaps, rays, carried, accepted);
                 // The old entry is cleared first, so a patch that fails cannot be judged on stale
                 // counts.
                 Swapped.Remove(target);
