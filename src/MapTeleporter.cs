@@ -29,6 +29,7 @@ namespace PortalGun
         private const float ReturnSpeed = 0.5f;
         /// <summary>A flat thing counts as the window when its thickness is under this share of its sides.</summary>
         private const float Flatness = 0.1f;
+        private const string FeedName = "TeleporterSignal";
 
         public readonly Teleporter Teleporter;
         public readonly Collider Trigger;
@@ -118,7 +119,8 @@ namespace PortalGun
             float bestScore = 0f;
             foreach (MeshRenderer r in renderers)
             {
-                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy || !zone.Intersects(r.bounds)) continue;
+                // Another teleporter's signal, gone at the end of this frame, is not a window.
+                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy || r.name == FeedName || !zone.Intersects(r.bounds)) continue;
                 if (!Flat(r, out Vector3 centre, out Vector3 normal, out Vector3 up, out float halfW, out float halfH, out float thick)) continue;
                 // No bigger than the trigger, or it is the wall the teleporter stands in.
                 if (Mathf.Max(halfW, halfH) > Trigger.bounds.extents.magnitude + 0.5f) continue;
@@ -388,7 +390,7 @@ namespace PortalGun
 
         private void BuildFeed()
         {
-            _feed = new GameObject("TeleporterSignal");
+            _feed = new GameObject(FeedName);
             _feed.transform.SetPositionAndRotation(Pose.Position, Pose.Rotation);
             int count = _cols * _rows * 4;
             _vertices = new Vector3[count];
@@ -400,12 +402,12 @@ namespace PortalGun
                 triangles[t] = v; triangles[t + 1] = v + 1; triangles[t + 2] = v + 2;
                 triangles[t + 3] = v; triangles[t + 4] = v + 2; triangles[t + 5] = v + 3;
             }
-            _feedMesh = new Mesh { name = "TeleporterSignal", hideFlags = HideFlags.HideAndDontSave };
+            _feedMesh = new Mesh { name = FeedName, hideFlags = HideFlags.HideAndDontSave };
             _feedMesh.MarkDynamic();
             _feedMesh.vertices = _vertices;
             _feedMesh.triangles = triangles;
             _feedMaterial = PortalVisuals.NewMaterial(Color.white);
-            _feedMaterial.name = "TeleporterSignal";
+            _feedMaterial.name = FeedName;
             _feed.AddComponent<MeshFilter>().sharedMesh = _feedMesh;
             _feedRenderer = _feed.AddComponent<MeshRenderer>();
             _feedRenderer.sharedMaterial = _feedMaterial;
