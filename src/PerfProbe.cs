@@ -125,7 +125,7 @@ namespace PortalGun
                     int before = OursPatched();
                     // One way: nothing here patches again or turns the runners back on.
                     // FindObjectsOfTypeAll also finds inactive runners.
-                    Harmony.UnpatchID(HarmonyId);
+                    new Harmony(HarmonyId).UnpatchAll(HarmonyId);
                     int after = OursPatched();
                     foreach (PortalRuntime runner in Resources.FindObjectsOfTypeAll<PortalRuntime>())
                         runner.enabled = false;

@@ -14,6 +14,7 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None, InstanceID }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
     public enum Space { World, Self }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Object
     {
@@ -298,6 +299,29 @@ namespace UnityEngine
         }
 
         public bool CompareTag(string t) => tag == t;
+
+        /// A primitive as Unity makes it: a box mesh of the shape's size (no art), a renderer and the shape's collider.
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            var size = type switch { PrimitiveType.Capsule => new Vector3(1, 2, 1), PrimitiveType.Cylinder => new Vector3(1, 2, 1), PrimitiveType.Plane => new Vector3(10, 0, 10), PrimitiveType.Quad => new Vector3(1, 1, 0), _ => Vector3.one };
+            var h = size * 0.5f;
+            var mesh = new Mesh { name = type.ToString() };
+            var v = new Vector3[8];
+            for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z);
+            mesh.vertices = v;
+            mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
+            }
+            return go;
+        }
         public void SendMessage(string method) => SendMessage(method, null, SendMessageOptions.RequireReceiver);
         public void SendMessage(string method, object value) => SendMessage(method, value, SendMessageOptions.RequireReceiver);
         public void SendMessage(string method, object value, SendMessageOptions options)
@@ -404,6 +428,7 @@ namespace UnityEngine
         public bool CompareTag(string t) => _go.CompareTag(t);
         public T GetComponent<T>() => _go.GetComponent<T>();
         public Component GetComponent(Type t) => _go.GetComponent(t);
+        public Component GetComponent(string type) => _go.GetComponent(type);
         public bool TryGetComponent<T>(out T c) => _go.TryGetComponent(out c);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public void GetComponents<T>(List<T> r) => _go.GetComponents(r);
