@@ -1,6 +1,7 @@
 // Stand-in for the Input System's actions: assets, maps and actions holding their bindings and enabled state.
 using System;
 using System.Collections.Generic;
+using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
@@ -69,6 +70,49 @@ namespace UnityEngine.InputSystem
 
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
+
+        // The bound controls of the current devices: a button reads 1 when held, a composite's parts add up as
+        // directions, a Vector2 control gives its value; a float is the larger of the button and the vector's length.
+        public TValue ReadValue<TValue>() where TValue : struct
+        {
+            Vector2 v = Vector2.zero;
+            float f = 0f;
+            if (enabled)
+                foreach (InputBinding b in _bindings)
+                {
+                    InputControl c = b.isComposite ? null : Resolve(b.effectivePath);
+                    if (c is ButtonControl button && button.isPressed)
+                    {
+                        f = 1f;
+                        if (b.isPartOfComposite) v += Direction(b.name);
+                    }
+                    else if (c is Vector2Control v2) v += v2.ReadValue();
+                }
+            object result = typeof(TValue) == typeof(Vector2) ? v
+                : typeof(TValue) == typeof(bool) ? (object)(f > 0f || v != Vector2.zero)
+                : Mathf.Max(f, v.magnitude);
+            return (TValue)result;
+        }
+
+        private static InputControl Resolve(string path)
+        {
+            if (string.IsNullOrEmpty(path)) return null;
+            foreach (InputDevice device in InputSystem.devices)
+                if (InputControlPath.TryFindControl(device, path) is InputControl c) return c;
+            return null;
+        }
+
+        private static Vector2 Direction(string part)
+        {
+            switch (part?.ToLowerInvariant())
+            {
+                case "up": return Vector2.up;
+                case "down": return Vector2.down;
+                case "left": return Vector2.left;
+                case "right": return Vector2.right;
+                default: return Vector2.zero;
+            }
+        }
 
         public void AddBinding(string path) => _bindings.Add(new InputBinding(path));
 
