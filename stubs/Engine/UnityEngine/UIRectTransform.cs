@@ -39,10 +39,10 @@ namespace UnityEngine
             set { Vector2 a = AnchorPoint + value; localPosition = new Vector3(a.x, a.y, localPosition.z); }
         }
 
-        public Vector2 anchorMin { get => _anchorMin; set => Change(() => _anchorMin = value); }
-        public Vector2 anchorMax { get => _anchorMax; set => Change(() => _anchorMax = value); }
-        public Vector2 pivot { get => _pivot; set => Change(() => _pivot = value); }
-        public Vector2 sizeDelta { get => _sizeDelta; set => Change(() => _sizeDelta = value); }
+        public Vector2 anchorMin { get => _anchorMin; set { if (_anchorMin != value) Change(() => _anchorMin = value); } }
+        public Vector2 anchorMax { get => _anchorMax; set { if (_anchorMax != value) Change(() => _anchorMax = value); } }
+        public Vector2 pivot { get => _pivot; set { if (_pivot != value) Change(() => _pivot = value); } }
+        public Vector2 sizeDelta { get => _sizeDelta; set { if (_sizeDelta != value) Change(() => _sizeDelta = value); } }
 
         public Vector2 offsetMin
         {
