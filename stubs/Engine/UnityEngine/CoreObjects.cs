@@ -169,6 +169,17 @@ namespace UnityEngine
         {
             if (v == null || map == null) return v;
             if (v is Object o) return map.TryGetValue(o, out var n) ? n : v;
+            var t = v.GetType();
+            // Unity copies a [Serializable] class of the game's or the engine's by value, not by reference.
+            if (t.IsClass && t.IsSerializable && !(v is Delegate) && t.Assembly != typeof(object).Assembly && (t.Namespace == null || !t.Namespace.StartsWith("System")))
+            {
+                var copy = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(t, true) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t);
+                for (var k = t; k != null && k != typeof(object); k = k.BaseType)
+                    foreach (var fi in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!fi.IsNotSerialized && !fi.IsInitOnly) fi.SetValue(copy, Remap(fi.GetValue(v), map));
+                return copy;
+            }
             if (v is Array a && !a.GetType().GetElementType().IsPrimitive)
             {
                 var copy = (Array)a.Clone();
