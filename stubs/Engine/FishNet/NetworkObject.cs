@@ -29,6 +29,7 @@ namespace FishNet.Object
 
         // Spawned when the server's list holds this very object under its id (a copy of it is not).
         public bool IsSpawned => _manager != null && _manager.ServerManager.Objects.Spawned.TryGetValue(_objectId, out NetworkObject found) && ReferenceEquals(found, this);
+        public bool ClientInitialized => IsSpawned && _manager.ClientManager.Objects.Spawned.ContainsKey(_objectId);
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsHost => IsServer && IsClient;
@@ -58,7 +59,7 @@ namespace FishNet.Object
             _owner = newOwner;
             newOwner?.Objects.Add(this);
             foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnOwnershipServer(previous);
-            if (_manager.ClientManager.Objects.Spawned.ContainsKey(_objectId))
+            if (ClientInitialized)
                 foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnOwnershipClient(previous);
         }
 
