@@ -3,7 +3,7 @@ using UnityEngine;
 
 public static class GameLayers
 {
-    public const int Default = 0, Weapon = 3, OtherPlayersWeapon = 7, FirstPerson = 8, PlayerHitbox = 11, Ground = 14, LocalBody = 16;
+    public const int Default = 0, Weapon = 3, Player = 6, OtherPlayersWeapon = 7, FirstPerson = 8, PlayerHitbox = 11, Ground = 14, LocalBody = 16;
 }
 
 public class Teleporter : MonoBehaviour
