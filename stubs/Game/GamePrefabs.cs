@@ -125,7 +125,7 @@ public static class GamePrefabs
         go.AddComponent<NetworkTransform>();
         Transform holder = new GameObject("CameraHolder").transform;
         holder.SetParent(go.transform, false);
-        holder.localPosition = new Vector3(0f, 1.6f, 0f);
+        holder.localPosition = new Vector3(0f, 1.6f, 0.22f);
         GameObject eye = new GameObject("PlayerCamera");
         eye.transform.SetParent(holder, false);
         Camera main = eye.AddComponent<Camera>();
@@ -294,7 +294,7 @@ public static class GameScene
         Block("WallSouth", map.transform, new Vector3(0f, 4f, -30f), new Vector3(60f, 8f, 1f), GameLayers.Ground);
         Block("WallEast", map.transform, new Vector3(30f, 4f, 0f), new Vector3(1f, 8f, 60f), GameLayers.Ground);
         Block("WallWest", map.transform, new Vector3(-30f, 4f, 0f), new Vector3(1f, 8f, 60f), GameLayers.Ground);
-        Block("Pillar", map.transform, new Vector3(8f, 2f, 8f), new Vector3(2f, 4f, 2f), GameLayers.Ground);
+        Block("Pillar", map.transform, new Vector3(8f, 2f, -4f), new Vector3(2f, 4f, 2f), GameLayers.Ground);
         Block("Crate", map.transform, new Vector3(-8f, 1f, 6f), new Vector3(2f, 2f, 2f), GameLayers.Default).AddComponent<PhysicsProp>();
         Block("Glass", map.transform, new Vector3(0f, 1.5f, 12f), new Vector3(4f, 3f, 0.1f), GameLayers.Default).AddComponent<ShatterableGlass>();
         Block("Door", map.transform, new Vector3(-12f, 1.5f, -10f), new Vector3(2f, 3f, 0.2f), GameLayers.Default).AddComponent<Door>();
