@@ -31,7 +31,7 @@ public class FirstPersonController : NetworkBehaviour
     private Vector2 mouseInput;
     private Animator animator;
     private AudioSource audio;
-    private AudioClip[] tauntClip = new AudioClip[6];
+    [SerializeField] private AudioClip[] tauntClip = new AudioClip[6];
     private GameObject torso, legLeft, legRight;
     private bool canMove = true;
     private ControllerColliderHit lastHit;
@@ -275,8 +275,8 @@ public class PlayerValues : NetworkBehaviour
 public class PlayerSetup : NetworkBehaviour
 {
     public Transform hatToWearPosition;
-    private Camera[] cameras = new Camera[0];
-    private GameObject[] gameObjectsToDisableForMe = new GameObject[0];
+    [SerializeField] private Camera[] cameras = new Camera[0];
+    [SerializeField] private GameObject[] gameObjectsToDisableForMe = new GameObject[0];
 
     public override void OnStartClient()
     {
@@ -308,7 +308,7 @@ public class PlayerPickup : NetworkBehaviour
     private bool hasObjectInHand, hasObjectInLeftHand;
     private Transform rightIKTarget, leftIKTarget;
     private HandRig RigBuilder = new HandRig();
-    private AudioClip dropClip, switchWeaponsClip;
+    [SerializeField] private AudioClip dropClip, switchWeaponsClip;
     private AudioSource audio;
 
     public GameObject sync___get_value_objInHand() => objInHand;
@@ -363,6 +363,7 @@ public class PlayerPickup : NetworkBehaviour
         Rigidbody rb = obj.GetComponent<Rigidbody>();
         if (rb != null) { rb.isKinematic = true; rb.velocity = Vector3.zero; }
         foreach (Collider c in obj.GetComponentsInChildren<Collider>(true)) c.enabled = false;
+        SetLayer(obj.transform, IsOwner ? GameLayers.FirstPerson : GameLayers.OtherPlayersWeapon);
         ItemBehaviour item = obj.GetComponent<ItemBehaviour>();
         if (item != null) { item.rootObject = transform.root.gameObject; item.isTaken = true; }
         Weapon weapon = obj.GetComponent<Weapon>();
@@ -399,6 +400,7 @@ public class PlayerPickup : NetworkBehaviour
         obj.transform.SetParent(null, true);
         obj.transform.position = transform.position + transform.forward * 0.8f + Vector3.up;
         foreach (Collider c in obj.GetComponentsInChildren<Collider>(true)) c.enabled = true;
+        SetLayer(obj.transform, GameLayers.Default);
         Rigidbody rb = obj.GetComponent<Rigidbody>();
         if (rb != null) { rb.isKinematic = false; rb.velocity = throwForce; }
         ItemBehaviour item = obj.GetComponent<ItemBehaviour>();
@@ -406,6 +408,11 @@ public class PlayerPickup : NetworkBehaviour
         Weapon weapon = obj.GetComponent<Weapon>();
         if (weapon != null) { weapon.playerController = null; weapon.rootObject = null; weapon.cam = null; weapon.inLeftHand = weapon.inRightHand = false; }
         if (audio != null && dropClip != null) audio.PlayOneShot(dropClip);
+    }
+
+    private static void SetLayer(Transform root, int layer)
+    {
+        foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) if (t.GetComponent<WeaponHandSpawner>() == null || t == root) t.gameObject.layer = layer;
     }
 
     public void SetRightIKTarget(Transform target) { rightIKTarget = target; RigBuilder.Build(); }

@@ -379,7 +379,7 @@ public class ShrapnelBallistic : Explosive
 public class ProximityMine : Explosive
 {
     public float armTime = 1f;
-    private bool instantExplode;
+    [SerializeField] private bool instantExplode;
     private bool armed, beeping;
 
     public void SetInstant(bool instant) => instantExplode = instant;
