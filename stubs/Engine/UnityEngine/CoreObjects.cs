@@ -171,7 +171,7 @@ namespace UnityEngine
             if (v is Object o) return map.TryGetValue(o, out var n) ? n : v;
             var t = v.GetType();
             // Unity copies a [Serializable] class of the game's or the engine's by value, not by reference.
-            if (t.IsClass && t.IsSerializable && !(v is Delegate) && t.Assembly != typeof(object).Assembly && (t.Namespace == null || !t.Namespace.StartsWith("System")))
+            if (t.IsClass && !t.IsArray && t.IsSerializable && !(v is Delegate) && t.Assembly != typeof(object).Assembly && (t.Namespace == null || !t.Namespace.StartsWith("System")))
             {
                 var copy = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                     ? Activator.CreateInstance(t, true) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t);
