@@ -188,8 +188,9 @@ namespace PortalGun
             return Physics.Raycast(centre + normal * 0.05f, normal, 1f, solid, QueryTriggerInteraction.Ignore) ? -normal : normal;
         }
 
-        /// <summary>Without a surface the trigger's box is the window: lying down when it is flat, else
-        /// standing across its thinner side, facing the teleporter's forward.</summary>
+        /// <summary>Without a surface the trigger's box is the window, on the face a body walks into:
+        /// its top when the box is flat, else the face across its thinner side toward the
+        /// teleporter's forward.</summary>
         private void FromTrigger()
         {
             Surface = null;
@@ -198,14 +199,15 @@ namespace PortalGun
             Vector3 size = box.size;
             if (size.y <= size.x && size.y <= size.z)
             {
-                Pose = new PortalPose(box.center, Vector3.up, Vector3.forward);
+                Pose = new PortalPose(box.center + Vector3.up * box.extents.y, Vector3.up, Vector3.forward);
                 HalfWidth = size.x * 0.5f;
                 HalfHeight = size.z * 0.5f;
                 return;
             }
             Vector3 axis = size.x <= size.z ? Vector3.right : Vector3.forward;
             Vector3 facing = Teleporter != null ? Teleporter.transform.forward : axis;
-            Pose = new PortalPose(box.center, Vector3.Dot(facing, axis) >= 0f ? axis : -axis, Vector3.up);
+            Vector3 normal = Vector3.Dot(facing, axis) >= 0f ? axis : -axis;
+            Pose = new PortalPose(box.center + normal * Vector3.Dot(box.extents, axis), normal, Vector3.up);
             HalfWidth = (size.x <= size.z ? size.z : size.x) * 0.5f;
             HalfHeight = size.y * 0.5f;
         }
@@ -496,10 +498,16 @@ namespace PortalGun
             return Inside(Pose.ToLocal(origin + direction * distance), margin);
         }
 
+        /// <summary>A point on the window or behind it, or anywhere in the trigger before it (the
+        /// trigger itself included): whatever is struck there is going in.</summary>
         public bool Swallows(Vector3 point, float margin)
         {
             Vector3 local = Pose.ToLocal(point);
-            return Alive && local.z <= SurfaceSlack && Inside(local, margin);
+            if (!Alive || !Inside(local, margin)) return false;
+            if (local.z <= SurfaceSlack) return true;
+            Bounds zone = Trigger.bounds;
+            zone.Expand(0.02f);
+            return zone.Contains(point);
         }
 
         /// <summary>Across the window onto the exit, mirrored as through a portal and stretched to an
