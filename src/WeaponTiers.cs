@@ -9,9 +9,9 @@ using Object = UnityEngine.Object;
 namespace PortalGun
 {
     /// <summary>
-    /// Splits the game's shooting weapons into strong and weak. The heavy classes are strong, a
-    /// scoped rifle is strong but only offered on a big map, and any other gun is strong when its
-    /// damage per second is among the top third.
+    /// Splits the game's shooting weapons (the mod's own left out) into strong and weak. A scoped
+    /// rifle is strong but only offered on a big map, the heavy classes are strong, and any other
+    /// gun is strong when its damage per second is among the top third.
     /// </summary>
     internal static class WeaponTiers
     {
@@ -109,7 +109,7 @@ namespace PortalGun
                 Weapon weapon = prefab != null ? prefab.GetComponent<Weapon>() : null;
                 if (weapon == null || ByName.ContainsKey(prefab.name) || !Shooting.Any(t => t.IsInstanceOfType(weapon))) continue;
                 if (PortalGunFamily.IsFamily(prefab.name, out _) || prefab.name == PortalGunFamily.LegacyName
-                    || SpiritGuns.IsName(prefab.name) || Powerups.Is(prefab)) continue;
+                    || SpiritGuns.IsName(prefab.name) || Powerups.Is(prefab) || RiftFamily.IsFamily(prefab)) continue;
                 float interval = Mathf.Max(weapon.timeBetweenFire, 0.02f);
                 Rows.Add(new Row
                 {
@@ -126,8 +126,8 @@ namespace PortalGun
             float line = plain.Count == 0 ? float.MaxValue : plain[Mathf.Clamp(Mathf.CeilToInt(plain.Count * StrongShare) - 1, 0, plain.Count - 1)];
             foreach (Row r in Rows)
             {
-                if (r.Heavy) { r.Strong = true; r.Why = "heavy class"; }
-                else if (r.Scoped) { r.Strong = true; r.Why = "scoped: big maps only"; }
+                if (r.Scoped) { r.Strong = true; r.Why = "scoped: big maps only"; }
+                else if (r.Heavy) { r.Strong = true; r.Why = "heavy class"; }
                 else if (r.PerSecond >= line && r.PerSecond > 0f) { r.Strong = true; r.Why = "top third by damage per second"; }
                 else r.Why = "below the top third by damage per second";
                 ByName[r.Prefab.name] = r.Strong;
