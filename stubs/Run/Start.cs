@@ -29,7 +29,7 @@ public static class Start
             else folder = args[i];
         }
         Boot(folder);
-        Run(seconds);
+        Run(seconds, true);
         return 0;
     }
 
@@ -72,10 +72,16 @@ public static class Start
         GameScene.StartRound();
     }
 
-    /// Frames at the fixed step for the given seconds, or until the game quits when none is given.
-    public static void Run(float seconds)
+    /// Frames at the fixed step for the given seconds, or until the game quits when none is given; paced, they keep
+    /// to the wall clock as the game does.
+    public static void Run(float seconds, bool paced = false)
     {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         for (float t = 0f; (seconds < 0f || t < seconds) && !Application.QuitRequested; t += Step)
+        {
             EngineLoop.Frame(Step);
+            int ahead = (int)((t + Step - clock.Elapsed.TotalSeconds) * 1000);
+            if (paced && ahead > 0) System.Threading.Thread.Sleep(ahead);
+        }
     }
 }

@@ -110,9 +110,20 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        readonly float _until;
-        public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < _until;
+        readonly float _time;
+        float _until = -1f;
+        public WaitForSecondsRealtime(float time) { _time = time; }
+        // As in Unity, the wait starts when first asked and starts again when the instance is yielded anew.
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (_until < 0f) _until = Time.realtimeSinceStartup + _time;
+                if (Time.realtimeSinceStartup < _until) return true;
+                _until = -1f;
+                return false;
+            }
+        }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
