@@ -348,7 +348,9 @@ internal static class TrickShotExplosions
 
     // The calls swapped in each patched method, and what was expected of it.
     private static readonly Dictionary<MethodBase, (int overlaps, int rays)> Swapped = new();
-    private static readonly Dictionary<MethodBase, (int overlaps, int rays, bool carried, bool carriedOnly)> Wanted = new();
+    // Per method: how many overlaps hit along the shot (the rest hit by area), how many rays the method holds, whether its
+    // first ray is swapped, and whether that ray hits along the shot.
+    private static readonly Dictionary<MethodBase, (int along, int rays, bool swapRay, bool rayAlong)> Wanted = new();
 
     // A method declared on the type itself, found by name. A name ending in an
     // asterisk stands for the first method with that beginning, which is how
@@ -370,7 +372,7 @@ internal static class TrickShotExplosions
         // A method that was never registered gets all-zero expectations.
         _ = Wanted.TryGetValue(original, out var expected);
         int rays = list.Count(c => Calls(c, _unityRaycast));
-        bool markVanished = expected.carried && rays == expected.rays;
+        bool markVanished = expected.swapRay && rays == expected.rays;
         int overlaps = 0;
         int raycasts = 0;
         int outOfRange = 0;
@@ -379,12 +381,12 @@ internal static class TrickShotExplosions
             MethodInfo standIn = null;
             if (Calls(list[i], _unityOverlap))
             {
-                standIn = overlaps < expected.overlaps ? _overlapStandIn : _overlapAreaStandIn;
+                standIn = overlaps < expected.along ? _overlapStandIn : _overlapAreaStandIn;
                 overlaps++;
             }
             else if (Calls(list[i], _unityRaycast) && outOfRange++ == 0 && markVanished)
             {
-                standIn = expected.carriedOnly ? _raycastStandIn : _raycastAreaStandIn;
+                standIn = expected.rayAlong ? _raycastStandIn : _raycastAreaStandIn;
                 raycasts++;
             }
             if (standIn == null) continue;
@@ -440,7 +442,7 @@ internal static class TrickShotExplosions
             }
             try
             {
-                Wanted[target] = (overlaps, rays, carried, accepted);
+                Wanted[target] = (rays, markArgument, accepted, carried);
                 // The old entry is cleared first, so a patch that fails cannot be judged on stale
                 // counts.
                 Swapped.Remove(target);
