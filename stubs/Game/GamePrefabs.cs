@@ -23,6 +23,7 @@ public static class GamePrefabs
     public static void RegisterAll()
     {
         if (Player != null) return;
+        GameLayers.Name();
         cube = BoxMesh();
         bulletHole = Asset(Effect("BulletHole", true), "GamePrefabs/BulletHole");
         muzzleFlash = Asset(Effect("MuzzleFlash", false), "GamePrefabs/MuzzleFlash");

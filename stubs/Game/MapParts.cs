@@ -4,6 +4,14 @@ using UnityEngine;
 public static class GameLayers
 {
     public const int Default = 0, Weapon = 3, Player = 6, OtherPlayersWeapon = 7, FirstPerson = 8, PlayerHitbox = 11, Ground = 14, LocalBody = 16;
+
+    // The project's layer names, as its settings give them to LayerMask.
+    public static void Name()
+    {
+        string[] names = { "Weapon", "Player", "OtherPlayersWeapon", "FirstPerson", "PlayerHitbox", "Ground", "LocalBody" };
+        int[] layers = { Weapon, Player, OtherPlayersWeapon, FirstPerson, PlayerHitbox, Ground, LocalBody };
+        for (int i = 0; i < layers.Length; i++) LayerMask.SetLayerName(layers[i], names[i]);
+    }
 }
 
 public class Teleporter : MonoBehaviour
