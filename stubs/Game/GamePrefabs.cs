@@ -68,6 +68,8 @@ public static class GamePrefabs
         Resources.Register("PlaylistPresets/Classic", playlist);
     }
 
+    public static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, Mathf.Max(1, (int)(seconds * 44100)), 1, 44100, false);
+
     private static GameObject Asset(GameObject go, string path)
     {
         Resources.Register(path, go);
@@ -160,6 +162,7 @@ public static class GamePrefabs
         BoxCollider legsBox = Hitbox<BoxCollider>("Legs_Col", go.transform, new Vector3(0f, 0.4f, 0f));
         legsBox.size = new Vector3(0.5f, 0.8f, 0.3f);
         FirstPersonController fpc = go.AddComponent<FirstPersonController>();
+        fpc.SetTaunts(new[] { Clip("Taunt0", 1f), Clip("Taunt1", 1f), Clip("Taunt2", 1.2f), Clip("Taunt3", 0.8f), Clip("Aboubi", 1.5f), Clip("Taunt5", 1f) });
         fpc.characterController = cc;
         fpc.playerCamera = main;
         fpc.playerCameraHolder = holder.gameObject;
@@ -188,7 +191,7 @@ public static class GamePrefabs
     {
         GameObject go = Inactive(name);
         go.AddComponent<NetworkObject>();
-        go.AddComponent<Rigidbody>();
+        go.AddComponent<Rigidbody>().drag = 2f;
         go.AddComponent<BoxCollider>().size = new Vector3(0.15f, 0.2f, twoHanded ? 0.9f : 0.4f);
         AudioSource audio = go.AddComponent<AudioSource>();
         Part("Model", go.transform, Vector3.zero, new Vector3(0.1f, 0.15f, twoHanded ? 0.8f : 0.35f), new Color(0.25f, 0.25f, 0.25f));
@@ -218,6 +221,10 @@ public static class GamePrefabs
         weapon.shootPoint = shoot;
         weapon.muzzleFlashPoint = flash;
         weapon.audio = audio;
+        weapon.fireClip = Clip(name + "_Fire", 0.3f);
+        weapon.nobulletClip = Clip("NoBullet", 0.1f);
+        weapon.headHitClip = Clip("HeadHit", 0.2f);
+        weapon.bodyHitClip = Clip("BodyHit", 0.2f);
         weapon.bulletHole = bulletHole;
         weapon.muzzleFlash = muzzleFlash;
         weapon.bloodDecal = bloodDecal;
@@ -241,7 +248,7 @@ public static class GamePrefabs
     {
         GameObject go = Inactive("HandGrenadeProjectile");
         go.AddComponent<NetworkObject>();
-        go.AddComponent<Rigidbody>();
+        go.AddComponent<Rigidbody>().drag = 1.5f;
         go.AddComponent<SphereCollider>().radius = 0.08f;
         go.AddComponent<AudioSource>();
         go.AddComponent<BallisticPathFollow>();
@@ -350,7 +357,7 @@ public static class GameScene
         if (InstanceFinder.ServerManager != null && InstanceFinder.IsServer) InstanceFinder.ServerManager.Spawn(Managers);
         foreach (NetworkObject nob in map.GetComponentsInChildren<NetworkObject>())
             if (InstanceFinder.ServerManager != null && InstanceFinder.IsServer) InstanceFinder.ServerManager.Spawn(nob.gameObject);
-        SaveLoadSystem.Instance.Save();
+        SaveLoadSystem.Instance.Load();
     }
 
     private static GameObject Block(string name, Transform parent, Vector3 at, Vector3 size, int layer)
@@ -426,7 +433,11 @@ public static class GameScene
         RectTransform health = Rect("Health", hud.transform, new Vector2(-800f, -450f), new Vector2(200f, 60f));
         TMP_Text text = Label(health, "100", 40f);
         health.gameObject.AddComponent<HealthTween>().SetText(text);
-        PauseManager.Instance.minimalistHealthText = text;
+        PauseManager pause = PauseManager.Instance;
+        pause.minimalistHealthText = text;
+        pause.genericMenuClip = GamePrefabs.Clip("MenuGeneric", 0.2f);
+        pause.pressMenuClip = GamePrefabs.Clip("MenuPress", 0.1f);
+        pause.startMatchClip = GamePrefabs.Clip("StartMatch", 1f);
     }
 
     private static void BuildLobbyMenu(SteamLobby lobby)

@@ -69,6 +69,7 @@ public class FirstPersonController : NetworkBehaviour
     }
 
     public void SetRoundStarted(bool started) => roundHasStarted = started;
+    public void SetTaunts(AudioClip[] clips) => tauntClip = clips;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()

@@ -552,13 +552,15 @@ public class MeleeWeapon : Weapon
     {
         Transform eye = Eye();
         WeaponAnimation();
-        foreach (Collider col in Physics.OverlapSphere(eye.position + eye.forward * (reach * 0.5f), reach * 0.5f, defaultLayer.value))
+        Vector3 centre = eye.position + eye.forward * (reach * 0.5f);
+        Collider best = null;
+        foreach (Collider col in Physics.OverlapSphere(centre, reach * 0.5f, defaultLayer.value))
         {
             PlayerHealth victim = VictimOf(col);
             if (victim == null || !FriendlyFireCheck(victim)) continue;
-            HitServer(victim, IsHead(col));
-            break;
+            if (best == null || (col.bounds.center - centre).sqrMagnitude < (best.bounds.center - centre).sqrMagnitude) best = col;
         }
+        if (best != null) HitServer(VictimOf(best), secondAttackPlaying && IsHead(best));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
