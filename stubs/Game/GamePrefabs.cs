@@ -23,6 +23,9 @@ public static class GamePrefabs
     public static void RegisterAll()
     {
         if (Player != null) return;
+        foreach ((int layer, string name) in new[] { (GameLayers.Weapon, "Weapon"), (GameLayers.Player, "Player"), (GameLayers.OtherPlayersWeapon, "OtherPlayersWeapon"),
+            (GameLayers.FirstPerson, "FirstPerson"), (GameLayers.PlayerHitbox, "PlayerHitbox"), (GameLayers.Ground, "Ground"), (GameLayers.LocalBody, "LocalBody") })
+            LayerMask.SetLayerName(layer, name);
         cube = BoxMesh();
         bulletHole = Asset(Effect("BulletHole", true), "GamePrefabs/BulletHole");
         muzzleFlash = Asset(Effect("MuzzleFlash", false), "GamePrefabs/MuzzleFlash");
@@ -191,7 +194,9 @@ public static class GamePrefabs
     {
         GameObject go = Inactive(name);
         go.AddComponent<NetworkObject>();
-        go.AddComponent<Rigidbody>().drag = 2f;
+        Rigidbody body = go.AddComponent<Rigidbody>();
+        body.drag = 2f;
+        body.isKinematic = true;
         go.AddComponent<BoxCollider>().size = new Vector3(0.15f, 0.2f, twoHanded ? 0.9f : 0.4f);
         AudioSource audio = go.AddComponent<AudioSource>();
         Part("Model", go.transform, Vector3.zero, new Vector3(0.1f, 0.15f, twoHanded ? 0.8f : 0.35f), new Color(0.25f, 0.25f, 0.25f));
@@ -308,16 +313,16 @@ public static class GameScene
         Trigger("Killz", map.transform, new Vector3(0f, -40f, 0f), new Vector3(500f, 2f, 500f), "Killz");
         Trigger("Puddle", map.transform, new Vector3(-15f, 0.25f, 15f), new Vector3(3f, 0.5f, 3f), "Untagged").AddComponent<DamageZone>();
         Trigger("JumpPad", map.transform, new Vector3(15f, 0.25f, -15f), new Vector3(2f, 0.5f, 2f), "Untagged").AddComponent<JumpPad>();
-        Teleporter from = Trigger("TeleporterA", map.transform, new Vector3(20f, 1.5f, 20f), new Vector3(2f, 3f, 0.5f), "Teleport").AddComponent<Teleporter>();
-        from.teleportPoint = new GameObject("TeleporterB_Exit").transform;
-        from.teleportPoint.SetParent(map.transform, false);
-        from.teleportPoint.SetPositionAndRotation(new Vector3(-20f, 1f, -20f), Quaternion.Euler(0f, 45f, 0f));
+        Teleporter a = Gate("TeleporterA", map.transform, new Vector3(20f, 1.5f, 25f), 180f);
+        Teleporter b = Gate("TeleporterB", map.transform, new Vector3(-20f, 1.5f, -25f), 0f);
+        a.teleportPoint = ExitOf(b, map.transform);
+        b.teleportPoint = ExitOf(a, map.transform);
         Vector3[] spawns = { new Vector3(-10f, 0.1f, -10f), new Vector3(10f, 0.1f, 10f), new Vector3(-10f, 0.1f, 10f), new Vector3(10f, 0.1f, -10f) };
         for (int i = 0; i < spawns.Length; i++)
         {
             GameObject spawn = new GameObject("SpawnPoint" + i);
             spawn.transform.SetParent(map.transform, false);
-            spawn.transform.SetPositionAndRotation(spawns[i], Quaternion.LookRotation(-spawns[i].normalized));
+            spawn.transform.SetPositionAndRotation(spawns[i], Quaternion.LookRotation(new Vector3(0f, 0f, -Mathf.Sign(spawns[i].z))));
             spawn.AddComponent<SpawnPoint>().teamId = i;
         }
         string[] items = { "AR15", "Shotgun", "Revolver", "APMine", "HandGrenade", "Katana" };
@@ -378,6 +383,23 @@ public static class GameScene
         box.size = size;
         box.isTrigger = true;
         return go;
+    }
+
+    // A teleporter: its trigger with a flat window in it, facing along the yaw.
+    private static Teleporter Gate(string name, Transform parent, Vector3 at, float yaw)
+    {
+        GameObject trigger = Trigger(name, parent, at, new Vector3(2f, 3f, 0.5f), "Teleport");
+        trigger.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+        GamePrefabs.Part(name + "_Window", trigger.transform, Vector3.zero, new Vector3(2f, 3f, 0.05f), new Color(0.2f, 0.8f, 1f, 0.6f));
+        return trigger.AddComponent<Teleporter>();
+    }
+
+    private static Transform ExitOf(Teleporter gate, Transform parent)
+    {
+        Transform point = new GameObject(gate.name + "_Exit").transform;
+        point.SetParent(parent, false);
+        point.SetPositionAndRotation(gate.transform.position + gate.transform.forward * 2f + Vector3.down * 1.4f, gate.transform.rotation);
+        return point;
     }
 
     private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)

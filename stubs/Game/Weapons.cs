@@ -31,7 +31,7 @@ public class Weapon : NetworkBehaviour
     protected bool Fire1Held, Fire2Held, Fire1Pressed, Fire2Pressed;
     private bool fire1Was, fire2Was;
     private int readFrame = -1;
-    private float shake;
+    private float shake, recoverPitch;
 
     protected static bool Down(InputAction action) => PlayerControls.Held(action);
 
@@ -58,6 +58,12 @@ public class Weapon : NetworkBehaviour
         if (fireTimer > 0f) fireTimer -= Time.deltaTime;
         if (shake > 0f) shake -= Time.deltaTime;
         if (playerController == null || !playerController.IsOwner) return;
+        if (recoverPitch > 0f)
+        {
+            float back = Mathf.Min(recoverPitch, 10f * Time.deltaTime);
+            playerController.rotationX += back;
+            recoverPitch -= back;
+        }
         ReadButtons();
         bool aiming = Fire2Held;
         playerController.isAiming = aiming;
@@ -83,6 +89,7 @@ public class Weapon : NetworkBehaviour
     {
         if (playerController == null) return;
         playerController.rotationX -= recoil.x;
+        recoverPitch += recoil.x;
         shake = duration;
         if (audio != null && fireClip != null) audio.PlayOneShot(fireClip);
     }
@@ -93,6 +100,7 @@ public class Weapon : NetworkBehaviour
     {
         if (playerController == null) return;
         playerController.rotationX -= recoil.x * 2f;
+        recoverPitch += recoil.x * 2f;
         shake = Mathf.Max(shake, duration);
     }
 
