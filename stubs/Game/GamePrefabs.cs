@@ -341,27 +341,52 @@ public static class GameScene
         dropper.AddComponent<NetworkObject>();
         dropper.AddComponent<WeaponDropper>().itemsToSpawn = new[] { GamePrefabs.Weapons["SMG"], GamePrefabs.Weapons["Sniper"], GamePrefabs.Weapons["Taser"] };
 
+        Session(mapName);
+        SteamLobby lobby = SteamLobby.Instance;
+        lobby.MarkInMap(mapName);
         Managers = new GameObject("GameManagers");
         Managers.AddComponent<NetworkObject>();
-        Managers.AddComponent<AudioSource>();
-        Managers.AddComponent<SceneMotor>();
-        Managers.AddComponent<Settings>();
         Managers.AddComponent<PauseManager>();
-        Managers.AddComponent<SoundManager>();
         Managers.AddComponent<ScoreManager>();
         Managers.AddComponent<GameManager>();
         Managers.AddComponent<SpawnerManager>();
-        MapsManager maps = Managers.AddComponent<MapsManager>();
-        maps.SetMaps(mapName, mapName + "_Alt");
-        Managers.AddComponent<ProgressManager>().instances = new[] { new ProgressInstance { index = 0, xpToUnlock = 0, maps = new[] { mapName } } };
-        SteamLobby lobby = Managers.AddComponent<SteamLobby>();
-        Managers.AddComponent<SaveLoadSystem>();
         BuildHud();
-        BuildLobbyMenu(lobby);
-        lobby.EnterExplorationMap(mapName);
         if (InstanceFinder.ServerManager != null && InstanceFinder.IsServer) InstanceFinder.ServerManager.Spawn(Managers);
         foreach (NetworkObject nob in map.GetComponentsInChildren<NetworkObject>())
             if (InstanceFinder.ServerManager != null && InstanceFinder.IsServer) InstanceFinder.ServerManager.Spawn(nob.gameObject);
+        // Without a main menu before it, the lobby menu (Swapper window, Weapons & Gear) stands in this scene.
+        if (Object.FindObjectOfType<WeaponRemapper>(true) == null) BuildLobbyMenu(lobby);
+        SaveLoadSystem.Instance.Load();
+    }
+
+    // What the game keeps across scenes: settings, the lobby, saves, maps, progress and sounds.
+    public static void Session(string mapName = "Arena")
+    {
+        if (SessionObject != null) return;
+        GamePrefabs.RegisterAll();
+        SessionObject = new GameObject("GameSession");
+        Object.DontDestroyOnLoad(SessionObject);
+        SessionObject.AddComponent<AudioSource>();
+        SessionObject.AddComponent<SceneMotor>();
+        SessionObject.AddComponent<Settings>();
+        SessionObject.AddComponent<SoundManager>();
+        SessionObject.AddComponent<MapsManager>().SetMaps(mapName);
+        SessionObject.AddComponent<ProgressManager>().instances = new[] { new ProgressInstance { index = 0, xpToUnlock = 0, maps = new[] { mapName } } };
+        SessionObject.AddComponent<SteamLobby>();
+        SessionObject.AddComponent<SaveLoadSystem>();
+    }
+
+    public static GameObject SessionObject { get; private set; }
+
+    // The main menu scene: the lobby's host settings with the Swapper window and Weapons & Gear; the save is loaded.
+    public static void BuildMainMenu(string mapName = "Arena")
+    {
+        Session(mapName);
+        PauseManager pause = new GameObject("PauseManager").AddComponent<PauseManager>();
+        pause.inMainMenu = true;
+        pause.genericMenuClip = GamePrefabs.Clip("MenuGeneric", 0.2f);
+        pause.pressMenuClip = GamePrefabs.Clip("MenuPress", 0.1f);
+        BuildLobbyMenu(SteamLobby.Instance);
         SaveLoadSystem.Instance.Load();
     }
 
@@ -502,15 +527,15 @@ public static class GameScene
         remapper.SetParts(presets, selectors, mapsColumn, selector, presetTemplate, Label(presets, "no preset"), Label(mapsColumn, "*"));
         remapper.helpScreen = Rect("Help", window, Vector2.zero, new Vector2(800f, 600f)).gameObject;
         remapper.helpScreen.SetActive(false);
-        Button close = NewButton("Close", window, new Vector2(550f, 370f), "Close");
-        close.onClick.AddListener(() => window.gameObject.SetActive(false));
+        NewButton("Close", window, new Vector2(550f, 370f), "Close").onClick.AddPersistentListener(window.gameObject, "SetActive", false);
+        NewButton("NewPreset", presets, new Vector2(0f, 320f), "New preset").onClick.AddPersistentListener(remapper, "AddNewPreset");
         remapper.AddPreset(new WeaponRemapPreset { Name = "default" });
         window.gameObject.SetActive(false);
 
         Button swapper = NewButton("SwapperSettingsButton", bar, new Vector2(-400f, 0f), "Swapper Settings");
         CustomizeButton customize = swapper.gameObject.AddComponent<CustomizeButton>();
         customize.SetWindow(remapper);
-        swapper.onClick.AddListener(customize.Toggle);
+        swapper.onClick.AddPersistentListener(customize, "Toggle");
 
         RectTransform weapons = Rect("WeaponsAndGear", menu.transform, new Vector2(0f, 300f), new Vector2(600f, 600f));
         foreach (KeyValuePair<string, GameObject> pair in GamePrefabs.Weapons)
@@ -524,9 +549,12 @@ public static class GameScene
     }
 
     // A connected player: its ClientInstance object (with PlayerManager), spawned for its connection.
+    // Kept across scenes: adding a player id that is already connected hands back its ClientInstance.
     public static ClientInstance AddPlayer(NetworkConnection connection, int playerId, string playerName, int team = -1)
     {
+        if (ClientInstance.playerInstances.TryGetValue(playerId, out ClientInstance known) && known != null) return known;
         GameObject go = new GameObject("ClientInstance " + playerId);
+        Object.DontDestroyOnLoad(go);
         go.AddComponent<NetworkObject>();
         ClientInstance client = go.AddComponent<ClientInstance>();
         go.AddComponent<PlayerManager>().playerPrefab = GamePrefabs.Player;

@@ -10,6 +10,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 public struct Death
@@ -357,17 +358,24 @@ public class SteamLobby : MonoBehaviour
         inSteamLobby = CurrentLobbyID != 0;
     }
 
-    public void EnterExplorationMap(string map)
+    public void MarkInMap(string map)
     {
         currentMap = map;
         isInExplorationMap = true;
         if (MapsManager.Instance != null) MapsManager.Instance.inExplorationMap = true;
     }
 
+    public void EnterExplorationMap(string map)
+    {
+        MarkInMap(map);
+        SceneManager.LoadScene(map);
+    }
+
     public void LeaveMatch()
     {
+        currentMap = "";
         isInExplorationMap = false;
         if (MapsManager.Instance != null) MapsManager.Instance.inExplorationMap = false;
-        if (PauseManager.Instance != null) PauseManager.Instance.inMainMenu = true;
+        SceneManager.LoadScene("MainMenu");
     }
 }

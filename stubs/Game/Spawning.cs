@@ -37,6 +37,7 @@ public class SpawnerManager : NetworkBehaviour
     {
         Instance = this;
         PopulateAllWeapons();
+        ApplyPreset(WeaponRemapper.SelectedPreset, SteamLobby.Instance != null ? SteamLobby.Instance.currentMap : "");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -260,12 +261,19 @@ public class WeaponRemapper : MonoBehaviour, ISaveable
         ui.Bind(this, preset);
     }
 
+    public void AddNewPreset()
+    {
+        AddPreset(new WeaponRemapPreset { Name = "preset " + (_weaponRemaps.Count + 1) });
+        if (SaveLoadSystem.Instance != null) SaveLoadSystem.Instance.Save();
+    }
+
     public void SelectPreset(WeaponRemapPreset preset)
     {
         SelectedPreset = preset;
         if (selectedPresetText != null) selectedPresetText.text = preset != null ? preset.Name : "";
         SteamLobby lobby = SteamLobby.Instance;
         if (SpawnerManager.Instance != null) SpawnerManager.Instance.ApplyPreset(preset, lobby != null ? lobby.currentMap : "");
+        if (SaveLoadSystem.Instance != null) SaveLoadSystem.Instance.Save();
     }
 
     public object CaptureState() => new List<WeaponRemapPreset>(_weaponRemaps);
