@@ -150,11 +150,28 @@ public static class GamePrefabs
         left.localPosition = new Vector3(-0.25f, -0.25f, 0.5f);
         GameObject body = new GameObject("Body");
         body.transform.SetParent(go.transform, false);
-        body.AddComponent<Animator>();
-        GameObject torso = Part("Torso", body.transform, new Vector3(0f, 1.15f, 0f), new Vector3(0.6f, 0.8f, 0.35f), new Color(0.3f, 0.4f, 0.8f));
-        GameObject legLeft = Part("LegLeft", body.transform, new Vector3(-0.15f, 0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
-        GameObject legRight = Part("LegRight", body.transform, new Vector3(0.15f, 0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
-        GameObject headModel = Part("HeadModel", body.transform, new Vector3(0f, 1.72f, 0f), new Vector3(0.32f, 0.32f, 0.32f), new Color(0.9f, 0.75f, 0.6f));
+        List<HumanBone> bones = new List<HumanBone>();
+        Transform Bone(string name, Transform parent, float x, float y)
+        {
+            Transform t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.localPosition = new Vector3(x, y, 0f);
+            bones.Add(new HumanBone { boneName = name, humanName = name });
+            return t;
+        }
+        Transform hips = Bone("Hips", body.transform, 0f, 0.9f), spine = Bone("Spine", hips, 0f, 0.1f), chest = Bone("Chest", spine, 0f, 0.2f);
+        Transform neck = Bone("Neck", chest, 0f, 0.3f), head = Bone("Head", neck, 0f, 0.12f);
+        foreach ((string side, float x) in new[] { ("Left", -1f), ("Right", 1f) })
+        {
+            Transform arm = Bone(side + "UpperArm", Bone(side + "Shoulder", chest, 0.12f * x, 0.25f), 0.1f * x, 0f);
+            Bone(side + "Hand", Bone(side + "LowerArm", arm, 0f, -0.28f), 0f, -0.25f);
+            Bone(side + "Foot", Bone(side + "LowerLeg", Bone(side + "UpperLeg", hips, 0.15f * x, -0.05f), 0f, -0.4f), 0f, -0.4f);
+        }
+        body.AddComponent<Animator>().avatar = AvatarBuilder.BuildHumanAvatar(body, new HumanDescription { human = bones.ToArray() });
+        GameObject torso = Part("Torso", chest, new Vector3(0f, -0.05f, 0f), new Vector3(0.6f, 0.8f, 0.35f), new Color(0.3f, 0.4f, 0.8f));
+        GameObject legLeft = Part("LegLeft", hips.Find("LeftUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
+        GameObject legRight = Part("LegRight", hips.Find("RightUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
+        GameObject headModel = Part("HeadModel", head, new Vector3(0f, 0.1f, 0f), new Vector3(0.32f, 0.32f, 0.32f), new Color(0.9f, 0.75f, 0.6f));
         Transform hat = new GameObject("HatPosition").transform;
         hat.SetParent(headModel.transform, false);
         hat.localPosition = new Vector3(0f, 0.6f, 0f);
