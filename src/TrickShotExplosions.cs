@@ -324,9 +324,10 @@ internal static class TrickShotExplosions
         catch (Exception e) { WarnOnce(e); return struck; }
     }
 
-    // The game's methods that hurt by overlap and raycast, with the calls each
-    // is expected to hold.
-    private static readonly (Type type, string method, int overlaps, int rays, int markArgument, bool markAccepted, bool carried)[] Sites =
+    // The game's methods that hurt by overlap and raycast, with the calls each is expected to
+    // hold: overlaps (the first `direct` of them direct hits) and rays (the first one swapped
+    // when `carried`).
+    private static readonly (Type type, string method, int overlaps, int direct, int rays, bool carried, bool carriedOnly)[] Sites =
     [
         (typeof(PredictedProjectile), nameof(PredictedProjectile.HandleCollision), 3, 1, 2, true, true),
         (typeof(RebondBalle), nameof(RebondBalle.HandleCollision), 1, 1, 1, false, false),
@@ -348,7 +349,7 @@ internal static class TrickShotExplosions
 
     // The calls swapped in each patched method, and what was expected of it.
     private static readonly Dictionary<MethodBase, (int overlaps, int rays)> Swapped = new();
-    private static readonly Dictionary<MethodBase, (int overlaps, int rays, bool carried, bool carriedOnly)> Wanted = new();
+    private static readonly Dictionary<MethodBase, (int direct, int rays, bool carried, bool carriedOnly)> Wanted = new();
 
     // A method declared on the type itself, found by name. A name ending in an
     // asterisk stands for the first method with that beginning, which is how
@@ -379,7 +380,7 @@ internal static class TrickShotExplosions
             MethodInfo standIn = null;
             if (Calls(list[i], _unityOverlap))
             {
-                standIn = overlaps < expected.overlaps ? _overlapStandIn : _overlapAreaStandIn;
+                standIn = overlaps < expected.direct ? _overlapStandIn : _overlapAreaStandIn;
                 overlaps++;
             }
             else if (Calls(list[i], _unityRaycast) && outOfRange++ == 0 && markVanished)
@@ -430,7 +431,7 @@ internal static class TrickShotExplosions
             return;
         }
         HarmonyMethod transpiler = new(typeof(TrickShotExplosions), nameof(SwapCalls));
-        foreach (var (type, name, overlaps, rays, markArgument, accepted, carried) in Sites)
+        foreach (var (type, name, overlaps, direct, rays, carried, carriedOnly) in Sites)
         {
             MethodInfo target = Find(type, name);
             if (target == null)
@@ -440,7 +441,7 @@ internal static class TrickShotExplosions
             }
             try
             {
-                Wanted[target] = (overlaps, rays, carried, accepted);
+                Wanted[target] = (direct, rays, carried, carriedOnly);
                 // The old entry is cleared first, so a patch that fails cannot be judged on stale
                 // counts.
                 Swapped.Remove(target);
@@ -452,10 +453,10 @@ internal static class TrickShotExplosions
                 // received may not be the same instance as target.
                 string shape = $"{type.Name}.{target.Name} ({got.overlaps} overlaps, {got.rays} rays)";
                 // A mismatch is only logged as a warning, and the patch stays in place.
-                if (got.overlaps == overlaps && got.rays == (accepted ? 1 : 0))
+                if (got.overlaps == overlaps && got.rays == (carried ? 1 : 0))
                     Plugin.Log.LogInfo($"Trick Shots: patched {shape}");
                 else
-                    Plugin.Log.LogWarning($"Trick Shots: patched {shape} but expected {overlaps} overlaps, {(accepted ? 1 : 0)} rays; the game has changed, this weapon may hurt players without a Trick shot");
+                    Plugin.Log.LogWarning($"Trick Shots: patched {shape} but expected {overlaps} overlaps, {(carried ? 1 : 0)} rays; the game has changed, this weapon may hurt players without a Trick shot");
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Trick Shots: NOT patched {type.Name}.{target.Name}: {e.Message}"); }
         }
