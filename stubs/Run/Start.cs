@@ -56,7 +56,7 @@ public static class Start
         events.AddComponent<EventSystem>();
         events.AddComponent<InputSystemUIInputModule>();
 
-        SceneManager.RegisterScene("MainMenu", () => { });
+        SceneManager.RegisterScene("MainMenu", () => GameScene.BuildMainMenu(Map));
         SceneManager.RegisterScene(Map, LoadMap);
         InstanceFinder.ServerManager.StartConnection();
         InstanceFinder.ClientManager.StartConnection();
