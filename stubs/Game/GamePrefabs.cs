@@ -544,7 +544,7 @@ public static class GameScene
         remapper.SetParts(presets, selectors, mapsColumn, selector, presetTemplate, Label(presets, "no preset"), Label(mapsColumn, "*"));
         remapper.helpScreen = Rect("Help", window, Vector2.zero, new Vector2(800f, 600f)).gameObject;
         remapper.helpScreen.SetActive(false);
-        NewButton("Close", window, new Vector2(550f, 370f), "Close").onClick.AddPersistentListener(window.gameObject, "SetActive", false);
+        NewButton("Close", presets, new Vector2(1000f, 370f), "Close").onClick.AddPersistentListener(window.gameObject, "SetActive", false);
         NewButton("NewPreset", presets, new Vector2(0f, 320f), "New preset").onClick.AddPersistentListener(remapper, "AddNewPreset");
         remapper.AddPreset(new WeaponRemapPreset { Name = "default" });
         window.gameObject.SetActive(false);

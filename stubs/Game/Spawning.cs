@@ -281,14 +281,11 @@ public class WeaponRemapper : MonoBehaviour, ISaveable
     public void RestoreState(object state)
     {
         if (!(state is List<WeaponRemapPreset> presets)) return;
-        string selected = SelectedPreset != null ? SelectedPreset.Name : null;
+        // The loaded presets replace the old ones; the selection is not part of the save.
         SelectedPreset = null;
         _weaponRemaps.Clear();
         if (presetParent != null) foreach (WeaponRemapperPresetUI ui in presetParent.GetComponentsInChildren<WeaponRemapperPresetUI>(true)) if (ui != presetTemplate) Destroy(ui.gameObject);
         foreach (WeaponRemapPreset preset in presets) AddPreset(preset);
-        if (selected == null) return;
-        WeaponRemapPreset again = _weaponRemaps.Find(p => p.Name == selected);
-        if (again != null) SelectPreset(again);
     }
 }
 
@@ -328,14 +325,14 @@ public class SaveLoadSystem : MonoBehaviour
 
     public void Save()
     {
-        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>())
+        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>(true))
             foreach (ISaveable part in entity.GetComponents<ISaveable>()) saved[entity.id + "/" + part.GetType().Name] = part.CaptureState();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load()
     {
-        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>())
+        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>(true))
             foreach (ISaveable part in entity.GetComponents<ISaveable>())
                 if (saved.TryGetValue(entity.id + "/" + part.GetType().Name, out object state)) part.RestoreState(state);
     }
