@@ -151,34 +151,47 @@ namespace UnityEngine
 
         bool Blocks(Collider c) => c == this || c.transform.IsChildOf(transform) || (Physics.CollisionMask(gameObject.layer) & (1 << c.gameObject.layer)) == 0;
 
+        // Collide and slide: a sideways pass (sliding along what it meets), then an up or down pass; the capsule stays a skin away.
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled || !gameObject.activeInHierarchy) return CollisionFlags.None;
             Transform t = transform;
             Vector3 start = t.position;
             var hits = new List<ControllerColliderHit>();
-            if (enableOverlapRecovery && GetShape(out Shape now)) t.position += Physics.Recover(now, Blocks);
-            CollisionFlags flags = CollisionFlags.None;
-            Vector3 left = motion;
             float skin = Mathf.Max(skinWidth, 0.001f);
-            for (int i = 0; i < 4 && motion.magnitude >= minMoveDistance && left.sqrMagnitude > 1e-12f; i++)
+            if (enableOverlapRecovery && GetShape(out Shape now))
+                t.position += Physics.Recover(Shape.Capsule(now.A, now.B, now.Radius + skin * 0.9f), Blocks);
+            CollisionFlags flags = CollisionFlags.None;
+            if (motion.magnitude >= minMoveDistance)
             {
-                GetShape(out Shape s);
-                float dist = left.magnitude; Vector3 dir = left / dist;
-                List<RaycastHit> found = Physics.Cast(s.A, dir, s.Radius, s.B, dist + skin, -1, QueryTriggerInteraction.Ignore, false, Blocks);
-                if (found.Count == 0) { t.position += left; break; }
-                RaycastHit h = found[0];
-                float move = Mathf.Max(0f, h.distance - skin);
-                t.position += dir * move;
-                flags |= h.normal.y > 0.5f ? CollisionFlags.Below : h.normal.y < -0.5f ? CollisionFlags.Above : CollisionFlags.Sides;
-                hits.Add(new ControllerColliderHit { controller = this, collider = h.collider, point = h.point, normal = h.normal, moveDirection = dir, moveLength = move });
-                left = dir * (dist - move);
-                left -= h.normal * Vector3.Dot(left, h.normal);
+                flags |= Pass(new Vector3(motion.x, 0f, motion.z), skin, true, hits);
+                flags |= Pass(new Vector3(0f, motion.y, 0f), skin, false, hits);
             }
             float dt = Time.deltaTime;
             velocity = dt > 0f ? (t.position - start) / dt : Vector3.zero;
             collisionFlags = flags;
             foreach (ControllerColliderHit hit in hits) Physics.Send(gameObject, "OnControllerColliderHit", hit);
+            return flags;
+        }
+
+        CollisionFlags Pass(Vector3 left, float skin, bool slide, List<ControllerColliderHit> hits)
+        {
+            CollisionFlags flags = CollisionFlags.None;
+            for (int i = 0; i < 4 && left.sqrMagnitude > 1e-12f; i++)
+            {
+                GetShape(out Shape s);
+                float dist = left.magnitude; Vector3 dir = left / dist;
+                List<RaycastHit> found = Physics.Cast(s.A, dir, s.Radius, s.B, dist + skin, -1, QueryTriggerInteraction.Ignore, false, Blocks);
+                if (found.Count == 0) { transform.position += left; break; }
+                RaycastHit h = found[0];
+                float move = Mathf.Max(0f, h.distance - skin);
+                transform.position += dir * move;
+                flags |= h.normal.y > 0.5f ? CollisionFlags.Below : h.normal.y < -0.5f ? CollisionFlags.Above : CollisionFlags.Sides;
+                hits.Add(new ControllerColliderHit { controller = this, collider = h.collider, point = h.point, normal = h.normal, moveDirection = dir, moveLength = move });
+                if (!slide) break;
+                left = dir * (dist - move);
+                left -= h.normal * Vector3.Dot(left, h.normal);
+            }
             return flags;
         }
 
