@@ -137,7 +137,7 @@ public static class GamePrefabs
         main.fieldOfView = 90f;
         main.cullingMask = ~((1 << GameLayers.FirstPerson) | (1 << GameLayers.LocalBody));
         eye.AddComponent<AudioListener>();
-        GameObject weaponView = new GameObject("WeaponCamera");
+        GameObject weaponView = new GameObject("WeaponCam");
         weaponView.transform.SetParent(eye.transform, false);
         Camera weaponCam = weaponView.AddComponent<Camera>();
         weaponCam.fieldOfView = 60f;
