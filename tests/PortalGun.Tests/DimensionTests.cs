@@ -48,6 +48,9 @@ namespace PortalGun.Tests
             World.Frames(0.5f);
             Assert.Contains("Dimension damage: 1 damage to the Spirit of player 1 with Revolver (health 4.00 -> 3.96)", Since(from));
             Assert.Equal(3.96f, Body(1).sync___get_value_health(), 3);
+            World.Cmd("key Q");
+            World.Frames(0.3f);
+            Assert.Matches(@"Dimension items: weapon (\d+) is in the Pale \(dropped by its holder\)", Since(from));
             World.Cmd("dimension real");
             World.Cmd("drain settings");
         }
