@@ -37,6 +37,7 @@ public class SpawnerManager : NetworkBehaviour
     {
         Instance = this;
         PopulateAllWeapons();
+        ApplyPreset(WeaponRemapper.SelectedPreset, SteamLobby.Instance != null ? SteamLobby.Instance.currentMap : "");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -260,12 +261,19 @@ public class WeaponRemapper : MonoBehaviour, ISaveable
         ui.Bind(this, preset);
     }
 
+    public void AddNewPreset()
+    {
+        AddPreset(new WeaponRemapPreset { Name = "preset " + (_weaponRemaps.Count + 1) });
+        if (SaveLoadSystem.Instance != null) SaveLoadSystem.Instance.Save();
+    }
+
     public void SelectPreset(WeaponRemapPreset preset)
     {
         SelectedPreset = preset;
         if (selectedPresetText != null) selectedPresetText.text = preset != null ? preset.Name : "";
         SteamLobby lobby = SteamLobby.Instance;
         if (SpawnerManager.Instance != null) SpawnerManager.Instance.ApplyPreset(preset, lobby != null ? lobby.currentMap : "");
+        if (SaveLoadSystem.Instance != null) SaveLoadSystem.Instance.Save();
     }
 
     public object CaptureState() => new List<WeaponRemapPreset>(_weaponRemaps);
@@ -273,14 +281,11 @@ public class WeaponRemapper : MonoBehaviour, ISaveable
     public void RestoreState(object state)
     {
         if (!(state is List<WeaponRemapPreset> presets)) return;
-        string selected = SelectedPreset != null ? SelectedPreset.Name : null;
+        // The loaded presets replace the old ones; the selection is not part of the save.
         SelectedPreset = null;
         _weaponRemaps.Clear();
         if (presetParent != null) foreach (WeaponRemapperPresetUI ui in presetParent.GetComponentsInChildren<WeaponRemapperPresetUI>(true)) if (ui != presetTemplate) Destroy(ui.gameObject);
         foreach (WeaponRemapPreset preset in presets) AddPreset(preset);
-        if (selected == null) return;
-        WeaponRemapPreset again = _weaponRemaps.Find(p => p.Name == selected);
-        if (again != null) SelectPreset(again);
     }
 }
 
@@ -320,14 +325,14 @@ public class SaveLoadSystem : MonoBehaviour
 
     public void Save()
     {
-        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>())
+        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>(true))
             foreach (ISaveable part in entity.GetComponents<ISaveable>()) saved[entity.id + "/" + part.GetType().Name] = part.CaptureState();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load()
     {
-        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>())
+        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>(true))
             foreach (ISaveable part in entity.GetComponents<ISaveable>())
                 if (saved.TryGetValue(entity.id + "/" + part.GetType().Name, out object state)) part.RestoreState(state);
     }
