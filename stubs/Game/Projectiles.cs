@@ -94,9 +94,9 @@ public class PredictedProjectile : FlyingProjectile
             Rigidbody rb = col.attachedRigidbody;
             if (rb != null && !rb.isKinematic) rb.velocity += (rb.position - point).normalized * pushForce;
         }
-        if (explosionDecal != null)
+        if (explosionDecal != null && Physics.Raycast(point + normal * 0.2f, -normal, out RaycastHit ground, 0.5f, EnvironmentMask))
         {
-            GameObject decal = Instantiate(explosionDecal, point + normal * 0.01f, Quaternion.LookRotation(normal));
+            GameObject decal = Instantiate(explosionDecal, ground.point + ground.normal * 0.01f, Quaternion.LookRotation(ground.normal));
             decal.SetActive(true);
             Destroy(decal, 20f);
         }
@@ -209,19 +209,6 @@ public abstract class Explosive : NetworkBehaviour
         Effects(at);
     }
 
-    // The colliders a blast reaches: a player behind a wall is sheltered.
-    protected List<Collider> InSight(Collider[] found, Vector3 at)
-    {
-        List<Collider> seen = new List<Collider>();
-        foreach (Collider col in found)
-        {
-            Vector3 to = col.bounds.center - at;
-            if (Victim(col) != null && Physics.Raycast(at, to.normalized, out RaycastHit wall, to.magnitude, EnvironmentMask) && Victim(wall.collider) == null) continue;
-            seen.Add(col);
-        }
-        return seen;
-    }
-
     protected void Effects(Vector3 at)
     {
         if (explosionVfx != null) { GameObject vfx = Instantiate(explosionVfx, at, Quaternion.identity); vfx.SetActive(true); Destroy(vfx, 3f); }
@@ -274,7 +261,13 @@ public class PhysicsGrenade : Explosive
     {
         if (exploded) return;
         exploded = true;
-        List<Collider> seen = InSight(Physics.OverlapSphere(position, explosionRadius, bodyLayer.value), position);
+        List<Collider> seen = new List<Collider>();
+        foreach (Collider col in Physics.OverlapSphere(position, explosionRadius, bodyLayer.value))
+        {
+            Vector3 to = col.bounds.center - position;
+            if (Victim(col) != null && Physics.Raycast(position, to.normalized, out RaycastHit wall, to.magnitude, EnvironmentMask) && Victim(wall.collider) == null) continue;
+            seen.Add(col);
+        }
         Blast(seen.ToArray(), position, true, new HashSet<PlayerHealth>());
         if (stunGrenade) foreach (Collider col in seen) { FirstPersonController body = col.GetComponentInParent<FirstPersonController>(); if (body != null) body.isAiming = false; }
         Remove();
@@ -371,7 +364,14 @@ public class ShrapnelBallistic : Explosive
     {
         exploded = true;
         Vector3 at = transform.position;
-        Blast(InSight(Physics.OverlapSphere(at, explosionRadius, bodyLayer.value), at).ToArray(), at, true, new HashSet<PlayerHealth>());
+        List<Collider> seen = new List<Collider>();
+        foreach (Collider col in Physics.OverlapSphere(at, explosionRadius, bodyLayer.value))
+        {
+            Vector3 to = col.bounds.center - at;
+            if (Physics.Raycast(at, to.normalized, out RaycastHit wall, to.magnitude, EnvironmentMask) && Victim(wall.collider) == null) continue;
+            seen.Add(col);
+        }
+        Blast(seen.ToArray(), at, true, new HashSet<PlayerHealth>());
         Remove();
     }
 }
