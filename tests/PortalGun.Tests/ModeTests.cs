@@ -33,13 +33,17 @@ namespace PortalGun.Tests
             World.Cmd("timescale 1");
         }
 
-        // The Portal Settings window's mode row, from the lobby, then back on the map: the next Take.
-        static void ChooseInWindow(int mode)
+        // Rows of the Portal Settings window chosen in the lobby ("<index> <row>"), then back on the map: the next Take.
+        static void Window(params string[] picks)
         {
             World.Cmd("leave");
             World.Frames(1.2f);
             World.Cmd("click LobbyMenu/HostRow/HostSettings/ButtonBar/PortalSettingsButton");
-            World.Cmd("select " + mode + " " + Path("Portal mode"));
+            foreach (string pick in picks)
+            {
+                int split = pick.IndexOf(' ');
+                Assert.StartsWith("ok", World.Cmd("select " + pick.Substring(0, split) + " " + Path(pick.Substring(split + 1))));
+            }
             World.Cmd("close-portal-settings");
             World.Cmd("explore Arena");
             World.Frames(0.3f);
@@ -52,7 +56,7 @@ namespace PortalGun.Tests
             int from = World.Log.Length;
             try
             {
-                ChooseInWindow(1);
+                Window("1 Portal mode");
                 Assert.StartsWith("2;Arena;", Lobby("PortalModes"));
                 Assert.Contains("Portal modes: new Take in Portal Arena", Since(from));
                 Assert.Contains("Portal modes: phase 'Setup' started (15 s)", Since(from));
@@ -79,7 +83,7 @@ namespace PortalGun.Tests
             }
             finally
             {
-                ChooseInWindow(0);
+                Window("0 Portal mode");
             }
             Assert.StartsWith("2;Off;", Lobby("PortalModes"));
         }
@@ -104,6 +108,82 @@ namespace PortalGun.Tests
             Assert.Contains("Portal modes: phase 'Get ready' ended", Since(from));
             Assert.Contains("Portal modes: unfrozen", Since(from));
             World.Cmd("mode-run stop");
+        }
+
+        [Fact]
+        public void HideAndSeekPosesFreezesCatchesAndDecides()
+        {
+            Fresh();
+            int from = World.Log.Length;
+            Assert.StartsWith("ok Hide and Seek started", World.Cmd("hide-mode"));
+            World.Frames(0.2f);
+            // The Seekers' side turns every Take: the host hides while the guest's side seeks.
+            if (Regex.Matches(Since(from), @"Hide and Seek Take \d+: Seekers (\d+)").Last().Groups[1].Value == "0")
+            {
+                from = World.Log.Length;
+                World.Cmd("mode-run HideAndSeek");
+                World.Frames(0.2f);
+            }
+            Assert.Contains("Seekers 1; Hiders 0", Since(from));
+            Assert.Contains("frozen [1], blindfolded [1]", Since(from));
+            World.Cmd("wheel open 0 -150");
+            World.Frames(0.3f);
+            World.Cmd("wheel release");
+            World.Frames(0.3f);
+            Assert.Contains("Portal modes: Hider 0 took Pose Sitting", Since(from));
+            Vector3 seeker = Guest.transform.position;
+            World.Cmd(string.Format(System.Globalization.CultureInfo.InvariantCulture, "tp {0} 0.1 {1}", seeker.x - 3f, seeker.z));
+
+            Fast(21f);
+            Assert.Contains("Portal modes: phase 'Seek' started", Since(from));
+            Assert.Contains("frozen [0], blindfolded []", Since(from));
+            World.Cmd("view free");
+            World.Frames(0.2f);
+            Assert.Contains("Hider view: Free", Since(from));
+            World.Cmd("view off");
+            World.Cmd("forced-taunt");
+            Assert.Contains("Portal modes: Forced taunt from player 0 at 300%", Since(from));
+            // The Seeker walks up to the Hider (the guest's own input, which no one gives here).
+            Guest.transform.position = seeker + Vector3.left * 2f;
+            World.Frames(6f);
+            Assert.Contains("Portal modes: player 0 is out of the Take (was caught)", Since(from));
+            Assert.Contains("Mode card: TAKE OVER | Seekers win: every Hider was caught | Guest caught Host", Since(from));
+            Assert.Contains("Hide and Seek: the Take is decided, showing Hiders 0", Since(from));
+            Assert.StartsWith("ok showing Hiders", World.Cmd("reveal 1"));
+            World.Cmd("mode-run stop");
+        }
+
+        [Fact]
+        public void TerritorySplitsTheGroundAndClosesIn()
+        {
+            Fresh();
+            int from = World.Log.Length;
+            try
+            {
+                Window("3 Portal mode", "0 Territory: Fight time", "0 Territory: Closing time");
+                Assert.Contains("Portal modes: new Take in Territory", Since(from));
+                Assert.Contains("back side players [0], front side players [1]", Since(from));
+                Assert.Matches(@"home side -1, player -1\d\.\d\d m from it", World.Cmd("territory"));
+                Assert.Contains("player 1.00 m from it", World.Cmd("territory step 1"));
+                World.Frames(7f);
+                Assert.Contains("Territory: my player touched Enemy ground", Since(from));
+                Assert.Contains("Mode card: TAKE OVER | Guest wins: last one standing | Host touched Enemy ground", Since(from));
+
+                int key = World.Log.Length;
+                World.Cmd("key J");
+                Assert.Contains("Territory debug test started", Since(key));
+                Fast(46f);
+                Assert.Contains("Portal modes: Closing started; No man's land grows 14.1 m to each side in 15 s", Since(key));
+                Assert.Contains("Territory: my player touched No man's land", Since(key));
+                World.Frames(7f);
+                Assert.Contains("Host touched No man's land", Since(key));
+                World.Cmd("key J");
+                Assert.Contains("Territory debug test stopped", Since(key));
+            }
+            finally
+            {
+                Window("3 Territory: Fight time", "3 Territory: Closing time", "0 Portal mode");
+            }
         }
     }
 }
