@@ -153,6 +153,45 @@ namespace PortalGun.Tests
             World.Cmd("mode-run stop");
         }
 
+        static string Yaw(Vector3 from, Vector3 to) => (Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
+        [Fact]
+        public void TrickShotsHurtOnlyThroughAPortal()
+        {
+            Fresh();
+            int from = World.Log.Length;
+            Assert.Equal("ok Trick Shots started (Setup 20 s, fight 120 s)", World.Cmd("trick-mode"));
+            Vector3 guest = Guest.transform.position, corner = new Vector3(-10f, 0.1f, 20f);
+            World.Cmd("tp -10 0.1 20");
+            World.Cmd("look 270 0");
+            Assert.StartsWith("ok Portal a at (-29.50", World.Cmd("portal a"));
+            World.Cmd("look " + Yaw(corner, new Vector3(guest.x, 0f, 29.5f)) + " 0");
+            Assert.StartsWith("ok Portal b", World.Cmd("portal b"));
+            Fast(24f);
+            Assert.Contains("Trick Shots: only Trick shots hurt: True", Since(from));
+            Assert.Matches(@"Trick Shots: weapon pool \(\d+\): [^\n]*AR15", World.Log);
+            Assert.DoesNotMatch(@"Trick Shots: weapon pool [^\n]*(Katana|PortalLauncher)", World.Log);
+
+            World.Cmd("give gun AR15");
+            World.Frames(0.5f);
+            Vector3 spawn = Object.FindObjectsOfType<FirstPersonController>().First(b => b.IsOwner).transform.position;
+            World.Cmd("look " + Yaw(spawn, guest) + " 0");
+            World.Cmd("mouse left");
+            Assert.Contains("Trick Shots: direct hit on <1> ignored (a hitscan weapon)", Since(from));
+            World.Cmd("tp -10 0.1 20");
+            World.Cmd("look 270 0");
+            World.Frames(0.3f);
+            World.Cmd("mouse left");
+            Assert.Contains("Trick Shots: hit <1> through 1 Portal with a hitscan weapon", Since(from));
+            Assert.Equal("ok", World.Cmd("trick-show kill"));
+            World.Cmd("ui-dump");
+            string dump = File.ReadAllText(System.IO.Path.Combine(World.Folder, "PortalGunShots", "ui-dump.txt"));
+            Assert.Contains("TrickShotsHud/Callout  [", dump);
+            Assert.Contains("\"TRICK SHOT\"", dump);
+            Assert.Equal("ok rule off here", World.Cmd("trick-rule off"));
+            Assert.Equal("ok Trick Shots stopped", World.Cmd("trick-mode stop"));
+        }
+
         [Fact]
         public void TerritorySplitsTheGroundAndClosesIn()
         {
