@@ -193,6 +193,53 @@ namespace PortalGun.Tests
         }
 
         [Fact]
+        public void PocketKeyHandsTheModeGunAndTakesItBack()
+        {
+            Fresh();
+            int from = World.Log.Length;
+            Assert.StartsWith("ok Pocket Portals started (Pocket key G", World.Cmd("pocket-mode"));
+            World.Cmd("hands take");
+            World.Cmd("key G");
+            World.Frames(0.5f);
+            Assert.Contains("Pocket Portals: player 0 pressed the Pocket key, 1 Pocket Portal Gun(s) given", Since(from));
+            Assert.Matches("right PortalLauncher.*left PortalLauncher.*; 1 Pocket Portal Gun", World.Cmd("hands"));
+            World.Cmd("key Q");
+            World.Frames(0.5f);
+            Assert.Contains("Pocket Portal Gun (object", Since(from));
+            Assert.Contains("left their hands, despawning it", Since(from));
+            Assert.StartsWith("ok right empty, left empty; 0 Pocket Portal Gun(s)", World.Cmd("hands"));
+            Assert.Equal("ok Pocket Portals stopped", World.Cmd("pocket-mode stop"));
+        }
+
+        [Fact]
+        public void DimensionKeyStashesTheHandsForTheDoorGun()
+        {
+            Fresh();
+            int from = World.Log.Length;
+            Assert.Equal("ok running Dimension", World.Cmd("mode-run Dimension"));
+            World.Cmd("give gun AR15");
+            World.Frames(0.5f);
+            World.Cmd("door-key down");
+            World.Frames(0.5f);
+            Assert.Contains("Dimension mode: player 0 pressed the Door Gun key, a Door Gun given, 1 weapon(s) stashed", Since(from));
+            Assert.Matches("right DoorGun.*left DoorGun", World.Cmd("hands"));
+            Assert.Contains("key Holding, 1 weapon(s) in the local stash", World.Cmd("door-key state"));
+            World.Cmd("door-key up");
+            World.Frames(0.6f);
+            Assert.Contains("Dimension mode: player 0's 1 stashed weapon(s) back (the Door Gun was put away)", Since(from));
+            Assert.Matches("right AR15.*left AR15", World.Cmd("hands"));
+            int toggle = World.Log.Length;
+            World.Cmd("key G");
+            World.Frames(0.5f);
+            Assert.Matches("right DoorGun.*left DoorGun", World.Cmd("hands"));
+            World.Cmd("key G");
+            World.Frames(0.6f);
+            Assert.Contains("Dimension mode: Door Gun put away (toggle key pressed again), 1 weapon(s) to take back", Since(toggle));
+            Assert.Matches("right AR15.*left AR15", World.Cmd("hands"));
+            World.Cmd("mode-run stop");
+        }
+
+        [Fact]
         public void TerritorySplitsTheGroundAndClosesIn()
         {
             Fresh();
