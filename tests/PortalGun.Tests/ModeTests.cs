@@ -240,6 +240,61 @@ namespace PortalGun.Tests
         }
 
         [Fact]
+        public void DebugTestModeWalksItsPhasesToANoScoreEnd()
+        {
+            Fresh();
+            int from = World.Log.Length;
+            World.Cmd("key K");
+            Assert.Contains("Debug test mode started", Since(from));
+            Assert.Contains("Portal modes: phase 'Setup' started (12 s)", Since(from));
+            Fast(38f);
+            Assert.Contains("phase 'Frozen' 6 s, no damage True, void rescue True, placement locked True, keep Pairs True, trick shots only False, frozen [0,1], blindfolded []", Since(from));
+            Assert.Contains("phase 'Blindfold' 4 s, no damage True, void rescue True, placement locked True, keep Pairs True, trick shots only False, frozen [0,1], blindfolded [0,1]", Since(from));
+            Assert.Contains("phase 'Fight' 15 s, no damage False", Since(from));
+            Assert.Contains("Portal modes: Take ended by the mode, no score: the debug test mode's script is over", Since(from));
+            World.Frames(7f);
+            Assert.Contains("Portal modes: the debug test mode Take over (new Take)", Since(from));
+            int key = World.Log.Length;
+            World.Cmd("key K");
+            Assert.Contains("Debug test mode stopped", Since(key));
+        }
+
+        static string UiDump()
+        {
+            World.Cmd("ui-dump");
+            return File.ReadAllText(System.IO.Path.Combine(World.Folder, "PortalGunShots", "ui-dump.txt"));
+        }
+
+        [Fact]
+        public void ModeHudsShowCardsCountdownBlindfoldAndSummary()
+        {
+            Fresh();
+            int from = World.Log.Length;
+            World.Cmd("mode-run HideAndSeek");
+            World.Frames(0.2f);
+            // The host seeks (and is blindfolded) in every other Take.
+            if (!Since(from).Contains("Seekers 0;"))
+            {
+                from = World.Log.Length;
+                World.Cmd("mode-run HideAndSeek");
+                World.Frames(0.2f);
+            }
+            Assert.Contains("Seekers 0; Hiders 1", Since(from));
+            string dump = UiDump();
+            Assert.Contains("PortalModeHud/Blindfold  [0,0 1920x1080]  {Image}", dump);
+            Assert.Matches("PortalModeHud/Phase .*\"Hide 0:(19|20)\"", dump);
+            Assert.Matches("PortalModeCards/Card/Text .*PORTAL HIDE AND SEEK", dump);
+            Assert.Contains("Mode card: PORTAL HIDE AND SEEK | You are a Seeker", Since(from));
+            Assert.Equal("ok summary sent", World.Cmd("summary"));
+            World.Frames(0.3f);
+            Assert.Contains("Summary card: Seekers win: every Hider was caught", Since(from));
+            Assert.Matches("PortalModeCards/Card/Text .*TAKE OVER", UiDump());
+            World.Cmd("mode-run stop");
+            World.Frames(0.2f);
+            Assert.DoesNotMatch("PortalModeHud/Blindfold [^\n]*\\{Image\\}\r?\n", UiDump());
+        }
+
+        [Fact]
         public void TerritorySplitsTheGroundAndClosesIn()
         {
             Fresh();
