@@ -270,12 +270,13 @@ namespace PortalGun.Tests
         {
             Fresh();
             int from = World.Log.Length;
-            World.Cmd("mode-run HideAndSeek");
-            World.Frames(0.2f);
-            // The host seeks (and is blindfolded) in every other Take.
-            if (!Since(from).Contains("Seekers 0;"))
+            // The host seeks (and is blindfolded) in every other Take; a Take of another mode before it makes the intro
+            // card the full one.
+            for (int i = 0; i < 2 && !Since(from).Contains("Seekers 0;"); i++)
             {
                 from = World.Log.Length;
+                World.Cmd("mode-run Arena");
+                World.Frames(0.2f);
                 World.Cmd("mode-run HideAndSeek");
                 World.Frames(0.2f);
             }
