@@ -247,8 +247,10 @@ public class PhysicsGrenade : Explosive
         if (rb != null && throwForce > 0f) { rb.isKinematic = false; rb.velocity = transform.forward * throwForce; }
     }
 
+    // The blown grenade stays spawned through its explosion RPC and leaves on its next frame.
     private void Update()
     {
+        if (exploded) Remove();
         if (timer < 0f || exploded) return;
         timer -= Time.deltaTime;
         if (timer <= 0f) HandleExplosion(transform.position);
@@ -270,7 +272,6 @@ public class PhysicsGrenade : Explosive
         }
         Blast(seen.ToArray(), position, true, new HashSet<PlayerHealth>());
         if (stunGrenade) foreach (Collider col in seen) { FirstPersonController body = col.GetComponentInParent<FirstPersonController>(); if (body != null) body.isAiming = false; }
-        Remove();
     }
 }
 
