@@ -318,7 +318,7 @@ namespace UnityEngine
                 if (t.IsInstanceOfType(go)) res.Add(go);
                 foreach (var c in go.Components) if (t.IsInstanceOfType(c)) res.Add(c);
             }
-            foreach (var a in Assets.Values) if (a && !(a is GameObject) && t.IsInstanceOfType(a) && !res.Contains(a)) res.Add(a);
+            foreach (var w in Object.Loose.ToArray()) if (w.TryGetTarget(out Object a) && a && t.IsInstanceOfType(a)) res.Add(a);
             return res.ToArray();
         }
         public static void UnloadUnusedAssets() { }

@@ -24,6 +24,15 @@ namespace UnityEngine
         [NonSerialized] string _name;
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
+        // Loaded objects that are neither game objects nor components (materials, meshes, textures...), held weakly.
+        internal static readonly List<WeakReference<Object>> Loose = new List<WeakReference<Object>>();
+        static int _pruneAt = 4096;
+        protected Object()
+        {
+            if (this is GameObject || this is Component) return;
+            if (Loose.Count >= _pruneAt) { Loose.RemoveAll(w => !w.TryGetTarget(out Object o) || IsDead(o)); _pruneAt = Math.Max(4096, Loose.Count * 2); }
+            Loose.Add(new WeakReference<Object>(this));
+        }
         public int GetInstanceID() => _id;
         public override string ToString() => this == null ? "null" : $"{name} ({GetType().FullName})";
         public override bool Equals(object o) => o is Object other ? this == other : o == null && IsDead(this);
