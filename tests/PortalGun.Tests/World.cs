@@ -25,7 +25,7 @@ namespace PortalGun.Tests
                 string folder = Path.Combine(Path.GetTempPath(), "portalgun-tests-" + Environment.ProcessId);
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
                 Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Debug]\nDebugCommands = true\n[Dev two player]\nLocalTransport = true\n");
+                File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Debug]\nDebugCommands = true\n");
                 Start.Boot(folder);
                 Folder = Start.Folder;
                 Start.Run(0.5f);
