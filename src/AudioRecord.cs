@@ -47,6 +47,7 @@ namespace PortalGun
             // at 48000 Hz gives 480000 frames × 2 = 960000 floats. The messages show the unclamped
             // seconds.
             rec._buffer = new float[((int)(Mathf.Clamp(seconds, 0.5f, 120f) * rec._rate)) * 2];
+            Directory.CreateDirectory(shotDir);
             rec._path = Path.Combine(shotDir, parts[1] + ".wav");
             Plugin.Log.LogInfo("AudioRecord: recording " + seconds.ToString("0.#") + " s at " + rec._rate + " Hz to " + rec._path);
             return "ok recording " + seconds.ToString("0.#") + " s to " + parts[1] + ".wav";
