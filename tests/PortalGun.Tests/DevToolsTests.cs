@@ -13,7 +13,7 @@ namespace PortalGun.Tests
 
         /// A start of its own (its config read at load, or a command that lasts until restart): the commands' answers
         /// and what it printed.
-        static (string[] answers, string log) OwnStart(string config, string commands, float seconds)
+        static (string[] answers, string log, string folder) OwnStart(string config, string commands, float seconds)
         {
             string folder = Path.Combine(Path.GetTempPath(), "portalgun-own-" + Environment.ProcessId + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
@@ -34,13 +34,13 @@ namespace PortalGun.Tests
             }
             string answers = Path.Combine(folder, "BepInEx", "portalgun-cmd.log");
             return (File.Exists(answers) ? File.ReadAllLines(answers).Select(l => l.Split('\t', 2)[1]).ToArray() : new string[0],
-                    output.ToString());
+                    output.ToString(), folder);
         }
 
         [Fact]
         public void LocalTransportPatchesTheStartAndNamesThePlayers()
         {
-            var (answers, log) = OwnStart("[Dev two player]\nLocalTransport = true\nPlayerNames = Anna,Bert\n",
+            var (answers, log, folder) = OwnStart("[Dev two player]\nLocalTransport = true\nPlayerNames = Anna,Bert\n",
                 "local-lobby\nlocal-join\nlocal-ping\nscene-dump\n", 2.5f);
             Assert.Contains("Local two player: starting the server on localhost port 7790", log);
             Assert.Contains("FishySteamworks: server on [::ffff:127.0.0.1]:7790", log);
@@ -51,12 +51,13 @@ namespace PortalGun.Tests
             string dump = File.ReadAllText(answers[3].Substring(answers[3].IndexOf(" to ") + 4));
             Assert.Contains("playerClient = Anna", dump);
             Assert.Contains("playerClient = Bert", dump);
+            Directory.Delete(folder, true);
         }
 
         [Fact]
         public void PerfMeasuresCountsAndVanillaRemovesEveryPatch()
         {
-            var (answers, log) = OwnStart("", "perf start\nwait 0.5\nperf\nperf log on\nwait 1.3\nperf objects\nperf stop\nperf\nperf vanilla\n", 4f);
+            var (answers, log, folder) = OwnStart("", "perf start\nwait 0.5\nperf\nperf log on\nwait 1.3\nperf objects\nperf stop\nperf\nperf vanilla\n", 4f);
             Assert.Equal(9, answers.Length);
             Assert.Matches(@"^ok perf over \d+ frames .* Mod ticks [\d.]+ ms/frame .*Camera renders .*PlayerCamera", answers[2]);
             Assert.Contains("PerfLog [Arena, Real", log);
@@ -64,6 +65,7 @@ namespace PortalGun.Tests
             Assert.Matches(@"^ok objects: \d+ game objects, \d+ components, 2 cameras on", answers[5]);
             Assert.Equal("error: perf start first", answers[7]);
             Assert.Matches(@"^ok perf vanilla: Portal Gun's patches removed \(\d{2,} methods carried them, 0 still do\)", answers[8]);
+            Directory.Delete(folder, true);
         }
 
         [Fact]
