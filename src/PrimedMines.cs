@@ -565,6 +565,9 @@ namespace PortalGun
             Mines.Remove(id);
             if (mine.Go != null)
             {
+                // Its colliders go at once: Destroy waits for the end of the frame, and the Mine Pull
+                // looks for a clear line to the opened Portal in this one.
+                foreach (var c in mine.Go.GetComponentsInChildren<Collider>(true)) c.enabled = false;
                 UnityEngine.Object.Destroy(mine.Go);
             }
         }

@@ -555,10 +555,11 @@ public static class GameScene
         swapper.onClick.AddPersistentListener(customize, "Toggle");
 
         RectTransform weapons = Rect("WeaponsAndGear", menu.transform, new Vector2(0f, 300f), new Vector2(600f, 600f));
-        foreach (KeyValuePair<string, GameObject> pair in GamePrefabs.Weapons)
+        if (SpawnerManager.AllWeapons == null) SpawnerManager.PopulateAllWeapons();
+        foreach (GameObject prefab in SpawnerManager.AllWeapons)
         {
-            WeaponRow weaponRow = Rect("Row " + pair.Key, weapons, Vector2.zero, new Vector2(580f, 30f)).gameObject.AddComponent<WeaponRow>();
-            weaponRow.WeaponName = pair.Key;
+            WeaponRow weaponRow = Rect("Row " + prefab.name, weapons, Vector2.zero, new Vector2(580f, 30f)).gameObject.AddComponent<WeaponRow>();
+            weaponRow.WeaponName = prefab.name;
             weaponRow.probabilityText = Label(weaponRow.transform, "");
             WeaponRandomizationMenu.AddRow(weaponRow);
         }

@@ -408,6 +408,8 @@ public class PlayerPickup : NetworkBehaviour
         if (item != null) item.rootObject = null;
         Weapon weapon = obj.GetComponent<Weapon>();
         if (weapon != null) { weapon.playerController = null; weapon.rootObject = null; weapon.cam = null; weapon.inLeftHand = weapon.inRightHand = false; }
+        NetworkObject nob = obj.GetComponent<NetworkObject>();
+        if (nob != null && IsServer && nob.IsSpawned) nob.RemoveOwnership();
         if (audio != null && dropClip != null) audio.PlayOneShot(dropClip);
     }
 

@@ -353,7 +353,12 @@ public class WeaponRandomizationMenu : MonoBehaviour
     private static List<WeaponRow> weaponRows = new List<WeaponRow>();
     public static uint CachedTotalSpawnableWeight;
 
-    public static void AddRow(WeaponRow row) { if (row != null && !weaponRows.Contains(row)) weaponRows.Add(row); }
+    public static void AddRow(WeaponRow row)
+    {
+        if (row == null || weaponRows.Contains(row)) return;
+        weaponRows.Add(row);
+        if (!SpawnerManager.weaponInfo.ContainsKey(row.WeaponName)) SpawnerManager.weaponInfo[row.WeaponName] = new WeaponData { WeaponName = row.WeaponName };
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void UpdateCachedTotalWeight()

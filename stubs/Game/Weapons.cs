@@ -117,15 +117,16 @@ public class Weapon : NetworkBehaviour
     protected static bool IsHead(Collider col) => col != null && (col.name == "Head_Col" || col.name == "Neck_1_Col");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    // True when the hit must not hurt: a dead player, the shooter himself, or a teammate while friendly fire is off.
     public bool FriendlyFireCheck(PlayerHealth enemyHealth)
     {
-        if (enemyHealth == null || enemyHealth.sync___get_value_isKilled()) return false;
-        if (rootObject != null && enemyHealth.transform.root == rootObject.transform.root) return false;
+        if (enemyHealth == null || enemyHealth.sync___get_value_isKilled()) return true;
+        if (rootObject != null && enemyHealth.transform.root == rootObject.transform.root) return true;
         SteamLobby lobby = SteamLobby.Instance;
-        if (lobby != null && lobby.friendlyFireToggle != null && lobby.friendlyFireToggle.isOn) return true;
+        if (lobby != null && lobby.friendlyFireToggle != null && lobby.friendlyFireToggle.isOn) return false;
         ScoreManager scores = ScoreManager.Instance;
         int me = ModeIdOf(rootObject), them = ModeIdOf(enemyHealth.gameObject);
-        return scores == null || me < 0 || them < 0 || scores.GetTeamId(me) != scores.GetTeamId(them);
+        return scores != null && me >= 0 && them >= 0 && scores.GetTeamId(me) == scores.GetTeamId(them);
     }
 
     private static int ModeIdOf(GameObject body)
@@ -241,7 +242,7 @@ public class Gun : Weapon
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         enemyHealth = VictimOf(hit.collider);
-        if (enemyHealth == null || !FriendlyFireCheck(enemyHealth)) { Impact(hit); return; }
+        if (enemyHealth == null || FriendlyFireCheck(enemyHealth)) { Impact(hit); return; }
         bool head = IsHead(hit.collider);
         float force = damage;
         if (head) { force = damage * headMultiplier; if (Settings.Instance != null) Settings.Instance.IncreaseHeadshotsAmount(); }
@@ -283,7 +284,7 @@ public class Shotgun : Weapon
             if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
             RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
             enemyHealth = VictimOf(hit.collider);
-            if (enemyHealth == null || !FriendlyFireCheck(enemyHealth)) { Impact(hit); continue; }
+            if (enemyHealth == null || FriendlyFireCheck(enemyHealth)) { Impact(hit); continue; }
             bool head = IsHead(hit.collider);
             float force = damage;
             if (head) { force = damage * headMultiplier; if (Settings.Instance != null) Settings.Instance.IncreaseHeadshotsAmount(); }
@@ -326,7 +327,7 @@ public class Minigun : Weapon
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
-        if (victim == null || !FriendlyFireCheck(victim)) { Impact(hit); return; }
+        if (victim == null || FriendlyFireCheck(victim)) { Impact(hit); return; }
         Hurt(victim, IsHead(hit.collider) ? damage * headMultiplier : damage, IsHead(hit.collider), dir);
         if (makeBlood && Physics.Raycast(hit.point, dir, out RaycastHit wall, 3f, EnvironmentMask)) SpawnBlood(wall);
     }
@@ -365,10 +366,10 @@ public class LargeRaycastGun : Weapon
         foreach (RaycastHit through in Physics.RaycastAll(muzzle, dir, hit.distance, 1 << GameLayers.PlayerHitbox))
         {
             PlayerHealth passed = VictimOf(through.collider);
-            if (passed != null && passed != VictimOf(hit.collider) && FriendlyFireCheck(passed)) Hurt(passed, damage, false, dir);
+            if (passed != null && passed != VictimOf(hit.collider) && !FriendlyFireCheck(passed)) Hurt(passed, damage, false, dir);
         }
         enemyHealth = VictimOf(hit.collider);
-        if (enemyHealth == null || !FriendlyFireCheck(enemyHealth)) { Impact(hit); return; }
+        if (enemyHealth == null || FriendlyFireCheck(enemyHealth)) { Impact(hit); return; }
         bool head = IsHead(hit.collider);
         float force = damage;
         if (head) { force = damage * headMultiplier; if (Settings.Instance != null) Settings.Instance.IncreaseHeadshotsAmount(); }
@@ -387,7 +388,7 @@ public class LargeRaycastGun : Weapon
         foreach (Collider col in inside)
         {
             enemyHealth = VictimOf(col);
-            if (enemyHealth == null || !done.Add(enemyHealth) || !FriendlyFireCheck(enemyHealth)) continue;
+            if (enemyHealth == null || !done.Add(enemyHealth) || FriendlyFireCheck(enemyHealth)) continue;
             bool head = IsHead(col);
             float force = damage;
             if (head) { force = damage * headMultiplier; if (Settings.Instance != null) Settings.Instance.IncreaseHeadshotsAmount(); }
@@ -423,7 +424,7 @@ public class BeamGun : Weapon
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
-        if (victim == null || !FriendlyFireCheck(victim)) { Impact(hit); return; }
+        if (victim == null || FriendlyFireCheck(victim)) { Impact(hit); return; }
         Hurt(victim, damage * Time.deltaTime / Mathf.Max(0.01f, timeBetweenFire), false, dir);
         if (makeBlood && Physics.Raycast(hit.point, dir, out RaycastHit wall, 3f, EnvironmentMask)) SpawnBlood(wall);
     }
@@ -462,7 +463,7 @@ public class ChargeGun : Weapon
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
-        if (victim == null || !FriendlyFireCheck(victim)) { Impact(hit); return; }
+        if (victim == null || FriendlyFireCheck(victim)) { Impact(hit); return; }
         Hurt(victim, damage * share * (IsHead(hit.collider) ? headMultiplier : 1f), IsHead(hit.collider), dir);
         if (makeBlood && Physics.Raycast(hit.point, dir, out RaycastHit wall, 3f, EnvironmentMask)) SpawnBlood(wall);
     }
@@ -493,7 +494,7 @@ public class Taser : Weapon
         foreach (Collider col in inside)
         {
             PlayerHealth victim = VictimOf(col);
-            if (victim == null || !done.Add(victim) || !FriendlyFireCheck(victim)) continue;
+            if (victim == null || !done.Add(victim) || FriendlyFireCheck(victim)) continue;
             Hurt(victim, damage, false, direction);
             FirstPersonController body = victim.GetComponent<FirstPersonController>();
             if (body != null) StartCoroutine(Stun(body));
@@ -565,7 +566,7 @@ public class MeleeWeapon : Weapon
         foreach (Collider col in Physics.OverlapSphere(centre, reach * 0.5f, defaultLayer.value))
         {
             PlayerHealth victim = VictimOf(col);
-            if (victim == null || !FriendlyFireCheck(victim)) continue;
+            if (victim == null || FriendlyFireCheck(victim)) continue;
             if (best == null || (col.bounds.center - centre).sqrMagnitude < (best.bounds.center - centre).sqrMagnitude) best = col;
         }
         if (best != null) HitServer(VictimOf(best), secondAttackPlaying && IsHead(best));
