@@ -117,7 +117,7 @@ public class Weapon : NetworkBehaviour
     protected static bool IsHead(Collider col) => col != null && (col.name == "Head_Col" || col.name == "Neck_1_Col");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    // True when the hit must not hurt: a dead player, the shooter himself, or a teammate while friendly fire is off.
+    // True when the hit is refused: a killed victim, oneself, or a teammate while friendly fire is off.
     public bool FriendlyFireCheck(PlayerHealth enemyHealth)
     {
         if (enemyHealth == null || enemyHealth.sync___get_value_isKilled()) return true;
