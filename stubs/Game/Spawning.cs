@@ -350,6 +350,9 @@ public class WeaponRandomizationMenu : MonoBehaviour
     private static List<WeaponRow> weaponRows = new List<WeaponRow>();
     public static uint CachedTotalSpawnableWeight;
 
+    // The menu shows the odds afresh whenever it comes up.
+    private void OnEnable() => UpdateAllSpawnProbabilities();
+
     public static void AddRow(WeaponRow row)
     {
         if (row == null || weaponRows.Contains(row)) return;

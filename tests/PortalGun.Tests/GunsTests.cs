@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace PortalGun.Tests
@@ -41,6 +42,8 @@ namespace PortalGun.Tests
             {
                 Assert.StartsWith("ok", World.Cmd("open-portal-settings"));
                 Assert.Equal("ok 'Rail' (value 2)", World.Cmd("select 2 " + SetRow));
+                bool Shown(string weapon) => Object.FindObjectsOfType<WeaponRow>(true).Single(r => r.WeaponName == weapon).gameObject.activeSelf;
+                Assert.True(Shown("PortalRail") && !Shown("PortalLauncher") && !Shown("DoorGun"));
                 string[] offered = Draws(400);
                 Assert.Contains("PortalRail", offered);
                 Assert.DoesNotContain(offered, n => n == "PortalLauncher" || n == "PortalMine" || n == "DoorGun");
@@ -109,9 +112,15 @@ namespace PortalGun.Tests
         [Fact]
         public void DoorGunStandsAndClosesADoorAndRefusesALockedOutPlayer()
         {
+            // F9 drops a Door Gun in front of the player; he picks it up with the game's Interact key.
             int mark = Mark();
-            Assert.StartsWith("ok", World.Cmd("give door"));
-            World.Frames(0.5f);
+            Aim(4f, -10f, 0f, 0f);
+            World.Cmd("key F9");
+            World.Frames(2f);
+            World.Cmd("look 0 55");
+            World.Frames(0.3f);
+            World.Cmd("key E");
+            Assert.Matches(@"^ok right DoorGun\(Clone\)#\d+", World.Cmd("hands"));
             Aim(4f, -10f, 0f, 0f);
             World.Cmd("mouse left");
             World.Frames(0.5f);
@@ -121,7 +130,7 @@ namespace PortalGun.Tests
             Assert.Contains("Closed a Door: its Owner closed it", Since(mark));
 
             // Drained to 1 HP in the Pale, the host is thrown out and locked out; a Door Gun then opens nothing.
-            PlayerHealth health = GameObject.FindObjectsOfType<FirstPersonController>().First(p => p.IsOwner).GetComponent<PlayerHealth>();
+            PlayerHealth health = Object.FindObjectsOfType<FirstPersonController>().First(p => p.IsOwner).GetComponent<PlayerHealth>();
             try
             {
                 World.Cmd("dimension pale");
