@@ -67,9 +67,9 @@ namespace PortalGun.Tests
             Assert.Contains(Object.FindObjectsOfType<UnityEngine.UI.RawImage>(), i => i.name == "DeadPixels" && i.enabled);
             World.Frames(3.5f);
             Assert.Equal(0.04f, Body(0).sync___get_value_health(), 3);
-            Assert.Contains("player 0 (this peer): Real, 1 HP, locked out", World.Cmd("dimension"));
-            Assert.Contains("Dimension host: player 0 is at 1 HP in the Pale: ejected", Since(from));
             Assert.Contains(Object.FindObjectsOfType<TextMeshProUGUI>(), t => t.enabled && t.text == "THROWN OUT OF THE PALE");
+            Assert.Contains("Dimension host: player 0 is at 1 HP in the Pale: ejected", Since(from));
+            Assert.Contains("player 0 (this peer): Real, 1 HP, locked out", World.Cmd("dimension"));
             Fresh();
         }
 
