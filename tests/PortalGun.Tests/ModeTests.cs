@@ -13,7 +13,7 @@ namespace PortalGun.Tests
         static string Since(int from) => World.Log.Substring(from);
         static string Lobby(string key) => SteamMatchmaking.GetLobbyData(new CSteamID(SteamLobby.Instance.CurrentLobbyID), key);
         static FirstPersonController Guest => Object.FindObjectsOfType<FirstPersonController>().First(b => !b.IsOwner);
-        static string Path(string row) => "LobbyMenu/PortalSettingsPanel/Selectors/PortalSettings " + row + "/NewWeapon";
+        static string Row(string row) => "LobbyMenu/PortalSettingsPanel/Selectors/PortalSettings " + row + "/NewWeapon";
 
         // No mode running, time at its pace, on the map with the local player alive (a decided Take starts over within
         // seconds).
@@ -42,7 +42,7 @@ namespace PortalGun.Tests
             foreach (string pick in picks)
             {
                 int split = pick.IndexOf(' ');
-                Assert.StartsWith("ok", World.Cmd("select " + pick.Substring(0, split) + " " + Path(pick.Substring(split + 1))));
+                Assert.StartsWith("ok", World.Cmd("select " + pick.Substring(0, split) + " " + Row(pick.Substring(split + 1))));
             }
             World.Cmd("close-portal-settings");
             World.Cmd("explore Arena");
@@ -184,8 +184,7 @@ namespace PortalGun.Tests
             World.Cmd("mouse left");
             Assert.Contains("Trick Shots: hit <1> through 1 Portal with a hitscan weapon", Since(from));
             Assert.Equal("ok", World.Cmd("trick-show kill"));
-            World.Cmd("ui-dump");
-            string dump = File.ReadAllText(System.IO.Path.Combine(World.Folder, "PortalGunShots", "ui-dump.txt"));
+            string dump = UiDump();
             Assert.Contains("TrickShotsHud/Callout  [", dump);
             Assert.Contains("\"TRICK SHOT\"", dump);
             Assert.Equal("ok rule off here", World.Cmd("trick-rule off"));
@@ -262,7 +261,7 @@ namespace PortalGun.Tests
         static string UiDump()
         {
             World.Cmd("ui-dump");
-            return File.ReadAllText(System.IO.Path.Combine(World.Folder, "PortalGunShots", "ui-dump.txt"));
+            return File.ReadAllText(Path.Combine(World.Folder, "PortalGunShots", "ui-dump.txt"));
         }
 
         [Fact]
