@@ -301,6 +301,7 @@ public static class GameScene
         Trigger("Killz", map.transform, new Vector3(0f, -40f, 0f), new Vector3(500f, 2f, 500f), "Killz");
         Trigger("Puddle", map.transform, new Vector3(-15f, 0.25f, 15f), new Vector3(3f, 0.5f, 3f), "Untagged").AddComponent<DamageZone>();
         Trigger("JumpPad", map.transform, new Vector3(15f, 0.25f, -15f), new Vector3(2f, 0.5f, 2f), "Untagged").AddComponent<JumpPad>();
+        Block("TeleporterPanel", map.transform, new Vector3(20f, 1.5f, 19.7f), new Vector3(2f, 3f, 0.05f), GameLayers.Ground);
         Teleporter from = Trigger("TeleporterA", map.transform, new Vector3(20f, 1.5f, 20f), new Vector3(2f, 3f, 0.5f), "Teleport").AddComponent<Teleporter>();
         from.teleportPoint = new GameObject("TeleporterB_Exit").transform;
         from.teleportPoint.SetParent(map.transform, false);

@@ -159,9 +159,8 @@ public class Weapon : NetworkBehaviour
         Teleporter teleporter = col.GetComponent<Teleporter>();
         if (teleporter == null || teleporter.teleportPoint == null) return;
         Rigidbody body = GetComponent<Rigidbody>();
-        Quaternion turn = teleporter.teleportPoint.rotation * Quaternion.Inverse(col.transform.rotation);
-        transform.SetPositionAndRotation(teleporter.teleportPoint.position, turn * transform.rotation);
-        if (body != null) { body.position = transform.position; body.velocity = turn * body.velocity; }
+        transform.position = teleporter.teleportPoint.position;
+        if (body != null) body.position = transform.position;
     }
 
     protected LineRenderer NewTrail()
@@ -228,7 +227,7 @@ public class Gun : Weapon
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
         Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
+        Vector3 dir = direction;
         if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
@@ -270,7 +269,7 @@ public class Shotgun : Weapon
         {
             Vector3 pellet = (direction + Random.insideUnitSphere * spread).normalized;
             Vector3 aim = Physics.Raycast(eye, pellet, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + pellet * range;
-            Vector3 dir = (aim - muzzle).normalized;
+            Vector3 dir = pellet;
             if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); continue; }
             if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
             RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
@@ -313,7 +312,7 @@ public class Minigun : Weapon
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
         Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
+        Vector3 dir = direction;
         if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
@@ -350,7 +349,7 @@ public class LargeRaycastGun : Weapon
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
         Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
+        Vector3 dir = direction;
         if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
@@ -410,7 +409,7 @@ public class BeamGun : Weapon
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
         Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
+        Vector3 dir = direction;
         if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
@@ -449,7 +448,7 @@ public class ChargeGun : Weapon
         float share = chargeTime > 0f ? Mathf.Clamp01(charge / chargeTime) : 1f;
         Vector3 muzzle = Muzzle();
         Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
+        Vector3 dir = direction;
         if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
