@@ -23,6 +23,9 @@ public static class GamePrefabs
     public static void RegisterAll()
     {
         if (Player != null) return;
+        foreach ((int layer, string name) in new[] { (GameLayers.Weapon, "Weapon"), (GameLayers.Player, "Player"), (GameLayers.OtherPlayersWeapon, "OtherPlayersWeapon"),
+            (GameLayers.FirstPerson, "FirstPerson"), (GameLayers.PlayerHitbox, "PlayerHitbox"), (GameLayers.Ground, "Ground"), (GameLayers.LocalBody, "LocalBody") })
+            LayerMask.SetLayerName(layer, name);
         cube = BoxMesh();
         bulletHole = Asset(Effect("BulletHole", true), "GamePrefabs/BulletHole");
         muzzleFlash = Asset(Effect("MuzzleFlash", false), "GamePrefabs/MuzzleFlash");
@@ -67,6 +70,8 @@ public static class GamePrefabs
         PlaylistPreset playlist = new PlaylistPreset { name = "Classic", Name = "Classic", Maps = new[] { "Arena" } };
         Resources.Register("PlaylistPresets/Classic", playlist);
     }
+
+    public static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, Mathf.Max(1, (int)(seconds * 44100)), 1, 44100, false);
 
     private static GameObject Asset(GameObject go, string path)
     {
@@ -145,11 +150,28 @@ public static class GamePrefabs
         left.localPosition = new Vector3(-0.25f, -0.25f, 0.5f);
         GameObject body = new GameObject("Body");
         body.transform.SetParent(go.transform, false);
-        body.AddComponent<Animator>();
-        GameObject torso = Part("Torso", body.transform, new Vector3(0f, 1.15f, 0f), new Vector3(0.6f, 0.8f, 0.35f), new Color(0.3f, 0.4f, 0.8f));
-        GameObject legLeft = Part("LegLeft", body.transform, new Vector3(-0.15f, 0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
-        GameObject legRight = Part("LegRight", body.transform, new Vector3(0.15f, 0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
-        GameObject headModel = Part("HeadModel", body.transform, new Vector3(0f, 1.72f, 0f), new Vector3(0.32f, 0.32f, 0.32f), new Color(0.9f, 0.75f, 0.6f));
+        List<HumanBone> bones = new List<HumanBone>();
+        Transform Bone(string name, Transform parent, float x, float y)
+        {
+            Transform t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.localPosition = new Vector3(x, y, 0f);
+            bones.Add(new HumanBone { boneName = name, humanName = name });
+            return t;
+        }
+        Transform hips = Bone("Hips", body.transform, 0f, 0.9f), spine = Bone("Spine", hips, 0f, 0.1f), chest = Bone("Chest", spine, 0f, 0.2f);
+        Transform neck = Bone("Neck", chest, 0f, 0.3f), head = Bone("Head", neck, 0f, 0.12f);
+        foreach ((string side, float x) in new[] { ("Left", -1f), ("Right", 1f) })
+        {
+            Transform arm = Bone(side + "UpperArm", Bone(side + "Shoulder", chest, 0.12f * x, 0.25f), 0.1f * x, 0f);
+            Bone(side + "Hand", Bone(side + "LowerArm", arm, 0f, -0.28f), 0f, -0.25f);
+            Bone(side + "Foot", Bone(side + "LowerLeg", Bone(side + "UpperLeg", hips, 0.15f * x, -0.05f), 0f, -0.4f), 0f, -0.4f);
+        }
+        body.AddComponent<Animator>().avatar = AvatarBuilder.BuildHumanAvatar(body, new HumanDescription { human = bones.ToArray() });
+        GameObject torso = Part("Torso", chest, new Vector3(0f, -0.05f, 0f), new Vector3(0.6f, 0.8f, 0.35f), new Color(0.3f, 0.4f, 0.8f));
+        GameObject legLeft = Part("LegLeft", hips.Find("LeftUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
+        GameObject legRight = Part("LegRight", hips.Find("RightUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
+        GameObject headModel = Part("HeadModel", head, new Vector3(0f, 0.1f, 0f), new Vector3(0.32f, 0.32f, 0.32f), new Color(0.9f, 0.75f, 0.6f));
         Transform hat = new GameObject("HatPosition").transform;
         hat.SetParent(headModel.transform, false);
         hat.localPosition = new Vector3(0f, 0.6f, 0f);
@@ -160,6 +182,7 @@ public static class GamePrefabs
         BoxCollider legsBox = Hitbox<BoxCollider>("Legs_Col", go.transform, new Vector3(0f, 0.4f, 0f));
         legsBox.size = new Vector3(0.5f, 0.8f, 0.3f);
         FirstPersonController fpc = go.AddComponent<FirstPersonController>();
+        fpc.SetTaunts(new[] { Clip("Taunt0", 1f), Clip("Taunt1", 1f), Clip("Taunt2", 1.2f), Clip("Taunt3", 0.8f), Clip("Aboubi", 1.5f), Clip("Taunt5", 1f) });
         fpc.characterController = cc;
         fpc.playerCamera = main;
         fpc.playerCameraHolder = holder.gameObject;
@@ -188,7 +211,9 @@ public static class GamePrefabs
     {
         GameObject go = Inactive(name);
         go.AddComponent<NetworkObject>();
-        go.AddComponent<Rigidbody>();
+        Rigidbody body = go.AddComponent<Rigidbody>();
+        body.drag = 2f;
+        body.isKinematic = true;
         go.AddComponent<BoxCollider>().size = new Vector3(0.15f, 0.2f, twoHanded ? 0.9f : 0.4f);
         AudioSource audio = go.AddComponent<AudioSource>();
         Part("Model", go.transform, Vector3.zero, new Vector3(0.1f, 0.15f, twoHanded ? 0.8f : 0.35f), new Color(0.25f, 0.25f, 0.25f));
@@ -218,6 +243,10 @@ public static class GamePrefabs
         weapon.shootPoint = shoot;
         weapon.muzzleFlashPoint = flash;
         weapon.audio = audio;
+        weapon.fireClip = Clip(name + "_Fire", 0.3f);
+        weapon.nobulletClip = Clip("NoBullet", 0.1f);
+        weapon.headHitClip = Clip("HeadHit", 0.2f);
+        weapon.bodyHitClip = Clip("BodyHit", 0.2f);
         weapon.bulletHole = bulletHole;
         weapon.muzzleFlash = muzzleFlash;
         weapon.bloodDecal = bloodDecal;
@@ -241,7 +270,7 @@ public static class GamePrefabs
     {
         GameObject go = Inactive("HandGrenadeProjectile");
         go.AddComponent<NetworkObject>();
-        go.AddComponent<Rigidbody>();
+        go.AddComponent<Rigidbody>().drag = 1.5f;
         go.AddComponent<SphereCollider>().radius = 0.08f;
         go.AddComponent<AudioSource>();
         go.AddComponent<BallisticPathFollow>();
@@ -301,17 +330,16 @@ public static class GameScene
         Trigger("Killz", map.transform, new Vector3(0f, -40f, 0f), new Vector3(500f, 2f, 500f), "Killz");
         Trigger("Puddle", map.transform, new Vector3(-15f, 0.25f, 15f), new Vector3(3f, 0.5f, 3f), "Untagged").AddComponent<DamageZone>();
         Trigger("JumpPad", map.transform, new Vector3(15f, 0.25f, -15f), new Vector3(2f, 0.5f, 2f), "Untagged").AddComponent<JumpPad>();
-        Block("TeleporterPanel", map.transform, new Vector3(20f, 1.5f, 19.7f), new Vector3(2f, 3f, 0.05f), GameLayers.Ground);
-        Teleporter from = Trigger("TeleporterA", map.transform, new Vector3(20f, 1.5f, 20f), new Vector3(2f, 3f, 0.5f), "Teleport").AddComponent<Teleporter>();
-        from.teleportPoint = new GameObject("TeleporterB_Exit").transform;
-        from.teleportPoint.SetParent(map.transform, false);
-        from.teleportPoint.SetPositionAndRotation(new Vector3(-20f, 1f, -20f), Quaternion.Euler(0f, 45f, 0f));
+        Teleporter a = Gate("TeleporterA", map.transform, new Vector3(20f, 1.5f, 25f), 180f);
+        Teleporter b = Gate("TeleporterB", map.transform, new Vector3(-20f, 1.5f, -25f), 0f);
+        a.teleportPoint = ExitOf(b, map.transform);
+        b.teleportPoint = ExitOf(a, map.transform);
         Vector3[] spawns = { new Vector3(-10f, 0.1f, -10f), new Vector3(10f, 0.1f, 10f), new Vector3(-10f, 0.1f, 10f), new Vector3(10f, 0.1f, -10f) };
         for (int i = 0; i < spawns.Length; i++)
         {
             GameObject spawn = new GameObject("SpawnPoint" + i);
             spawn.transform.SetParent(map.transform, false);
-            spawn.transform.SetPositionAndRotation(spawns[i], Quaternion.LookRotation(-spawns[i].normalized));
+            spawn.transform.SetPositionAndRotation(spawns[i], Quaternion.LookRotation(new Vector3(0f, 0f, -Mathf.Sign(spawns[i].z))));
             spawn.AddComponent<SpawnPoint>().teamId = i;
         }
         string[] items = { "AR15", "Shotgun", "Revolver", "APMine", "HandGrenade", "Katana" };
@@ -330,28 +358,53 @@ public static class GameScene
         dropper.AddComponent<NetworkObject>();
         dropper.AddComponent<WeaponDropper>().itemsToSpawn = new[] { GamePrefabs.Weapons["SMG"], GamePrefabs.Weapons["Sniper"], GamePrefabs.Weapons["Taser"] };
 
+        Session(mapName);
+        SteamLobby lobby = SteamLobby.Instance;
+        lobby.MarkInMap(mapName);
         Managers = new GameObject("GameManagers");
         Managers.AddComponent<NetworkObject>();
-        Managers.AddComponent<AudioSource>();
-        Managers.AddComponent<SceneMotor>();
-        Managers.AddComponent<Settings>();
         Managers.AddComponent<PauseManager>();
-        Managers.AddComponent<SoundManager>();
         Managers.AddComponent<ScoreManager>();
         Managers.AddComponent<GameManager>();
         Managers.AddComponent<SpawnerManager>();
-        MapsManager maps = Managers.AddComponent<MapsManager>();
-        maps.SetMaps(mapName, mapName + "_Alt");
-        Managers.AddComponent<ProgressManager>().instances = new[] { new ProgressInstance { index = 0, xpToUnlock = 0, maps = new[] { mapName } } };
-        SteamLobby lobby = Managers.AddComponent<SteamLobby>();
-        Managers.AddComponent<SaveLoadSystem>();
         BuildHud();
-        BuildLobbyMenu(lobby);
-        lobby.EnterExplorationMap(mapName);
         if (InstanceFinder.ServerManager != null && InstanceFinder.IsServer) InstanceFinder.ServerManager.Spawn(Managers);
         foreach (NetworkObject nob in map.GetComponentsInChildren<NetworkObject>())
             if (InstanceFinder.ServerManager != null && InstanceFinder.IsServer) InstanceFinder.ServerManager.Spawn(nob.gameObject);
-        SaveLoadSystem.Instance.Save();
+        // Without a main menu before it, the lobby menu (Swapper window, Weapons & Gear) stands in this scene.
+        if (Object.FindObjectOfType<WeaponRemapper>(true) == null) BuildLobbyMenu(lobby);
+        SaveLoadSystem.Instance.Load();
+    }
+
+    // What the game keeps across scenes: settings, the lobby, saves, maps, progress and sounds.
+    public static void Session(string mapName = "Arena")
+    {
+        if (SessionObject != null) return;
+        GamePrefabs.RegisterAll();
+        SessionObject = new GameObject("GameSession");
+        Object.DontDestroyOnLoad(SessionObject);
+        SessionObject.AddComponent<AudioSource>();
+        SessionObject.AddComponent<SceneMotor>();
+        SessionObject.AddComponent<Settings>();
+        SessionObject.AddComponent<SoundManager>();
+        SessionObject.AddComponent<MapsManager>().SetMaps(mapName);
+        SessionObject.AddComponent<ProgressManager>().instances = new[] { new ProgressInstance { index = 0, xpToUnlock = 0, maps = new[] { mapName } } };
+        SessionObject.AddComponent<SteamLobby>();
+        SessionObject.AddComponent<SaveLoadSystem>();
+    }
+
+    public static GameObject SessionObject { get; private set; }
+
+    // The main menu scene: the lobby's host settings with the Swapper window and Weapons & Gear; the save is loaded.
+    public static void BuildMainMenu(string mapName = "Arena")
+    {
+        Session(mapName);
+        PauseManager pause = new GameObject("PauseManager").AddComponent<PauseManager>();
+        pause.inMainMenu = true;
+        pause.genericMenuClip = GamePrefabs.Clip("MenuGeneric", 0.2f);
+        pause.pressMenuClip = GamePrefabs.Clip("MenuPress", 0.1f);
+        BuildLobbyMenu(SteamLobby.Instance);
+        SaveLoadSystem.Instance.Load();
     }
 
     private static GameObject Block(string name, Transform parent, Vector3 at, Vector3 size, int layer)
@@ -372,6 +425,23 @@ public static class GameScene
         box.size = size;
         box.isTrigger = true;
         return go;
+    }
+
+    // A teleporter: its trigger with a flat window in it, facing along the yaw.
+    private static Teleporter Gate(string name, Transform parent, Vector3 at, float yaw)
+    {
+        GameObject trigger = Trigger(name, parent, at, new Vector3(2f, 3f, 0.5f), "Teleport");
+        trigger.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+        GamePrefabs.Part(name + "_Window", trigger.transform, Vector3.zero, new Vector3(2f, 3f, 0.05f), new Color(0.2f, 0.8f, 1f, 0.6f));
+        return trigger.AddComponent<Teleporter>();
+    }
+
+    private static Transform ExitOf(Teleporter gate, Transform parent)
+    {
+        Transform point = new GameObject(gate.name + "_Exit").transform;
+        point.SetParent(parent, false);
+        point.SetPositionAndRotation(gate.transform.position + gate.transform.forward * 2f + Vector3.down * 1.4f, gate.transform.rotation);
+        return point;
     }
 
     private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
@@ -427,7 +497,11 @@ public static class GameScene
         RectTransform health = Rect("Health", hud.transform, new Vector2(-800f, -450f), new Vector2(200f, 60f));
         TMP_Text text = Label(health, "100", 40f);
         health.gameObject.AddComponent<HealthTween>().SetText(text);
-        PauseManager.Instance.minimalistHealthText = text;
+        PauseManager pause = PauseManager.Instance;
+        pause.minimalistHealthText = text;
+        pause.genericMenuClip = GamePrefabs.Clip("MenuGeneric", 0.2f);
+        pause.pressMenuClip = GamePrefabs.Clip("MenuPress", 0.1f);
+        pause.startMatchClip = GamePrefabs.Clip("StartMatch", 1f);
     }
 
     private static void BuildLobbyMenu(SteamLobby lobby)
@@ -470,15 +544,15 @@ public static class GameScene
         remapper.SetParts(presets, selectors, mapsColumn, selector, presetTemplate, Label(presets, "no preset"), Label(mapsColumn, "*"));
         remapper.helpScreen = Rect("Help", window, Vector2.zero, new Vector2(800f, 600f)).gameObject;
         remapper.helpScreen.SetActive(false);
-        Button close = NewButton("Close", window, new Vector2(550f, 370f), "Close");
-        close.onClick.AddListener(() => window.gameObject.SetActive(false));
+        NewButton("Close", window, new Vector2(550f, 370f), "Close").onClick.AddPersistentListener(window.gameObject, "SetActive", false);
+        NewButton("NewPreset", presets, new Vector2(0f, 320f), "New preset").onClick.AddPersistentListener(remapper, "AddNewPreset");
         remapper.AddPreset(new WeaponRemapPreset { Name = "default" });
         window.gameObject.SetActive(false);
 
         Button swapper = NewButton("SwapperSettingsButton", bar, new Vector2(-400f, 0f), "Swapper Settings");
         CustomizeButton customize = swapper.gameObject.AddComponent<CustomizeButton>();
         customize.SetWindow(remapper);
-        swapper.onClick.AddListener(customize.Toggle);
+        swapper.onClick.AddPersistentListener(customize, "Toggle");
 
         RectTransform weapons = Rect("WeaponsAndGear", menu.transform, new Vector2(0f, 300f), new Vector2(600f, 600f));
         foreach (KeyValuePair<string, GameObject> pair in GamePrefabs.Weapons)
@@ -492,9 +566,12 @@ public static class GameScene
     }
 
     // A connected player: its ClientInstance object (with PlayerManager), spawned for its connection.
+    // Kept across scenes: adding a player id that is already connected hands back its ClientInstance.
     public static ClientInstance AddPlayer(NetworkConnection connection, int playerId, string playerName, int team = -1)
     {
+        if (ClientInstance.playerInstances.TryGetValue(playerId, out ClientInstance known) && known != null) return known;
         GameObject go = new GameObject("ClientInstance " + playerId);
+        Object.DontDestroyOnLoad(go);
         go.AddComponent<NetworkObject>();
         ClientInstance client = go.AddComponent<ClientInstance>();
         go.AddComponent<PlayerManager>().playerPrefab = GamePrefabs.Player;

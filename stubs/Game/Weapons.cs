@@ -31,7 +31,7 @@ public class Weapon : NetworkBehaviour
     protected bool Fire1Held, Fire2Held, Fire1Pressed, Fire2Pressed;
     private bool fire1Was, fire2Was;
     private int readFrame = -1;
-    private float shake;
+    private float shake, recoverPitch;
 
     protected static bool Down(InputAction action) => PlayerControls.Held(action);
 
@@ -58,6 +58,12 @@ public class Weapon : NetworkBehaviour
         if (fireTimer > 0f) fireTimer -= Time.deltaTime;
         if (shake > 0f) shake -= Time.deltaTime;
         if (playerController == null || !playerController.IsOwner) return;
+        if (recoverPitch > 0f)
+        {
+            float back = Mathf.Min(recoverPitch, 10f * Time.deltaTime);
+            playerController.rotationX += back;
+            recoverPitch -= back;
+        }
         ReadButtons();
         bool aiming = Fire2Held;
         playerController.isAiming = aiming;
@@ -83,6 +89,7 @@ public class Weapon : NetworkBehaviour
     {
         if (playerController == null) return;
         playerController.rotationX -= recoil.x;
+        recoverPitch += recoil.x;
         shake = duration;
         if (audio != null && fireClip != null) audio.PlayOneShot(fireClip);
     }
@@ -93,6 +100,7 @@ public class Weapon : NetworkBehaviour
     {
         if (playerController == null) return;
         playerController.rotationX -= recoil.x * 2f;
+        recoverPitch += recoil.x * 2f;
         shake = Mathf.Max(shake, duration);
     }
 
@@ -551,13 +559,15 @@ public class MeleeWeapon : Weapon
     {
         Transform eye = Eye();
         WeaponAnimation();
-        foreach (Collider col in Physics.OverlapSphere(eye.position + eye.forward * (reach * 0.5f), reach * 0.5f, defaultLayer.value))
+        Vector3 centre = eye.position + eye.forward * (reach * 0.5f);
+        Collider best = null;
+        foreach (Collider col in Physics.OverlapSphere(centre, reach * 0.5f, defaultLayer.value))
         {
             PlayerHealth victim = VictimOf(col);
             if (victim == null || !FriendlyFireCheck(victim)) continue;
-            HitServer(victim, IsHead(col));
-            break;
+            if (best == null || (col.bounds.center - centre).sqrMagnitude < (best.bounds.center - centre).sqrMagnitude) best = col;
         }
+        if (best != null) HitServer(VictimOf(best), secondAttackPlaying && IsHead(best));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
