@@ -234,9 +234,10 @@ public class Gun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = direction;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         enemyHealth = VictimOf(hit.collider);
@@ -276,9 +277,10 @@ public class Shotgun : Weapon
         for (int i = 0; i < pellets; i++)
         {
             Vector3 pellet = (direction + Random.insideUnitSphere * spread).normalized;
-            Vector3 aim = Physics.Raycast(eye, pellet, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + pellet * range;
-            Vector3 dir = pellet;
-            if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); continue; }
+            Vector3 dir = pellet, toMuzzle = muzzle - eye;
+            // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+            if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+                && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); continue; }
             if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
             RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
             enemyHealth = VictimOf(hit.collider);
@@ -319,9 +321,10 @@ public class Minigun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = direction;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
@@ -356,12 +359,13 @@ public class LargeRaycastGun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = direction;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
-        foreach (RaycastHit through in Physics.RaycastAll(muzzle, dir, hit.distance, 1 << GameLayers.PlayerHitbox))
+        foreach (RaycastHit through in Physics.RaycastAll(eye, dir, hit.distance, 1 << GameLayers.PlayerHitbox))
         {
             PlayerHealth passed = VictimOf(through.collider);
             if (passed != null && passed != VictimOf(hit.collider) && FriendlyFireCheck(passed)) Hurt(passed, damage, false, dir);
@@ -416,9 +420,10 @@ public class BeamGun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = direction;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
@@ -455,9 +460,10 @@ public class ChargeGun : Weapon
         RpcLogic___ShootObserversEffect_1012498340();
         float share = chargeTime > 0f ? Mathf.Clamp01(charge / chargeTime) : 1f;
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = direction;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
