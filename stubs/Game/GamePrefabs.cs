@@ -137,7 +137,7 @@ public static class GamePrefabs
         main.fieldOfView = 90f;
         main.cullingMask = ~((1 << GameLayers.FirstPerson) | (1 << GameLayers.LocalBody));
         eye.AddComponent<AudioListener>();
-        GameObject weaponView = new GameObject("WeaponCamera");
+        GameObject weaponView = new GameObject("WeaponCam");
         weaponView.transform.SetParent(eye.transform, false);
         Camera weaponCam = weaponView.AddComponent<Camera>();
         weaponCam.fieldOfView = 60f;
@@ -544,7 +544,7 @@ public static class GameScene
         remapper.SetParts(presets, selectors, mapsColumn, selector, presetTemplate, Label(presets, "no preset"), Label(mapsColumn, "*"));
         remapper.helpScreen = Rect("Help", window, Vector2.zero, new Vector2(800f, 600f)).gameObject;
         remapper.helpScreen.SetActive(false);
-        NewButton("Close", window, new Vector2(550f, 370f), "Close").onClick.AddPersistentListener(window.gameObject, "SetActive", false);
+        NewButton("Close", presets, new Vector2(1000f, 370f), "Close").onClick.AddPersistentListener(window.gameObject, "SetActive", false);
         NewButton("NewPreset", presets, new Vector2(0f, 320f), "New preset").onClick.AddPersistentListener(remapper, "AddNewPreset");
         remapper.AddPreset(new WeaponRemapPreset { Name = "default" });
         window.gameObject.SetActive(false);
@@ -555,10 +555,11 @@ public static class GameScene
         swapper.onClick.AddPersistentListener(customize, "Toggle");
 
         RectTransform weapons = Rect("WeaponsAndGear", menu.transform, new Vector2(0f, 300f), new Vector2(600f, 600f));
-        foreach (KeyValuePair<string, GameObject> pair in GamePrefabs.Weapons)
+        if (SpawnerManager.AllWeapons == null) SpawnerManager.PopulateAllWeapons();
+        foreach (GameObject prefab in SpawnerManager.AllWeapons)
         {
-            WeaponRow weaponRow = Rect("Row " + pair.Key, weapons, Vector2.zero, new Vector2(580f, 30f)).gameObject.AddComponent<WeaponRow>();
-            weaponRow.WeaponName = pair.Key;
+            WeaponRow weaponRow = Rect("Row " + prefab.name, weapons, Vector2.zero, new Vector2(580f, 30f)).gameObject.AddComponent<WeaponRow>();
+            weaponRow.WeaponName = prefab.name;
             weaponRow.probabilityText = Label(weaponRow.transform, "");
             WeaponRandomizationMenu.AddRow(weaponRow);
         }

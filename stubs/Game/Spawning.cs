@@ -281,14 +281,11 @@ public class WeaponRemapper : MonoBehaviour, ISaveable
     public void RestoreState(object state)
     {
         if (!(state is List<WeaponRemapPreset> presets)) return;
-        string selected = SelectedPreset != null ? SelectedPreset.Name : null;
+        // The loaded presets replace the old ones; the selection is not part of the save.
         SelectedPreset = null;
         _weaponRemaps.Clear();
         if (presetParent != null) foreach (WeaponRemapperPresetUI ui in presetParent.GetComponentsInChildren<WeaponRemapperPresetUI>(true)) if (ui != presetTemplate) Destroy(ui.gameObject);
         foreach (WeaponRemapPreset preset in presets) AddPreset(preset);
-        if (selected == null) return;
-        WeaponRemapPreset again = _weaponRemaps.Find(p => p.Name == selected);
-        if (again != null) SelectPreset(again);
     }
 }
 
@@ -328,14 +325,14 @@ public class SaveLoadSystem : MonoBehaviour
 
     public void Save()
     {
-        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>())
+        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>(true))
             foreach (ISaveable part in entity.GetComponents<ISaveable>()) saved[entity.id + "/" + part.GetType().Name] = part.CaptureState();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load()
     {
-        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>())
+        foreach (SaveableEntity entity in FindObjectsOfType<SaveableEntity>(true))
             foreach (ISaveable part in entity.GetComponents<ISaveable>())
                 if (saved.TryGetValue(entity.id + "/" + part.GetType().Name, out object state)) part.RestoreState(state);
     }
@@ -353,7 +350,15 @@ public class WeaponRandomizationMenu : MonoBehaviour
     private static List<WeaponRow> weaponRows = new List<WeaponRow>();
     public static uint CachedTotalSpawnableWeight;
 
-    public static void AddRow(WeaponRow row) { if (row != null && !weaponRows.Contains(row)) weaponRows.Add(row); }
+    // The menu shows the odds afresh whenever it comes up.
+    private void OnEnable() => UpdateAllSpawnProbabilities();
+
+    public static void AddRow(WeaponRow row)
+    {
+        if (row == null || weaponRows.Contains(row)) return;
+        weaponRows.Add(row);
+        if (!SpawnerManager.weaponInfo.ContainsKey(row.WeaponName)) SpawnerManager.weaponInfo[row.WeaponName] = new WeaponData { WeaponName = row.WeaponName };
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void UpdateCachedTotalWeight()
