@@ -60,6 +60,7 @@ namespace PortalGun.Tests
             Pair("20", "10", "90");
             int grenades = Count("Object Traversal HandGrenadeProjectile(Clone) A->B");
             Assert.StartsWith("ok", World.Cmd("give gun HandGrenade"));
+            World.Cmd("wait 0.3");
             World.Cmd("tp 0 0.1 -25");
             World.Cmd("look 180 -5");
             World.Cmd("mouse left");
@@ -83,6 +84,7 @@ namespace PortalGun.Tests
             Assert.Contains("Shoot-through: patched LargeRaycastGun.ShootServer (5 calls)", World.Log);
             Pair("-20", "6", "270");   // B on the west wall: the shot comes out towards the crate's hidden side
             Assert.StartsWith("ok", World.Cmd("give gun AR15"));
+            World.Cmd("wait 0.3");
             World.Cmd("tp 0 0.1 -20");
             World.Cmd("look 180 0");
             World.Cmd("mouse left");
@@ -94,6 +96,7 @@ namespace PortalGun.Tests
 
             int shells = Count("Shoot-through: DF_BlisterShell(Clone) went through a Portal");
             Assert.StartsWith("ok", World.Cmd("give gun DF_Blister"));
+            World.Cmd("wait 0.3");
             World.Cmd("mouse left");
             World.Frames(0.5f);
             Assert.Equal(shells + 1, Count("Shoot-through: DF_BlisterShell(Clone) went through a Portal"));
@@ -146,16 +149,19 @@ namespace PortalGun.Tests
             PortalLook a = Object.FindObjectsOfType<PortalLook>().Single(l => Near(l.transform.position, new Vector3(0f, 1.68f, -29.5f), 0.3f));
             Assert.Contains(a.GetComponentsInChildren<Transform>(), t => t.name == "Chip");   // Torn
 
-            World.Cmd("look 170 0");
+            World.Cmd("look 160 0");
             Assert.StartsWith("ok", World.Cmd("fire a"));   // moved: the old one closes and leaves its fissure
             Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "PortalFissure" && Near(t.position, new Vector3(0f, 1.68f, -29.5f), 0.3f));
 
             ConfigEntryBase look = Object.FindObjectOfType<Plugin>().Config[new ConfigDefinition("Portals", "PortalLook")];
             look.SetSerializedValue("Simple");
-            World.Frames(0.6f);
-            Assert.DoesNotContain(a.GetComponentsInChildren<Transform>(), t => t.name == "Chip");
-            Assert.Contains(a.GetComponentsInChildren<Transform>(), t => t.name == "TearRim");
-            look.SetSerializedValue("Torn");
+            try
+            {
+                World.Frames(0.6f);
+                Assert.DoesNotContain(a.GetComponentsInChildren<Transform>(), t => t.name == "Chip");
+                Assert.Contains(a.GetComponentsInChildren<Transform>(), t => t.name == "TearRim");
+            }
+            finally { look.SetSerializedValue("Torn"); }
 
             int fizzles = Count("Fizzle (Portal B): 'Crate' is a moving or breakable object");
             World.Cmd("tp -8 0.1 0");
