@@ -168,9 +168,8 @@ public class Weapon : NetworkBehaviour
         Teleporter teleporter = col.GetComponent<Teleporter>();
         if (teleporter == null || teleporter.teleportPoint == null) return;
         Rigidbody body = GetComponent<Rigidbody>();
-        Quaternion turn = teleporter.teleportPoint.rotation * Quaternion.Inverse(col.transform.rotation);
-        transform.SetPositionAndRotation(teleporter.teleportPoint.position, turn * transform.rotation);
-        if (body != null) { body.position = transform.position; body.velocity = turn * body.velocity; }
+        transform.position = teleporter.teleportPoint.position;
+        if (body != null) body.position = transform.position;
     }
 
     protected LineRenderer NewTrail()
@@ -236,9 +235,10 @@ public class Gun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         enemyHealth = VictimOf(hit.collider);
@@ -278,9 +278,10 @@ public class Shotgun : Weapon
         for (int i = 0; i < pellets; i++)
         {
             Vector3 pellet = (direction + Random.insideUnitSphere * spread).normalized;
-            Vector3 aim = Physics.Raycast(eye, pellet, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + pellet * range;
-            Vector3 dir = (aim - muzzle).normalized;
-            if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); continue; }
+            Vector3 dir = pellet, toMuzzle = muzzle - eye;
+            // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+            if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+                && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); continue; }
             if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
             RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
             enemyHealth = VictimOf(hit.collider);
@@ -321,9 +322,10 @@ public class Minigun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
@@ -358,12 +360,13 @@ public class LargeRaycastGun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
-        foreach (RaycastHit through in Physics.RaycastAll(muzzle, dir, hit.distance, 1 << GameLayers.PlayerHitbox))
+        foreach (RaycastHit through in Physics.RaycastAll(eye, dir, hit.distance, 1 << GameLayers.PlayerHitbox))
         {
             PlayerHealth passed = VictimOf(through.collider);
             if (passed != null && passed != VictimOf(hit.collider) && !FriendlyFireCheck(passed)) Hurt(passed, damage, false, dir);
@@ -418,9 +421,10 @@ public class BeamGun : Weapon
     {
         RpcLogic___ShootObserversEffect_1012498340();
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
@@ -457,9 +461,10 @@ public class ChargeGun : Weapon
         RpcLogic___ShootObserversEffect_1012498340();
         float share = chargeTime > 0f ? Mathf.Clamp01(charge / chargeTime) : 1f;
         Vector3 muzzle = Muzzle();
-        Vector3 aim = Physics.Raycast(eye, direction, out RaycastHit look, range, defaultLayer.value) ? look.point : eye + direction * range;
-        Vector3 dir = (aim - muzzle).normalized;
-        if (!Physics.Raycast(muzzle, dir, out RaycastHit hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, aim); return; }
+        Vector3 dir = direction, toMuzzle = muzzle - eye;
+        // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
+        if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
+            && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
         if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
