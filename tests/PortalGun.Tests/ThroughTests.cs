@@ -98,8 +98,7 @@ namespace PortalGun.Tests
             Assert.StartsWith("ok", World.Cmd("give gun DF_Blister"));
             World.Cmd("wait 0.3");
             World.Cmd("mouse left");
-            World.Frames(0.5f);
-            Assert.Equal(shells + 1, Count("Shoot-through: DF_BlisterShell(Clone) went through a Portal"));
+            Assert.True(World.Until(() => Count("Shoot-through: DF_BlisterShell(Clone) went through a Portal") == shells + 1));
         }
 
         [Fact]

@@ -56,6 +56,17 @@ namespace PortalGun.Tests
             }
         }
 
+        /// Runs the world on, a tenth of a second at a time, until the condition holds or the game seconds run out.
+        public static bool Until(Func<bool> condition, float seconds = 5f)
+        {
+            for (float t = 0f; t < seconds; t += 0.1f)
+            {
+                if (condition()) return true;
+                Frames(0.1f);
+            }
+            return condition();
+        }
+
         /// Runs the world on for the given game seconds.
         public static void Frames(float seconds)
         {
