@@ -96,7 +96,7 @@ namespace PortalGun.Tests
 
             int shells = Count("Shoot-through: DF_BlisterShell(Clone) went through a Portal");
             Assert.StartsWith("ok", World.Cmd("give gun DF_Blister"));
-            World.Cmd("wait 0.3");
+            World.Frames(0.5f);   // in hand and ready, in game time
             World.Cmd("mouse left");
             Assert.True(World.Until(() => Count("Shoot-through: DF_BlisterShell(Clone) went through a Portal") == shells + 1));
         }
