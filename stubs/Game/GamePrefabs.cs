@@ -39,9 +39,9 @@ public static class GamePrefabs
 
         Prefab<Gun>("AR15", true, 1f, 0.1f); Prefab<Gun>("AK-K", true, 1.1f, 0.11f); Prefab<Gun>("HK_G11", true, 0.9f, 0.08f);
         Prefab<Gun>("SMG", false, 0.6f, 0.07f); Prefab<Gun>("Gun", false, 1f, 0.25f, true); Prefab<Gun>("Glock", false, 0.9f, 0.2f, true);
-        Prefab<Gun>("Silenzzio", false, 1f, 0.3f, true); Prefab<Gun>("M2000", false, 1.2f, 0.3f, true); Prefab<Gun>("Revolver", false, 2f, 0.6f, true);
+        Prefab<Gun>("Silenzzio", false, 1f, 0.3f, true); Prefab<Gun>("Revolver", false, 2f, 0.6f, true);
         Prefab<Shotgun>("Shotgun", true, 0.5f, 0.8f, true); Prefab<Minigun>("Minigun", true, 0.4f, 0.04f);
-        Prefab<LargeRaycastGun>("Sniper", true, 3f, 1.2f, true).ScopeAimWeapon = true;
+        Prefab<LargeRaycastGun>("M2000", true, 3f, 1.2f, true).ScopeAimWeapon = true;
         Prefab<BeamGun>("BeamGun", true, 2f, 0.05f); Prefab<ChargeGun>("ChargeRifle", true, 3f, 0.5f);
         Prefab<Taser>("Taser", false, 0.5f, 1f, true); Prefab<RepulsiveGun>("Repulsor", true, 0f, 0.8f, true);
 
@@ -90,14 +90,28 @@ public static class GamePrefabs
         return mesh;
     }
 
-    public static GameObject Part(string name, Transform parent, Vector3 localPosition, Vector3 size, Color colour)
+    // A box; skinned to the body's bones when a root bone is given (a player's body parts).
+    public static GameObject Part(string name, Transform parent, Vector3 localPosition, Vector3 size, Color colour, Transform rootBone = null)
     {
         GameObject go = new GameObject(name);
         go.transform.SetParent(parent, false);
         go.transform.localPosition = localPosition;
         go.transform.localScale = size;
-        go.AddComponent<MeshFilter>().sharedMesh = cube ?? (cube = BoxMesh());
-        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name + "_Mat", color = colour };
+        Renderer renderer;
+        if (rootBone == null)
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = cube ?? (cube = BoxMesh());
+            renderer = go.AddComponent<MeshRenderer>();
+        }
+        else
+        {
+            SkinnedMeshRenderer skin = go.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = cube ?? (cube = BoxMesh());
+            skin.rootBone = rootBone;
+            skin.localBounds = new Bounds(rootBone.InverseTransformPoint(go.transform.position), size);
+            renderer = skin;
+        }
+        renderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = name + "_Mat", color = colour };
         return go;
     }
 
@@ -168,10 +182,10 @@ public static class GamePrefabs
             Bone(side + "Foot", Bone(side + "LowerLeg", Bone(side + "UpperLeg", hips, 0.15f * x, -0.05f), 0f, -0.4f), 0f, -0.4f);
         }
         body.AddComponent<Animator>().avatar = AvatarBuilder.BuildHumanAvatar(body, new HumanDescription { human = bones.ToArray() });
-        GameObject torso = Part("Torso", chest, new Vector3(0f, -0.05f, 0f), new Vector3(0.6f, 0.8f, 0.35f), new Color(0.3f, 0.4f, 0.8f));
-        GameObject legLeft = Part("LegLeft", hips.Find("LeftUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
-        GameObject legRight = Part("LegRight", hips.Find("RightUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f));
-        GameObject headModel = Part("HeadModel", head, new Vector3(0f, 0.1f, 0f), new Vector3(0.32f, 0.32f, 0.32f), new Color(0.9f, 0.75f, 0.6f));
+        GameObject torso = Part("Torso", chest, new Vector3(0f, -0.05f, 0f), new Vector3(0.6f, 0.8f, 0.35f), new Color(0.3f, 0.4f, 0.8f), hips);
+        GameObject legLeft = Part("LegLeft", hips.Find("LeftUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f), hips);
+        GameObject legRight = Part("LegRight", hips.Find("RightUpperLeg"), new Vector3(0f, -0.4f, 0f), new Vector3(0.22f, 0.8f, 0.25f), new Color(0.2f, 0.2f, 0.3f), hips);
+        GameObject headModel = Part("HeadModel", head, new Vector3(0f, 0.1f, 0f), new Vector3(0.32f, 0.32f, 0.32f), new Color(0.9f, 0.75f, 0.6f), hips);
         Transform hat = new GameObject("HatPosition").transform;
         hat.SetParent(headModel.transform, false);
         hat.localPosition = new Vector3(0f, 0.6f, 0f);
@@ -356,7 +370,7 @@ public static class GameScene
         dropper.transform.SetParent(map.transform, false);
         dropper.transform.position = new Vector3(0f, 0.1f, -18f);
         dropper.AddComponent<NetworkObject>();
-        dropper.AddComponent<WeaponDropper>().itemsToSpawn = new[] { GamePrefabs.Weapons["SMG"], GamePrefabs.Weapons["Sniper"], GamePrefabs.Weapons["Taser"] };
+        dropper.AddComponent<WeaponDropper>().itemsToSpawn = new[] { GamePrefabs.Weapons["SMG"], GamePrefabs.Weapons["M2000"], GamePrefabs.Weapons["Taser"] };
 
         Session(mapName);
         SteamLobby lobby = SteamLobby.Instance;
@@ -511,9 +525,9 @@ public static class GameScene
         RectTransform area = Rect("HostSettings", row, Vector2.zero, new Vector2(1600f, 200f));
         RectTransform bar = Rect("ButtonBar", area, new Vector2(0f, -60f), new Vector2(1200f, 60f));
         Rect("RoundsBox", row, new Vector2(600f, 80f), new Vector2(200f, 40f)).gameObject.AddComponent<FirstToWinsText>();
-        Toggle[] toggles = new Toggle[3];
-        string[] names = { "MidMatchJoining", "EnemyOutline", "FriendlyFire" };
-        for (int i = 0; i < 3; i++)
+        Toggle[] toggles = new Toggle[4];
+        string[] names = { "MidMatchJoining", "EnemyOutline", "FriendlyFire", "RandomWeapons" };
+        for (int i = 0; i < 4; i++)
         {
             RectTransform t = Rect(names[i] + "Toggle", area, new Vector2(-500f + i * 250f, 40f), new Vector2(220f, 40f));
             toggles[i] = t.gameObject.AddComponent<Toggle>();
@@ -522,6 +536,8 @@ public static class GameScene
         lobby.midMatchJoiningToggle = toggles[0];
         lobby.enemyOutlineToggle = toggles[1];
         lobby.friendlyFireToggle = toggles[2];
+        // The host's random weapons switch: the map's spawners then draw from the weapon pool.
+        toggles[3].onValueChanged.AddListener(on => { if (SpawnerManager.Instance != null) SpawnerManager.Instance.sync___set_value_randomiseWeapons(on, true); });
 
         RectTransform window = Rect("SwapperWindow", menu.transform, Vector2.zero, new Vector2(1200f, 800f));
         window.gameObject.AddComponent<Image>();

@@ -73,12 +73,6 @@ public class Grip : MonoBehaviour
 
 public class Door : MonoBehaviour
 {
-    public bool open;
-    public Vector3 openOffset = new Vector3(0f, 0f, 1.2f);
-    private Vector3 closedAt;
-
-    private void Awake() => closedAt = transform.localPosition;
-    public void Toggle() { open = !open; transform.localPosition = open ? closedAt + openOffset : closedAt; }
 }
 
 public class PhysicsProp : MonoBehaviour

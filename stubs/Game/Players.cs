@@ -1,4 +1,5 @@
 // Stand-in for the game's player scripts: body movement, health, hands, setup and the per-connection client (plain).
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using FishNet.Object;
@@ -191,8 +192,6 @@ public class FirstPersonController : NetworkBehaviour
         if (body != null && !body.isKinematic) body.velocity += collision.moveDirection * 0.5f;
     }
 
-    public void AboubiPlayServer(int index) => RpcLogic___AboubiPlayServer_2645530410(index);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RpcLogic___AboubiPlayServer_2645530410(int index)
     {
@@ -227,7 +226,6 @@ public class PlayerHealth : NetworkBehaviour
     }
     public bool sync___get_value_isKilled() => isKilled;
     public void sync___set_value_isKilled(bool value, bool asServer) => isKilled = value;
-    public Transform sync___get_value_killer() => killer;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void sync___set_value_killer(Transform value, bool asServer) => killer = value;
     public PlayerValues sync___get_value_playerValues() => playerValues;
@@ -262,6 +260,13 @@ public class PlayerHealth : NetworkBehaviour
         if (health > 0f) health = 0f;
         ClientInstance client = playerValues != null ? playerValues.sync___get_value_playerClient() : null;
         if (GameManager.Instance != null && client != null) GameManager.Instance.PlayerDied(client.PlayerId, spawnGeneration);
+        if (gameObject.activeInHierarchy) StartCoroutine(SwitchOff());
+    }
+
+    // The body stays a moment after the death, while its ragdoll takes over, then goes.
+    private IEnumerator SwitchOff()
+    {
+        yield return new WaitForSeconds(0.1f);
         gameObject.SetActive(false);
     }
 }
@@ -478,8 +483,6 @@ public class ClientInstance : NetworkBehaviour
         name = playerName;
         playerInstances[playerId] = this;
     }
-
-    public void UpdateNameGradientClient(string playerName) => RpcLogic___UpdateNameGradientClient_3316948804(playerName);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RpcLogic___UpdateNameGradientClient_3316948804(string playerName) => PlayerName = playerName;

@@ -383,8 +383,6 @@ public class ProximityMine : Explosive
     [SerializeField] private bool instantExplode;
     private bool armed, beeping;
 
-    public void SetInstant(bool instant) => instantExplode = instant;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => timer = armTime;
 
@@ -416,8 +414,6 @@ public class ProximityMine : Explosive
     {
         if (armed && !exploded && other.CompareTag("Player")) { beeping = false; Explode(); }
     }
-
-    public bool Beeping => beeping;
 
     public void Explode()
     {

@@ -248,8 +248,6 @@ public class WeaponRemapper : MonoBehaviour, ISaveable
         selectedPresetText = presetText; selectedMapText = mapText;
     }
 
-    public List<WeaponRemapPreset> Presets => _weaponRemaps;
-
     public void AddPreset(WeaponRemapPreset preset)
     {
         if (preset == null || _weaponRemaps.Contains(preset)) return;

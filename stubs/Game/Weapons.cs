@@ -94,8 +94,6 @@ public class Weapon : NetworkBehaviour
         if (audio != null && fireClip != null) audio.PlayOneShot(fireClip);
     }
 
-    public float ShakeLeft => shake;
-
     public void CameraRevolverAnimation()
     {
         if (playerController == null) return;
@@ -112,6 +110,15 @@ public class Weapon : NetworkBehaviour
         if (col == null) return null;
         Transform root = col.transform.root;
         return root.CompareTag("Player") && root.TryGetComponent(out PlayerHealth own) ? own : col.GetComponentInParent<PlayerHealth>();
+    }
+
+    // The nearest hit past the given distance that is not glass.
+    protected static bool Past(RaycastHit[] along, float distance, out RaycastHit hit)
+    {
+        hit = default;
+        foreach (RaycastHit h in along)
+            if (h.distance > distance && h.collider.GetComponentInParent<ShatterableGlass>() == null && (hit.collider == null || h.distance < hit.distance)) hit = h;
+        return hit.collider != null;
     }
 
     protected static bool IsHead(Collider col) => col != null && (col.name == "Head_Col" || col.name == "Neck_1_Col");
@@ -239,7 +246,9 @@ public class Gun : Weapon
         // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
         if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
             && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
-        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
+        // Glass breaks and lets the shot on: the hit is then the nearest thing past it among all that the shot meets.
+        RaycastHit[] along = Physics.RaycastAll(eye, dir, range, defaultLayer.value);
+        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Past(along, hit.distance, out RaycastHit behind)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         enemyHealth = VictimOf(hit.collider);
         if (enemyHealth == null || FriendlyFireCheck(enemyHealth)) { Impact(hit); return; }
@@ -282,7 +291,9 @@ public class Shotgun : Weapon
             // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
             if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
                 && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); continue; }
-            if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
+            // Glass breaks and lets the shot on: the hit is then the nearest thing past it among all that the shot meets.
+            RaycastHit[] along = Physics.RaycastAll(eye, dir, range, defaultLayer.value);
+            if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Past(along, hit.distance, out RaycastHit behind)) hit = behind;
             RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
             enemyHealth = VictimOf(hit.collider);
             if (enemyHealth == null || FriendlyFireCheck(enemyHealth)) { Impact(hit); continue; }
@@ -326,7 +337,9 @@ public class Minigun : Weapon
         // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
         if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
             && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
-        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
+        // Glass breaks and lets the shot on: the hit is then the nearest thing past it among all that the shot meets.
+        RaycastHit[] along = Physics.RaycastAll(eye, dir, range, defaultLayer.value);
+        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Past(along, hit.distance, out RaycastHit behind)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
         if (victim == null || FriendlyFireCheck(victim)) { Impact(hit); return; }
@@ -364,7 +377,9 @@ public class LargeRaycastGun : Weapon
         // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
         if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
             && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
-        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
+        // Glass breaks and lets the shot on: the hit is then the nearest thing past it among all that the shot meets.
+        RaycastHit[] along = Physics.RaycastAll(eye, dir, range, defaultLayer.value);
+        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Past(along, hit.distance, out RaycastHit behind)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         foreach (RaycastHit through in Physics.RaycastAll(eye, dir, hit.distance, 1 << GameLayers.PlayerHitbox))
         {
@@ -425,7 +440,9 @@ public class BeamGun : Weapon
         // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
         if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
             && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
-        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
+        // Glass breaks and lets the shot on: the hit is then the nearest thing past it among all that the shot meets.
+        RaycastHit[] along = Physics.RaycastAll(eye, dir, range, defaultLayer.value);
+        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Past(along, hit.distance, out RaycastHit behind)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
         if (victim == null || FriendlyFireCheck(victim)) { Impact(hit); return; }
@@ -465,7 +482,9 @@ public class ChargeGun : Weapon
         // A barrel poking through a wall is stopped by it; otherwise the shot goes where the eye looks.
         if (!Physics.Raycast(eye, toMuzzle.normalized, out RaycastHit hit, toMuzzle.magnitude, defaultLayer.value)
             && !Physics.Raycast(eye, dir, out hit, range, defaultLayer.value)) { RpcLogic___SpawnBulletTrail_2936180311(muzzle, eye + dir * range); return; }
-        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Physics.Raycast(hit.point + dir * 0.05f, dir, out RaycastHit behind, range, defaultLayer.value)) hit = behind;
+        // Glass breaks and lets the shot on: the hit is then the nearest thing past it among all that the shot meets.
+        RaycastHit[] along = Physics.RaycastAll(eye, dir, range, defaultLayer.value);
+        if (hit.collider.GetComponentInParent<ShatterableGlass>() != null && Past(along, hit.distance, out RaycastHit behind)) hit = behind;
         RpcLogic___SpawnBulletTrail_2936180311(muzzle, hit.point);
         PlayerHealth victim = VictimOf(hit.collider);
         if (victim == null || FriendlyFireCheck(victim)) { Impact(hit); return; }

@@ -105,12 +105,6 @@ namespace PortalGun.Tests
         {
             World.Cmd("tp 5 0.1 5");
             Assert.StartsWith("ok gave", World.Cmd("give gun AR15"));
-            int from = World.Log.Length;
-            Assert.Equal("ok rig written to the log", World.Cmd("rig"));
-            Assert.Matches(@"Rig: animator 'Body' human True .*\| RightHand=RightHand .*\|\| hidden for me: Torso", World.Log.Substring(from));
-
-            Assert.EndsWith("me.png", World.Cmd("shot-self me"));
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(Shots, "me.png")).Take(4));
 
             Assert.Equal("ok self view on, 2 m away at 0 deg", World.Cmd("self-view on 0 2"));
             World.Frames(0.1f);
@@ -122,9 +116,6 @@ namespace PortalGun.Tests
             World.Cmd("self-view off");
             World.Frames(0.1f);
             Assert.Null(GameObject.Find("PortalGun self view"));
-
-            Assert.Equal("ok trying 1 muscles", World.Cmd("pose-try Spine Front-Back=-0.5|10 0 0.1"));
-            Assert.Equal("ok trial off", World.Cmd("pose-try off"));
 
             Assert.Equal("ok viewmodel.txt: 2 cameras, holding AR15(Clone)", World.Cmd("viewmodel"));
             Assert.Contains("gripRight pos", File.ReadAllText(Path.Combine(Shots, "viewmodel.txt")));

@@ -70,6 +70,12 @@ namespace PortalGun.Tests
             Assert.Contains(Object.FindObjectsOfType<TextMeshProUGUI>(), t => t.enabled && t.text == "THROWN OUT OF THE PALE");
             Assert.Contains("Dimension host: player 0 is at 1 HP in the Pale: ejected", Since(from));
             Assert.Contains("player 0 (this peer): Real, 1 HP, locked out", World.Cmd("dimension"));
+            // Locked out, a Door Gun opens nothing.
+            Assert.StartsWith("ok", World.Cmd("give door"));
+            World.Frames(0.5f);
+            World.Cmd("mouse left");
+            World.Frames(0.5f);
+            Assert.Contains("Dimension HUD: refused, the local player is locked out of the Pale", Since(from));
             Fresh();
         }
 
@@ -77,7 +83,7 @@ namespace PortalGun.Tests
         public void SpiritGunIsCappedSiphonHealsAndAnchorHoldsTheDrain()
         {
             Fresh();
-            Assert.Matches(@"^ok \d+ spawn point\(s\), \d+ with a Pale weapon lying on it", World.Cmd("pale-loot"));
+            Assert.Matches(@"^ok 6 spawn point\(s\), \d+ with a Pale weapon lying on it .*; 10 strong weapon\(s\), 5 Spirit gun\(s\) and 2 powerup\(s\) to pick from", World.Cmd("pale-loot"));
             World.Cmd("tp -10 0.1 -10");
             World.Cmd("drain 0");
             World.Cmd("dimension pale");

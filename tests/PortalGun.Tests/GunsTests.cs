@@ -10,8 +10,25 @@ namespace PortalGun.Tests
     {
         const string SetRow = "LobbyMenu/PortalSettingsPanel/Selectors/PortalSettings Portal Guns/NewWeapon";
 
-        static string[] Draws(int count) =>
-            Enumerable.Range(0, count).Select(_ => SpawnerManager.Instance.GetRandomSpawnableWeapon()).Where(w => w != null).Select(w => w.name).ToArray();
+        const string RandomToggle = "LobbyMenu/HostRow/HostSettings/RandomWeaponsToggle";
+
+        // What a map spawner puts down, again and again (each item taken away once seen).
+        static string[] Draws(int count)
+        {
+            ItemSpawner spawner = Object.FindObjectsOfType<ItemSpawner>().First();
+            var names = new System.Collections.Generic.List<string>();
+            for (int i = 0; i < count; i++)
+            {
+                var before = new System.Collections.Generic.HashSet<ItemBehaviour>(Object.FindObjectsOfType<ItemBehaviour>());
+                spawner.Spawn();
+                foreach (ItemBehaviour item in Object.FindObjectsOfType<ItemBehaviour>().Where(b => !before.Contains(b)))
+                {
+                    names.Add(item.name);
+                    Object.DestroyImmediate(item.gameObject);
+                }
+            }
+            return names.ToArray();
+        }
 
         // The log written since the mark, so a test reads only what its own commands brought back.
         static int Mark() { World.Boot(); return World.Log.Length; }
@@ -33,28 +50,28 @@ namespace PortalGun.Tests
                 Assert.Contains(gun + " registered with FishNet: collection 613", World.Log);
                 Assert.Contains(SpawnerManager.AllWeapons, w => w.name == gun);
             }
-            Assert.Matches(@"^ok \d+ strong and \d+ weak", World.Cmd("weapon-tiers"));
+            Assert.StartsWith("ok 11 strong and 6 weak", World.Cmd("weapon-tiers"));
             Assert.StartsWith("ok gave player 0 a PortalLauncher", World.Cmd("give gun PortalLauncher"));
 
             // The host turns the game's random weapons on, then picks the Rail in the lobby's Portal Settings.
-            SpawnerManager.Instance.sync___set_value_randomiseWeapons(true, true);
+            Assert.StartsWith("ok clicked RandomWeaponsToggle", World.Cmd("click " + RandomToggle));
             try
             {
                 Assert.StartsWith("ok", World.Cmd("open-portal-settings"));
                 Assert.Equal("ok 'Rail' (value 2)", World.Cmd("select 2 " + SetRow));
                 bool Shown(string weapon) => Object.FindObjectsOfType<WeaponRow>(true).Single(r => r.WeaponName == weapon).gameObject.activeSelf;
                 Assert.True(Shown("PortalRail") && !Shown("PortalLauncher") && !Shown("DoorGun"));
-                string[] offered = Draws(400);
+                string[] offered = Draws(200);
                 Assert.Contains("PortalRail", offered);
                 Assert.DoesNotContain(offered, n => n == "PortalLauncher" || n == "PortalMine" || n == "DoorGun");
                 Assert.Equal("ok 'Off' (value 0)", World.Cmd("select 0 " + SetRow));
-                Assert.DoesNotContain(Draws(400), n => n.StartsWith("Portal") || n == "DoorGun");
+                Assert.DoesNotContain(Draws(200), n => n.StartsWith("Portal") || n == "DoorGun");
             }
             finally
             {
                 World.Cmd("select 0 " + SetRow);
                 World.Cmd("close-portal-settings");
-                SpawnerManager.Instance.sync___set_value_randomiseWeapons(false, true);
+                World.Cmd("click " + RandomToggle);
             }
         }
 
@@ -75,6 +92,7 @@ namespace PortalGun.Tests
             Aim(-8f, 2f, 0f, 0f);
             Assert.StartsWith("ok fired Portal A", World.Cmd("fire a"));
             Assert.Contains("Fizzle (Portal A): 'Crate' is a moving or breakable object", Since(mark));
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "PortalFizzleMark" && t.parent != null && t.parent.name == "Crate");
         }
 
         [Fact]
@@ -110,7 +128,7 @@ namespace PortalGun.Tests
         }
 
         [Fact]
-        public void DoorGunStandsAndClosesADoorAndRefusesALockedOutPlayer()
+        public void DoorGunStandsAndClosesADoor()
         {
             // F9 drops a Door Gun in front of the player; he picks it up with the game's Interact key.
             int mark = Mark();
@@ -128,27 +146,6 @@ namespace PortalGun.Tests
             World.Cmd("mouse right");
             World.Frames(0.5f);
             Assert.Contains("Closed a Door: its Owner closed it", Since(mark));
-
-            // Drained to 1 HP in the Pale, the host is thrown out and locked out; a Door Gun then opens nothing.
-            PlayerHealth health = Object.FindObjectsOfType<FirstPersonController>().First(p => p.IsOwner).GetComponent<PlayerHealth>();
-            try
-            {
-                World.Cmd("dimension pale");
-                World.Cmd("drain 50");
-                World.Frames(5f);
-                Assert.Contains("locked out", World.Cmd("dimension"));
-                Assert.StartsWith("ok", World.Cmd("give door"));
-                World.Frames(0.5f);
-                World.Cmd("mouse left");
-                World.Frames(0.5f);
-                Assert.Contains("Dimension HUD: refused, the local player is locked out of the Pale", Since(mark));
-            }
-            finally
-            {
-                World.Cmd("drain settings");
-                World.Cmd("dimension unlock");
-                health.sync___set_value_health(health.fullHealth, true);
-            }
         }
 
         [Fact]

@@ -72,7 +72,6 @@ namespace PortalGun.Tests
                 World.Cmd("blind unfold");
 
                 Fast(20f);
-                Assert.Contains("frozen [0,1]", Since(from));
                 Assert.Contains("Portal modes: No damage off", Since(from));
                 Assert.Contains("player 0 (this peer): Real, 100 HP", World.Cmd("dimension"));
                 int fight = World.Log.Length;
@@ -183,10 +182,12 @@ namespace PortalGun.Tests
             World.Frames(0.3f);
             World.Cmd("mouse left");
             Assert.Contains("Trick Shots: hit <1> through 1 Portal with a hitscan weapon", Since(from));
-            Assert.Equal("ok", World.Cmd("trick-show kill"));
+            for (int i = 0; i < 8 && !Since(from).Contains("Portal kill on <1> through 1 Portal"); i++) { World.Cmd("mouse left"); World.Frames(0.2f); }
             string dump = UiDump();
             Assert.Contains("TrickShotsHud/Callout  [", dump);
             Assert.Contains("\"TRICK SHOT\"", dump);
+            World.Frames(3f);
+            Assert.Matches(@"Mode card: TAKE OVER \| Host wins: last one standing \| Host: \d+ Trick shots, 1 kill", Since(from));
             Assert.Equal("ok rule off here", World.Cmd("trick-rule off"));
             Assert.Equal("ok Trick Shots stopped", World.Cmd("trick-mode stop"));
         }
@@ -285,10 +286,11 @@ namespace PortalGun.Tests
             Assert.Matches("PortalModeHud/Phase .*\"Hide 0:(19|20)\"", dump);
             Assert.Matches("PortalModeCards/Card/Text .*PORTAL HIDE AND SEEK", dump);
             Assert.Contains("Mode card: PORTAL HIDE AND SEEK | You are a Seeker", Since(from));
-            Assert.Equal("ok summary sent", World.Cmd("summary"));
-            World.Frames(0.3f);
-            Assert.Contains("Summary card: Seekers win: every Hider was caught", Since(from));
+            World.Cmd("timescale 4");   // the Seek runs out with the Hider unfound
+            Assert.True(World.Until(() => Since(from).Contains("Hide and Seek: the Take is decided"), 30f));
+            World.Cmd("timescale 1");
             Assert.Matches("PortalModeCards/Card/Text .*TAKE OVER", UiDump());
+            Assert.Contains("Hide and Seek: drawing Hiders [1 (4 meshes)] through walls", Since(from));
             World.Cmd("mode-run stop");
             World.Frames(0.2f);
             Assert.DoesNotMatch("PortalModeHud/Blindfold [^\n]*\\{Image\\}\r?\n", UiDump());

@@ -82,17 +82,17 @@ namespace PortalGun.Tests
             World.Boot();
             Assert.Contains("Shoot-through: patched Gun.ShootServer (4 calls)", World.Log);
             Assert.Contains("Shoot-through: patched LargeRaycastGun.ShootServer (5 calls)", World.Log);
-            Pair("-20", "6", "270");   // B on the west wall: the shot comes out towards the crate's hidden side
+            Pair("20", "20", "90");   // B on the east wall: the shot comes out over open floor to the west wall
             Assert.StartsWith("ok", World.Cmd("give gun AR15"));
             World.Cmd("wait 0.3");
             World.Cmd("tp 0 0.1 -20");
             World.Cmd("look 180 0");
             World.Cmd("mouse left");
             Transform[] all = Object.FindObjectsOfType<Transform>();
-            Assert.Contains(all, t => t.name.StartsWith("BulletHole") && Near(t.position, new Vector3(-9f, 1.66f, 6f), 0.2f));
+            Assert.Contains(all, t => t.name.StartsWith("BulletHole") && Near(t.position, new Vector3(-29.5f, 1.66f, 20f), 0.2f));
             LineRenderer[] trails = Object.FindObjectsOfType<LineRenderer>().Where(l => l.name.StartsWith("BulletTrail")).ToArray();
             Assert.Contains(trails, l => Mathf.Abs(l.GetPosition(1).z + 29.5f) < 0.1f);   // cut at Portal A
-            Assert.Contains(trails, l => l.GetPosition(0).x < -29f && Near(l.GetPosition(1), new Vector3(-9f, 1.66f, 6f), 0.2f));   // carried out of B
+            Assert.Contains(trails, l => l.GetPosition(0).x > 29f && Near(l.GetPosition(1), new Vector3(-29.5f, 1.66f, 20f), 0.2f));   // carried out of B
 
             int shells = Count("Shoot-through: DF_BlisterShell(Clone) went through a Portal");
             Assert.StartsWith("ok", World.Cmd("give gun DF_Blister"));
@@ -120,10 +120,12 @@ namespace PortalGun.Tests
             string found = World.Cmd("teleporters");
             Assert.Contains("2 teleporter(s)", found);
             Assert.Contains("[0] 'TeleporterA' surface 'TeleporterA_Window'", found);
+            Assert.StartsWith("ok", World.Cmd("give gun AR15"));
             World.Cmd("teleporters look 0");
             Assert.StartsWith("ok shot went through teleporter [0]", World.Cmd("teleporters shoot 0"));
             World.Cmd("teleporters hold on");   // dents stay in while they are read
-            Assert.StartsWith("ok hit teleporter 'TeleporterA'", World.Cmd("teleporters hit 0 0 1"));
+            World.Cmd("mouse left");
+            Assert.Contains("Teleporters: dents scale from the sniper's damage, 3 ('M2000')", World.Log);
             string rods = World.Cmd("teleporters rods 0");
             World.Cmd("teleporters hold off");
             Assert.Matches(@"[1-9]\d* pushed in", rods);
@@ -161,14 +163,6 @@ namespace PortalGun.Tests
                 Assert.Contains(a.GetComponentsInChildren<Transform>(), t => t.name == "TearRim");
             }
             finally { look.SetSerializedValue("Torn"); }
-
-            int fizzles = Count("Fizzle (Portal B): 'Crate' is a moving or breakable object");
-            World.Cmd("tp -8 0.1 0");
-            World.Cmd("look 0 0");
-            World.Cmd("fire b");
-            World.Frames(0.3f);
-            Assert.Equal(fizzles + 1, Count("Fizzle (Portal B): 'Crate' is a moving or breakable object"));
-            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "PortalFizzleMark" && t.parent != null && t.parent.name == "Crate");
         }
     }
 }

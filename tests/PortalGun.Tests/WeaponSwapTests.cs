@@ -11,12 +11,16 @@ namespace PortalGun.Tests
 
         static WeaponRemapper Remapper => Object.FindObjectOfType<WeaponRemapper>(true);
 
+        // The remapper's presets, read as the mod reads them.
+        static List<WeaponRemapPreset> PresetList(WeaponRemapper remapper) =>
+            HarmonyLib.AccessTools.FieldRefAccess<WeaponRemapper, List<WeaponRemapPreset>>("_weaponRemaps")(remapper);
+
         [Fact]
         public void LoadingTheSaveKeepsAltPortalUpdatedAndSelected()
         {
             if (!World.Cmd("where").Contains("scene 'Arena'")) World.Cmd("explore Arena");
             // A save from an older version: the preset's rules still give the old Portal Gun.
-            WeaponRemapPreset old = Remapper.Presets.First(p => p.Name == "alt_portal");
+            WeaponRemapPreset old = PresetList(Remapper).First(p => p.Name == "alt_portal");
             old.Maps = new List<WeaponRemapMap> { new WeaponRemapMap { MapString = "*", WeaponRemaps = new List<WeaponRemap>
             {
                 new WeaponRemap { Precursor = "APMine", Result = "PortalMine" },
@@ -37,7 +41,7 @@ namespace PortalGun.Tests
                     + "[*] APMine -> PortalMine, [*] Shotgun -> PortalLauncher, [*] Claymore -> PortalMine", log);
                 Assert.Contains("Weapon Swap preset 'alt_portal' selected again after the save file was reloaded", log);
                 WeaponRemapper now = Remapper;
-                Assert.Contains(WeaponRemapper.SelectedPreset, now.Presets);
+                Assert.Contains(WeaponRemapper.SelectedPreset, PresetList(now));
                 Assert.Equal("alt_portal", WeaponRemapper.SelectedPreset.Name);
             }
             finally

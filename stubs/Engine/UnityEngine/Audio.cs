@@ -97,8 +97,9 @@ namespace UnityEngine
         private void OnEnable() { if (playOnAwake && clip != null) Play(); }
         private void OnDisable() => Stop();
 
-        public void Play() => PlayDelayed(0f);
-        public void PlayDelayed(float delay)
+        public void Play() => Begin(0f);
+        public void PlayDelayed(float delay) => Begin(delay);
+        void Begin(float delay)
         {
             if (clip == null) return;
             _voices.RemoveAll(v => v.Main);

@@ -159,8 +159,9 @@ namespace UnityEngine
             Vector3 start = t.position;
             var hits = new List<ControllerColliderHit>();
             float skin = Mathf.Max(skinWidth, 0.001f);
+            // Overlap recovery pushes out of static colliders only, not out of a body's (a weapon held or just given).
             if (enableOverlapRecovery && GetShape(out Shape now))
-                t.position += Physics.Recover(Shape.Capsule(now.A, now.B, now.Radius + skin * 0.9f), Blocks);
+                t.position += Physics.Recover(Shape.Capsule(now.A, now.B, now.Radius + skin * 0.9f), c => Blocks(c) || c.attachedRigidbody != null);
             CollisionFlags flags = CollisionFlags.None;
             if (motion.magnitude >= minMoveDistance)
             {
