@@ -14,11 +14,9 @@ namespace UnityEngine
 
     public static class AudioSettings
     {
-        public static int outputSampleRate { get; set; } = 48000;
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
+        public static int outputSampleRate { get; } = 48000;
         // The audio clock follows the frame clock, so a run at a fixed step hears (and records) the same every time.
         public static double dspTime => Time.unscaledTime;
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
     }
 
     public sealed class AudioClip : Object
@@ -28,9 +26,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = Math.Max(0, lengthSamples), channels = Math.Max(1, channels), frequency = frequency, _data = new float[Math.Max(0, lengthSamples) * Math.Max(1, channels)] };
@@ -39,13 +34,6 @@ namespace UnityEngine
             if (data == null || offsetSamples < 0) return false;
             int start = offsetSamples * channels, n = Math.Min(data.Length, _data.Length - start);
             if (n > 0) Array.Copy(data, 0, _data, start, n);
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            int start = offsetSamples * channels, n = Math.Max(0, Math.Min(data.Length, _data.Length - start));
-            Array.Copy(_data, start, data, 0, n);
             return true;
         }
         internal float Sample(int frame, int channel) => _data[frame * channels + Math.Min(channel, channels - 1)];
@@ -66,33 +54,21 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
+        public bool loop { get; }
         public bool playOnAwake { get; set; } = true;
         public bool mute { get; set; }
         public float spatialBlend { get; set; }
-        public float panStereo { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
-        public int priority { get; set; } = 128;
-        public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
+        public bool ignoreListenerPause { get; }
+        public bool ignoreListenerVolume { get; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         double Now => _pausedAt ?? AudioSettings.dspTime;
-        Voice MainVoice => _voices.FirstOrDefault(v => v.Main);
         bool Alive(Voice v, double now) => v.Clip != null && (v.Main && loop || (now - v.Start) * pitch < v.Clip.length);
         public bool isPlaying { get { double now = Now; _voices.RemoveAll(v => !Alive(v, now)); return _pausedAt == null && _voices.Count > 0; } }
-        public float time
-        {
-            get { Voice v = MainVoice; if (v == null || v.Clip == null || v.Clip.length <= 0f) return 0f; float t = (float)((Now - v.Start) * pitch); return loop ? t % v.Clip.length : Mathf.Min(t, v.Clip.length); }
-            set { Voice v = MainVoice; if (v != null) v.Start = Now - value / Mathf.Max(1e-4f, pitch); }
-        }
-        public int timeSamples { get => clip != null ? (int)(time * clip.frequency) : 0; set { if (clip != null) time = (float)value / clip.frequency; } }
 
         private void OnEnable() { if (playOnAwake && clip != null) Play(); }
         private void OnDisable() => Stop();
@@ -112,16 +88,7 @@ namespace UnityEngine
             _voices.Add(new Voice { Clip = clip, Start = AudioSettings.dspTime, Scale = volumeScale });
         }
         public void Stop() { _voices.Clear(); _pausedAt = null; }
-        public void Pause() { if (_pausedAt == null) _pausedAt = AudioSettings.dspTime; }
-        public void UnPause()
-        {
-            if (_pausedAt == null) return;
-            double gap = AudioSettings.dspTime - _pausedAt.Value;
-            foreach (Voice v in _voices) v.Start += gap;
-            _pausedAt = null;
-        }
 
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;
@@ -139,8 +106,6 @@ namespace UnityEngine
             if (_curves.TryGetValue(type, out AnimationCurve c) && c != null) return c;
             return type == AudioSourceCurveType.CustomRolloff ? new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0f)) : AnimationCurve.Constant(0f, 1f, type == AudioSourceCurveType.ReverbZoneMix ? 1f : 0f);
         }
-
-        public void GetOutputData(float[] samples, int channel) => AudioListener.Tail(Last, samples, channel);
 
         // The source's stereo samples for `frames` output frames starting at clock time `from`.
         internal bool Render(float[] into, int frames, double from, int rate)
@@ -183,8 +148,8 @@ namespace UnityEngine
         static readonly List<AudioListener> all = new List<AudioListener>();
         static float[] _out = new float[0];
         static double _mixedTo = -1;
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
+        public static float volume { get; } = 1f;
+        public static bool pause { get; }
 
         public AudioListener() { all.Add(this); }
         internal override void Destroyed() { base.Destroyed(); all.Remove(this); }

@@ -20,9 +20,6 @@ namespace UnityEngine
         List<Keyframe> _keys;
         public AnimationCurve(params Keyframe[] keys) { _keys = (keys ?? new Keyframe[0]).OrderBy(k => k.time).ToList(); }
         public AnimationCurve() : this(new Keyframe[0]) { }
-        public Keyframe[] keys { get => _keys.ToArray(); set => _keys = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToList(); }
-        public int length => _keys.Count;
-        public Keyframe this[int index] => _keys[index];
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
@@ -31,8 +28,6 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => timeStart == timeEnd ? new AnimationCurve(new Keyframe(timeStart, valueStart)) : new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
 
         // Cubic Hermite between the keys around `time`; clamped outside them.
         public float Evaluate(float time)
@@ -60,16 +55,6 @@ namespace UnityEngine
             _keys.Insert(at, new Keyframe(time, value, slope, slope));
             return at;
         }
-        public int AddKey(Keyframe key)
-        {
-            int at = _keys.FindIndex(k => k.time >= key.time);
-            if (at >= 0 && _keys[at].time == key.time) return -1;
-            if (at < 0) at = _keys.Count;
-            _keys.Insert(at, key);
-            return at;
-        }
-        public void RemoveKey(int index) => _keys.RemoveAt(index);
-        public int MoveKey(int index, Keyframe key) { _keys.RemoveAt(index); return AddKey(key); }
     }
 
     public enum HumanBodyBones
@@ -89,8 +74,6 @@ namespace UnityEngine
         // Unity's muscle list: body, head, legs and arms, then three joints and a spread for each finger.
         public static string[] MuscleName => _muscles ?? (_muscles = BuildMuscles());
         public static int MuscleCount => MuscleName.Length;
-        public static string[] BoneName => Enum.GetNames(typeof(HumanBodyBones)).Where(n => n != nameof(HumanBodyBones.LastBone)).ToArray();
-        public static int BoneCount => (int)HumanBodyBones.LastBone;
 
         static string[] BuildMuscles()
         {
@@ -117,15 +100,12 @@ namespace UnityEngine
         internal HumanDescription description;
         internal Avatar() { }
         public bool isHuman { get; internal set; }
-        public bool isValid => true;
-        public HumanDescription humanDescription => description;
     }
 
     public static class AvatarBuilder
     {
         public static Avatar BuildHumanAvatar(GameObject go, HumanDescription humanDescription)
             => new Avatar { name = go != null ? go.name + "Avatar" : "Avatar", description = humanDescription, isHuman = humanDescription.human != null && humanDescription.human.Length > 0 };
-        public static Avatar BuildGenericAvatar(GameObject go, string rootMotionTransformName) => new Avatar { name = go != null ? go.name + "Avatar" : "Avatar" };
     }
 
     public struct HumanPose
@@ -162,26 +142,21 @@ namespace UnityEngine
 
     public sealed class AnimationEvent
     {
-        public float time { get; set; }
-        public string functionName { get; set; } = "";
-        public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
+        public float time { get; }
+        public string functionName { get; } = "";
     }
 
     public sealed class AnimationClip : Object
     {
         public AnimationClip() { name = ""; }
-        public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
-        public bool legacy { get; set; }
-        public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
+        public float length { get; }
+        public AnimationEvent[] events { get; } = new AnimationEvent[0];
     }
 
     public class RuntimeAnimatorController : Object
     {
-        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
-        public string[] layers { get; set; } = { "Base Layer" };
+        public AnimationClip[] animationClips { get; } = new AnimationClip[0];
+        public string[] layers { get; } = { "Base Layer" };
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
@@ -191,17 +166,12 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> _parameters = new Dictionary<int, object>();
         readonly Dictionary<int, float> _weights = new Dictionary<int, float>();
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null && avatar.isHuman;
-        public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
         public int layerCount => runtimeAnimatorController != null ? runtimeAnimatorController.layers.Length : 0;
         public string GetLayerName(int layerIndex) => runtimeAnimatorController != null && layerIndex >= 0 && layerIndex < layerCount ? runtimeAnimatorController.layers[layerIndex] : "";
         public float GetLayerWeight(int layerIndex) => _weights.TryGetValue(layerIndex, out float w) ? w : layerIndex == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) => _weights[layerIndex] = weight;
 
         // As Unity's: the CRC-32 of the name.
         public static int StringToHash(string name)
@@ -216,27 +186,10 @@ namespace UnityEngine
         }
 
         T Get<T>(int id) => _parameters.TryGetValue(id, out object v) && v is T t ? t : default;
-        public void SetBool(string name, bool value) => _parameters[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => _parameters[id] = value;
-        public bool GetBool(string name) => Get<bool>(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
-        public void SetFloat(string name, float value) => _parameters[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => _parameters[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public float GetFloat(string name) => Get<float>(StringToHash(name));
-        public float GetFloat(int id) => Get<float>(id);
-        public void SetInteger(string name, int value) => _parameters[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => _parameters[id] = value;
-        public int GetInteger(string name) => Get<int>(StringToHash(name));
-        public int GetInteger(int id) => Get<int>(id);
-        public void SetTrigger(string name) => _parameters[StringToHash(name)] = true;
-        public void SetTrigger(int id) => _parameters[id] = true;
-        public void ResetTrigger(string name) => _parameters[StringToHash(name)] = false;
-        public void ResetTrigger(int id) => _parameters[id] = false;
         public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
         public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
         public void Play(string stateName, int layer, float normalizedTime) { }
-        public void Rebind() => _parameters.Clear();
         public void Update(float deltaTime) { }
 
         // The bone the avatar maps to this human bone, found by name under the animator (or by the bone's own name).

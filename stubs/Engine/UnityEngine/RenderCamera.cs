@@ -37,7 +37,6 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
@@ -49,14 +48,11 @@ namespace UnityEngine
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public int pixelWidth => targetTexture != null ? targetTexture.width : Mathf.Max(1, Mathf.RoundToInt(Screen.width * rect.width));
         public int pixelHeight => targetTexture != null ? targetTexture.height : Mathf.Max(1, Mathf.RoundToInt(Screen.height * rect.height));
         public Rect pixelRect => targetTexture != null ? new Rect(0, 0, pixelWidth, pixelHeight) : new Rect(rect.x * Screen.width, rect.y * Screen.height, pixelWidth, pixelHeight);
         public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
-        public void ResetAspect() => _aspect = null;
 
         public Matrix4x4 projectionMatrix
         {
@@ -72,15 +68,11 @@ namespace UnityEngine
             set => _projection = value;
         }
         public void ResetProjectionMatrix() => _projection = null;
-        public Matrix4x4 nonJitteredProjectionMatrix { get => projectionMatrix; set => projectionMatrix = value; }
         public Matrix4x4 worldToCameraMatrix
         {
             get => _worldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-            set => _worldToCamera = value;
         }
         public void ResetWorldToCameraMatrix() => _worldToCamera = null;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 cullingMatrix => projectionMatrix * worldToCameraMatrix;
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -91,32 +83,11 @@ namespace UnityEngine
         }
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
         public Vector3 ViewportToScreenPoint(Vector3 position) { Rect r = pixelRect; return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z); }
-        public Vector3 ScreenToViewportPoint(Vector3 position) { Rect r = pixelRect; return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z); }
-
-        // The camera-space point on the near plane under a viewport point.
-        Vector3 NearPoint(Vector3 viewport) => projectionMatrix.inverse.MultiplyPoint(new Vector3(viewport.x * 2f - 1f, viewport.y * 2f - 1f, -1f));
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Vector3 near = NearPoint(position);
-            Vector3 local = orthographic || Mathf.Abs(near.z) < 1e-8f ? new Vector3(near.x, near.y, -position.z) : near * (position.z / -near.z);
-            return cameraToWorldMatrix.MultiplyPoint(local);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            Vector3 near = NearPoint(pos);
-            Matrix4x4 toWorld = cameraToWorldMatrix;
-            Vector3 origin = toWorld.MultiplyPoint(near);
-            Vector3 dir = orthographic ? toWorld.MultiplyVector(Vector3.back) : origin - toWorld.MultiplyPoint(Vector3.zero);
-            return new Ray(origin, dir);
-        }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewportPoint(pos));
 
         public static Camera main => all.FirstOrDefault(c => c != null && c.isActiveAndEnabled && c.CompareTag("MainCamera"));
         public static Camera current { get; private set; }
         public static Camera[] allCameras => all.Where(c => c != null && c.isActiveAndEnabled).OrderBy(c => c.depth).ToArray();
         public static int allCamerasCount => allCameras.Length;
-        public static int GetAllCameras(Camera[] cameras) { Camera[] a = allCameras; int n = Mathf.Min(a.Length, cameras.Length); for (int i = 0; i < n; i++) cameras[i] = a[i]; return n; }
 
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
@@ -124,10 +95,6 @@ namespace UnityEngine
             list.Add(buffer);
         }
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (_buffers.TryGetValue(evt, out var list)) list.Remove(buffer); }
-        public void RemoveCommandBuffers(CameraEvent evt) => _buffers.Remove(evt);
-        public void RemoveAllCommandBuffers() => _buffers.Clear();
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => _buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
-        public int commandBufferCount => _buffers.Values.Sum(l => l.Count);
 
         public void CopyFrom(Camera other)
         {
@@ -183,9 +150,7 @@ namespace UnityEngine
 
     public static class GeometryUtility
     {
-        public static Plane[] CalculateFrustumPlanes(Camera camera) { var p = new Plane[6]; CalculateFrustumPlanes(camera, p); return p; }
         public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) => CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
-        public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix) { var p = new Plane[6]; CalculateFrustumPlanes(worldToProjectionMatrix, p); return p; }
         // Left, right, bottom, top, near, far, each facing into the frustum.
         public static void CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix, Plane[] planes)
         {
@@ -217,14 +182,9 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float bounceIntensity { get; set; } = 1f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
     }
 
     public sealed class Skybox : Behaviour
@@ -238,31 +198,17 @@ namespace UnityEngine
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
-        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
-        public static AmbientMode ambientMode { get; set; }
-        public static Material skybox { get; set; }
-        public static Light sun { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
     }
 
     public static class QualitySettings
     {
-        public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
+        public static int vSyncCount { get; } = 1;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-        public static float shadowDistance { get; set; } = 150f;
-        public static int pixelLightCount { get; set; } = 4;
-        public static float lodBias { get; set; } = 1f;
         public static ColorSpace activeColorSpace => ColorSpace.Gamma;
     }
 
     public static class SystemInfo
     {
-        public static string graphicsDeviceName => "Stand-in renderer (nothing drawn)";
-        public static int graphicsMemorySize => 0;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
     }
 
@@ -270,7 +216,6 @@ namespace UnityEngine
     {
         // Nothing is drawn.
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (dest != null) dest.Fill = source is RenderTexture rt ? rt.Fill : source != null ? source.PixelAt(0, 0) : default;

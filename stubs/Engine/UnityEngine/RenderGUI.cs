@@ -29,27 +29,18 @@ namespace UnityEngine
 
     public sealed class GUISkin : Object
     {
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
+        public GUIStyle box { get; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
+        public GUIStyle label { get; } = new GUIStyle { name = "label", wordWrap = true };
     }
 
     public static class GUI
     {
         static GUISkin _skin;
-        public static GUISkin skin { get => _skin != null ? _skin : _skin = new GUISkin { name = "GameSkin" }; set => _skin = value; }
-        public static Color color { get; set; } = Color.white;
+        public static GUISkin skin { get => _skin != null ? _skin : _skin = new GUISkin { name = "GameSkin" }; }
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
         // Nothing is drawn.
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void DrawTexture(Rect position, Texture image) { }
-        // No pointer presses a stand-in button.
-        public static bool Button(Rect position, string text) => false;
     }
 }

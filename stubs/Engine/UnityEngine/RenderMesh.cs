@@ -27,14 +27,10 @@ namespace UnityEngine
             set { while (_subs.Count < value) _subs.Add((new int[0], MeshTopology.Triangles)); if (value >= 0 && value < _subs.Count) _subs.RemoveRange(value, _subs.Count - value); }
         }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        public Vector4[] tangents { get => (Vector4[])_tangents.Clone(); set => _tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
-        public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = value != null ? (Color[])value.Clone() : new Color[0]; }
-        public Color32[] colors32 { get => _colors.Select(c => (Color32)c).ToArray(); set => _colors = value != null ? value.Select(c => (Color)c).ToArray() : new Color[0]; }
+        public Color[] colors { set => _colors = value != null ? (Color[])value.Clone() : new Color[0]; }
+        public Color32[] colors32 { set => _colors = value != null ? value.Select(c => (Color)c).ToArray() : new Color[0]; }
         public Vector2[] uv { get => GetUV(0); set => _uvs[0] = value?.ToArray(); }
-        public Vector2[] uv2 { get => GetUV(1); set => _uvs[1] = value?.ToArray(); }
-        public Vector2[] uv3 { get => GetUV(2); set => _uvs[2] = value?.ToArray(); }
-        public Vector2[] uv4 { get => GetUV(3); set => _uvs[3] = value?.ToArray(); }
+        public Vector2[] uv2 { get => GetUV(1); }
         Vector2[] GetUV(int channel) => _uvs[channel]?.ToArray() ?? new Vector2[0];
         public int[] triangles
         {
@@ -50,20 +46,11 @@ namespace UnityEngine
             bounds = default;
         }
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => _vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => _normals = inNormals.ToArray();
         public void SetColors(List<Color> inColors) => _colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => _colors = inColors.ToArray();
         public void SetColors(List<Color32> inColors) => _colors = inColors.Select(c => (Color)c).ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
-        public void SetUVs(int channel, Vector2[] uvs) => _uvs[channel] = uvs.ToArray();
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(indices.ToArray(), topology, submesh, true);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
             if (submesh < 0 || submesh >= _subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
@@ -73,12 +60,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(_vertices); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(_normals); }
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(_colors); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (_uvs[channel] != null) uvs.AddRange(_uvs[channel]); }
-        public int[] GetTriangles(int submesh) => submesh >= 0 && submesh < _subs.Count && _subs[submesh].topology == MeshTopology.Triangles ? _subs[submesh].indices.ToArray() : new int[0];
-        public int[] GetIndices(int submesh) => submesh >= 0 && submesh < _subs.Count ? _subs[submesh].indices.ToArray() : new int[0];
-        public MeshTopology GetTopology(int submesh) => _subs[submesh].topology;
 
         public void RecalculateBounds()
         {
@@ -106,10 +87,7 @@ namespace UnityEngine
             _normals = n;
         }
 
-        public void RecalculateTangents() => _tangents = new Vector4[_vertices.Length];
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
 
         public Object CloneAsset()
         {
@@ -132,15 +110,5 @@ namespace UnityEngine
         Mesh _mesh;
         bool _own;
         public Mesh sharedMesh { get => _mesh; set { _mesh = value; _own = false; } }
-        public Mesh mesh
-        {
-            get
-            {
-                if (_mesh != null && !_own) { _mesh = (Mesh)((ICloneableAsset)_mesh).CloneAsset(); _own = true; }
-                else if (_mesh == null) { _mesh = new Mesh(); _own = true; }
-                return _mesh;
-            }
-            set { _mesh = value; _own = true; }
-        }
     }
 }

@@ -17,11 +17,6 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public float cameraVelocityScale { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public Mesh mesh { get; set; }
-        public Material trailMaterial { get; set; }
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -32,17 +27,14 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get; set; }
             public AnimationCurve curveMin { get; set; }
-            public AnimationCurve curveMax { get => curve; set => curve = value; }
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
             public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curve = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (mode)
@@ -57,7 +49,6 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            public Color color { get => colorMax; set => colorMax = value; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
             public MinMaxGradient(Color color) : this() { colorMax = color; colorMin = color; }
@@ -69,8 +60,6 @@ namespace UnityEngine
         {
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public short minCount { get => (short)count.constantMin; set => count = new MinMaxCurve(value, maxCount); }
-            public short maxCount { get => (short)count.constantMax; set => count = new MinMaxCurve(minCount, value); }
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
             public Burst(float _time, short _count) : this() { time = _time; count = _count; cycleCount = 1; repeatInterval = 0.01f; }
@@ -82,19 +71,16 @@ namespace UnityEngine
             readonly ParticleSystem p;
             internal MainModule(ParticleSystem p) { this.p = p; }
             public bool loop { get => p._loop; set => p._loop = value; }
-            public bool playOnAwake { get => p._playOnAwake; set => p._playOnAwake = value; }
+            public bool playOnAwake { set => p._playOnAwake = value; }
             public float duration { get => p._duration; set => p._duration = Mathf.Max(0.05f, value); }
             public MinMaxCurve startLifetime { get => p._startLifetime; set => p._startLifetime = value; }
             public MinMaxCurve startSpeed { get => p._startSpeed; set => p._startSpeed = value; }
-            public MinMaxCurve startSize { get => p._startSize; set => p._startSize = value; }
-            public MinMaxCurve startDelay { get => p._startDelay; set => p._startDelay = value; }
-            public MinMaxGradient startColor { get => p._startColor; set => p._startColor = value; }
-            public MinMaxCurve gravityModifier { get => p._gravityModifier; set => p._gravityModifier = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => p._simulationSpace; set => p._simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { get => p._scalingMode; set => p._scalingMode = value; }
-            public ParticleSystemStopAction stopAction { get => p._stopAction; set => p._stopAction = value; }
-            public float simulationSpeed { get => p._simulationSpeed; set => p._simulationSpeed = value; }
-            public int maxParticles { get => p._maxParticles; set => p._maxParticles = value; }
+            public MinMaxCurve startSize { set => p._startSize = value; }
+            public MinMaxGradient startColor { set => p._startColor = value; }
+            public MinMaxCurve gravityModifier { set => p._gravityModifier = value; }
+            public ParticleSystemSimulationSpace simulationSpace { set => p._simulationSpace = value; }
+            public ParticleSystemScalingMode scalingMode { set => p._scalingMode = value; }
+            public ParticleSystemStopAction stopAction { set => p._stopAction = value; }
         }
 
         public struct EmissionModule
@@ -102,44 +88,39 @@ namespace UnityEngine
             readonly ParticleSystem p;
             internal EmissionModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p._emissionEnabled; set => p._emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => p._rateOverTime; set => p._rateOverTime = value; }
-            public int burstCount => p._bursts.Length;
+            public MinMaxCurve rateOverTime { set => p._rateOverTime = value; }
             public void SetBursts(Burst[] bursts) => p._bursts = (Burst[])bursts.Clone();
-            public void SetBursts(Burst[] bursts, int size) { p._bursts = new Burst[size]; Array.Copy(bursts, p._bursts, size); }
-            public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, p._bursts.Length); Array.Copy(p._bursts, bursts, n); return n; }
         }
 
         public struct ShapeModule
         {
             readonly ParticleSystem p;
             internal ShapeModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get => p._shapeEnabled; set => p._shapeEnabled = value; }
+            public bool enabled { get => p._shapeEnabled; }
             public ParticleSystemShapeType shapeType { get => p._shapeType; set => p._shapeType = value; }
-            public float angle { get => p._shapeAngle; set => p._shapeAngle = value; }
+            public float angle { set => p._shapeAngle = value; }
             public float radius { get => p._shapeRadius; set => p._shapeRadius = value; }
-            public Vector3 scale { get => p._shapeScale; set => p._shapeScale = value; }
-            public Vector3 position { get => p._shapePosition; set => p._shapePosition = value; }
-            public Vector3 rotation { get => p._shapeRotation; set => p._shapeRotation = value; }
+            public Vector3 scale { get => p._shapeScale; }
         }
 
         public struct SizeOverLifetimeModule
         {
             readonly ParticleSystem p;
             internal SizeOverLifetimeModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get => p._sizeEnabled; set => p._sizeEnabled = value; }
-            public MinMaxCurve size { get => p._size; set => p._size = value; }
+            public bool enabled { set => p._sizeEnabled = value; }
+            public MinMaxCurve size { set => p._size = value; }
         }
 
         bool _loop = true, _playOnAwake = true, _emissionEnabled = true, _shapeEnabled = true, _sizeEnabled;
         float _duration = 5f, _simulationSpeed = 1f, _shapeAngle = 25f, _shapeRadius = 1f;
         int _maxParticles = 1000;
-        MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _startDelay = 0f, _gravityModifier = 0f, _rateOverTime = 10f, _size = 1f;
+        MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _gravityModifier = 0f, _rateOverTime = 10f, _size = 1f;
         MinMaxGradient _startColor = Color.white;
         ParticleSystemSimulationSpace _simulationSpace;
         ParticleSystemScalingMode _scalingMode = ParticleSystemScalingMode.Local;
         ParticleSystemStopAction _stopAction;
         ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
-        Vector3 _shapeScale = Vector3.one, _shapePosition, _shapeRotation;
+        Vector3 _shapeScale = Vector3.one;
         Burst[] _bursts = new Burst[0];
 
         [NonSerialized] bool _woken, _playing, _emitting, _paused;
@@ -156,10 +137,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public bool isPlaying => _playing && !_paused;
-        public bool isEmitting => _playing && _emitting && !_paused;
-        public bool isStopped => !_playing;
-        public bool isPaused => _paused;
-        public float time { get => _time; set => _time = value; }
         public int particleCount => Deaths.Count;
         List<float> Deaths => _deaths ?? (_deaths = new List<float>());
 
@@ -175,8 +152,6 @@ namespace UnityEngine
                 s._playing = s._emitting = true; s._time = 0f; s._rateCarry = 0f;
             }
         }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem s in Family(withChildren))
@@ -185,10 +160,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { s.Deaths.Clear(); s.Finish(); }
             }
         }
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (ParticleSystem s in Family(withChildren)) s._paused = true; }
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { foreach (ParticleSystem s in Family(withChildren)) s.Deaths.Clear(); }
         public void Emit(int count)
         {
             for (int i = 0; i < count && Deaths.Count < _maxParticles; i++)

@@ -21,17 +21,10 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public Transform probeAnchor { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public int lightmapIndex { get; set; } = -1;
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
         public bool isPartOfStaticBatch => false;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public uint renderingLayerMask { get; set; } = 1;
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial
         {
@@ -39,8 +32,8 @@ namespace UnityEngine
             set { _materials = _materials.Length > 0 ? _materials.ToArray() : new Material[1]; _materials[0] = value; }
         }
         public Material[] sharedMaterials { get => _materials.ToArray(); set => _materials = value?.ToArray() ?? new Material[0]; }
-        public Material material { get { Instance(); return sharedMaterial; } set { sharedMaterial = value; _instanced = true; } }
-        public Material[] materials { get { Instance(); return _materials.ToArray(); } set { sharedMaterials = value; _instanced = true; } }
+        public Material material { get { Instance(); return sharedMaterial; } }
+        public Material[] materials { get { Instance(); return _materials.ToArray(); } }
 
         // The first read of material(s) gives this renderer its own copies, as Unity does.
         void Instance()
@@ -51,7 +44,6 @@ namespace UnityEngine
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(_block);
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => properties.CopyFrom(_blocks.TryGetValue(materialIndex, out var b) ? b : null);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block = properties?.Copy();
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
@@ -76,7 +68,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
         public override Bounds localBounds { get { Mesh m = GetComponent<MeshFilter>()?.sharedMesh; return m != null ? m.bounds : default; } set { } }
         public override Bounds bounds { get { Mesh m = GetComponent<MeshFilter>()?.sharedMesh; return m != null ? WorldBox(transform, m.bounds) : base.bounds; } }
     }
@@ -85,14 +76,11 @@ namespace UnityEngine
     {
         Bounds? _local;
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public bool updateWhenOffscreen { get; set; }
+        public Transform rootBone { get; }
         public override Bounds localBounds { get => _local ?? (sharedMesh != null ? sharedMesh.bounds : default); set => _local = value; }
         public override Bounds bounds => WorldBox(rootBone != null ? rootBone : transform, localBounds);
 
         // No skinning runs here, so the baked mesh is the shared mesh in this renderer's space.
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             if (mesh == null) return;
@@ -113,8 +101,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
-        public bool generateLightingData { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
@@ -134,8 +120,6 @@ namespace UnityEngine
             _points[index] = position;
         }
         public Vector3 GetPosition(int index) => index >= 0 && index < _points.Count ? _points[index] : Vector3.zero;
-        public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < _points.Count; i++) _points[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Mathf.Min(positions.Length, _points.Count); for (int i = 0; i < n; i++) positions[i] = _points[i]; return n; }
 
         public override Bounds bounds
         {
@@ -160,22 +144,13 @@ namespace UnityEngine
 
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
+        public bool emitting { get; } = true;
+        public bool autodestruct { get; }
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public float widthMultiplier { get; set; } = 1f;
         public float startWidth { get => widthMultiplier * widthCurve.Evaluate(0f); set => widthCurve = AnimationCurve.Linear(0f, value / Div, 1f, endWidth / Div); }
         public float endWidth { get => widthMultiplier * widthCurve.Evaluate(1f); set => widthCurve = AnimationCurve.Linear(0f, startWidth / Div, 1f, value / Div); }
         float Div => widthMultiplier == 0f ? 1f : widthMultiplier;
-        public int positionCount => _points.Count;
-        public Vector3 GetPosition(int index) => _points[index].at;
-        public void AddPosition(Vector3 position) => _points.Add((position, Time.time));
         public void Clear() => _points.Clear();
         public override Bounds bounds
         {
