@@ -10,7 +10,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => GetShape(out Shape s) ? s.WorldBounds() : new Bounds(transform.position, Vector3.zero);
 
@@ -19,8 +18,6 @@ namespace UnityEngine
 
         internal virtual bool GetShape(out Shape shape) { shape = default; return false; }
 
-        public Vector3 ClosestPoint(Vector3 position) => GetShape(out Shape s) ? s.ClosestPoint(position) : transform.position;
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             foreach (RaycastHit h in Physics.Cast(ray.origin, ray.direction, 0f, null, maxDistance, -1, QueryTriggerInteraction.Collide, false, c => c != this))
@@ -43,7 +40,7 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override bool GetShape(out Shape shape)
         {
@@ -66,17 +63,17 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
+        public Vector3 center { get; }
+        public float radius { get; } = 0.5f;
+        public float height { get; } = 2f;
+        public int direction { get; } = 1;
         internal override bool GetShape(out Shape shape) { shape = CapsuleShape(center, radius, height, direction); return true; }
     }
 
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
+        public bool convex { get; }
         internal bool HasTriangles => sharedMesh != null && sharedMesh.triangles.Length >= 3 && sharedMesh.vertexCount > 0;
 
         internal override bool GetShape(out Shape shape)
@@ -122,9 +119,6 @@ namespace UnityEngine
     {
         public CharacterController controller { get; internal set; }
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public Vector3 moveDirection { get; internal set; }
@@ -137,15 +131,11 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public float skinWidth { get; set; } = 0.08f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45f;
-        public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
-        public bool enableOverlapRecovery { get; set; } = true;
+        public float minMoveDistance { get; } = 0.001f;
+        public bool enableOverlapRecovery { get; } = true;
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
         public bool isGrounded => (collisionFlags & CollisionFlags.Below) != 0;
-        float _fall;
 
         internal override bool GetShape(out Shape shape) { shape = CapsuleShape(center, radius, height, 1); return true; }
 
@@ -193,13 +183,6 @@ namespace UnityEngine
                 left -= h.normal * Vector3.Dot(left, h.normal);
             }
             return flags;
-        }
-
-        public bool SimpleMove(Vector3 speed)
-        {
-            _fall = isGrounded ? 0f : _fall + Physics.gravity.y * Time.deltaTime;
-            Move(new Vector3(speed.x, _fall, speed.z) * Time.deltaTime);
-            return isGrounded;
         }
     }
 }

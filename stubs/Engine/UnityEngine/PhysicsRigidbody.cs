@@ -21,18 +21,14 @@ namespace UnityEngine
 
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
+        public float angularDrag { get; } = 0.05f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public Vector3 centerOfMass { get; set; }
+        public bool useGravity { get; } = true;
+        public bool detectCollisions { get; } = true;
+        public float maxAngularVelocity { get; } = 7f;
+        public RigidbodyConstraints constraints { get; }
+        public Vector3 centerOfMass { get; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -48,46 +44,6 @@ namespace UnityEngine
             _hooked = true;
             EngineLoop.PhysicsStep += StepAll;
         }
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            _sleeping = false;
-            switch (mode)
-            {
-                case ForceMode.Force: _force += force / Mathf.Max(mass, 1e-7f); break;
-                case ForceMode.Acceleration: _force += force; break;
-                case ForceMode.Impulse: velocity += force / Mathf.Max(mass, 1e-7f); break;
-                default: velocity += force; break;
-            }
-        }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            if (mode == ForceMode.Force || mode == ForceMode.Acceleration) _torque += mode == ForceMode.Force ? torque / Mathf.Max(mass, 1e-7f) : torque;
-            else angularVelocity += mode == ForceMode.Impulse ? torque / Mathf.Max(mass, 1e-7f) : torque;
-        }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 centre = worldCenterOfMass, from = explosionPosition - Vector3.up * upwardsModifier, away = centre - from;
-            float distance = (centre - explosionPosition).magnitude;
-            if (explosionRadius > 0f && distance > explosionRadius) return;
-            float falloff = explosionRadius > 0f ? 1f - distance / explosionRadius : 1f;
-            AddForce(away.normalized * (explosionForce * falloff), mode);
-        }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void Sleep() { _sleeping = true; velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() => _sleeping = false;
-        public bool IsSleeping() => _sleeping;
 
         bool Own(Collider c) => c.attachedRigidbody == this || (Physics.CollisionMask(gameObject.layer) & (1 << c.gameObject.layer)) == 0;
 
