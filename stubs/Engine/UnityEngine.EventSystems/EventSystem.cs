@@ -19,8 +19,6 @@ namespace UnityEngine.EventSystems
         private readonly EventSystem _system;
 
         public BaseEventData(EventSystem eventSystem) => _system = eventSystem;
-
-        public BaseInputModule currentInputModule => _system != null ? _system.currentInputModule : null;
     }
 
     public class PointerEventData : BaseEventData
@@ -63,7 +61,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get => _systems.Count > 0 ? _systems[0] : null;
-            set { _systems.Remove(value); if (value != null) _systems.Insert(0, value); }
         }
 
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();

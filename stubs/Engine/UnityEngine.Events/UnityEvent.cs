@@ -68,8 +68,6 @@ namespace UnityEngine.Events
         [NonSerialized] private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke()
         {
@@ -84,8 +82,6 @@ namespace UnityEngine.Events
         [NonSerialized] private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke(T0 arg0)
         {

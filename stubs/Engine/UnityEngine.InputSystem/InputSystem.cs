@@ -80,7 +80,7 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard : InputDevice
     {
-        public static Keyboard current { get; private set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
 
         private readonly KeyControl[] _keys;
         private readonly List<KeyControl> _all = new List<KeyControl>();
@@ -140,7 +140,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : InputDevice
     {
-        public static Mouse current { get; private set; } = new Mouse();
+        public static Mouse current { get; } = new Mouse();
 
         public Mouse() : base("Mouse")
         {
@@ -222,7 +222,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => _now;
         public bool wasPressedThisFrame => _now && !_before;
         public bool wasReleasedThisFrame => !_now && _before;
-        public float ReadValue() => _now ? 1f : 0f;
 
         internal void Set(bool pressed) => _now = pressed;
         internal void Step() => _before = _now;

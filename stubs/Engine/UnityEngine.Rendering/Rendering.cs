@@ -29,7 +29,6 @@ namespace UnityEngine.Rendering
         public RenderTargetIdentifier(Texture tex) { type = BuiltinRenderTextureType.None; nameID = -1; texture = tex; }
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
         public override string ToString() => texture != null ? texture.name : nameID >= 0 ? "id " + nameID : type.ToString();
     }
 
@@ -38,9 +37,6 @@ namespace UnityEngine.Rendering
     {
         readonly List<string> _commands = new List<string>();
         public string name { get; set; } = "";
-        public int sizeInBytes => _commands.Count * 16;
-        internal IReadOnlyList<string> Commands => _commands;
-        public void Clear() => _commands.Clear();
         public void Release() => _commands.Clear();
         public void Dispose() => Release();
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format)
@@ -58,6 +54,6 @@ namespace UnityEngine.Rendering
     {
         // The built-in pipeline: no asset.
         public static RenderPipelineAsset currentRenderPipeline => renderPipelineAsset;
-        public static RenderPipelineAsset renderPipelineAsset { get; set; }
+        public static RenderPipelineAsset renderPipelineAsset { get; }
     }
 }

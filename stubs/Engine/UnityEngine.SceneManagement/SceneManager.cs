@@ -12,17 +12,12 @@ namespace UnityEngine.SceneManagement
         internal int Handle;
         public string name => SceneManager.NameOf(Handle);
         public int handle => Handle;
-        public int buildIndex => SceneManager.IndexOf(name);
-        public bool isLoaded => Handle != 0 && (SceneManager.GetActiveScene().Handle == Handle || Handle == SceneManager.DontDestroyScene.Handle);
         public bool IsValid() => Handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             int h = Handle;
             return GameObject.Live.Where(g => !g.IsAsset && g.transform.parent == null && g._scene.Handle == h).ToArray();
         }
-        public static bool operator ==(Scene a, Scene b) => a.Handle == b.Handle;
-        public static bool operator !=(Scene a, Scene b) => a.Handle != b.Handle;
         public bool Equals(Scene o) => Handle == o.Handle;
         public override bool Equals(object o) => o is Scene s && s.Handle == Handle;
         public override int GetHashCode() => Handle;
@@ -41,10 +36,8 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
         public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => BuildOrder.Count;
 
         internal static string NameOf(int h) => Names.TryGetValue(h, out var n) ? n : "";
-        internal static int IndexOf(string n) => BuildOrder.IndexOf(n);
 
         /// The start names the scenes a build holds and what each one contains.
         public static void RegisterScene(string name, Action build)
@@ -55,9 +48,7 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => _active;
         public static Scene GetSceneAt(int i) => _active;
-        public static Scene GetSceneByName(string n) => _active.name == n ? _active : default;
         public static bool SetActiveScene(Scene s) { var old = _active; _active = s; activeSceneChanged?.Invoke(old, s); return true; }
-        public static void LoadScene(int index) => LoadScene(BuildOrder[index]);
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static void LoadScene(string name, LoadSceneMode mode)
         {
@@ -72,11 +63,5 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(s, mode);
             activeSceneChanged?.Invoke(old, s);
         }
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(name, mode); return new AsyncOperation(); }
     }
-}
-
-namespace UnityEngine
-{
-    public class AsyncOperation : YieldInstruction { public bool isDone => true; public float progress => 1f; public bool allowSceneActivation { get; set; } = true; }
 }

@@ -13,8 +13,7 @@ namespace UnityEngine.UI
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        public float spacing { get; set; }
-        public bool childControlHeight { get; set; } = true;
+        public bool childControlHeight { get; } = true;
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
@@ -37,19 +36,14 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public bool vertical { get; set; } = true;
+        public RectTransform content { get; }
+        public RectTransform viewport { get; }
+        public bool vertical { get; } = true;
         public float scrollSensitivity { get; set; } = 1f;
 
         // 1 is the top and 0 the bottom: the content moves up by the part of its height that does not fit.
         public float verticalNormalizedPosition
         {
-            get
-            {
-                float hidden = Hidden();
-                return hidden <= 0f ? 0f : 1f - content.anchoredPosition.y / hidden;
-            }
             set
             {
                 if (content == null) return;
@@ -71,7 +65,7 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public ScaleMode uiScaleMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+        public float scaleFactor { get; } = 1f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }
 
