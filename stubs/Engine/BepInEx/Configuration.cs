@@ -72,18 +72,6 @@ namespace BepInEx.Configuration
             "# Acceptable value range: From " + ConfigFile.Serialize(MinValue) + " to " + ConfigFile.Serialize(MaxValue);
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
-
-        public T[] AcceptableValues { get; }
-
-        public override object Clamp(object value) => AcceptableValues.Any(v => v.Equals((T)value)) ? value : AcceptableValues.FirstOrDefault();
-
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => ConfigFile.Serialize(v)));
-    }
-
     public abstract class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
@@ -176,7 +164,7 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
 
         public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);

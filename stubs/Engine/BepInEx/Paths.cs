@@ -8,7 +8,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         // Set by the start before the plug-in is created.
         public static void SetRoot(string gameFolder)

@@ -72,11 +72,6 @@ namespace FishNet.Managing.Client
             if (!list.Contains(handler)) list.Add(handler);
         }
 
-        public void UnregisterBroadcast<T>(Action<T> handler) where T : struct, IBroadcast
-        {
-            if (_handlers.TryGetValue(typeof(T), out List<Delegate> list)) list.Remove(handler);
-        }
-
         // To the server: in this process the host's own server, with this client's connection as sender.
         public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast
         {

@@ -15,7 +15,5 @@ namespace FishNet
         public static TimeManager TimeManager => NetworkManager?.TimeManager;
         public static bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public static bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public static bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public static bool IsOffline => NetworkManager == null || NetworkManager.IsOffline;
     }
 }

@@ -5,9 +5,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using FishNet.Connection;
 using FishNet.Managing;
-using FishNet.Managing.Client;
-using FishNet.Managing.Server;
-using FishNet.Managing.Timing;
 using FishNet.Object.Delegating;
 using FishNet.Serializing;
 using FishNet.Transporting;
@@ -48,18 +45,12 @@ namespace FishNet.Object
         }
 
         public NetworkManager NetworkManager => NetworkObject?.NetworkManager;
-        public ServerManager ServerManager => NetworkManager?.ServerManager;
-        public ClientManager ClientManager => NetworkManager?.ClientManager;
-        public TimeManager TimeManager => NetworkManager?.TimeManager;
-        public NetworkConnection LocalConnection => NetworkObject != null ? NetworkObject.LocalConnection : NetworkConnection.Empty;
         public NetworkConnection Owner => NetworkObject != null ? NetworkObject.Owner : NetworkConnection.Empty;
         public int OwnerId => Owner.ClientId;
         public int ObjectId => NetworkObject != null ? NetworkObject.ObjectId : -1;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsServer => NetworkObject != null && NetworkObject.IsServer;
         public bool IsClient => NetworkObject != null && NetworkObject.IsClient;
-        public bool IsHost => NetworkObject != null && NetworkObject.IsHost;
-        public bool IsOffline => NetworkObject == null || NetworkObject.IsOffline;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
 
         public virtual void NetworkInitialize___Early() { }

@@ -24,7 +24,6 @@ namespace FishNet.Connection
         public bool IsValid => ClientId >= 0;
         public bool IsActive => IsValid && !_disconnected;
         public bool IsLocalClient => IsValid && NetworkManager != null && NetworkManager.ClientManager.Connection == this;
-        public bool IsHost => IsLocalClient && NetworkManager.IsServer;
 
         internal void Disconnect() => _disconnected = true;
 

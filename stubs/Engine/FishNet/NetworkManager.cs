@@ -28,12 +28,10 @@ namespace FishNet.Managing
         public PrefabObjects SpawnablePrefabs
         {
             get => _spawnablePrefabs ??= new SinglePrefabObjects { CollectionId = 0 };
-            set => _spawnablePrefabs = value;
         }
 
         public bool IsServer => _server != null && _server.Started;
         public bool IsClient => _client != null && _client.Started;
-        public bool IsHost => IsServer && IsClient;
         public bool IsOffline => !IsServer && !IsClient;
 
         private void Awake()

@@ -3,9 +3,7 @@ using System;
 using System.Collections.Generic;
 using FishNet.Connection;
 using FishNet.Managing;
-using FishNet.Managing.Client;
 using FishNet.Managing.Server;
-using FishNet.Managing.Timing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -23,19 +21,13 @@ namespace FishNet.Object
         public int ObjectId => IsSpawned ? _objectId : -1;
         public NetworkManager NetworkManager => _manager != null ? _manager : FishNet.InstanceFinder.NetworkManager;
         public ServerManager ServerManager => NetworkManager?.ServerManager;
-        public ClientManager ClientManager => NetworkManager?.ClientManager;
-        public TimeManager TimeManager => NetworkManager?.TimeManager;
-        public NetworkConnection LocalConnection => NetworkManager != null ? NetworkManager.ClientManager.Connection : NetworkConnection.Empty;
 
         // Spawned when the server's list holds this very object under its id (a copy of it is not).
         public bool IsSpawned => _manager != null && _manager.ServerManager.Objects.Spawned.TryGetValue(_objectId, out NetworkObject found) && ReferenceEquals(found, this);
         public bool ClientInitialized => IsSpawned && _manager.ClientManager.Objects.Spawned.ContainsKey(_objectId);
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => IsServer && IsClient;
-        public bool IsOffline => !IsServer && !IsClient;
         public NetworkConnection Owner => IsSpawned && _owner != null ? _owner : NetworkConnection.Empty;
-        public int OwnerId => Owner.ClientId;
         public bool IsOwner => IsClient && Owner.IsLocalClient;
 
         // This object's behaviours: those below it that no nearer NetworkObject claims.

@@ -121,11 +121,6 @@ namespace FishNet.Managing.Server
             if (!list.Contains(handler)) list.Add(handler);
         }
 
-        public void UnregisterBroadcast<T>(Action<NetworkConnection, T> handler) where T : struct, IBroadcast
-        {
-            if (_handlers.TryGetValue(typeof(T), out List<Delegate> list)) list.Remove(handler);
-        }
-
         // To every client: in this process that is the local client, if it is started.
         public void Broadcast<T>(T message, bool requireAuthentication = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast
         {

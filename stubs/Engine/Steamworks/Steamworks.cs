@@ -16,9 +16,6 @@ namespace Steamworks
         public override bool Equals(object obj) => obj is CSteamID other && Equals(other);
         public override int GetHashCode() => m_SteamID.GetHashCode();
         public override string ToString() => m_SteamID.ToString();
-        public static bool operator ==(CSteamID a, CSteamID b) => a.m_SteamID == b.m_SteamID;
-        public static bool operator !=(CSteamID a, CSteamID b) => a.m_SteamID != b.m_SteamID;
-        public static explicit operator ulong(CSteamID id) => id.m_SteamID;
     }
 
     public static class SteamMatchmaking

@@ -13,7 +13,6 @@ namespace TMPro
         [Serializable]
         public class OptionData
         {
-            public OptionData() { }
             public OptionData(string text) => this.text = text;
 
             public string text { get; set; }
@@ -24,10 +23,9 @@ namespace TMPro
 
         private int _value;
 
-        public RectTransform template { get; set; }
+        public RectTransform template { get; }
         public TMP_Text captionText { get; set; }
-        public TMP_Text itemText { get; set; }
-        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public List<OptionData> options { get; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public bool IsExpanded { get; private set; }
 
@@ -56,12 +54,6 @@ namespace TMPro
         public void AddOptions(List<string> options)
         {
             foreach (string s in options) this.options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<OptionData> options)
-        {
-            this.options.AddRange(options);
             RefreshShownValue();
         }
 

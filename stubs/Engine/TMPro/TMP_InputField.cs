@@ -12,7 +12,7 @@ namespace TMPro
         public class SelectionEvent : UnityEvent<string> { }
 
         public string text { get; set; } = "";
-        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
+        public SelectionEvent onSelect { get; } = new SelectionEvent();
 
         public void OnPointerClick(PointerEventData eventData)
         {

@@ -19,7 +19,7 @@ namespace TMPro
 
     public static class TMP_Settings
     {
-        public static TMP_FontAsset defaultFontAsset { get; set; }
+        public static TMP_FontAsset defaultFontAsset { get; }
     }
 
     public static class ShaderUtilities
@@ -34,9 +34,9 @@ namespace TMPro
 
         public virtual string text { get; set; } = "";
         public TMP_FontAsset font { get; set; }
-        public Material fontSharedMaterial { get; set; }
+        public Material fontSharedMaterial { get; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMax { get; set; } = 72f;
+        public float fontSizeMax { get; } = 72f;
         public bool enableAutoSizing { get; set; }
         public bool enableWordWrapping { get; set; } = true;
         public bool richText { get; set; } = true;
@@ -49,7 +49,6 @@ namespace TMPro
 
         public float alpha
         {
-            get => color.a;
             set { Color c = color; c.a = value; color = c; }
         }
 
