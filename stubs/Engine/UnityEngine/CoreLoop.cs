@@ -134,8 +134,6 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public void Reset() { }
     }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> _p; public WaitUntil(Func<bool> p) { _p = p; } public override bool keepWaiting => !_p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> _p; public WaitWhile(Func<bool> p) { _p = p; } public override bool keepWaiting => _p(); }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -144,7 +142,6 @@ namespace UnityEngine
         readonly MonoBehaviour _owner;
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         internal bool Done;
-        internal string InvokeName;
         Wait _wait;
         float _until;
         int _frame;
@@ -197,16 +194,12 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; internal set; }
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => time - SceneManagement.SceneManager.LoadedAt;
         internal static void Advance(float dt)
         {
             frameCount++;
@@ -221,21 +214,15 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
         public static bool isFocused => true;
-        public static bool isEditor => false;
         public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
-        public static string version => "1.0";
-        public static string productName => "Game";
-        public static string unityVersion => "2021.3";
+        public static int targetFrameRate { get; } = -1;
         public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
         public static string dataPath { get; set; } = System.IO.Path.GetFullPath("game/Game_Data");
         public static string persistentDataPath { get; set; } = System.IO.Path.GetFullPath("game/persistent");
         public static event Action quitting;
-        public static void Quit() { quitting?.Invoke(); QuitRequested = true; }
         /// Set by Quit; the start stops its frames when it sees it.
-        public static bool QuitRequested { get; private set; }
+        public static bool QuitRequested { get; }
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -247,8 +234,6 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
         public static bool fullScreen { get; set; } = true;
-        public static float dpi => 96f;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
@@ -273,17 +258,9 @@ namespace UnityEngine
             else (t == LogType.Log ? Console.Out : Console.Error).WriteLine($"[Unity {t}] {s}");
         }
         public static void Log(object m) => Write(m, LogType.Log);
-        public static void Log(object m, Object ctx) => Write(m, LogType.Log);
         public static void LogWarning(object m) => Write(m, LogType.Warning);
-        public static void LogWarning(object m, Object ctx) => Write(m, LogType.Warning);
         public static void LogError(object m) => Write(m, LogType.Error);
-        public static void LogError(object m, Object ctx) => Write(m, LogType.Error);
         public static void LogException(Exception e) => Write(e, LogType.Exception);
-        public static void LogException(Exception e, Object ctx) => Write(e, LogType.Exception);
-        public static void LogFormat(string f, params object[] a) => Write(string.Format(f, a), LogType.Log);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float d = 0, bool depth = true) { }
-        public static void DrawRay(Vector3 a, Vector3 dir, Color c = default, float d = 0) { }
-        public static bool isDebugBuild => false;
     }
 
     public static class Resources
@@ -302,7 +279,6 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => Load(path) as T;
         public static Object Load(string path, Type t) { var o = Load(path); return o != null && t.IsInstanceOfType(o) ? o : null; }
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
         public static Object[] LoadAll(string path, Type t)
         {
             var prefix = path.TrimEnd('/');
@@ -321,6 +297,5 @@ namespace UnityEngine
             foreach (var w in Object.Loose.ToArray()) if (w.TryGetTarget(out Object a) && a && t.IsInstanceOfType(a)) res.Add(a);
             return res.ToArray();
         }
-        public static void UnloadUnusedAssets() { }
     }
 }

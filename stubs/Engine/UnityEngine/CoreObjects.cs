@@ -74,7 +74,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
         public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
         public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) => Clone(original, parent, worldPositionStays, null, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation);
@@ -108,14 +107,8 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object FindObjectOfType(Type t) => FindObjectsOfType(t, false).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type t) => FindObjectsOfType(t, false);
         public static Object[] FindObjectsOfType(Type t, bool includeInactive)
         {
             var res = new List<Object>();
@@ -138,9 +131,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order; public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type t) { m_Type0 = t; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string h) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
 
     static class ComponentCopier
     {
@@ -230,12 +220,10 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public Scene scene => _transform.parent != null ? _transform.root.gameObject._scene : _scene;
         public bool activeSelf => _active;
         public bool activeInHierarchy => !_destroyed && !IsAssetTree && _active && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
         internal bool IsAssetTree => _transform.root.gameObject.IsAsset;
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -288,21 +276,16 @@ namespace UnityEngine
         public Component GetComponent(string type) { foreach (var c in Components) if (c.GetType().Name == type) return c; return null; }
         public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => Components.Where(c => !c._destroyed && c is T).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type t) => Components.Where(c => !c._destroyed && t.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type t) => GetComponentInChildren(t, false);
         public Component GetComponentInChildren(Type t, bool includeInactive) => Walk(this, includeInactive).SelectMany(g => g.GetComponents(t)).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Walk(this, includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => Walk(this, includeInactive).SelectMany(g => g.GetComponents(t)).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
         public Component GetComponentInParent(Type t) => Up(this).Select(g => g.GetComponent(t)).FirstOrDefault(c => c != null);
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Up(this).Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
 
         static IEnumerable<GameObject> Walk(GameObject g, bool inactive)
@@ -342,23 +325,6 @@ namespace UnityEngine
             }
             return go;
         }
-        public void SendMessage(string method) => SendMessage(method, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string method, object value) => SendMessage(method, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string method, object value, SendMessageOptions options)
-        {
-            foreach (var c in Components.ToArray())
-            {
-                if (!(c is MonoBehaviour mb)) continue;
-                var m = mb.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m == null) continue;
-                var ps = m.GetParameters();
-                mb.SafeInvoke(m, ps.Length == 0 ? null : new[] { value });
-            }
-        }
-        public void BroadcastMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.DontRequireReceiver)
-        {
-            foreach (var g in Walk(this, false).ToArray()) g.SendMessage(method, value, options);
-        }
 
         public static GameObject Find(string name)
         {
@@ -375,9 +341,6 @@ namespace UnityEngine
             }
             return Live.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => Live.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Live.Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         internal void DestroyNow()
         {
@@ -444,30 +407,20 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public virtual Transform transform => _go?.transform;
         public override string name { get => _go?.name; set { if (_go != null) _go.name = value; } }
-        public string tag { get => _go.tag; set => _go.tag = value; }
+        public string tag { get => _go.tag; }
         public bool CompareTag(string t) => _go.CompareTag(t);
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type t) => _go.GetComponent(t);
         public Component GetComponent(string type) => _go.GetComponent(type);
         public bool TryGetComponent<T>(out T c) => _go.TryGetComponent(out c);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public void GetComponents<T>(List<T> r) => _go.GetComponents(r);
-        public Component[] GetComponents(Type t) => _go.GetComponents(t);
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t) => _go.GetComponentInChildren(t);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> r) => _go.GetComponentsInChildren(includeInactive, r);
-        public void GetComponentsInChildren<T>(List<T> r) => _go.GetComponentsInChildren(r);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => _go.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type t) => _go.GetComponentInParent(t);
-        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string m, object v = null, SendMessageOptions o = SendMessageOptions.RequireReceiver) => _go.SendMessage(m, v, o);
-        public void BroadcastMessage(string m, object v = null, SendMessageOptions o = SendMessageOptions.DontRequireReceiver) => _go.BroadcastMessage(m, v, o);
 
         internal virtual void Destroyed() { }
         internal void DestroyNow()
@@ -528,7 +481,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal readonly List<Coroutine> _coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) return null;
@@ -537,33 +489,7 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-        public Coroutine StartCoroutine(string method) => StartCoroutine((IEnumerator)GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.Done = true; _coroutines.Remove(c); } }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in _coroutines.ToArray()) if (c.Routine == routine) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (var c in _coroutines.ToArray()) c.Done = true; _coroutines.Clear(); }
-        public void Invoke(string method, float time) => StartCoroutine(InvokeLater(method, time, -1));
-        public void InvokeRepeating(string method, float time, float rate) => StartCoroutine(InvokeLater(method, time, rate));
-        public void CancelInvoke() { foreach (var c in _coroutines.ToArray()) if (c.InvokeName != null) StopCoroutine(c); }
-        public void CancelInvoke(string method) { foreach (var c in _coroutines.ToArray()) if (c.InvokeName == method) StopCoroutine(c); }
-        public bool IsInvoking(string method) => _coroutines.Any(c => c.InvokeName == method && !c.Done);
-        IEnumerator InvokeLater(string method, float time, float rate)
-        {
-            _coroutines[_coroutines.Count - 1].InvokeName = method;
-            yield return new WaitForSeconds(time);
-            var m = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            do
-            {
-                SafeInvoke(m, null);
-                if (rate < 0) yield break;
-                yield return new WaitForSeconds(rate);
-            } while (true);
-        }
-        internal void SafeInvoke(MethodInfo m, object[] args)
-        {
-            try { m.Invoke(this, args); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-        }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -576,7 +502,7 @@ namespace UnityEngine
         public bool hasChanged { get; set; }
 
         public override Transform transform => this;
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent { get => _parent; }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
@@ -585,7 +511,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
         public Quaternion localRotation { get => _localRotation; set { _localRotation = value.normalized; hasChanged = true; } }
         public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; }
 
         public Matrix4x4 localToWorldMatrix => _parent == null ? Matrix4x4.TRS(_localPosition, _localRotation, _localScale) : _parent.localToWorldMatrix * Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -599,46 +525,23 @@ namespace UnityEngine
             get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; }
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward { get => rotation * Vector3.forward; }
+        public Vector3 up { get => rotation * Vector3.up; }
+        public Vector3 right { get => rotation * Vector3.right; }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Translate(Vector3 t) => Translate(t, Space.Self);
-        public void Translate(Vector3 t, Space s) => position += s == Space.World ? t : TransformDirection(t);
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Translate(Vector3 t, Transform relativeTo) => position += relativeTo != null ? relativeTo.TransformDirection(t) : t;
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
         public void Rotate(Vector3 euler, Space s) { var q = Quaternion.Euler(euler); if (s == Space.Self) localRotation = _localRotation * q; else rotation = q * rotation; }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(float x, float y, float z, Space s) => Rotate(new Vector3(x, y, z), s);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
         public void Rotate(Vector3 axis, float angle, Space s) { if (s == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis); else rotation = Quaternion.AngleAxis(angle, axis) * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 p) => LookAt(p, Vector3.up);
-        public void LookAt(Transform target, Vector3 up) => LookAt(target.position, up);
         public void LookAt(Vector3 p, Vector3 up) { var d = p - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, up); }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == _parent) return;
@@ -666,7 +569,6 @@ namespace UnityEngine
             Children.Clear();
             _destroyed = true;
         }
-        public void DetachChildren() { foreach (var c in Children.ToArray()) c.SetParent(null, true); }
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
@@ -688,6 +590,5 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
     }
 }
