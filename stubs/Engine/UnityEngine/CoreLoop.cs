@@ -227,8 +227,6 @@ namespace UnityEngine
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
-    public struct Resolution { public int width, height; public int refreshRate; }
-
     public static class Screen
     {
         public static int width { get; set; } = 1920;

@@ -159,9 +159,6 @@ namespace UnityEngine
         public string[] layers { get; } = { "Base Layer" };
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
-
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> _parameters = new Dictionary<int, object>();

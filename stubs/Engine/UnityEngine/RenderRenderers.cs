@@ -6,7 +6,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum LineAlignment { View = 0, Local = 1, TransformZ = 1 }
 
     public class Renderer : Component
     {
