@@ -10,7 +10,6 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
     public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4 }
     public enum CameraEvent
     {
@@ -29,7 +28,6 @@ namespace UnityEngine.Rendering
         public RenderTargetIdentifier(Texture tex) { type = BuiltinRenderTextureType.None; nameID = -1; texture = tex; }
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
         public override string ToString() => texture != null ? texture.name : nameID >= 0 ? "id " + nameID : type.ToString();
     }
 
@@ -38,9 +36,6 @@ namespace UnityEngine.Rendering
     {
         readonly List<string> _commands = new List<string>();
         public string name { get; set; } = "";
-        public int sizeInBytes => _commands.Count * 16;
-        internal IReadOnlyList<string> Commands => _commands;
-        public void Clear() => _commands.Clear();
         public void Release() => _commands.Clear();
         public void Dispose() => Release();
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format)
@@ -58,6 +53,6 @@ namespace UnityEngine.Rendering
     {
         // The built-in pipeline: no asset.
         public static RenderPipelineAsset currentRenderPipeline => renderPipelineAsset;
-        public static RenderPipelineAsset renderPipelineAsset { get; set; }
+        public static RenderPipelineAsset renderPipelineAsset { get; }
     }
 }
