@@ -72,12 +72,12 @@ public static class Start
         GameScene.StartRound();
     }
 
-    /// Frames at the fixed step for the given seconds, or until the game quits when none is given; paced, they keep
+    /// Frames at the fixed step for the given seconds, or until the start is stopped when none is given; paced, they keep
     /// to the wall clock as the game does.
     public static void Run(float seconds, bool paced = false)
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        for (float t = 0f; (seconds < 0f || t < seconds) && !Application.QuitRequested; t += Step)
+        for (float t = 0f; seconds < 0f || t < seconds; t += Step)
         {
             EngineLoop.Frame(Step);
             int ahead = (int)((t + Step - clock.Elapsed.TotalSeconds) * 1000);

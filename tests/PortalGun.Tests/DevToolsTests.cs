@@ -86,14 +86,8 @@ namespace PortalGun.Tests
             Assert.Equal(16, BitConverter.ToInt16(wav, 34));
             Assert.Contains(Enumerable.Range(0, (wav.Length - 44) / 2), i => BitConverter.ToInt16(wav, 44 + i * 2) != 0);
 
-            int width = Screen.width, height = Screen.height;
-            Screen.SetResolution(160, 90, Screen.fullScreen);
-            try
-            {
-                Assert.Equal("ok recording 1 s to clip2.wav with frames in clip2/", World.Cmd("record-audio 1 clip2 video"));
-                World.Frames(1.5f);
-            }
-            finally { Screen.SetResolution(width, height, Screen.fullScreen); }
+            Assert.Equal("ok recording 1 s to clip2.wav with frames in clip2/", World.Cmd("record-audio 1 clip2 video"));
+            World.Frames(1.5f);
             string[] times = File.ReadAllLines(Path.Combine(Shots, "clip2", "times.txt"));
             Assert.True(times.Length >= 10);
             Assert.Equal(times.Length, Directory.GetFiles(Path.Combine(Shots, "clip2"), "f*.jpg").Length);
@@ -108,14 +102,14 @@ namespace PortalGun.Tests
 
             Assert.Equal("ok self view on, 2 m away at 0 deg", World.Cmd("self-view on 0 2"));
             World.Frames(0.1f);
-            GameObject view = GameObject.Find("PortalGun self view");
+            GameObject view = World.Find("PortalGun self view");
             Assert.NotNull(view);
             FirstPersonController me = UnityEngine.Object.FindObjectsOfType<FirstPersonController>().First(p => p.IsOwner);
             Vector3 off = view.transform.position - (me.transform.position + Vector3.up * 1.4f);
             Assert.Equal(2f, off.magnitude, 2);
             World.Cmd("self-view off");
             World.Frames(0.1f);
-            Assert.Null(GameObject.Find("PortalGun self view"));
+            Assert.Null(World.Find("PortalGun self view"));
 
             Assert.Equal("ok viewmodel.txt: 2 cameras, holding AR15(Clone)", World.Cmd("viewmodel"));
             Assert.Contains("gripRight pos", File.ReadAllText(Path.Combine(Shots, "viewmodel.txt")));

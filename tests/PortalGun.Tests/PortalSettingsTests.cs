@@ -16,7 +16,7 @@ namespace PortalGun.Tests
         static string Config => File.ReadAllText(Path.Combine(World.BepInEx, "config", Plugin.Guid + ".cfg"));
         static string Since(int from) => World.Log.Substring(from);
         static string Lobby(string key) => SteamMatchmaking.GetLobbyData(new CSteamID(SteamLobby.Instance.CurrentLobbyID), key);
-        static string Text(string path) => GameObject.Find(path).GetComponent<TMP_Text>().text;
+        static string Text(string path) => World.Find(path).GetComponent<TMP_Text>().text;
 
         // The lobby scene, once the mod has found the Swapper Settings button (it looks once a second).
         static void InLobby()

@@ -33,9 +33,9 @@ namespace PortalGun.Tests
             Assert.StartsWith("ok gave", World.Cmd("give gun RiftBlade"));
             World.Cmd("mouse left");
             World.Frames(0.2f);
-            Assert.NotNull(GameObject.Find("RiftCut"));
+            Assert.NotNull(World.Find("RiftCut"));
             World.Frames(2.2f);
-            Assert.Null(GameObject.Find("RiftCut"));
+            Assert.Null(World.Find("RiftCut"));
 
             PlayerHealth health = Local().GetComponent<PlayerHealth>();
             health.sync___set_value_health(4f, true);

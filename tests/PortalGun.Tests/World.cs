@@ -67,6 +67,15 @@ namespace PortalGun.Tests
             return condition();
         }
 
+        /// The active object at a hierarchy path ("Root/Child/..."), or null.
+        public static UnityEngine.GameObject Find(string path)
+        {
+            string[] parts = path.Split('/', 2);
+            UnityEngine.Transform root = UnityEngine.Object.FindObjectsOfType<UnityEngine.Transform>().FirstOrDefault(t => t.parent == null && t.name == parts[0]);
+            UnityEngine.Transform found = root == null || parts.Length == 1 ? root : root.Find(parts[1]);
+            return found != null && found.gameObject.activeInHierarchy ? found.gameObject : null;
+        }
+
         /// Runs the world on for the given game seconds.
         public static void Frames(float seconds)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Audio's mixer and groups: named groups and exposed parameters held, nothing heard.
+// Stand-in for UnityEngine.Audio's mixer group: a type the mod names, nothing heard.
 
 namespace UnityEngine.Audio
 {

@@ -221,18 +221,15 @@ namespace UnityEngine
         public static string dataPath { get; set; } = System.IO.Path.GetFullPath("game/Game_Data");
         public static string persistentDataPath { get; set; } = System.IO.Path.GetFullPath("game/persistent");
         public static event Action quitting;
-        /// Set by Quit; the start stops its frames when it sees it.
-        public static bool QuitRequested { get; }
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
         public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
     public enum CursorLockMode { None, Locked, Confined }

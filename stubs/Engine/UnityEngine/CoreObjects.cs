@@ -323,22 +323,6 @@ namespace UnityEngine
             return go;
         }
 
-        public static GameObject Find(string name)
-        {
-            if (name.Contains("/"))
-            {
-                var parts = name.TrimStart('/').Split(new[] { '/' }, 2);
-                foreach (var g in Live.ToArray())
-                    if (g.activeInHierarchy && g._transform.parent == null && g.name == parts[0])
-                    {
-                        var t = g._transform.Find(parts[1]);
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                    }
-                return null;
-            }
-            return Live.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-        }
-
         internal void DestroyNow()
         {
             if (_destroyed) return;

@@ -75,7 +75,7 @@ namespace UnityEngine
     {
         Bounds? _local;
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; }
+        public Transform rootBone { get; set; }
         public override Bounds localBounds { get => _local ?? (sharedMesh != null ? sharedMesh.bounds : default); set => _local = value; }
         public override Bounds bounds => WorldBox(rootBone != null ? rootBone : transform, localBounds);
 
