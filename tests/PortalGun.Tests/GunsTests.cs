@@ -34,9 +34,11 @@ namespace PortalGun.Tests
         static int Mark() { World.Boot(); return World.Log.Length; }
         static string Since(int mark) => World.Log.Substring(mark);
 
+        // The last shot's recoil has settled (in game time) before the aim is set.
         static void Aim(float x, float z, float yaw, float pitch)
         {
             Assert.StartsWith("ok", World.Cmd($"tp {x} 0.1 {z}"));
+            World.Frames(0.3f);
             Assert.StartsWith("ok", World.Cmd($"look {yaw} {pitch}"));
             World.Frames(0.4f);
         }
