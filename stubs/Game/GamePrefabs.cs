@@ -97,16 +97,17 @@ public static class GamePrefabs
         go.transform.SetParent(parent, false);
         go.transform.localPosition = localPosition;
         go.transform.localScale = size;
+        Mesh box = cube ?? (cube = BoxMesh());
         Renderer renderer;
         if (rootBone == null)
         {
-            go.AddComponent<MeshFilter>().sharedMesh = cube ?? (cube = BoxMesh());
+            go.AddComponent<MeshFilter>().sharedMesh = box;
             renderer = go.AddComponent<MeshRenderer>();
         }
         else
         {
             SkinnedMeshRenderer skin = go.AddComponent<SkinnedMeshRenderer>();
-            skin.sharedMesh = cube ?? (cube = BoxMesh());
+            skin.sharedMesh = box;
             skin.rootBone = rootBone;
             skin.localBounds = new Bounds(rootBone.InverseTransformPoint(go.transform.position), size);
             renderer = skin;

@@ -461,10 +461,9 @@ namespace UnityEngine
 
     public struct Ray
     {
-        Vector3 _origin, _direction;
-        public Vector3 origin { get => _origin; }
-        public Vector3 direction { get => _direction; }
-        public override string ToString() => $"Origin: {_origin}, Dir: {_direction}";
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
+        public override string ToString() => $"Origin: {origin}, Dir: {direction}";
     }
 
     public struct Plane

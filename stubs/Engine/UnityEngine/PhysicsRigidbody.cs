@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         static readonly List<Rigidbody> all = new List<Rigidbody>();
         Vector3 _force, _torque;
-        bool _sleeping;
 
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
@@ -60,7 +59,7 @@ namespace UnityEngine
         {
             Vector3 force = _force, torque = _torque;
             _force = _torque = Vector3.zero;
-            if (isKinematic || _sleeping) return;
+            if (isKinematic) return;
             Vector3 v = velocity + force * dt + (useGravity ? Physics.gravity * dt : Vector3.zero);
             v *= Mathf.Clamp01(1f - drag * dt);
             if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;

@@ -107,8 +107,6 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        Mesh _mesh;
-        bool _own;
-        public Mesh sharedMesh { get => _mesh; set { _mesh = value; _own = false; } }
+        public Mesh sharedMesh { get; set; }
     }
 }

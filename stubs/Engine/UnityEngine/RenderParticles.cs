@@ -75,11 +75,11 @@ namespace UnityEngine
             public float duration { get => p._duration; set => p._duration = Mathf.Max(0.05f, value); }
             public MinMaxCurve startLifetime { get => p._startLifetime; set => p._startLifetime = value; }
             public MinMaxCurve startSpeed { get => p._startSpeed; set => p._startSpeed = value; }
-            public MinMaxCurve startSize { set => p._startSize = value; }
-            public MinMaxGradient startColor { set => p._startColor = value; }
-            public MinMaxCurve gravityModifier { set => p._gravityModifier = value; }
-            public ParticleSystemSimulationSpace simulationSpace { set => p._simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { set => p._scalingMode = value; }
+            public MinMaxCurve startSize { set { } }
+            public MinMaxGradient startColor { set { } }
+            public MinMaxCurve gravityModifier { set { } }
+            public ParticleSystemSimulationSpace simulationSpace { set { } }
+            public ParticleSystemScalingMode scalingMode { set { } }
             public ParticleSystemStopAction stopAction { set => p._stopAction = value; }
         }
 
@@ -98,7 +98,7 @@ namespace UnityEngine
             internal ShapeModule(ParticleSystem p) { this.p = p; }
             public bool enabled { get => p._shapeEnabled; }
             public ParticleSystemShapeType shapeType { get => p._shapeType; set => p._shapeType = value; }
-            public float angle { set => p._shapeAngle = value; }
+            public float angle { set { } }
             public float radius { get => p._shapeRadius; set => p._shapeRadius = value; }
             public Vector3 scale { get => p._shapeScale; }
         }
@@ -107,17 +107,14 @@ namespace UnityEngine
         {
             readonly ParticleSystem p;
             internal SizeOverLifetimeModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { set => p._sizeEnabled = value; }
-            public MinMaxCurve size { set => p._size = value; }
+            public bool enabled { set { } }
+            public MinMaxCurve size { set { } }
         }
 
-        bool _loop = true, _playOnAwake = true, _emissionEnabled = true, _shapeEnabled = true, _sizeEnabled;
-        float _duration = 5f, _simulationSpeed = 1f, _shapeAngle = 25f, _shapeRadius = 1f;
+        bool _loop = true, _playOnAwake = true, _emissionEnabled = true, _shapeEnabled = true;
+        float _duration = 5f, _simulationSpeed = 1f, _shapeRadius = 1f;
         int _maxParticles = 1000;
-        MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _gravityModifier = 0f, _rateOverTime = 10f, _size = 1f;
-        MinMaxGradient _startColor = Color.white;
-        ParticleSystemSimulationSpace _simulationSpace;
-        ParticleSystemScalingMode _scalingMode = ParticleSystemScalingMode.Local;
+        MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _rateOverTime = 10f;
         ParticleSystemStopAction _stopAction;
         ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
         Vector3 _shapeScale = Vector3.one;
