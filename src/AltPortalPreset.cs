@@ -154,9 +154,9 @@ namespace PortalGun
         private static int AddStarterRules(WeaponRemapPreset preset)
         {
             WeaponRemapMap every = EveryMapEntry(preset);
-            // Mine rules are added first. A precursor that is in both lists keeps the first result
+            // Launcher rules are added first. A precursor that is in both lists keeps the first result
             // it gets, because AddRules never adds a second rule for a precursor.
-            return AddRules(every, MinePrecursors(), "PortalMine") + AddRules(every, LauncherPrecursors, "PortalLauncher");
+            return AddRules(every, LauncherPrecursors, "PortalLauncher") + AddRules(every, MinePrecursors(), "PortalMine");
         }
         // Only weapons the game has are added, each precursor at most once per map.
         private static int AddRules(WeaponRemapMap map, string[] precursors, string result)
