@@ -905,6 +905,8 @@ namespace PortalGun
                 result.Text = string.Format("ok pointer at {0:0},{1:0} px", _heldMouse.position.x, _heldMouse.position.y);
                 yield break;
             }
+            // Every other command keeps the pointer where it is now.
+            _heldMouse.position = mouse.position.ReadValue();
             if (name == "scroll-up" || name == "scroll-down")
             {
                 // The scroll goes out on a copy, so _heldMouse keeps a zero scroll. The held state
