@@ -158,6 +158,7 @@ namespace PortalGun
             public int ObjectId;
             public Collider Collider;
             public Rigidbody Body;
+            public bool ColliderOff;
             /// <summary>
             /// Cleared at the start of each Refresh and set for every weapon found on the ground.
             /// Entries left false are dropped.
@@ -212,6 +213,7 @@ namespace PortalGun
             {
                 if (pair.Value.Seen) continue;
                 if (pair.Key != null) DimensionLook.Forget(pair.Key.gameObject);
+                if (pair.Value.ColliderOff && pair.Value.Collider != null && pair.Key.rootObject == null) pair.Value.Collider.enabled = true;
                 Scratch.Add(pair.Key);
             }
             // Removed after the loop because OnGround cannot change while it is enumerated.
@@ -268,11 +270,20 @@ namespace PortalGun
             // Runs every frame, but Freeze does nothing to a body that is already kinematic.
             if (StashedIds.Contains(ground.ObjectId))
                 Freeze(__instance.GetComponent<Rigidbody>());
-            if (ground.Collider == null || !ground.Collider.enabled) return;
-            if (!Hidden(ground.ObjectId, Dimensions.OfLocal)) return;
+            if (ground.Collider == null) return;
+            bool hidden = Hidden(ground.ObjectId, Dimensions.OfLocal);
+            // A collider switched off here comes back once the weapon shows again on the ground.
+            if (ground.ColliderOff && !hidden && __instance.rootObject == null)
+            {
+                ground.Collider.enabled = true;
+                ground.ColliderOff = false;
+                return;
+            }
+            if (!ground.Collider.enabled || !hidden) return;
             // Still flying: let it land before its collider goes.
             if (ground.Body != null && !ground.Body.isKinematic && ground.Body.velocity.sqrMagnitude > 0.01f) return;
             ground.Collider.enabled = false;
+            ground.ColliderOff = true;
         }
 
         // A dropped weapon lands in the dimension of the player who dropped it.
