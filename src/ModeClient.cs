@@ -351,9 +351,9 @@ internal static class ModeClient
                 GameAccess.Impact(body.customForceScript) = Vector3.zero;
             // Zeroing the fall distance keeps the teleport from counting as a fall.
             GameAccess.FallDistance(body) = 0f;
-            // If the player is still frozen, LateTick re-anchors the freeze at the spawn rather
-            // than pulling them back.
-            _frozenApplied = false;
+            // If the player is still frozen, the freeze is re-anchored at the spawn rather than
+            // pulling them back.
+            _frozenAt = _spawnPosition;
             Traversal.Reset();
 
             Plugin.Log.LogInfo($"Portal modes: back at spawn {_spawnPosition:F1} ({why})");
