@@ -76,6 +76,7 @@ internal static class PortalGameEnergy
             // Hierarchy mode lets the particles scale with the ball and its parents, not only with
             // their own transforms.
             main.scalingMode = ParticleSystemScalingMode.Hierarchy;
+            ps.Play();
         }
 
         // The model's own numbered arc bursts and its sparks are removed.
