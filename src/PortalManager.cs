@@ -302,7 +302,12 @@ internal static class PortalManager
 
         // Otherwise a Pair closes with its Owner.
         for (int i = Pairs.Count - 1; i >= 0; i--)
-            if (OwnerGone(Pairs[i].OwnerPlayer)) RemovePair(i, "Owner died or left");
+            if (OwnerGone(Pairs[i].OwnerPlayer))
+            {
+                RemovePair(i, "Owner died or left");
+                Traversal.Reset();
+                ObjectTraversal.Reset();
+            }
     }
 
     /// <summary>Closes every open Portal and Door, playing the close when asked to.</summary>
