@@ -1623,6 +1623,11 @@ namespace PortalGun
                         }
                         keptClosers++;
                     }
+                    else if (_closeRect == null && closer.gameObject.activeSelf && !HiddenInWindow(closer.transform))
+                    {
+                        // A close button that stays visible where it is also anchors the top buttons.
+                        _closeRect = (RectTransform)closer.transform;
+                    }
                 }
                 report.Append(keptClosers + " close button(s) kept from the hidden columns; ");
 
