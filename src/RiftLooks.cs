@@ -101,7 +101,7 @@ internal static class RiftLooks
             if (depth < weaponDepth) { weapon = r; weaponDepth = depth; }
         }
         if (weapon == null) return null;
-        Transform space = weapon.transform.parent != null ? weapon.transform.parent : root.transform;
+        Transform space = weapon.transform != root.transform && weapon.transform.parent != null ? weapon.transform.parent : root.transform;
         // This is checked before the base renderers are switched off, so a failure leaves the
         // weapon as it was.
         if (!IrisMine.BoundsIn(space, weaponRenderers, out Bounds measured)) return null;
