@@ -235,7 +235,7 @@ internal static class TakeResult
     /// <summary>Sets recentDeaths to exactly the winners.</summary>
     private static void KeepOnly(GameManager game)
     {
-        if (RecentDeaths?.GetValue(game) is not List<Death> list) return;
+        if (RecentDeaths?.GetValue(game) is not IList<Death> list) return;
         list.Clear();
         foreach (int id in DeadWinners)
             list.Add(new Death { PlayerId = id, TimeOfDeath = Time.time });
@@ -244,7 +244,7 @@ internal static class TakeResult
     /// <summary>Sets recentDeaths to the players who died in the last frame anyone died.</summary>
     private static void KeepOnlyLastDeaths(GameManager game)
     {
-        if (RecentDeaths?.GetValue(game) is not List<Death> list) return;
+        if (RecentDeaths?.GetValue(game) is not IList<Death> list) return;
         // The caller makes sure Deaths is not empty. With deaths on frames 100, 240 and 240, both
         // deaths on frame 240 are kept.
         int finalFrame = Deaths[Deaths.Count - 1].Frame;
@@ -261,7 +261,7 @@ internal static class TakeResult
 
     private static void ClearRecentDeaths(GameManager game)
     {
-        if (RecentDeaths?.GetValue(game) is List<Death> list)
+        if (RecentDeaths?.GetValue(game) is IList<Death> list)
         {
             list.Clear();
         }
