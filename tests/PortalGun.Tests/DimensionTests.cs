@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -50,7 +51,14 @@ namespace PortalGun.Tests
             Assert.Equal(3.96f, Body(1).sync___get_value_health(), 3);
             World.Cmd("key Q");
             World.Frames(0.3f);
-            Assert.Matches(@"Dimension items: weapon (\d+) is in the Pale \(dropped by its holder\)", Since(from));
+            var dropped = Regex.Match(Since(from), @"Dimension items: weapon (\d+) is in the Pale \(dropped by its holder\)");
+            Assert.True(dropped.Success);
+            // Seen from the Real the Pale's weapon loses its collider, and gets it back seen from the Pale again.
+            Collider revolver = Object.FindObjectsOfType<FishNet.Object.NetworkObject>().First(n => n.ObjectId == int.Parse(dropped.Groups[1].Value)).GetComponent<Collider>();
+            World.Cmd("dimension real");
+            Assert.True(World.Until(() => !revolver.enabled));
+            World.Cmd("dimension pale");
+            Assert.True(World.Until(() => revolver.enabled));
             World.Cmd("dimension real");
             World.Cmd("drain settings");
         }
