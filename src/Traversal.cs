@@ -1,527 +1,603 @@
 using System.Collections.Generic;
-using FishNet.Component.Transforming;
-using HarmonyLib;
-using HeathenEngineering.PhysKit;
+using BepInEx.Configuration;
 using UnityEngine;
 
-namespace PortalGun;
-
-/// <summary>A thrown object passing through a portal or a map teleporter exits it keeping its
-/// flight, turned to the exit. Physics bodies are moved directly; a grenade on a planned
-/// <see cref="BallisticPathFollow"/> path has its path ended at the exit.</summary>
-internal static class ObjectTraversal
+namespace PortalGun
 {
-    /// <summary>Slowest an object may leave an exit at.</summary>
-    private const float MinExitSpeed = 2f;
-
-    /// <summary>Slowest an object must approach a portal at to be taken through it.</summary>
-    private const float MinEnterSpeed = 0.5f;
-
-    /// <summary>Extra distance in front of the plane an object may still be taken from.</summary>
-    private const float EnterSlack = 0.05f;
-
-    /// <summary>How far in front of a portal the scan for objects reaches.</summary>
-    private const float ScanDepth = 3f;
-
-    /// <summary>How far in front of the exit plane an object is put.</summary>
-    private const float ExitGap = 0.05f;
-
-    /// <summary>How far an object must be past its exit plane before it can go through that portal
-    /// again; also the share of the exit's half size an object is kept inside of.</summary>
-    private const float LeaveDistance = 0.3f;
-
-    private const float ExitSpread = 0.7f;
-
-    /// <summary>
-    /// Forgets which exit each body last came out of, so every body may again enter any portal.
-    /// </summary>
-    public static void Reset()
+    // Carries the local player through a Linked Portal. Each frame the capsule centre is checked
+    // against every Linked Portal open to the local Dimension; a player moving into a Portal and
+    // within reach of its plane is moved to the exit Portal, with view and velocity turned along,
+    // and pushed out at least MinExitSpeed along the exit Normal, never slower than the entry.
+    //
+    // Close-range Portals on walls: in front of a wall Portal the capsule radius is shrunk to
+    // ThinRadius so the player can reach the surface; around the game's move the skin is made
+    // thinner and the height grown to match. Afterwards the radius grows back at RadiusGrowth m/s.
+    // A player pushing into a wall Portal while held short of it for BlockedFrames frames is
+    // carried through anyway.
+    internal static class Traversal
     {
-        IgnoredExit.Clear();
-    }
+        private const float MinExitSpeed = 3f;
+        private const float EnterMargin = 0.2f;
+        private const float MinEnterSpeed = 0.2f;
+        private const int VelocityHistory = 3;
+        private const float ThinRadius = 0.05f;
+        private const float ThinSkin = 0.03f;
+        private const float MaxThinSlope = 0.5f;
+        private const float TouchSlack = 0.05f;
+        private const float ApproachMargin = 0.3f;
+        private const float BlockedSlack = 0.3f;
+        private const int BlockedFrames = 4;
+        private const float RadiusGrowth = 2f;
 
-    /// <summary>
-    /// Each physics step, the bodies near linked portals are collected once each, and each is then
-    /// taken through at most one portal it is about to enter.
-    /// </summary>
-    public static void FixedTick()
-    {
-        var portals = PortalManager.All;
-        if (portals.Count == 0)
+        private static ConfigEntry<bool> _closeRange;
+
+        // the most recent frames' net velocities, newest first
+        private static readonly Vector3[] RecentVelocity = new Vector3[VelocityHistory];
+        // the game's capsule radius while the capsule is thin or growing back
+        private static float _fullRadius = -1f;
+        private static FirstPersonController _player;
+        private static int _recentCount = 0;
+        private static Portal _ignoredExit;
+
+        private static CharacterController _thinController;
+        private static bool _thin;
+        private static bool _moveOverride;
+        private static float _gameSkin;
+        private static float _gameHeight;
+        private static bool _thinLogged;
+
+        // a player held short of a wall Portal while pushing into it
+        private static Portal _blockedPortal;
+        private static float _blockedDepth;
+        private static int _blockedCount;
+
+        private const float CatapultLift = 0.35f;     // wall catapult: straight out, plus this upwards
+
+        public static void Init(ConfigFile config)
         {
-            // With no portals left, every remembered exit is stale.
-            if (IgnoredExit.Count > 0) IgnoredExit.Clear();
-            return;
+            _closeRange = config.Bind("Traversal", "CloseRangePortals", true,
+                "Walk right up to a Linked Portal on a wall and go through at its surface. Off: the wall keeps you more than half a metre away and Traversal starts there.");
+            Plugin.Log.LogInfo("Traversal: close-range Portals " + (_closeRange.Value ? "on" : "off"));
         }
 
-        // This runs before the scan, so a body that has left its exit can go back through that
-        // portal in this same step.
-        ForgetLeftExits();
-        Seen.Clear();
-        Candidates.Clear();
-
-        for (int i = 0; i < portals.Count; i++)
+        public static void Reset()
         {
-            var portal = portals[i];
-            if (!portal.IsLinked) continue;
+            _ignoredExit = null;
+            _recentCount = 0;
+            _blockedPortal = null;
+            _blockedCount = 0;
+        }
 
-            // The box reaches from just behind the plane to ScanDepth in front of it.
-            var pose = portal.Pose;
-            // Centre z is (3 - 0.5) / 2 = 1.25 and half depth is (3 + 0.5) / 2 = 1.75, so the box
-            // spans z -0.5 to 3. Width and height get 1 m extra on each side so bodies at the rim
-            // are caught.
-            var centre = pose.ToWorld(new Vector3(0f, 0f, (ScanDepth - 0.5f) * 0.5f));
-            var half = new Vector3(portal.Dims.HalfWidth + 1f, portal.Dims.HalfHeight + 1f, (ScanDepth + 0.5f) * 0.5f);
-            int count = Physics.OverlapBoxNonAlloc(centre, half, Hits, pose.Rotation, -1, QueryTriggerInteraction.Ignore);
-            // A full array may mean colliders were missed, so the buffer doubles and the query
-            // repeats (128, 256, ...) until it is not full or holds 4096. The larger array is kept
-            // for later calls.
-            while (count == Hits.Length && count < 4096)
+        public static void Tick()
+        {
+            FirstPersonController p = GameAccess.LocalPlayer();
+            if (p != _player)
             {
-                Hits = new Collider[Hits.Length * 2];
-                count = Physics.OverlapBoxNonAlloc(centre, half, Hits, pose.Rotation, -1, QueryTriggerInteraction.Ignore);
+                // The previous player's controller is put back to its full capsule before another
+                // player is followed.
+                RestoreCapsule();
+                _player = p;
+                Reset();
+            }
+            if (p == null)
+            {
+                return;
+            }
+            CharacterController cc = p.characterController;
+            if (cc == null || !cc.enabled || DebugCommands.VisualTest)
+            {
+                // A disabled controller or the visual test drops any thin capsule at once, with no
+                // growing back.
+                Reset();
+                RestoreCapsule();
+                return;
             }
 
-            for (int j = 0; j < count; j++)
+            // net velocity: own move direction plus the added forces
+            Vector3 v = p.moveDirection + p.forceAdded
+                      + GameAccess.BForceFinal.Invoke(p) + p.customForceFinal;
+            bool thin = false;
+
+            IReadOnlyList<Portal> allPortals = PortalManager.All;
+            if (allPortals.Count > 0)
             {
-                var body = Hits[j].attachedRigidbody;
-                // Seen.Add comes before the component lookups, so a body seen by several portal
-                // boxes or through several colliders is checked only once, whether it passes or
-                // not.
-                if (body != null && !body.isKinematic && Seen.Add(body) && IsThrownObject(body) && SimulatedHere(body))
-                    Candidates.Add(body);
+                // capsule centre in world space
+                Vector3 pos = p.transform.TransformPoint(cc.center);
+                // The game's radius, even while thin, so the approach and entry tests do not
+                // shrink along with the capsule.
+                float fullRadius = FullRadius(cc);
+
+                bool blocked = false;
+                Dimension localDim = Dimensions.OfLocal;
+                for (int i = 0; i < allPortals.Count; i++)
+                {
+                    Portal portal = allPortals[i];
+                    if (!portal.IsLinked || !portal.OpenTo(localDim))
+                    {
+                        continue;
+                    }
+
+                    Vector3 normal = portal.Pose.Normal;
+                    Vector3 local = portal.Pose.ToLocal(pos);
+                    bool thinFace = CanThin(portal);
+                    // The depth at which the capsule surface meets the plane: a wall Portal with
+                    // radius 0.5 and skin 0.08 gives 0.58 m, and the thin capsule 0.05 + 0.03 =
+                    // 0.08 m.
+                    float inRange = thinFace
+                        ? Reach(cc, normal, ThinRadius) + ThinSkin
+                        : Reach(cc, normal, fullRadius) + cc.skinWidth;
+                    float lenience = thinFace ? TouchSlack : EnterMargin;
+                    if (portal == _ignoredExit)
+                    {
+                        // The exit just used is skipped until the player is more than 0.5 m behind
+                        // it, more than 0.1 m past the entry range, or outside its bounds with a
+                        // 1.1 margin, so they are not carried straight back.
+                        if (local.z < -0.5f || local.z > inRange + lenience + 0.1f || !portal.Dims.Inside(local, 1.1f))
+                        {
+                            _ignoredExit = null;
+                        }
+                        else
+                        {
+                            // In front of the ignored exit the capsule stays thin, so it does not
+                            // grow back inside the wall.
+                            thin |= thinFace;
+                            continue;
+                        }
+                    }
+                    if (local.z < -0.5f || !portal.Dims.Inside(local, 1f))
+                    {
+                        continue;
+                    }
+                    // Thinning starts 0.3 m before the full capsule would touch, so the radius is
+                    // already small when the wall would stop the player.
+                    if (thinFace && local.z <= Reach(cc, normal, fullRadius) + cc.skinWidth + ApproachMargin)
+                    {
+                        thin = true;
+                    }
+
+                    // the fastest velocity into the Portal over the last few frames
+                    Vector3 bestV = BestEnteringVelocity(v, normal);
+                    float entryDot = -Vector3.Dot(bestV, normal);
+                    // not moving into the Portal: no traversal
+                    if (entryDot < MinEnterSpeed)
+                    {
+                        continue;
+                    }
+                    // a wall Portal also takes a player who would reach its plane within this frame
+                    bool enters = local.z <= inRange + lenience + (thinFace ? entryDot * Time.deltaTime : 0f);
+                    // Only within 0.3 m past the entry range, and not on frames with no time step.
+                    if (!enters && thinFace && local.z <= inRange + BlockedSlack && Time.deltaTime > 0)
+                    {
+                        // pushing in but hardly getting closer: after a few such frames, go through anyway
+                        float backVel = -Vector3.Dot(v, normal);
+                        // A frame counts when the same Portal is pushed at 0.2 m/s or more and the
+                        // player got closer by under a quarter of the expected distance (4 m/s at
+                        // 60 fps expects 0.067 m, so under 0.017 m counts); any other frame starts
+                        // the count again.
+                        _blockedCount = portal == _blockedPortal && backVel >= 0.2f && _blockedDepth - local.z < (0.25f * backVel) * Time.deltaTime
+                            ? _blockedCount + 1 : 0;
+                        _blockedPortal = portal;
+                        _blockedDepth = local.z;
+                        blocked = true;
+                        if (_blockedCount >= BlockedFrames)
+                        {
+                            Plugin.Log.LogInfo($"Traversal: held {local.z:F2} m short of Portal {portal.RoleName} while pushing in; going through anyway");
+                            enters = true;
+                        }
+                    }
+                    if (!enters)
+                    {
+                        continue;
+                    }
+
+                    // A door Portal refuses a local player in Real while locked.
+                    if (portal.IsDoor && Dimensions.OfLocal == Dimension.Real && Dimensions.LocalLocked)
+                    {
+                        DimensionHud.Refuse();
+                        continue;
+                    }
+                    Traverse(p, cc, portal, portal.Partner, pos, bestV);
+                    // Reset clears _ignoredExit, so the exit has to be set after it.
+                    Reset(); // a crossing is a single-frame event
+                    _ignoredExit = portal.Partner;
+                    if (portal.IsDoor)
+                    {
+                        DimensionNet.Crossed();
+                    }
+                    // Returning here skips the capsule update and the velocity history this frame;
+                    // Traverse has set the capsule already.
+                    return;
+                }
+                if (!blocked)
+                {
+                    // No wall Portal held the player this frame, so the blocked count starts
+                    // again.
+                    _blockedPortal = null;
+                    _blockedCount = 0;
+                }
+            }
+
+            UpdateCapsule(cc, thin);
+
+            // The history stays newest first, and the oldest entry is dropped.
+            for (int i = VelocityHistory - 1; i > 0; i--)
+            {
+                RecentVelocity[i] = RecentVelocity[i - 1];
+            }
+            RecentVelocity[0] = v;
+            if (_recentCount < VelocityHistory)
+            {
+                _recentCount++;
             }
         }
 
-        float dt = Time.fixedDeltaTime;
-        for (int i = 0; i < Candidates.Count; i++)
+        // close-range Portals on walls (not floors or ceilings)
+        private static bool CanThin(Portal portal)
         {
-            var body = Candidates[i];
-            var bounds = Measure(body);
-            // With no entry, ignored is null and the ReferenceEquals test never skips a portal.
-            IgnoredExit.TryGetValue(body, out var ignored);
-            var dimension = DimensionOf(body);
-            for (int j = 0; j < portals.Count; j++)
+            return _closeRange != null && _closeRange.Value
+                && Mathf.Abs(portal.Pose.Normal.y) <= MaxThinSlope;
+        }
+
+        // the game's capsule radius, also while the capsule is thin
+        private static float FullRadius(CharacterController cc)
+        {
+            // The stored radius applies only to the controller that was thinned.
+            return _fullRadius > 0f && cc == _thinController ? _fullRadius : cc.radius;
+        }
+
+        private static void MakeThin(CharacterController cc)
+        {
+            // First thinning, or a new controller: the old one is put back and the game's radius
+            // stored before it is shrunk.
+            if (_fullRadius <= 0 || cc != _thinController)
             {
-                var portal = portals[j];
-                if (!portal.IsLinked || ReferenceEquals(portal, ignored) || !portal.OpenTo(dimension)) continue;
-                if (!WillEnter(body.velocity, bounds, portal.Pose, portal.Dims, dt)) continue;
-                ThroughPortal(body, bounds, portal);
-                // After the move, this body's bounds and velocity no longer hold, so no other
-                // portal is tried this step.
-                break;
+                RestoreCapsule();
+                _thinController = cc;
+                _fullRadius = cc.radius;
+                if (!_thinLogged)
+                {
+                    _thinLogged = true;
+                    Plugin.Log.LogInfo($"Traversal: close to a wall Portal, capsule radius {_fullRadius:F2} -> {ThinRadius:F2} m and skin {cc.skinWidth:F2} -> {ThinSkin:F2} m while in front of it (logged once)");
+                }
+            }
+            if (cc.radius != ThinRadius)
+            {
+                cc.radius = ThinRadius;
+            }
+            _thin = true;
+        }
+
+        // grows the capsule's radius back toward the game's value once no wall Portal is near
+        private static void UpdateCapsule(CharacterController cc, bool thin)
+        {
+            if (thin)
+            {
+                MakeThin(cc);
+                return;
+            }
+            _thin = false;
+            if (_fullRadius <= 0)
+            {
+                return;
+            }
+            if (cc != _thinController)
+            {
+                RestoreCapsule();
+                return;
+            }
+            // From 0.05 back to 0.5 m at 2 m/s takes 0.225 s.
+            float radius = Mathf.MoveTowards(cc.radius, _fullRadius, RadiusGrowth * Time.deltaTime);
+            cc.radius = radius;
+            if (radius >= _fullRadius)
+            {
+                // -1 marks the capsule as back at full size.
+                _fullRadius = -1;
             }
         }
-    }
 
-    /// <summary>
-    /// Grenades take their dimension from TrickShotExplosions. Other objects take it from their
-    /// body's object, or from their own object when no Rigidbody is above them.
-    /// </summary>
-    private static Dimension DimensionOf(Component thrown)
-    {
-        var grenade = thrown.GetComponentInChildren<PhysicsGrenade>(true);
-        if (grenade != null) return TrickShotExplosions.DimensionOf(grenade);
-        var body = thrown.GetComponentInParent<Rigidbody>();
-        return DimensionItems.Of(body != null ? body.gameObject : thrown.gameObject);
-    }
-
-    private static bool IsThrownObject(Rigidbody rb) =>
-        rb.GetComponent<ItemBehaviour>() != null || rb.GetComponentInChildren<PhysicsGrenade>(true) != null;
-
-    /// <summary>
-    /// The normal points out of the portal's front, so approach is the speed toward the plane. A
-    /// centre more than 0.1 m behind the plane counts as already through. At 10 m/s and dt 0.02 s,
-    /// the near face may be up to 10 * 0.02 * 1.5 + 0.05 = 0.35 m from the plane.
-    /// </summary>
-    private static bool WillEnter(Vector3 velocity, Bounds bounds, PortalPose pose, PortalDims dims, float dt)
-    {
-        float approach = -Vector3.Dot(velocity, pose.Normal);
-        if (approach < MinEnterSpeed) return false;
-
-        var local = pose.ToLocal(bounds.center);
-        if (local.z < -0.1f) return false;
-
-        float gap = local.z - ExtentAlong(bounds, pose.Normal);
-        if (gap > approach * dt * 1.5f + EnterSlack) return false;
-
-        // Where the object meets the plane, in the portal's frame.
-        var localVelocity = Quaternion.Inverse(pose.Rotation) * velocity;
-        // The body is moved along its velocity for the time needed to close the gap. A body
-        // already touching the plane is tested where it is. Dividing by approach is safe because
-        // it is at least MinEnterSpeed.
-        var atPlane = local + localVelocity * (Mathf.Max(gap, 0f) / approach);
-        return dims.Inside(atPlane, 1f);
-    }
-
-    private static void ThroughPortal(Rigidbody rb, Bounds bounds, Portal entry)
-    {
-        var exit = entry.Partner;
-        var entryPose = entry.Pose;
-        var exitPose = exit.Pose;
-        var turn = PortalMaths.Turn(entryPose, exitPose);
-
-        var centre = bounds.center;
-        float depth = ExtentAlong(bounds, entryPose.Normal);
-        // The centre is placed at the exit, and the pivot's offset from the centre is turned with
-        // the body, so the body keeps its shape relative to its pivot.
-        var position = exitPose.ToWorld(ExitLocal(entryPose.ToLocal(centre), depth, exit.Dims)) + turn * (rb.position - centre);
-        var before = rb.velocity;
-        var after = PortalMaths.PushOut(turn * before, exitPose.Normal, MinExitSpeed);
-
-        Apply(rb, position, turn * rb.rotation, after, turn * rb.angularVelocity);
-        // Without this, the body sitting just in front of the exit could be taken straight back
-        // through it.
-        IgnoredExit[rb] = exit;
-        if (entry.IsDoor) DimensionItems.ThroughDoor(rb);
-        TrickShotExplosions.Mark(rb, entry.IsDoor);
-
-        Plugin.Log.LogInfo(string.Format("Object Traversal {0} {1}->{2}: speed {3:F1} -> {4:F1} m/s",
-            rb.name, entry.RoleName, exit.RoleName, before.magnitude, after.magnitude));
-    }
-
-    /// <summary>The entry point mirrored onto the exit, kept inside it, set in front of its plane.</summary>
-    private static Vector3 ExitLocal(Vector3 entryLocal, float depth, PortalDims exit)
-    {
-        // x is negated because leaving the front of the other portal turns the body round, so its
-        // left becomes right. With a half width of 1 m, the horizontal argument is 0.3 m.
-        var point = exit.ClampInside(new Vector2(-entryLocal.x, entryLocal.y),
-            exit.HalfWidth * LeaveDistance, exit.HalfHeight * LeaveDistance);
-        // The body's half thickness plus 0.05 m puts its near face just in front of the exit
-        // plane.
-        return new Vector3(point.x, point.y, depth + ExitGap);
-    }
-
-    /// <summary>
-    /// An entry is dropped when its body or portal is destroyed, when the portal is unlinked, or
-    /// when the body has left.
-    /// </summary>
-    private static void ForgetLeftExits()
-    {
-        if (IgnoredExit.Count == 0) return;
-
-        // Removals are gathered first because a Dictionary cannot change while it is being
-        // enumerated.
-        Expired.Clear();
-        foreach (var held in IgnoredExit)
+        // puts the thin capsule's radius, skin and height back at the game's values at once
+        private static void RestoreCapsule()
         {
-            var body = held.Key;
-            var exit = held.Value;
-            if (body == null || exit == null || !exit.IsLinked || HasLeft(body, exit.Pose, exit.Dims))
-                Expired.Add(body);
-        }
-
-        for (int i = 0; i < Expired.Count; i++)
-            IgnoredExit.Remove(Expired[i]);
-    }
-
-    /// <summary>
-    /// A body has left when its centre is more than 0.5 m behind the plane, its near face is more
-    /// than 0.3 m in front, or it is outside the opening scaled by 1.3.
-    /// </summary>
-    private static bool HasLeft(Rigidbody rb, PortalPose exit, PortalDims dims)
-    {
-        var bounds = Measure(rb);
-        var local = exit.ToLocal(bounds.center);
-        if (local.z < -0.5f) return true;
-        if (local.z - ExtentAlong(bounds, exit.Normal) > LeaveDistance) return true;
-        return !dims.Inside(local, 1.3f);
-    }
-
-    /// <summary>Before a grenade's planned path steps: if the current segment ends this frame on
-    /// an open portal, the path is ended at the partner instead.</summary>
-    public static void BeforePathStep(BallisticPathFollow follow)
-    {
-        if (!follow.playing || follow.path == null || follow.path.Count == 0) return;
-        if (PortalManager.All.Count == 0) return;
-        if (follow.GetComponent<PhysicsGrenade>() == null) return;
-
-        var paths = follow.path;
-        float start = 0f;
-        int current = -1;
-        // This finds the segment holding follow.time, and start ends up as that segment's start
-        // time.
-        for (int i = 0; i < paths.Count; i++)
-        {
-            float end = start + paths[i].flightTime;
-            if (end > follow.time)
+            _thin = false;
+            if (_thinController != null)
             {
-                current = i;
-                break;
+                // Skin and height are swapped only during a move, so they are put back only then.
+                if (_moveOverride)
+                {
+                    _thinController.skinWidth = _gameSkin;
+                    _thinController.height = _gameHeight;
+                }
+                if (_fullRadius > 0f)
+                {
+                    _thinController.radius = _fullRadius;
+                }
             }
-            start = end;
+            _moveOverride = false;
+            _fullRadius = -1f;
+            _thinController = null;
         }
-        if (current < 0) return;
 
-        var path = paths[current];
-        if (!path.impact.HasValue || path.steps == null || path.steps.Length == 0) return;
-        // Only a segment that ends within this frame is handled. With start 1.0, flight 0.5 and dt
-        // 0.016, time 1.48 is skipped (1.5 > 1.496), while time 1.49 is handled.
-        if (start + path.flightTime > follow.time + Time.deltaTime) return;
-
-        var last = path.steps[path.steps.Length - 1];
-        var impact = path.impact.Value;
-        var entry = PortalAtImpact(impact.point, impact.normal, last.position, last.velocity, DimensionOf(follow));
-        if (entry == null) return;
-
-        var exit = entry.Partner;
-        var turn = PortalMaths.Turn(entry.Pose, exit.Pose);
-        var body = follow.GetComponentInParent<Rigidbody>();
-        // The larger of the projectile radius and the body's thickness along the normal is used,
-        // or 0.1 m when there is no body.
-        float depth = Mathf.Max(follow.projectile.radius,
-            body != null ? ExtentAlong(Measure(body), entry.Pose.Normal) : 0.1f);
-        var position = exit.Pose.ToWorld(ExitLocal(entry.Pose.ToLocal(last.position), depth, exit.Dims));
-        var velocity = PortalMaths.PushOut(turn * last.velocity, exit.Pose.Normal, MinExitSpeed);
-
-        EndPathAt(follow, position, velocity, turn);
-        if (body != null) IgnoredExit[body] = exit;
-        TrickShotExplosions.Mark(follow, entry.IsDoor);
-
-        Plugin.Log.LogInfo(string.Format("Object Traversal {0} (planned path) {1}->{2}: speed {3:F1} -> {4:F1} m/s",
-            follow.name, entry.RoleName, exit.RoleName, last.velocity.magnitude, velocity.magnitude));
-    }
-
-    /// <summary>
-    /// The surface normal must be within about 26° of the portal's (cos 0.9). The path must move
-    /// into the front, the hit must be within 0.15 m of the plane, and the last step must be inside
-    /// the opening. The first portal that fits is returned.
-    /// </summary>
-    private static Portal PortalAtImpact(Vector3 point, Vector3 normal, Vector3 centre, Vector3 velocity, Dimension within)
-    {
-        var portals = PortalManager.All;
-        for (int i = 0; i < portals.Count; i++)
+        // around the game's ApplyFinalMovements: while the capsule is thin, the move runs with the
+        // thin skin and the height grown by the skin difference; both are put back afterwards
+        public static void BeforeMove(FirstPersonController player)
         {
-            var portal = portals[i];
-            if (!portal.IsLinked || !portal.OpenTo(within)) continue;
-
-            var pose = portal.Pose;
-            if (Vector3.Dot(normal, pose.Normal) < 0.9f) continue;
-            if (Vector3.Dot(velocity, pose.Normal) >= 0f) continue;
-            if (Mathf.Abs(pose.ToLocal(point).z) > 0.15f) continue;
-            if (portal.Dims.Inside(pose.ToLocal(centre), 1f)) return portal;
-        }
-        return null;
-    }
-
-    /// <summary>Replaces the planned path with a single resting step at the exit.</summary>
-    private static void EndPathAt(BallisticPathFollow follow, Vector3 position, Vector3 velocity, Quaternion turn)
-    {
-        follow.path = new List<BallisticPath>
-        {
-            new BallisticPath
+            // The swap runs once per move and only for the followed local player.
+            if (!_thin || _moveOverride || player != _player)
             {
-                steps = new[] { new Step(position, velocity, 0f) },
-                flightTime = 0f,
-                flightDistance = 0f,
-                impact = null,
-            },
-        };
-        follow.time = 0f;
-        follow.previous = 0;
-        var transform = follow.transform;
-        transform.SetPositionAndRotation(position, turn * transform.rotation);
-    }
-
-    /// <summary>
-    /// This is the velocity at follow.time within its segment. Past the last segment it is that
-    /// segment's final step, or zero when that segment has no steps.
-    /// </summary>
-    private static Vector3 PathVelocityNow(BallisticPathFollow follow)
-    {
-        float start = 0f;
-        var paths = follow.path;
-        for (int i = 0; i < paths.Count; i++)
-        {
-            float end = start + paths[i].flightTime;
-            if (end > follow.time) return paths[i].Lerp(follow.time - start).velocity;
-            start = end;
-        }
-
-        var steps = paths[paths.Count - 1].steps;
-        if (steps == null || steps.Length == 0) return Vector3.zero;
-        return steps[steps.Length - 1].velocity;
-    }
-
-    /// <summary>After the game has moved a body through a teleporter: turn its flight to the exit.</summary>
-    public static void AfterGameTeleport(Rigidbody rb, Teleporter teleporter)
-    {
-        if (rb == null || rb.isKinematic || !SimulatedHere(rb)) return;
-
-        var turn = PortalMaths.Turn(teleporter);
-        var before = rb.velocity;
-        var after = PortalMaths.PushOut(turn * before, teleporter.teleportPoint.forward, MinExitSpeed);
-        Apply(rb, rb.transform.position, turn * rb.rotation, after, turn * rb.angularVelocity);
-
-        Plugin.Log.LogInfo(string.Format("Object Traversal {0} (teleporter): speed {1:F1} -> {2:F1} m/s",
-            rb.name, before.magnitude, after.magnitude));
-    }
-
-    /// <summary>
-    /// A grenade on a planned path has that path ended at the teleport point. Otherwise its body is
-    /// placed at the teleport point and turned.
-    /// </summary>
-    public static void GrenadeThroughTeleporter(GameObject grenade, Teleporter teleporter)
-    {
-        var point = teleporter.teleportPoint;
-        var turn = PortalMaths.Turn(teleporter);
-
-        var follow = grenade.GetComponent<BallisticPathFollow>();
-        if (follow != null && follow.playing && follow.path != null && follow.path.Count > 0)
-        {
-            var now = PathVelocityNow(follow);
-            var exitVelocity = PortalMaths.PushOut(turn * now, point.forward, MinExitSpeed);
-            EndPathAt(follow, point.position, exitVelocity, turn);
-            Plugin.Log.LogInfo(string.Format("Object Traversal {0} (planned path, teleporter): speed {1:F1} -> {2:F1} m/s",
-                grenade.name, now.magnitude, exitVelocity.magnitude));
-            return;
-        }
-
-        var body = grenade.GetComponentInParent<Rigidbody>();
-        if (body == null || body.isKinematic || !SimulatedHere(body)) return;
-
-        var before = body.velocity;
-        var after = PortalMaths.PushOut(turn * before, point.forward, MinExitSpeed);
-        Apply(body, point.position, turn * body.rotation, after, turn * body.angularVelocity);
-        Plugin.Log.LogInfo(string.Format("Object Traversal {0} (teleporter): speed {1:F1} -> {2:F1} m/s",
-            grenade.name, before.magnitude, after.magnitude));
-    }
-
-    private static void Apply(Rigidbody rb, Vector3 position, Quaternion rotation, Vector3 velocity, Vector3 angularVelocity)
-    {
-        // Both the transform and the Rigidbody pose are set, so neither lags the other.
-        rb.transform.SetPositionAndRotation(position, rotation);
-        rb.position = position;
-        rb.rotation = rotation;
-        rb.velocity = velocity;
-        rb.angularVelocity = angularVelocity;
-    }
-
-    /// <summary>Whether this machine simulates the body: its owner when the transform is client
-    /// authoritative and owned, else the server; unsynchronized bodies are always local.</summary>
-    private static bool SimulatedHere(Component c)
-    {
-        var networkTransform = c.GetComponent<NetworkTransform>();
-        if (networkTransform == null || !networkTransform.enabled) return true;
-
-        var networkObject = networkTransform.NetworkObject;
-        if (networkObject == null || !networkObject.IsSpawned) return true;
-
-        // A client-authoritative object with no valid owner falls back to the server.
-        if (GameAccess.NtClientAuthoritative.Invoke(networkTransform) && networkObject.Owner.IsValid)
-            return networkObject.IsOwner;
-        return networkObject.IsServer;
-    }
-
-    /// <summary>The world bounds of the body's own solid colliders.</summary>
-    private static Bounds Measure(Rigidbody rb)
-    {
-        // The list is shared and holds only active colliders. Child colliders that belong to
-        // another Rigidbody are skipped at the check below.
-        rb.GetComponentsInChildren(false, Colliders);
-        bool found = false;
-        var bounds = new Bounds(rb.worldCenterOfMass, Vector3.zero);
-        for (int i = 0; i < Colliders.Count; i++)
-        {
-            var collider = Colliders[i];
-            if (!collider.enabled || collider.isTrigger || collider.attachedRigidbody != rb) continue;
-            if (!found)
+                return;
+            }
+            CharacterController cc = player.characterController;
+            if (cc == null || cc != _thinController || cc.skinWidth <= ThinSkin)
             {
-                bounds = collider.bounds;
-                found = true;
+                return;
+            }
+            _gameSkin = cc.skinWidth;
+            _gameHeight = cc.height;
+            // The height grows by twice the skin removed, so the reach of capsule plus skin stays
+            // the same: skin 0.08 → 0.03 adds 0.1 m.
+            cc.height = _gameHeight + 2f * (_gameSkin - ThinSkin);
+            cc.skinWidth = ThinSkin;
+            _moveOverride = true;
+        }
+
+        public static void AfterMove(FirstPersonController player)
+        {
+            if (!_moveOverride || player != _player)
+            {
+                return;
+            }
+            _moveOverride = false;
+            CharacterController cc = player.characterController;
+            if (cc == null)
+            {
+                return;
+            }
+            cc.skinWidth = _gameSkin;
+            cc.height = _gameHeight;
+        }
+
+        // capsule half-reach along a direction with the given radius: half the height along the
+        // vertical, the radius across
+        internal static float Reach(CharacterController cc, Vector3 dir, float radius)
+        {
+            // Half the height is never below the radius. With height 2 and radius 0.5, vertical
+            // gives 1.0, horizontal 0.5, and 45 degrees about 0.85.
+            float half = Mathf.Max(cc.height * 0.5f, radius);
+            return radius + (half - radius) * Mathf.Abs(dir.normalized.y);
+        }
+
+        // the fastest net velocity into the Portal among the current frame and the last few
+        private static Vector3 BestEnteringVelocity(Vector3 current, Vector3 normal)
+        {
+            Vector3 best = current;
+            float bestDot = -Vector3.Dot(current, normal);
+            // Only the frames recorded since the last Reset are compared.
+            for (int i = 0; i < _recentCount; i++)
+            {
+                float dot = -Vector3.Dot(RecentVelocity[i], normal);
+                if (dot > bestDot)
+                {
+                    bestDot = dot;
+                    best = RecentVelocity[i];
+                }
+            }
+            return best;
+        }
+
+        // Moves the player from the entry Portal to a free spot in front of the exit Portal, with
+        // the position mirrored across the Portal, the view turned and the velocity pushed out
+        // along the exit Normal.
+        private static void Traverse(
+            FirstPersonController player, CharacterController cc,
+            Portal entry, Portal exit, Vector3 centre, Vector3 velocity)
+        {
+            PortalPose pe = entry.Pose;
+            PortalPose px = exit.Pose;
+            Quaternion turn = PortalMaths.Turn(pe, px);
+
+            bool thinExit = CanThin(exit);
+            if (thinExit)
+            {
+                MakeThin(cc);
             }
             else
             {
-                bounds.Encapsulate(collider.bounds);
+                // A floor or ceiling exit leaves the capsule at its current size; UpdateCapsule
+                // grows it back on later frames.
+                _thin = false;
+            }
+            float fullRadius = FullRadius(cc);
+
+            // position: mirrored across the Portal, kept inside the exit Portal's bounds and just
+            // clear of its plane
+            Vector3 local = pe.ToLocal(centre);
+            // Just past the touching depth: 2 cm for the thin capsule, 8 cm for the full one.
+            float through = thinExit ? Reach(cc, px.Normal, ThinRadius) + ThinSkin + 0.02f
+                                     : Reach(cc, px.Normal, fullRadius) + cc.skinWidth + 0.08f;
+            // x is negated to mirror the spot across the Portal; the clamp keeps the capsule's
+            // extent inside the exit's bounds.
+            Vector2 onPlane = exit.Dims.ClampInside(new Vector2(-local.x, local.y),
+                Reach(cc, px.Rotation * Vector3.right, fullRadius),
+                Reach(cc, px.Up, fullRadius));
+            Vector3 exitLocal = new Vector3(onPlane.x, onPlane.y, through);
+            // FindFreeSpot gives a capsule centre; the centre's offset is taken off to get the
+            // transform position.
+            Vector3 newPos = FindFreeSpot(cc, px, exitLocal, thinExit ? ThinRadius : fullRadius) - (centre - player.transform.position);
+
+            // view: the look direction turned with the Portals; looking straight up or down after
+            // the turn takes the heading from the turned up direction instead
+            float yaw = player.transform.eulerAngles.y;
+            Quaternion lookIn = Quaternion.Euler(player.rotationX, yaw, 0f);
+            Vector3 forwardOut = turn * (lookIn * Vector3.forward);
+            Vector3 planarOut = new Vector3(forwardOut.x, 0f, forwardOut.z);
+            float newYaw, newPitch;
+            // A horizontal length under 0.05 means looking within about 3 degrees of straight up
+            // or down.
+            if (planarOut.sqrMagnitude < 0.0025f)
+            {
+                Vector3 upOut = turn * (lookIn * Vector3.up);
+                // Looking up takes the heading opposite the turned up direction; looking down
+                // takes it along it.
+                planarOut = forwardOut.y > 0f ? new Vector3(-upOut.x, 0f, -upOut.z) : new Vector3(upOut.x, 0f, upOut.z);
+            }
+            if (planarOut.sqrMagnitude > 1e-6f)
+            {
+                newYaw = Mathf.Atan2(planarOut.x, planarOut.z) * Mathf.Rad2Deg;
+            }
+            else
+            {
+                newYaw = yaw;
+            }
+            // A view pointing upwards gives a negative pitch, clamped to the game's look limits.
+            newPitch = -Mathf.Asin(Mathf.Clamp(forwardOut.y, -1f, 1f)) * Mathf.Rad2Deg;
+            newPitch = Mathf.Clamp(newPitch, -GameAccess.UpperLookLimit.Invoke(player), GameAccess.LowerLookLimit.Invoke(player));
+
+            // speed: turned with the Portals and pushed out along the exit Normal
+            Vector3 newVelocity = PortalMaths.PushOut(turn * velocity, px.Normal, MinExitSpeed);
+
+            Move(player, newPos, newYaw, newPitch, newVelocity);
+            Plugin.Log.LogInfo($"Traversal {entry.RoleName}->{exit.RoleName}: speed {velocity.magnitude:F1} -> {newVelocity.magnitude:F1} m/s, yaw {yaw:F0} -> {newYaw:F0}, in at {local.z:F2} m from the surface, out at {through:F2} m");
+        }
+
+        public static bool Catapult(FirstPersonController player, Portal exit, float speed)
+        {
+            return Catapult(player, exit.Pose, exit, speed, "Headshot Warp");
+        }
+
+        // Throws the player out of a Portal at the given speed: along its Normal, and from a wall
+        // Portal facing straight out with a little lift.
+        public static bool Catapult(FirstPersonController player, PortalPose to, Portal exit, float speed, string why)
+        {
+            CharacterController cc = player != null ? player.characterController : null;
+            if (cc == null || !cc.enabled)
+            {
+                return false;
+            }
+
+            // A throw always starts from the full capsule, with no thin state or history left.
+            RestoreCapsule();
+            Reset();
+            float radius = cc.radius;
+            float through = Reach(cc, to.Normal, radius) + cc.skinWidth + 0.08f;
+            Vector3 centre = player.transform.TransformPoint(cc.center);
+            Vector3 newPos = FindFreeSpot(cc, to, new Vector3(0f, 0f, through), radius) - (centre - player.transform.position);
+
+            bool wall = Mathf.Abs(to.Normal.y) <= MaxThinSlope;
+            float yaw = player.transform.eulerAngles.y;
+            float pitch = player.rotationX;
+            Vector3 direction = to.Normal;
+            if (wall)
+            {
+                Vector3 planar = new Vector3(to.Normal.x, 0f, to.Normal.z);
+                if (planar.sqrMagnitude > 1e-6f)
+                {
+                    yaw = Mathf.Atan2(planar.x, planar.z) * Mathf.Rad2Deg;
+                }
+                pitch = 0f;
+                // From a level wall Portal, a lift of 0.35 throws about 19 degrees above
+                // horizontal.
+                direction = (to.Normal + Vector3.up * CatapultLift).normalized;
+            }
+
+            Move(player, newPos, yaw, pitch, direction * speed);
+            // The exit is ignored so the thrown player is not carried back into it.
+            _ignoredExit = exit;
+            Plugin.Log.LogInfo($"{why}: out of a Portal at {newPos:F2}, thrown at {speed:F1} m/s along {direction:F2}");
+            return true;
+        }
+
+        // Places the player with the given view and sets their movement state to the given velocity.
+        private static void Move(
+            FirstPersonController player, Vector3 newPosition, float newYaw, float newPitch, Vector3 newVelocity)
+        {
+            player.transform.SetPositionAndRotation(newPosition, Quaternion.Euler(0f, newYaw, 0f));
+            // The controller and the following physics queries see the new position in the same
+            // frame.
+            Physics.SyncTransforms(); // the physics see the new position at once
+
+            player.rotationX = newPitch;
+            if (player.playerCameraHolder != null)
+            {
+                // The camera's roll is kept; only the pitch is replaced.
+                float roll = player.playerCameraHolder.transform.localEulerAngles.z;
+                player.playerCameraHolder.transform.localRotation = Quaternion.Euler(newPitch, 0f, roll);
+            }
+
+            Vector3 forward = player.transform.TransformDirection(Vector3.forward);
+            Vector3 right = player.transform.TransformDirection(Vector3.right);
+            GameAccess.DirForward.Invoke(player) = forward;
+            GameAccess.DirRight.Invoke(player) = right;
+
+            // the move direction keeps the player's own input and takes the vertical speed; the
+            // rest of the horizontal velocity becomes a force, with all other forces cleared
+            Vector3 xz = forward * player.currentInput.x + right * player.currentInput.y;
+            // The player's own input stays in moveDirection, which also carries all of the
+            // vertical speed.
+            player.moveDirection = new Vector3(xz.x, newVelocity.y, xz.z);
+
+            // The horizontal speed left over beyond the input becomes the force: 8 m/s out with 5
+            // m/s of input along it leaves 3 m/s.
+            Vector3 forces = new Vector3(newVelocity.x - xz.x, 0f, newVelocity.z - xz.z);
+            player.force = Vector3.zero;
+            player.forceFactor = 0f;
+            player.forceAdded = Vector3.zero;
+            GameAccess.BFactor.Invoke(player) = 0f;
+            GameAccess.BDirection.Invoke(player) = Vector3.zero;
+            GameAccess.BForceFinal.Invoke(player) = Vector3.zero;
+
+            if (player.customForceScript != null)
+            {
+                // With a custom force script, the force is written straight into its impact and
+                // final force.
+                GameAccess.Impact.Invoke(player.customForceScript) = forces;
+                player.customForceFinal = forces;
+            }
+            else if (forces.sqrMagnitude > 0.04f)
+            {
+                // Otherwise BForce is applied only above 0.2 m/s (0.04 is 0.2 squared).
+                player.BForce(forces.normalized, forces.magnitude, false, false, 5f, true);
             }
         }
-        // Cleared so the shared list keeps no colliders between calls.
-        Colliders.Clear();
 
-        // Expand grows the size, so a body with no solid collider gets a 0.2 m box (extents 0.1)
-        // around its centre of mass.
-        if (!found) bounds.Expand(0.2f);
-        return bounds;
-    }
+        // Finds a free spot for the capsule in front of the exit Portal: the mapped spot, else
+        // the Portal's centre line stepped out along the Normal and up, 10 cm at a time.
+        private static Vector3 FindFreeSpot(CharacterController cc, PortalPose to, Vector3 exitLocal, float radius)
+        {
+            int mask = PortalPlacement.SolidMask(null);
+            Vector3 exitWorld = to.ToWorld(exitLocal);
+            if (CapsuleFree(cc, exitWorld, radius, mask))
+            {
+                return exitWorld;
+            }
 
-    /// <summary>
-    /// This is the box's half thickness along dir. For extents (0.1, 0.2, 0.3) and dir (0, 0, 1) it
-    /// is 0.3.
-    /// </summary>
-    private static float ExtentAlong(Bounds bounds, Vector3 dir)
-    {
-        var extents = bounds.extents;
-        return Mathf.Abs(dir.x) * extents.x + Mathf.Abs(dir.y) * extents.y + Mathf.Abs(dir.z) * extents.z;
-    }
+            // The search follows the Portal's centre line at the mapped depth: out from 0 to 1 m
+            // and up from 0 to 0.4 m, 55 spots in all.
+            Vector3 depth = to.ToWorld(new Vector3(0f, 0f, exitLocal.z));
+            for (int i = 0; i <= 10; i++)
+            {
+                Vector3 outward = to.Normal * (i * 0.1f);
+                for (int j = 0; j <= 4; j++)
+                {
+                    Vector3 candidate = depth + outward + Vector3.up * (j * 0.1f);
+                    if (CapsuleFree(cc, candidate, radius, mask))
+                    {
+                        return candidate;
+                    }
+                }
+            }
 
-    private static Collider[] Hits = new Collider[128];
-    private static readonly HashSet<Rigidbody> Seen = new();
-    private static readonly List<Rigidbody> Candidates = new();
-    private static readonly List<Collider> Colliders = new();
+            Plugin.Log.LogWarning("Traversal: no free spot found in front of the exit Portal, using the default spot");
+            // This fallback spot may overlap solid ground.
+            return exitWorld;
+        }
 
-    /// <summary>The portal each body last came out of; it is not taken back through that one until it has left it.</summary>
-    private static readonly Dictionary<Rigidbody, Portal> IgnoredExit = new();
-
-    private static readonly List<Rigidbody> Expired = new();
-}
-
-/// <summary>Put on grenades so a planned path reports the teleporters it runs into.</summary>
-internal sealed class TeleporterProbe : MonoBehaviour
-{
-    private void OnTriggerEnter(Collider col)
-    {
-        if (col == null || !col.CompareTag("Teleport")) return;
-
-        var teleporter = col.GetComponent<Teleporter>();
-        if (teleporter == null || teleporter.teleportPoint == null) return;
-
-        MapTeleporters.ObjectThrough(teleporter, gameObject);
-        ObjectTraversal.GrenadeThroughTeleporter(gameObject, teleporter);
-    }
-}
-
-[HarmonyPatch(typeof(Weapon), "OnTriggerEnter")]
-internal static class WeaponTeleporterPatch
-{
-    private static void Prefix(Weapon __instance, Collider col)
-    {
-        // Only a weapon lying loose, with no parent, is reported.
-        if (col == null || !col.CompareTag("Teleport") || __instance.transform.parent != null) return;
-        MapTeleporters.ObjectThrough(col.GetComponent<Teleporter>(), __instance.gameObject);
-    }
-
-    private static void Postfix(Weapon __instance, Collider col)
-    {
-        if (col == null || !col.CompareTag("Teleport")) return;
-
-        var teleporter = col.GetComponent<Teleporter>();
-        if (teleporter == null || teleporter.teleportPoint == null) return;
-        // Teleporters that IsDrop reports are left to the game.
-        if (MapTeleporters.IsDrop(teleporter)) return;
-
-        ObjectTraversal.AfterGameTeleport(__instance.GetComponent<Rigidbody>(), teleporter);
-    }
-}
-
-[HarmonyPatch(typeof(BallisticPathFollow), "LateUpdate")]
-internal static class GrenadePathPortalPatch
-{
-    /// <summary>
-    /// Runs before LateUpdate steps the path, so an ended path is used this same frame.
-    /// </summary>
-    private static void Prefix(BallisticPathFollow __instance)
-    {
-        ObjectTraversal.BeforePathStep(__instance);
-    }
-}
-
-[HarmonyPatch(typeof(PhysicsGrenade), "Awake")]
-internal static class GrenadeTeleporterProbePatch
-{
-    private static void Postfix(PhysicsGrenade __instance)
-    {
-        // The check keeps an object from getting a second probe.
-        if (__instance.GetComponent<TeleporterProbe>() == null)
-            __instance.gameObject.AddComponent<TeleporterProbe>();
+        private static bool CapsuleFree(CharacterController cc, Vector3 centre, float radius, int mask)
+        {
+            float half = Mathf.Max(cc.height * 0.5f, radius);
+            Vector3 offset = Vector3.up * (half - radius);
+            // Testing with 95% of the radius lets a capsule that only touches a surface count as
+            // free.
+            return !Physics.CheckCapsule(centre + offset, centre - offset, radius * 0.95f, mask, QueryTriggerInteraction.Ignore);
+        }
     }
 }
