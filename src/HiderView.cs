@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 namespace PortalGun;
 
 /// <summary>
-/// Hider body awareness (issue #32). Two keys, both Hide and Seek Hiders only:
+/// Hider body awareness. Two keys, both Hide and Seek Hiders only:
 ///
 /// - **Self-view** (held): a camera circles the frozen body, looking at it. It also comes up
 ///   while the wheel is open and for a moment after it closes.
