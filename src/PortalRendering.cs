@@ -17,7 +17,7 @@ internal static class PortalRendering
 {
     //The view camera draws the local body on this layer and leaves the viewmodel layer out.
     private const int LocalBodyLayer = 16;
-    private const int ViewmodelLayer = 1 << 3;
+    private const int ViewmodelLayer = 8;
 
     //A view's eye distance to its Portal's plane is never taken as less than this.
     private const float MinEyeDistance = 0.01f;
