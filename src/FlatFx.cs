@@ -57,13 +57,13 @@ namespace PortalGun
             => Fan(at, outline, colour, colour, z, lift, scale);
 
         /// <summary>An outline filled around a point, shading from <paramref name="inner"/> there to
-        /// <paramref name="outer"/> at the rim. <paramref name="rBase"/>: how far it is raised off the
-        /// surface; <paramref name="rRun"/>: how far it runs out, as a share of the outline.</summary>
-        public void Fan(Vector2 at, Vector2[] outline, Color inner, Color outer, Func<Vector2, float> z, float rBase, float rRun)
+        /// <paramref name="outer"/> at the rim. <paramref name="lift"/>: how far it is raised off the
+        /// surface; <paramref name="scale"/>: how far it runs out, as a share of the outline.</summary>
+        public void Fan(Vector2 at, Vector2[] outline, Color inner, Color outer, Func<Vector2, float> z, float lift, float scale)
         {
             if (outline == null || outline.Length < 3) return;
-            int centre = Add(at, inner, z, rBase, 0f);
-            for (int i = 0; i < outline.Length; i++) Add(at + outline[i] * rRun, outer, z, rBase, 0f);
+            int centre = Add(at, inner, z, lift, 0f);
+            for (int i = 0; i < outline.Length; i++) Add(at + outline[i] * scale, outer, z, lift, 0f);
             for (int i = 0; i < outline.Length; i++)
             {
                 Triangles.Add(centre);

@@ -27,10 +27,10 @@ internal sealed class PortalFizzle : MonoBehaviour
     private const float ScorchFrom = 0.05f;
     private const float ScorchTo = 0.12f;
     /// <summary>
-    /// Both the lifetime (Update destroys the burst here) and the base branch length; PuffTo equals
+    /// The lifetime (Update destroys the burst here); PuffTo equals
     /// it, so the smoke runs to the end.
     /// </summary>
-    private const float Length = 0.40f;
+    private const float Life = 0.40f;
     private const float StubRun = 0.40f;
     private const float ScorchSize = 0.55f;
     private const float Above = 0.004f;
@@ -88,9 +88,9 @@ internal sealed class PortalFizzle : MonoBehaviour
             // Each branch takes its own slot of the circle, shifted by up to a fifth of a slot
             // either way; with 6 branches that is 60° slots with ±12° of jitter.
             Vector2 leader = FlatFx.Rotate(Vector2.right, turn + 360f * (i + ((float)rng.NextDouble() - 0.5f) * 0.4f) / count);
-            _stubs.Add(FlatFx.Crack(rng, Vector2.zero, leader, Length * (0.8f + 0.4f * (float)rng.NextDouble()), 0.04f, 30f, ScorchTo));
+            _stubs.Add(FlatFx.Crack(rng, Vector2.zero, leader, StubRun * (0.8f + 0.4f * (float)rng.NextDouble()), 0.04f, 30f, 0.12f));
         }
-        _star = PortalMarks.Star(rng, 7, ScorchFrom, 0.14f);
+        _star = PortalMarks.Star(rng, 7, 0.05f, 0.14f);
         _puff = PortalMarks.Star(rng, 9, 0.14f, 0.22f);
 
         _material = PortalVisuals.NewMaterial(Color.white);
@@ -180,7 +180,7 @@ internal sealed class PortalFizzle : MonoBehaviour
     private void Update()
     {
         float t = Time.time - _born;
-        if (t >= Length)
+        if (t >= Life)
         {
             Destroy(gameObject);
             return;
@@ -204,7 +204,7 @@ internal sealed class PortalFizzle : MonoBehaviour
             // Starts at about 0.32, peaks at e ≈ 0.19, and is 0 from e ≈ 0.58 on (t ≈ 0.26 s),
             // since the sine argument is held at π.
             float alpha = 0.45f * Mathf.Sin(Mathf.PI * Mathf.Min(1f, e * 1.3f + 0.25f));
-            _fx.Fan(Vector2.zero, _puff, Alpha(Smoke, alpha), Alpha(Smoke, 0f), Z, rBase: 0.003f, rRun: 1.2f + 0.8f * e);
+            _fx.Fan(Vector2.zero, _puff, Alpha(Smoke, alpha), Alpha(Smoke, 0f), Z, lift: 0.003f, scale: 1.2f + 0.8f * e);
         }
 
         // The branches grow out from the point, then pull back, cool to grey and fade.
@@ -239,7 +239,7 @@ internal sealed class PortalFizzle : MonoBehaviour
             for (int i = 0; i < (_plain ? 3 : 6); i++)
             {
                 Vector2 from = FlatFx.Rotate(new Vector2(0.06f, 0f), i * 60f + (float)rng.NextDouble() * 40f);
-                List<Vector2> knot = FlatFx.Crack(rng, from, FlatFx.Rotate(from, 90f), DieTo, 0.025f, 60f, 0.2f);
+                List<Vector2> knot = FlatFx.Crack(rng, from, FlatFx.Rotate(from, 90f), 0.10f, 0.025f, 60f, 0.2f);
                 _fx.Line(knot, 0.012f, 0.008f, Alpha(Color.Lerp(Grey, Color.white, 0.3f), fade * flicker), Z, 0.006f, null);
             }
         }
