@@ -85,15 +85,15 @@ namespace PortalGun
             if (!_started) Start("debug command");
             // Keep still honours running respawn timers here, so a waiting point stays empty.
             foreach (Point point in Points) Keep(point);
-            int could = 0;
+            int lying = 0;
             foreach (Point point in Points)
-                if (point.Item != null && !point.Item.isTaken) could++;
+                if (point.Item != null && !point.Item.isTaken) lying++;
             int withGun = 0; foreach (Point point in Points)
                 if (point.Item != null && !point.Item.isTaken && SpiritGuns.IsName(point.Item.name)) withGun++;
             int powers = 0;
             foreach (Point point in Points)
                 if (point.Item != null && !point.Item.isTaken && Powerups.Is(point.Item.gameObject)) powers++;
-            return "ok " + Points.Count + " spawn point(s), " + could + " with a Pale weapon lying on it ("
+            return "ok " + Points.Count + " spawn point(s), " + lying + " with a Pale weapon lying on it ("
                 + withGun + " of them a Spirit gun, " + powers + " a powerup); "
                 + WeaponTiers.Strong().Count + " strong weapon(s), " + SpiritGuns.All().Count
                 + " Spirit gun(s) and " + Powerups.All().Count + " powerup(s) to pick from, "
@@ -113,7 +113,7 @@ namespace PortalGun
             Plugin.Log.LogInfo("Pale loot: started (" + why + "), " + Points.Count
                 + " floor spawn point(s) in this scene; the play area is " + side.ToString("F0")
                 + " m on its longer side, "
-                + (side >= 70f ? "a big map" : "not a big map: no big-map weapons"));
+                + (side >= WeaponTiers.BigMap ? "a big map" : "not a big map: no big-map weapons"));
         }
 
         // True when a strong weapon is lying here now (after this call).
@@ -171,11 +171,11 @@ namespace PortalGun
                 // after this call.
                 manager.ServerManager.Spawn(instance);
                 // Marked as the Pale's as soon as it exists on the network.
-                NetworkObject no = instance.GetComponent<NetworkObject>();
-                if (no != null) DimensionNet.HostSetItem(no.ObjectId, Dimension.Pale);
+                NetworkObject netObject = instance.GetComponent<NetworkObject>();
+                if (netObject != null) DimensionNet.HostSetItem(netObject.ObjectId, Dimension.Pale);
                 Plugin.Log.LogInfo("Pale loot: " + prefab.name + " at spawn point '"
                     + spawner.name + "' " + t.position.ToString("F1")
-                    + " (weapon " + (no != null ? no.ObjectId : -1) + ")");
+                    + " (weapon " + (netObject != null ? netObject.ObjectId : -1) + ")");
                 return instance.GetComponent<ItemBehaviour>();
             }
             catch (System.Exception e)

@@ -16,7 +16,7 @@ namespace PortalGun
     internal static class WeaponTiers
     {
         /// <summary>A play area at least this long on its longer side is a big map.</summary>
-        private const float BigMap = 70f;
+        internal const float BigMap = 70f;
 
         private const float StrongShare = 1f / 3f;
 
