@@ -10,7 +10,6 @@ using FishNet.Object;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using TunedPlayer = PlayerController;
 
 namespace PortalGun
 {
@@ -108,13 +107,13 @@ namespace PortalGun
                 renderer.enabled = false;
             }
             // With no mesh under the gun, the model hangs off the gun root itself.
-            var placeholder = template != null && template.transform.parent != null
+            var modelParent = template != null && template.transform.parent != null
                 ? template.transform.parent
                 : root;
 
             // Instantiated in local space, so the prefab's own local transform is read against the
-            // placeholder.
-            var model = UnityEngine.Object.Instantiate(prefab, placeholder, false);
+            // modelParent.
+            var model = UnityEngine.Object.Instantiate(prefab, modelParent, false);
             model.name = ChildName;
             // First sibling. TryAttachAlternate puts the alternative at index 1, right after it.
             model.transform.SetSiblingIndex(0);
@@ -122,12 +121,12 @@ namespace PortalGun
             // Scale the model against the parent chain, then put its Muzzle empty on the line from
             // the right grip towards the shoot point, the model facing the gun's forward with the
             // gun's up.
-            var localGripR = placeholder.InverseTransformPoint(gripR.position);
-            var forward = placeholder.InverseTransformPoint(shoot.position) - localGripR;
-            var up = placeholder.InverseTransformDirection(root.up);
+            var localGripR = modelParent.InverseTransformPoint(gripR.position);
+            var forward = modelParent.InverseTransformPoint(shoot.position) - localGripR;
+            var up = modelParent.InverseTransformDirection(root.up);
             // Only x is read, so the chain is taken as uniformly scaled.
-            var parentScale = placeholder.lossyScale.x / root.lossyScale.x;
-            // A placeholder at 0.5 of the root's scale gives parentScale 0.5, so a Scale 1 model
+            var parentScale = modelParent.lossyScale.x / root.lossyScale.x;
+            // A modelParent at 0.5 of the root's scale gives parentScale 0.5, so a Scale 1 model
             // gets local scale 1 and the Laser Rail (1.2) gets 1.2. With no extra scale between
             // them, a Scale 1 model gets 0.5.
             var scale = spec.Scale / (2f * parentScale);
@@ -135,18 +134,18 @@ namespace PortalGun
             // Transform.Find with a plain name looks only at direct children, so Muzzle, LeftGrip,
             // RightGrip and the rig parts DressModel checks must sit right under the model root.
             var muzzle = model.transform.Find("Muzzle");
-            // The Muzzle offset in placeholder units at half the model scale: a Muzzle at (0, 0,
-            // 2) with scale 0.5 gives a drop of (0, 0, 0.5). Without a Muzzle empty the drop is
+            // The Muzzle offset in modelParent units at half the model scale: a Muzzle at (0, 0,
+            // 2) with scale 0.5 gives a muzzleOffset of (0, 0, 0.5). Without a Muzzle empty the muzzleOffset is
             // zero and the model origin goes on the right grip.
-            var drop = (muzzle != null ? muzzle.localPosition : Vector3.zero) * (0.5f * scale);
-            var lift = Quaternion.LookRotation(forward.normalized, up);
-            var facing = Quaternion.LookRotation(placeholder.InverseTransformDirection(root.forward).normalized, up);
-            // lift turns the drop along the grip-to-shoot line, so muzzleAt lies on that line.
+            var muzzleOffset = (muzzle != null ? muzzle.localPosition : Vector3.zero) * (0.5f * scale);
+            var alongShot = Quaternion.LookRotation(forward.normalized, up);
+            var facing = Quaternion.LookRotation(modelParent.InverseTransformDirection(root.forward).normalized, up);
+            // alongShot turns the muzzleOffset along the grip-to-shoot line, so muzzleAt lies on that line.
             // facing follows the gun's forward, which can point elsewhere.
-            var muzzleAt = localGripR + lift * drop;
+            var muzzleAt = localGripR + alongShot * muzzleOffset;
             model.transform.localRotation = facing;
-            // The origin is set back from muzzleAt by the drop turned with the model's own facing.
-            model.transform.localPosition = muzzleAt - facing * drop;
+            // The origin is set back from muzzleAt by the muzzleOffset turned with the model's own facing.
+            model.transform.localPosition = muzzleAt - facing * muzzleOffset;
 
             // Same layer and shadow setting as the gun it replaces, children too.
             int layer = template != null ? template.gameObject.layer : 0;
@@ -165,7 +164,7 @@ namespace PortalGun
             MoveTo(flash, muzzle);
 
             var energyNote = DressModel(model, layer, out var glowParts);
-            Plugin.Log.LogInfo($"{spec.Label} model attached to {gun.name} under '{placeholder.name}' on layer {layer} " +
+            Plugin.Log.LogInfo($"{spec.Label} model attached to {gun.name} under '{modelParent.name}' on layer {layer} " +
                 $"({LayerMask.LayerToName(layer)}), {glowParts} glow part(s){energyNote}");
             return true;
         }
@@ -246,8 +245,8 @@ namespace PortalGun
             var shadows = UnityEngine.Rendering.ShadowCastingMode.On;
             // Takes the first MeshRenderer under the primary, inactive ones included. Skinned
             // meshes are not looked at.
-            var meshes = primaryRoot.GetComponentInChildren<MeshRenderer>(true);
-            if (meshes != null) shadows = meshes.shadowCastingMode;
+            var firstMesh = primaryRoot.GetComponentInChildren<MeshRenderer>(true);
+            if (firstMesh != null) shadows = firstMesh.shadowCastingMode;
 
             foreach (var transform in model.GetComponentsInChildren<Transform>(true))
                 transform.gameObject.layer = layer;

@@ -8,7 +8,6 @@ using FishNet.Object;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using TunedPlayer = PlayerController;
 
 namespace PortalGun
 {
