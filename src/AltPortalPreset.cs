@@ -57,9 +57,9 @@ namespace PortalGun
                     if (preset == null)
                     {
                         preset = new WeaponRemapPreset { Name = PresetName };
-                        int today = AddStarterRules(preset);
+                        int added = AddStarterRules(preset);
                         remapper.AddPreset(preset);
-                        Plugin.Log.LogInfo("Added Weapon Swap preset '" + PresetName + "' with " + today + " starter rule(s): " + Describe(preset));
+                        Plugin.Log.LogInfo("Added Weapon Swap preset '" + PresetName + "' with " + added + " starter rule(s): " + Describe(preset));
                     }
                     else
                     {
