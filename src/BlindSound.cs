@@ -25,10 +25,9 @@ namespace PortalGun
                 Plugin.Log.LogInfo(blind ? "Blind sound: on, every sound reaches both ears equally" : "Blind sound: off, sounds have direction again");
             }
             // Only the target is set here: the filter fades towards it itself.
-            float target = blind ? 1f : 0f;
             // The target is set even when not blind, so an existing fold fades out. The MonoFold
             // component stays on the listener.
-            MonoFold.Target = target;
+            MonoFold.Target = blind ? 1f : 0f;
             if (!blind)
                 return;
             if (_listener && _listener.isActiveAndEnabled)
