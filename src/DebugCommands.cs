@@ -299,11 +299,11 @@ namespace PortalGun
                     break;
                 // Walks the local player by hand for a short real time, and then lets go.
                 case "glide":
-                    float[] mover = Numbers(arg);
-                    if (mover == null || mover.Length != 3) { result.Text = "error: glide <vx> <vz> <seconds>"; break; }
-                    _glide = new Vector3(mover[0], 0f, mover[1]);
-                    _glideUntil = Time.unscaledTime + mover[2];
-                    result.Text = string.Format("ok gliding at ({0:0.##}, {1:0.##}) m/s for {2:0.##} s", mover[0], mover[1], mover[2]);
+                    float[] glideArgs = Numbers(arg);
+                    if (glideArgs == null || glideArgs.Length != 3) { result.Text = "error: glide <vx> <vz> <seconds>"; break; }
+                    _glide = new Vector3(glideArgs[0], 0f, glideArgs[1]);
+                    _glideUntil = Time.unscaledTime + glideArgs[2];
+                    result.Text = string.Format("ok gliding at ({0:0.##}, {1:0.##}) m/s for {2:0.##} s", glideArgs[0], glideArgs[1], glideArgs[2]);
                     break;
                 // Aims the local player over a grid of yaws and pitches and reports where the held Portal Mine can be placed.
                 case "mine-sweep":
@@ -374,9 +374,9 @@ namespace PortalGun
                                 // Only 0 < scale <= 4 is accepted, where 1 is normal speed. wait,
                                 // shot timeouts, key-hold and the end of a glide run on real time
                                 // and are not stretched by it.
-                                if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float slow) || slow <= 0f || slow > 4f) { result.Text = "error: timescale needs a number above 0 and up to 4 (1 = normal)"; break; }
-                                Time.timeScale = slow;
-                                result.Text = string.Format("ok time runs at {0:0.###}x", slow);
+                                if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float scale) || scale <= 0f || scale > 4f) { result.Text = "error: timescale needs a number above 0 and up to 4 (1 = normal)"; break; }
+                                Time.timeScale = scale;
+                                result.Text = string.Format("ok time runs at {0:0.###}x", scale);
                                 break;
                             case "explore":
                                 result.Text = Explore(arg);
@@ -739,9 +739,9 @@ namespace PortalGun
         // logging one row of O (can place), x (flat room), . (nothing) or ? per pitch.
         private static IEnumerator MineSweep(string arg, Result result)
         {
-            float[] b = Numbers(arg);
+            float[] sweep = Numbers(arg);
             FirstPersonController player = GameAccess.LocalPlayer();
-            if (b == null || b.Length != 5 || b[4] <= 0f || player == null)
+            if (sweep == null || sweep.Length != 5 || sweep[4] <= 0f || player == null)
             {
                 result.Text = "error: mine-sweep yaw0 yaw1 pitch0 pitch1 step (with a local player)";
                 yield break;
@@ -761,10 +761,10 @@ namespace PortalGun
             // The loops add a float step, so rounding drifts, and the 0.001 allowance keeps the
             // last value in range. Pitch 0..10 with step 2.5 gives 5 rows; yaw -90..90 with step
             // 45 gives 5 columns, so 25 aims, each three frames long.
-            for (float pitch = b[2]; pitch <= b[3] + 0.001f; pitch += b[4])
+            for (float pitch = sweep[2]; pitch <= sweep[3] + 0.001f; pitch += sweep[4])
             {
                 StringBuilder row = new StringBuilder();
-                for (float yaw = b[0]; yaw <= b[1] + 0.001f; yaw += b[4])
+                for (float yaw = sweep[0]; yaw <= sweep[1] + 0.001f; yaw += sweep[4])
                 {
                     Look(yaw.ToString(ci) + " " + pitch.ToString(ci));
                     // Three frames pass after each aim change before PlacementState is read, so
@@ -1349,7 +1349,7 @@ namespace PortalGun
                 // are set back, so every other collider keeps its layer.
                 if (c.gameObject.layer == 16 && c.name.EndsWith("_Col"))
                 {
-                    c.gameObject.layer = 11;
+                    c.gameObject.layer = TrickShots.PlayerLayer;
                     moved.Add(c);
                 }
             }
@@ -1387,7 +1387,7 @@ namespace PortalGun
             {
                 if (c.gameObject.layer == 16 && c.name.EndsWith("_Col"))
                 {
-                    c.gameObject.layer = 11;
+                    c.gameObject.layer = TrickShots.PlayerLayer;
                     moved.Add(c);
                 }
             }
@@ -1475,7 +1475,7 @@ namespace PortalGun
             List<string> hitboxes = new List<string>();
             foreach (Collider c in player.GetComponentsInChildren<Collider>(true))
             {
-                if (c.gameObject.layer == 11)
+                if (c.gameObject.layer == TrickShots.PlayerLayer)
                     hitboxes.Add(c.name + (c.enabled ? "" : "(off)") + (c.isTrigger ? "(trigger)" : ""));
             }
             return "ok " + headResult + "; " + chestResult + "; hitboxes: " + string.Join(", ", hitboxes);
@@ -2086,29 +2086,29 @@ namespace PortalGun
 
         private static string Territory(string arg)
         {
-            ModeState t = ModeClient.State;
-            if (!t.BorderSet) return "ok mode " + t.Mode + ", no Border";
+            ModeState state = ModeClient.State;
+            if (!state.BorderSet) return "ok mode " + state.Mode + ", no Border";
             FirstPersonController player = GameAccess.LocalPlayer();
 
             // Steps the player along the Border's normal to the given distance from it, a metre up, facing along the normal.
             if (arg.StartsWith("step"))
             {
                 // "step" is four characters; the rest is the distance.
-                float[] s = Numbers(arg.Substring(4));
-                if (s == null || s.Length != 1) return "error: territory step <metres from the Border>";
+                float[] metres = Numbers(arg.Substring(4));
+                if (metres == null || metres.Length != 1) return "error: territory step <metres from the Border>";
                 if (player == null) return "error: no local player";
                 Vector3 p = player.transform.position;
                 // Moves by the difference between the wanted and the current distance, plus 1 m
                 // up. At 2 m, "step 5" moves 3 m along BorderNormal and "step 0" moves 2 m back.
-                Vector3 to = p + t.BorderNormal * (s[0] - TerritoryClient.Distance(p)) + Vector3.up;
+                Vector3 to = p + state.BorderNormal * (metres[0] - TerritoryClient.Distance(p)) + Vector3.up;
                 string moved = Tp(to.x.ToString(CultureInfo.InvariantCulture) + " " + to.y.ToString(CultureInfo.InvariantCulture) + " " + to.z.ToString(CultureInfo.InvariantCulture));
                 if (!moved.StartsWith("ok")) return moved;
-                Vector3 normal = t.BorderNormal;
+                Vector3 normal = state.BorderNormal;
                 // Faces the yaw of the Border normal, pitched 25 degrees down.
                 Look((Mathf.Atan2(normal.x, normal.z) * Mathf.Rad2Deg).ToString(CultureInfo.InvariantCulture) + " 25");
             }
             string where = player == null ? "no local player" : "player " + TerritoryClient.Distance(player.transform.position).ToString("0.00") + " m from it";
-            return "ok mode " + t.Mode + ", Border at " + t.BorderPoint.ToString("F2") + " facing " + t.BorderNormal.ToString("F2")
+            return "ok mode " + state.Mode + ", Border at " + state.BorderPoint.ToString("F2") + " facing " + state.BorderNormal.ToString("F2")
                 + ", home side " + TerritoryClient.LocalSide() + ", " + where + "; " + TerritoryLook.Describe();
         }
 
@@ -2178,14 +2178,14 @@ namespace PortalGun
             if (args == null) return "error: teleporters " + words[0] + " takes numbers";
             // A missing index goes to Pick as -1, and a fraction is rounded to the nearest whole
             // number.
-            MapTeleporter t2 = MapTeleporters.Pick(args.Length != 0 ? Mathf.RoundToInt(args[0]) : -1);
-            if (t2 == null || !t2.Alive) return "error: no such teleporter (" + MapTeleporters.All.Count + " found in this map)";
+            MapTeleporter teleporter = MapTeleporters.Pick(args.Length != 0 ? Mathf.RoundToInt(args[0]) : -1);
+            if (teleporter == null || !teleporter.Alive) return "error: no such teleporter (" + MapTeleporters.All.Count + " found in this map)";
             FirstPersonController player = GameAccess.LocalPlayer();
             if (player == null) return "error: no local player";
-            // Finds t2's place in All for the messages.
+            // Finds teleporter's place in All for the messages.
             int index = 0;
-            while (MapTeleporters.All[index] != t2) index++;
-            PortalPose pose = t2.Pose;
+            while (MapTeleporters.All[index] != teleporter) index++;
+            PortalPose pose = teleporter.Pose;
             CultureInfo ci = CultureInfo.InvariantCulture;
 
             if (words[0] == "look")
@@ -2196,7 +2196,7 @@ namespace PortalGun
                 // A normal with |y| below 0.7 counts as a wall, that is, tilted about 44 degrees
                 // or less from level. For a wall, the standing point is set just above
                 // EntryAnchor's height.
-                if (Mathf.Abs(pose.Normal.y) < 0.7f) look.y = t2.EntryAnchor.y + 0.1f;
+                if (Mathf.Abs(pose.Normal.y) < 0.7f) look.y = teleporter.EntryAnchor.y + 0.1f;
                 string stood = Tp(look.x.ToString(ci) + " " + look.y.ToString(ci) + " " + look.z.ToString(ci));
                 if (!stood.StartsWith("ok")) return stood;
                 Vector3 eyes = player.playerCamera != null ? player.playerCamera.transform.position : look;
@@ -2204,7 +2204,7 @@ namespace PortalGun
                 float yaw = Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg;
                 float pitch = -Mathf.Atan2(toward.y, new Vector2(toward.x, toward.z).magnitude) * Mathf.Rad2Deg;
                 Look(yaw.ToString(ci) + " " + pitch.ToString(ci));
-                return "ok " + metres.ToString("0.#") + " m in front of teleporter [" + index + "] '" + t2.Name + "', facing it";
+                return "ok " + metres.ToString("0.#") + " m in front of teleporter [" + index + "] '" + teleporter.Name + "', facing it";
             }
 
             // shoot: from the player's eyes at a point just behind the window, through the Portal physics.
@@ -2215,27 +2215,27 @@ namespace PortalGun
             float reach = aim.magnitude + 200f;
             Vector3 dir = aim.normalized;
             List<IShotPortal> mouths = PortalPhysics.CurrentMouths();
-            if (t2.IsDrop)
+            if (teleporter.IsDrop)
             {
                 // The comparison is by reference through object, so it asks whether the very mouth
                 // found is this teleporter. For a Drop, not entering is the expected result.
-                bool entered = PortalPhysics.NextMouth(mouths, eye, dir, reach, out IShotPortal dropMouth, out float _, null) && (object)dropMouth == t2;
+                bool entered = PortalPhysics.NextMouth(mouths, eye, dir, reach, out IShotPortal dropMouth, out float _, null) && (object)dropMouth == teleporter;
                 string below = Physics.Raycast(eye, dir, out RaycastHit dropHit, reach, -1, QueryTriggerInteraction.Ignore)
                     ? string.Format("hits '{0}' at {1:F1}", dropHit.collider.name, dropHit.point)
                     : "hits nothing";
                 if (!entered) return string.Format("ok teleporter [{0}] is a Drop: the shot does not go through, it {1}", index, below);
                 return string.Format("error: teleporter [{0}] is a Drop but the shot went into it", index);
             }
-            if (!PortalPhysics.NextMouth(mouths, eye, dir, reach, out IShotPortal mouth, out float entry, null) || (object)mouth != t2)
+            if (!PortalPhysics.NextMouth(mouths, eye, dir, reach, out IShotPortal mouth, out float entry, null) || (object)mouth != teleporter)
                 return string.Format("error: a shot from {0:F1} at teleporter [{1}] does not enter its trigger (is UpgradeMapTeleporters on, and the player in front of it?)", eye, index);
 
             bool plain = Physics.Raycast(eye, dir, out RaycastHit plainHit, reach);
             bool through = PortalPhysics.Raycast(eye, dir, out RaycastHit portalHit, reach);
-            // The entry point and heading are carried through t2 to tell where and which way the
+            // The entry point and heading are carried through teleporter to tell where and which way the
             // shot leaves.
             Vector3 outAt = eye + dir * entry;
             Vector3 heading = dir;
-            t2.Carry(ref outAt, ref heading);
+            teleporter.Carry(ref outAt, ref heading);
             string without = plain ? string.Format("'{0}' at {1:F1} m", plainHit.collider.name, plainHit.distance) : "nothing";
             // The same collider at the same distance, within 1 cm, means the Portal ray stopped
             // where a plain ray does, so it never went through.
