@@ -15,17 +15,17 @@ namespace PortalGun
         // Four times a second: registers the living players, rescans the known ones and forgets the ones that are gone
         public static void Tick()
         {
-            var scene = DimensionOf.CanDiffer;
+            var canDiffer = DimensionOf.CanDiffer;
             // When the dimensions can no longer differ, this keeps running until every registered
             // body has been forgotten.
-            if (!scene && Registered.Count == 0) return;
+            if (!canDiffer && Registered.Count == 0) return;
 
             // Unscaled time, so the refresh keeps its pace when the time scale changes.
             if (Time.unscaledTime < _nextRefresh) return;
             _nextRefresh = Time.unscaledTime + 0.25f;
 
             Seen.Clear();
-            if (scene)
+            if (canDiffer)
             {
                 var local = ModePlayers.LocalId();
                 foreach (var body in AliveObjects.Players())
@@ -44,7 +44,7 @@ namespace PortalGun
                 }
             }
             // Walks backwards so RemoveAt skips nothing. A destroyed body compares equal to null
-            // and is forgotten. With no scene, Seen is empty, so every body is forgotten.
+            // and is forgotten. When canDiffer is false, Seen is empty, so every body is forgotten.
             for (var i = Registered.Count - 1; i >= 0; i--)
             {
                 var body = Registered[i];
