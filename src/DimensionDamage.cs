@@ -9,7 +9,7 @@ namespace PortalGun
     internal static class DimensionDamage
     {
         // One chip, in the game's health points
-        public const float OneHp = 0.04f;
+        public const float OneHp = DamageRule.OneHp;
 
         public const float PierceGap = 0.02f;
 
@@ -17,7 +17,7 @@ namespace PortalGun
         public const int MaxPierce = 24;
 
         // The layer mask the hit tests are judged on (layer 11)
-        const int PlayerLayerMask = 2048;
+        const int PlayerLayerMask = TrickShots.PlayerLayerBit;
 
         /// <summary>
         /// The hit test in progress. BeforeHitTest sets these and AfterHitTest puts the previous
@@ -128,7 +128,7 @@ namespace PortalGun
         public static Verdict Judge(Collider collider, int doors, out PlayerHealth victim)
         {
             victim = null;
-            if (collider == null || collider.gameObject.layer != 11) return Verdict.Hit;
+            if (collider == null || collider.gameObject.layer != TrickShots.PlayerLayer) return Verdict.Hit;
             victim = TrickShots.PlayerOf(collider);
             return Judge(victim, _weapon, doors);
         }
@@ -194,8 +194,8 @@ namespace PortalGun
             if (victim == null || projectile == null) return;
             // Keyed by the projectile's root object in a weak table, so an entry goes away with
             // the projectile. Each victim is chipped at most once per projectile.
-            var ids = ByProjectile.GetOrCreateValue(projectile.transform.root.gameObject);
-            if (!ids.Ids.Add(victim.GetInstanceID())) return; // already cut for this shot
+            var victims = ByProjectile.GetOrCreateValue(projectile.transform.root.gameObject);
+            if (!victims.Ids.Add(victim.GetInstanceID())) return; // already cut for this shot
             Chip(victim, projectile.name.Replace("(Clone)", "").Trim());
         }
 
