@@ -96,7 +96,7 @@ namespace PortalGun
 
             // Elapsed 0.2 with DrainRampSeconds 10 moves the ramp 0.02, which is full after 10 s.
             // A ramp time of 0.01 or less jumps straight to the end.
-            float rate = _rampSeconds.Value > 0.01f ? elapsed / _rampSeconds.Value : 1f;
+            float rampStep = _rampSeconds.Value > 0.01f ? elapsed / _rampSeconds.Value : 1f;
             foreach (ModePlayer player in ModePlayers.All())
             {
                 bool exposed = Dimensions.Of(player.Id) == Dimension.Pale;
@@ -109,7 +109,7 @@ namespace PortalGun
                     NextTick[player.Id] = Time.time + TickSeconds;
                     continue;
                 }
-                ramp = Mathf.MoveTowards(ramp, exposed ? 1f : 0f, rate);
+                ramp = Mathf.MoveTowards(ramp, exposed ? 1f : 0f, rampStep);
                 // A ramp that reaches 0 is removed, so an empty Ramp together with an empty Pale
                 // lets the early return above skip the loop.
                 if (ramp > 0f) Ramp[player.Id] = ramp;
@@ -124,31 +124,30 @@ namespace PortalGun
                 float hp = player.Health.sync___get_value_health();
                 if (hp > Untouched) continue;
 
-                float floor = 0.04f;
                 if (!NextTick.TryGetValue(player.Id, out float nextTick))
                 {
                     nextTick = Time.time + TickSeconds;
                     NextTick[player.Id] = nextTick;
                 }
                 // With Drain off the ramp still moves, but no health is taken.
-                if (hp > floor && _drain.Value && Time.time >= nextTick)
+                if (hp > DamageRule.OneHp && _drain.Value && Time.time >= nextTick)
                 {
                     NextTick[player.Id] = Time.time + TickSeconds;
                     float rateOf = RateOf(player.Id);
                     if (rateOf > 0f)
                     {
                         // rateOf 5 takes 5 × 0.04 = 0.2 off the stored health, and the result
-                        // stops at floor.
-                        hp = Mathf.Max(floor, hp - rateOf * floor);
+                        // stops at DamageRule.OneHp.
+                        hp = Mathf.Max(DamageRule.OneHp, hp - rateOf * DamageRule.OneHp);
                         player.Health.sync___set_value_health(hp, true); // asServer: clients mirror it
                         Ramp.TryGetValue(player.Id, out float shown);
-                        DimensionNet.Drained(player.Id, rateOf, shown, _rampSeconds.Value, hp / floor);
+                        DimensionNet.Drained(player.Id, rateOf, shown, _rampSeconds.Value, hp / DamageRule.OneHp);
                     }
                 }
 
                 // This is checked on every poll, not only on a tick. The lock check in Eject keeps
-                // a player at floor from being ejected twice.
-                if (hp <= floor + 0.0001f) Eject(player);
+                // a player at DamageRule.OneHp from being ejected twice.
+                if (hp <= DamageRule.OneHp + 0.0001f) Eject(player);
             }
 
             // Forget whoever left the server, so a reconnecting player does not carry a half-drained
