@@ -26,14 +26,14 @@ namespace PortalGun
             bool showStatus = Dimensions.LocalLocked;
             float anchorLeft = Powerups.LocalLeft(PowerupKind.Anchor);
             float siphonLeft = Powerups.LocalLeft(PowerupKind.Siphon);
-            bool power = anchorLeft > 0f || siphonLeft > 0f;
+            bool anyPowerup = anchorLeft > 0f || siphonLeft > 0f;
             // The canvas is only built once there is something to show. After a failed build,
             // Build keeps returning false and Tick stops here.
-            if (_root == null) { if (!showStatus && !power) return; if (!Build()) return; }
+            if (_root == null) { if (!showStatus && !anyPowerup) return; if (!Build()) return; }
             // Each value is written only when it changes, not on every frame.
             if (_status.enabled != showStatus) _status.enabled = showStatus;
-            if (_powerups.enabled != power) _powerups.enabled = power;
-            if (power)
+            if (_powerups.enabled != anyPowerup) _powerups.enabled = anyPowerup;
+            if (anyPowerup)
             {
                 // The Ceil means 4.2 s left shows as 5, and a timer never reads 0 while it is
                 // still running.
