@@ -297,7 +297,7 @@ namespace PortalGun
             try
             {
                 var ours = root.transform;
-                bool handed = false;
+                bool changed = false;
                 // This walks backwards because GiveBack removes from the list. A destroyed
                 // renderer is still given back: its reference matches the slot even though it
                 // compares equal to null.
@@ -308,7 +308,7 @@ namespace PortalGun
                     if (renderer != null && renderer.transform.IsChildOf(ours))
                         continue;
                     GiveBack(thing, renderer);
-                    handed = true;
+                    changed = true;
                 }
                 for (int i = thing.Lights.Count - 1; i >= 0; i--)
                 {
@@ -316,7 +316,7 @@ namespace PortalGun
                     if (light != null && light.transform.IsChildOf(ours))
                         continue;
                     GiveBack(thing, light);
-                    handed = true;
+                    changed = true;
                 }
                 for (int i = thing.Sounds.Count - 1; i >= 0; i--)
                 {
@@ -324,13 +324,13 @@ namespace PortalGun
                     if (source != null && source.transform.IsChildOf(ours))
                         continue;
                     GiveBack(thing, source);
-                    handed = true;
+                    changed = true;
                 }
                 // New parts are captured after the departed ones are given back. A part that left
                 // and came back under the root is then taken fresh.
                 if (Capture(thing) > 0)
-                    handed = true;
-                if (!handed)
+                    changed = true;
+                if (!changed)
                     return;
 
                 Dimension viewed = Dimensions.OfLocal;
@@ -514,12 +514,12 @@ namespace PortalGun
             // LightsOut is read before it is overwritten. Lit is refreshed from light.enabled only
             // when this class had not already switched the light off. Otherwise the forced-off
             // value would be remembered as the light's own.
-            bool wasLights = thing.LightsOut;
+            bool wereLightsOut = thing.LightsOut;
             thing.State = state;
             bool hidden = state == Drawn.Hidden;
             thing.LightsOut = hidden;
             bool spirit = state == Drawn.Spirit;
-            float width = SpiritBullets.WidthFactor;
+            float widthFactor = SpiritBullets.WidthFactor;
 
             for (int r = 0; r < thing.Renderers.Count; r++)
             {
@@ -541,7 +541,7 @@ namespace PortalGun
                 // The width is scaled from the captured value, never from the current one, so
                 // repeated Applies do not compound. With a captured 0.2 and a factor of 3, a
                 // Spirit draws 0.6 and any other state 0.2.
-                float asked = spirit ? slot.Width * width : slot.Width;
+                float asked = spirit ? slot.Width * widthFactor : slot.Width;
                 var line = renderer as LineRenderer;
                 if (line != null)
                     line.widthMultiplier = asked;
@@ -560,7 +560,7 @@ namespace PortalGun
                 var light = slot.Light;
                 if (light == null)
                     continue;
-                if (!wasLights)
+                if (!wereLightsOut)
                     slot.Lit = light.enabled;
                 light.enabled = !hidden && slot.Lit;
             }
@@ -599,7 +599,7 @@ namespace PortalGun
             if (!hidden && !spirit)
                 return false;
 
-            bool clear = false;
+            bool undone = false;
             for (int r = 0; r < thing.Renderers.Count; r++)
             {
                 var slot = thing.Renderers[r];
@@ -613,7 +613,7 @@ namespace PortalGun
                 // this mod took it does not count as forced.
                 bool forced = renderer.forceRenderingOff && (state != Drawn.Spirit || !slot.OwnForced);
                 if (LookRule.RendererUndone(state, forced, swapped, ghosted))
-                    clear = true;
+                    undone = true;
             }
 
             for (int l = 0; l < thing.Lights.Count; l++)
@@ -624,9 +624,9 @@ namespace PortalGun
                     continue;
                 // Switched back on by the game: remembered as lit.
                 slot.Lit = true;
-                clear = true;
+                undone = true;
             }
-            return clear;
+            return undone;
         }
 
         /// <summary>Takes every renderer, light and sound under a root that the thing does
