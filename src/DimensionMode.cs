@@ -128,7 +128,7 @@ namespace PortalGun
         /// </summary>
         public static float SpiritChance => _spiritChance != null ? Mathf.Clamp01(_spiritChance.Value) : 0.08f;
 
-        public static bool Running => PortalModes.Active == (PortalMode)Instance;
+        public static bool Running => PortalModes.Active == Instance;
         // Chosen is what the host picked in the mode settings.
         public static bool Chosen => PortalModeSettings.Current.Mode == PortalModeKind.Dimension;
 
@@ -241,12 +241,12 @@ namespace PortalGun
             // arrives after the mode stopped still gives the weapons back.
             if (!ModeNet.IsServer) return;
             // Walks backwards so RemoveAt does not skip the next entry.
-            for (int gun = Guns.Count - 1; gun >= 0; gun--)
+            for (int i = Guns.Count - 1; i >= 0; i--)
             {
-                if (Guns[gun].PlayerId != playerId) continue;
-                if (Guns[gun].Object != null && Guns[gun].Object.IsSpawned)
-                    ModeWeapons.Vanish(Guns[gun].Object, $"player {playerId}'s Door Gun put away");
-                Guns.RemoveAt(gun);
+                if (Guns[i].PlayerId != playerId) continue;
+                if (Guns[i].Object != null && Guns[i].Object.IsSpawned)
+                    ModeWeapons.Vanish(Guns[i].Object, $"player {playerId}'s Door Gun put away");
+                Guns.RemoveAt(i);
             }
             Unstash(playerId, "the Door Gun was put away");
         }
@@ -266,13 +266,13 @@ namespace PortalGun
         // key, or it was never picked up), and give weapons back to anyone whose player died.
         private static void Sweep()
         {
-            for (int gun = Guns.Count - 1; gun >= 0; gun--)
+            for (int i = Guns.Count - 1; i >= 0; i--)
             {
-                KeyGun entry = Guns[gun];
+                KeyGun entry = Guns[i];
                 // A Gun that is already despawned is just forgotten, with nothing to vanish.
                 if (entry.Object == null || !entry.Object.IsSpawned)
                 {
-                    Guns.RemoveAt(gun);
+                    Guns.RemoveAt(i);
                     continue;
                 }
                 bool held = ModePlayers.TryGet(entry.PlayerId, out ModePlayer owner)
@@ -283,7 +283,7 @@ namespace PortalGun
                 }
                 else if (entry.Held || Time.time > entry.GiveUpAt)
                 {
-                    Guns.RemoveAt(gun);
+                    Guns.RemoveAt(i);
                     Plugin.Log.LogInfo($"Dimension mode: player {entry.PlayerId}'s Door Gun (object {entry.Object.ObjectId}) " +
                         (entry.Held ? "left their hands" : "was never picked up") + ", despawning it");
                     ModeWeapons.Vanish(entry.Object, "despawned by the Door Gun key");
@@ -346,16 +346,16 @@ namespace PortalGun
 
             Keyboard keyboard = Keyboard.current; // the game's own input system
             bool pressedToggle = TogglePressed(keyboard);
-            bool pressedClose = KeyPressed(keyboard);
+            bool pressedHold = KeyPressed(keyboard);
             // Pressing the hold key while the Gun is out turns a toggle into a hold, so letting
             // that key go then puts the Gun away.
-            if (_state != KeyState.Idle && pressedClose)
+            if (_state != KeyState.Idle && pressedHold)
                 _toggled = false;               // the hold key ends a toggle
             bool effectiveHeld  = DebugHeld || _toggled || KeyHeld(keyboard);        // hold to keep the weapon out
             // Debug fakes the press only while Idle, so it fires once per Gun rather than every
             // frame.
             bool effectivePress = DebugHeld ? _state == KeyState.Idle                // debug fakes a key press once at the start
-                                 : pressedClose || pressedToggle;
+                                 : pressedHold || pressedToggle;
             // This runs before the state switch, so a second toggle press puts the Gun away from
             // either Waiting or Holding.
             if (_state != KeyState.Idle && pressedToggle && _toggled)
@@ -371,7 +371,7 @@ namespace PortalGun
                     {
                         // When both keys go down in the same frame, the hold key wins and nothing
                         // is kept out.
-                        _toggled = !DebugHeld && !pressedClose && pressedToggle;
+                        _toggled = !DebugHeld && !pressedHold && pressedToggle;
                         Press(body);
                     }
                     break;
@@ -422,11 +422,11 @@ namespace PortalGun
             if (pickup != null)
             {
                 // Both hands are stashed, so nothing held fires ahead of the Door Gun.
-                GameObject both = pickup.sync___get_value_objInHand();
+                GameObject inHand = pickup.sync___get_value_objInHand();
                 GameObject left = pickup.sync___get_value_objInLeftHand();
-                Add(both, true);
+                Add(inHand, true);
                 // When the same object is in both hands it is stashed once, as the right hand.
-                if (left != both) Add(left, false);
+                if (left != inHand) Add(left, false);
             }
             int[] ids = new int[LocalStash.Count];
             for (int i = 0; i < ids.Length; i++) ids[i] = LocalStash[i].Item1;
