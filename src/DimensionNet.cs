@@ -40,7 +40,7 @@ namespace PortalGun
         private const float SnapshotsAfterChange = 10f;
 
         private static NetworkManager registeredWith;
-        private static bool serializers;
+        private static bool serializersSet;
         private static bool failureLogged;
         private static float retryAt;
         private static float nextSnapshot;
@@ -245,7 +245,7 @@ namespace PortalGun
             {
                 // The serializers are static and shared by every manager, so they are set only
                 // once.
-                if (!serializers)
+                if (!serializersSet)
                 {
                     GenericWriter<DimensionMessage>.Write =
                         (writer, message) => writer.WriteBytesAndSize(message.Data);
@@ -255,7 +255,7 @@ namespace PortalGun
                         (writer, message) => writer.WriteBytesAndSize(message.Data);
                     GenericReader<DimensionRequestMessage>.Read =
                         reader => new DimensionRequestMessage { Data = reader.ReadBytesAndSizeAllocated() };
-                    serializers = true;
+                    serializersSet = true;
                 }
                 manager.ClientManager.RegisterBroadcast<DimensionMessage>(OnMessage);
                 manager.ServerManager.RegisterBroadcast<DimensionRequestMessage>(OnRequest, true);
