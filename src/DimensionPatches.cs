@@ -78,17 +78,17 @@ namespace PortalGun
                 try
                 {
                     // Removed first so a count from an earlier Apply is never read if the
-                    // transpiler does not run. A missing entry leaves buried at 0, which warns.
+                    // transpiler does not run. A missing entry leaves swaps at 0, which warns.
                     Swapped.Remove(method);
                     harmony.Patch(method, transpiler: swap);
-                    if (Swapped.TryGetValue(method, out int buried) && buried == 1)
+                    if (Swapped.TryGetValue(method, out int swaps) && swaps == 1)
                     {
                         Plugin.Log.LogInfo($"Dimension damage: patched {type.Name}.{member} (1 call)");
                     }
                     else
                     {
                         Plugin.Log.LogWarning(
-                            $"Dimension damage: patched {type.Name}.{member} ({buried} calls) but " +
+                            $"Dimension damage: patched {type.Name}.{member} ({swaps} calls) but " +
                             "expected 1; the game has changed, this weapon may hit Spirits as " +
                             "ordinary players");
                     }
@@ -293,9 +293,9 @@ namespace PortalGun
                 // order and return the force's type.
                 result.Add(new CodeInstruction(load.opcode, load.operand));
                 result.Add(new CodeInstruction(OpCodes.Ldarg_0));
-                foreach (CodeInstruction load2 in victim)
+                foreach (CodeInstruction victimLoad in victim)
                 {
-                    result.Add(new CodeInstruction(load2.opcode, load2.operand));
+                    result.Add(new CodeInstruction(victimLoad.opcode, victimLoad.operand));
                 }
 
                 result.Add(new CodeInstruction(OpCodes.Call, _adjust));
@@ -380,7 +380,7 @@ namespace PortalGun
             MethodBase original)
         {
             List<CodeInstruction> result = new List<CodeInstruction>();
-            int buried = 0;
+            int swaps = 0;
             foreach (CodeInstruction instruction in instructions)
             {
                 // The call instruction itself is reused rather than replaced, so any label or
@@ -395,7 +395,7 @@ namespace PortalGun
                     instruction.operand = null;
                     result.Add(instruction);
                     result.Add(new CodeInstruction(OpCodes.Call, _overlapBoxStandIn));
-                    buried++;
+                    swaps++;
                     continue;
                 }
 
@@ -403,7 +403,7 @@ namespace PortalGun
             }
 
             // Every matching call is swapped, and Apply warns unless the count is exactly 1.
-            Swapped[original] = buried;
+            Swapped[original] = swaps;
             return result;
         }
 
