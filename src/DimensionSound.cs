@@ -69,8 +69,8 @@ namespace PortalGun
             // Unscaled time, so scans go on while the time scale is zero.
             if (Time.unscaledTime < _nextScan) return;
             _nextScan = Time.unscaledTime + ScanSeconds;
-            bool there = DimensionOf.PlayersDiffer;
-            if (!there && Mufflers.Count == 0) return;
+            bool playersDiffer = DimensionOf.PlayersDiffer;
+            if (!playersDiffer && Mufflers.Count == 0) return;
             // Mufflers still present are released below even when Sound Propagation does the work.
             if (SoundPropagationDoesIt && Mufflers.Count == 0) return;
             // Set reads this rate for its cutoff coefficient, so refresh it first.
@@ -80,7 +80,7 @@ namespace PortalGun
             for (int i = 0; i < Mufflers.Count; i++)
                 if (Mufflers[i] != null) Mufflers[i].Seen = false;
             int muffled = 0;
-            if (there && !SoundPropagationDoesIt)
+            if (playersDiffer && !SoundPropagationDoesIt)
             {
                 foreach (var player in AliveObjects.Players())
                 {
@@ -114,7 +114,7 @@ namespace PortalGun
                 if (!m.Seen) m.Clear();
                 // Destroyed only once the audio side has ramped back to full, so the sound does
                 // not jump when the filter goes.
-                if (!m.Seen && m.Silent) { UnityEngine.Object.Destroy(m); Mufflers.RemoveAt(i); }
+                if (!m.Seen && m.PassThrough) { UnityEngine.Object.Destroy(m); Mufflers.RemoveAt(i); }
             }
             // Log only on a change, not on every scan.
             if (muffled != _muffled)
@@ -174,7 +174,7 @@ namespace PortalGun
             /// <summary>
             /// True only when the target and the ramped values are all pass-through.
             /// </summary>
-            public bool Silent =>
+            public bool PassThrough =>
                 _gain >= 1f && _gainNow >= 1f && _alphaNow >= 1f;
 
             public void Set(float gain, float cutoffHz)
