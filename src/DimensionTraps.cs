@@ -34,7 +34,7 @@ namespace PortalGun
         /// Each transpiler records how many calls it swapped per method; Swap reads the count back
         /// to check it.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<System.Reflection.MethodBase, int> Done =
+        static readonly System.Collections.Generic.Dictionary<System.Reflection.MethodBase, int> SwapCounts =
             new System.Collections.Generic.Dictionary<System.Reflection.MethodBase, int>();
 
         /// <summary>Does this collider beside a trap belong to a body on the other
@@ -166,7 +166,7 @@ namespace PortalGun
                 "claymores kill players of the other dimension");
             Swap(harmony, typeof(FirstPersonController), "OnTriggerStay", nameof(SwapZone), 1,
                 "puddles hurt players of the other dimension");
-            var boardEffects = new HarmonyMethod(typeof(DimensionTraps), nameof(BeforeExplodeEffects));
+            var beforeExplode = new HarmonyMethod(typeof(DimensionTraps), nameof(BeforeExplodeEffects));
             var settle = new HarmonyMethod(typeof(DimensionTraps), nameof(AfterTrapStart));
             foreach (var type in new[] { typeof(ProximityMine), typeof(Claymore) })
             {
@@ -175,7 +175,7 @@ namespace PortalGun
                 Patch(harmony,
                     type.GetMethods(Declared)
                         .FirstOrDefault(m => m.Name.StartsWith("RpcLogic___ExplodeObservers_", StringComparison.Ordinal)),
-                    type.Name + ".RpcLogic___ExplodeObservers_*", boardEffects, null);
+                    type.Name + ".RpcLogic___ExplodeObservers_*", beforeExplode, null);
                 Patch(harmony, type.GetMethod("Start", Declared), type.Name + ".Start", postfix: settle);
             }
         }
@@ -196,10 +196,10 @@ namespace PortalGun
             {
                 // Cleared first, so a transpiler that did not run reads as 0 rather than a stale
                 // count.
-                Done.Remove(target);
+                SwapCounts.Remove(target);
                 // The transpiler runs during this call, so the count is ready on the next line.
                 harmony.Patch(target, transpiler: new HarmonyMethod(typeof(DimensionTraps), transpiler));
-                Done.TryGetValue(target, out int n);
+                SwapCounts.TryGetValue(target, out int n);
                 if (n == expected) Plugin.Log.LogInfo($"Dimension traps: patched {type.Name}.{method} ({n} call{(n == 1 ? "" : "s")})");
                 else Plugin.Log.LogWarning($"Dimension traps: patched {type.Name}.{method} ({n} calls) but expected {expected}; the game has changed: {otherwise}");
             }
@@ -234,7 +234,7 @@ namespace PortalGun
                 code.Insert(++i, added);
                 swapped++;
             }
-            Done[original] = swapped;
+            SwapCounts[original] = swapped;
             return code;
         }
 
@@ -285,7 +285,7 @@ namespace PortalGun
                     break;
                 }
             }
-            Done[original] = swapped;
+            SwapCounts[original] = swapped;
             return code;
         }
 
