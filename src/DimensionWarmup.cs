@@ -36,18 +36,18 @@ namespace PortalGun
             if (cam == null) return;
             try
             {
-                var ticks = Stopwatch.StartNew();
+                var watch = Stopwatch.StartNew();
                 // One step per frame spreads the cost over frames.
                 int step = _step++;
                 string about;
                 switch (step)
                 {
-                    case 0: DimensionLook.Warm(); PaleLook.Warm(); var sm = SpiritBullets.MaterialOrNull(); if (sm != null) sm.SetPass(0); about = "the dimension materials"; break;
+                    case 0: DimensionLook.Warm(); PaleLook.Warm(); var spiritMaterial = SpiritBullets.MaterialOrNull(); if (spiritMaterial != null) spiritMaterial.SetPass(0); about = "the dimension materials"; break;
                     case 1: PortalRendering.Warm(cam); about = "the Door view camera and one small view of the Pale"; break;
                     default: _warmed = _take; return;
                 }
-                ticks.Stop();
-                Plugin.Log.LogInfo($"Dimension warm-up: {about} ready in {ticks.Elapsed.TotalMilliseconds:F1} ms (Take {_take} on this peer)");
+                watch.Stop();
+                Plugin.Log.LogInfo($"Dimension warm-up: {about} ready in {watch.Elapsed.TotalMilliseconds:F1} ms (Take {_take} on this peer)");
             }
             catch (System.Exception e)
             {
