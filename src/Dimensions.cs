@@ -151,20 +151,20 @@ namespace PortalGun
             // The held player is left alone in both directions.
             int held = Time.unscaledTime < _heldUntil ? _heldPlayer : -1;
             // Out first, then in.
-            var below = new List<int>();
+            var leaving = new List<int>();
             // Collected first because Apply removes from PaleIds, and changing a HashSet while
             // enumerating it throws.
             foreach (int id in PaleIds)
             {
                 if (id != held && !pale.Contains(id))
                 {
-                    below.Add(id);
+                    leaving.Add(id);
                 }
             }
 
-            for (int i = 0; i < below.Count; i++)
+            for (int i = 0; i < leaving.Count; i++)
             {
-                Apply(below[i], Dimension.Real, "host snapshot");
+                Apply(leaving[i], Dimension.Real, "host snapshot");
             }
 
             for (int i = 0; i < pale.Count; i++)
