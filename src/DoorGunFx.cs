@@ -75,7 +75,7 @@ namespace PortalGun
     /// <summary>
     /// Starts at the shut level, so a gun with no door does not fade up from dark.
     /// </summary>
-    private float _glow = 0.15f;            // how alive the well is
+    private float _glow = GlowShut;         // how alive the well is
 
     // When each thing last happened, so the blends are pure functions of time since
     // then and could not drift no matter how the frames fall.
@@ -243,9 +243,8 @@ namespace PortalGun
         _latch.localRotation = _latchRest * Quaternion.AngleAxis(LatchDegrees * grip, Vector3.forward);
       }
 
-      float wantGrey = _locked ? 1f : 0f;
       // A full change in either direction takes 0.25 s.
-      float grey = Mathf.MoveTowards(_grey, wantGrey, dt / GreyTime);
+      float grey = Mathf.MoveTowards(_grey, _locked ? 1f : 0f, dt / GreyTime);
       // Stops writing property blocks only once fully ungreyed and settled. While grey, they are
       // rewritten every frame.
       if (Mathf.Approximately(grey, _grey) && grey < 0.0001f) return;
@@ -264,7 +263,7 @@ namespace PortalGun
 
     private void Well(float dt)
     {
-      float want = _locked ? 0f : _open ? 1f : 0.15f;
+      float want = _locked ? 0f : _open ? 1f : GlowShut;
       // From full glow, going dark takes 0.4 s and lighting up takes 0.18 s.
       _glow = Mathf.MoveTowards(_glow, want, dt / (_locked ? DarkTime : GlowTime));
       // When the door moves the well darkens for an instant and blooms back.
