@@ -98,25 +98,25 @@ namespace PortalGun
         DrainSound.Play(Mathf.Clamp01(_previewRamp), Lost(hp));
       }
       _nextDraw = 0f; // a fresh preview is drawn at once
-      return "ok Drain border " + (_previewRamp >= 0 ? "held at ramp " + F(_previewRamp) : "from the host")
-           + ", ramp now " + F(_ramp);
+      return "ok Drain border " + (_previewRamp >= 0 ? "held at ramp " + Number(_previewRamp) : "from the host")
+           + ", ramp now " + Number(_ramp);
     }
 
-    private static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+    private static string Number(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
     // Per client, every frame. No canvas wakes unless something should be on it.
     public static void Tick()
     {
-      bool below = Dimensions.OfLocal == Dimension.Pale;
+      bool inPale = Dimensions.OfLocal == Dimension.Pale;
       float dt = Time.unscaledDeltaTime;
       // Outside Pale the ramp always falls. Inside with the anchor up, it holds where it is rather
       // than falling.
-      if (!below || Powerups.LocalLeft(PowerupKind.Anchor) <= 0f) // the anchor holds the drain off you
-        _ramp = Mathf.MoveTowards(_ramp, below ? 1f : 0f, dt / _rampSeconds);
+      if (!inPale || Powerups.LocalLeft(PowerupKind.Anchor) <= 0f) // the anchor holds the drain off you
+        _ramp = Mathf.MoveTowards(_ramp, inPale ? 1f : 0f, dt / _rampSeconds);
       // Once fully recovered, a stale pulse is cleared so it cannot replay.
-      if (!below && _ramp <= 0f) _pulseAt = -10f;
+      if (!inPale && _ramp <= 0f) _pulseAt = -10f;
 
-      bool showing = below || _previewRamp >= 0; // a preview counts regardless
+      bool showing = inPale || _previewRamp >= 0; // a preview counts regardless
       float level = _previewRamp >= 0f ? Mathf.Clamp01(_previewRamp) : _ramp;
       bool present = showing && GameAccess.LocalPlayer() != null;
       // Fades in over 0.4 s but drops to 0 at once when there is nothing to show.
@@ -199,7 +199,7 @@ namespace PortalGun
           a = 0.55f;
         }
         a *= shown; // fades in with the drain and out after it, never a hard start or cut
-        _pixels[i] = new Color32(B(c.r), B(c.g), B(c.b), B(a));
+        _pixels[i] = new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(a));
       }
 
       _tex.SetPixels32(_pixels);
@@ -210,7 +210,7 @@ namespace PortalGun
     /// <summary>
     /// Clamped so values over 1 cannot wrap the byte.
     /// </summary>
-    private static byte B(float f) => (byte)(Mathf.Clamp01(f) * 255f);
+    private static byte ToByte(float f) => (byte)(Mathf.Clamp01(f) * 255f);
 
     // A value in [0,1] from a pixel and a step.
     private static float Hash(int i, int step)
@@ -229,26 +229,26 @@ namespace PortalGun
     {
       // Reused while it draws. If disabled or destroyed, it is searched for again.
       if (_canvas.worldCamera != null && _canvas.worldCamera.isActiveAndEnabled) return true;
-      var model = GameAccess.LocalPlayer();
-      Camera weapons = null;
-      if (model != null)
-        foreach (var c in model.GetComponentsInChildren<Camera>())
-          if (c.name == "WeaponCam") { weapons = c; break; }
-      if (weapons == null) return false;
+      var player = GameAccess.LocalPlayer();
+      Camera weaponCamera = null;
+      if (player != null)
+        foreach (var c in player.GetComponentsInChildren<Camera>())
+          if (c.name == "WeaponCam") { weaponCamera = c; break; }
+      if (weaponCamera == null) return false;
 
       int layer = -1;
       for (int i = 0; i < 32 && layer < 0; i++)
-        if ((weapons.cullingMask & (1 << i)) != 0) layer = i;
+        if ((weaponCamera.cullingMask & (1 << i)) != 0) layer = i;
       if (layer < 0) return false;
 
       _canvas.renderMode = RenderMode.ScreenSpaceCamera;
-      _canvas.worldCamera = weapons;
+      _canvas.worldCamera = weaponCamera;
       // Just past the near plane, so the border sits in front of the gun.
-      _canvas.planeDistance = weapons.nearClipPlane + 0.01f;
+      _canvas.planeDistance = weaponCamera.nearClipPlane + 0.01f;
       _canvas.sortingOrder = 32000;
       _root.layer = layer;
       _image.gameObject.layer = layer;
-      Plugin.Log.LogInfo($"Drain HUD: drawn by {weapons.name} on layer {layer}");
+      Plugin.Log.LogInfo($"Drain HUD: drawn by {weaponCamera.name} on layer {layer}");
       return true;
     }
 
