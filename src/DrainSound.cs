@@ -15,8 +15,8 @@ namespace PortalGun
         private static readonly System.Random Rng = new System.Random();
 
         private const int Rate = 44100;
-        private const float Top = 0.6f;
-        private const float Chop = 0.28f;
+        private const float MaxRoughness = 0.6f;
+        private const float DropoutChance = 0.28f;
         private const float Edge = 500f;
         private const float Buzzy = 0.55f;
         private const float ClickGain = 0.5f;
@@ -98,28 +98,28 @@ namespace PortalGun
             {
                 return _source;
             }
-            var mport = GameAccess.LocalPlayer();
-            if (mport == null)
+            var player = GameAccess.LocalPlayer();
+            if (player == null)
             {
                 return null;
             }
-            AudioMixerGroup cramp = null;
+            AudioMixerGroup mixerGroup = null;
             // Inactive children count too, since includeInactive is true.
-            foreach (var existing in mport.GetComponentsInChildren<AudioSource>(true))
+            foreach (var existing in player.GetComponentsInChildren<AudioSource>(true))
             {
                 if (existing.outputAudioMixerGroup != null)
                 {
-                    cramp = existing.outputAudioMixerGroup;
+                    mixerGroup = existing.outputAudioMixerGroup;
                     break;
                 }
             }
             var mounted = new GameObject("PortalGun DrainSound");
-            mounted.transform.SetParent(mport.transform, false);
+            mounted.transform.SetParent(player.transform, false);
             _source = mounted.AddComponent<AudioSource>();
             _source.playOnAwake = false;
             _source.spatialBlend = 0f;
-            _source.outputAudioMixerGroup = cramp;
-            Plugin.Log.LogInfo("Drain sound: playing through " + (cramp != null ? "the game's mixer group '" + cramp.name + "'" : "no mixer group"));
+            _source.outputAudioMixerGroup = mixerGroup;
+            Plugin.Log.LogInfo("Drain sound: playing through " + (mixerGroup != null ? "the game's mixer group '" + mixerGroup.name + "'" : "no mixer group"));
             return _source;
         }
 
@@ -128,24 +128,24 @@ namespace PortalGun
         {
             // The reference is a full-ramp tick with no roughness. Its noise is random, so the
             // measured gain differs slightly from run to run.
-            var devolved = Tick(1f, 0f, out _);
+            var reference = Tick(1f, 0f, out _);
             var peak = 0f;
-            foreach (var s in devolved)
+            foreach (var s in reference)
             {
                 peak = Mathf.Max(peak, Mathf.Abs(s));
             }
             var total = 0d;
             var taken = 0;
-            for (var i = 0; i < devolved.Length; i += 2)
+            for (var i = 0; i < reference.Length; i += 2)
             {
                 // Frames whose louder channel stays within 5% of the peak are left out, so they
                 // don't pull the RMS down. These include the right channel's silent lead-in and
                 // the tail.
-                if (Mathf.Max(Mathf.Abs(devolved[i]), Mathf.Abs(devolved[i + 1])) <= peak * 0.05f)
+                if (Mathf.Max(Mathf.Abs(reference[i]), Mathf.Abs(reference[i + 1])) <= peak * 0.05f)
                 {
                     continue;
                 }
-                total += devolved[i] * devolved[i] + devolved[i + 1] * devolved[i + 1];
+                total += reference[i] * reference[i] + reference[i + 1] * reference[i + 1];
                 taken += 2;
             }
             // With nothing taken, the RMS counts as 1. -44 dB is an amplitude of 10^(-2.2) ≈
@@ -158,19 +158,19 @@ namespace PortalGun
         private static float[] Tick(float k, float lost, out int frames)
         {
             // Roughness stays within 0..0.6. For example, lost 0.5 gives 0.6 × 0.354 ≈ 0.21.
-            var ticks = Top * Mathf.Pow(lost, 1.5f);
-            var st = 0.30f + 0.25f * k;
-            frames = (int)((st + 0.03f) * Rate);
-            var left = Side(0, frames, st, k, ticks);
-            var right = Side(1, frames, st, k, ticks);
+            var rough = MaxRoughness * Mathf.Pow(lost, 1.5f);
+            var secs = 0.30f + 0.25f * k;
+            frames = (int)((secs + 0.03f) * Rate);
+            var left = Side(0, frames, secs, k, rough);
+            var right = Side(1, frames, secs, k, rough);
             // 308 frames is about 7 ms at 44100 Hz. The right side's first 308 frames are silent,
             // and its last 308 rendered frames are never used.
-            var teeth = 308; // the right channel's delay in frames
+            var delayFrames = 308; // the right channel's delay in frames
             var stereo = new float[frames * 2];
             for (var i = 0; i < frames; i++)
             {
                 stereo[i * 2] = left[i];
-                stereo[i * 2 + 1] = i >= teeth ? right[i - teeth] : 0f;
+                stereo[i * 2 + 1] = i >= delayFrames ? right[i - delayFrames] : 0f;
             }
             return stereo;
         }
@@ -178,14 +178,14 @@ namespace PortalGun
         private static float[] Side(int side, int n, float secs, float k, float rough)
         {
             var buzz = new float[n];
-            var clicks = new float[n];
+            var noise = new float[n];
             for (var i = 0; i < n; i++)
             {
-                clicks[i] = Gaussian();
+                noise[i] = Gaussian();
             }
             // Band-limited noise under the hum, 300 to 1400 Hz.
-            var izz = Band(clicks, 300f, 1400f);
-            var drift = 0d;
+            var bandNoise = Band(noise, 300f, 1400f);
+            var phase = 0d;
             for (var i = 0; i < n; i++)
             {
                 var t = i / (float)Rate;
@@ -197,12 +197,12 @@ namespace PortalGun
                 var f = (100f + 1.5f * side) * (1f - 0.12f * w * w);
                 // Phase is accumulated rather than computed from t, so the waveform stays
                 // continuous while the pitch changes.
-                drift += 2 * Math.PI * f / Rate;
-                var tone = (float)(Math.Sin(drift) + 0.35 * Math.Sin(2 * drift) + 0.12 * Math.Sin(3 * drift));
+                phase += 2 * Math.PI * f / Rate;
+                var tone = (float)(Math.Sin(phase) + 0.35 * Math.Sin(2 * phase) + 0.12 * Math.Sin(3 * phase));
                 // The hum squared off, blended in as the armour comes off.
-                var square = Sign(Math.Sin(drift)) + Sign(Math.Sin(2 * drift)) / 2f
-                    + Sign(Math.Sin(3 * drift)) / 3f + Sign(Math.Sin(5 * drift)) / 5f;
-                buzz[i] = tone * (1f - rough) + square * rough * Buzzy + izz[i] * 0.08f * (1f + k);
+                var square = Sign(Math.Sin(phase)) + Sign(Math.Sin(2 * phase)) / 2f
+                    + Sign(Math.Sin(3 * phase)) / 3f + Sign(Math.Sin(5 * phase)) / 5f;
+                buzz[i] = tone * (1f - rough) + square * rough * Buzzy + bandNoise[i] * 0.08f * (1f + k);
             }
             // The cutoff runs from 1200 Hz when smooth to 2580 Hz at the top roughness of 0.6.
             buzz = Lowpass(buzz, 1200f + 2_300f * rough);
@@ -221,7 +221,7 @@ namespace PortalGun
                 {
                     // Each stretch lasts about 9 ms. At roughness 0.6 it is dropped with chance
                     // 0.28 × 0.6 = 0.168.
-                    var v = Rng.NextDouble() > Chop * rough ? 1f : 0f;
+                    var v = Rng.NextDouble() > DropoutChance * rough ? 1f : 0f;
                     for (var j = start; j < Mathf.Min(n, start + 400); j++)
                     {
                         mask[j] = v;
@@ -237,25 +237,25 @@ namespace PortalGun
             }
 
             var env = new float[n];
-            var light = new float[n];
+            var click = new float[n];
             // The hard-edged envelope cuts off at 85% of secs, and the click starts on that same
             // frame.
-            var lit = (int)(secs * 0.85f * Rate);
+            var clickStart = (int)(secs * 0.85f * Rate);
             for (var i = 0; i < n; i++)
             {
                 var s = i / (float)Rate;
                 var e = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * Mathf.Clamp01(s / secs))), 1.5f);
                 // A hard-edged envelope that takes over as the armour wears away.
-                var toe = Mathf.Min(1f, s / 0.02f) * (s < secs * .85f ? 1f : 0f);
-                env[i] = e * (1f - rough) + toe * rough;
+                var hardEnvelope = Mathf.Min(1f, s / 0.02f) * (s < secs * .85f ? 1f : 0f);
+                env[i] = e * (1f - rough) + hardEnvelope * rough;
                 // A 30-frame click where the hard-edged envelope cuts off.
-                if (i >= lit && i < lit + 30)
+                if (i >= clickStart && i < clickStart + 30)
                 {
-                    light[i] = 1f - (i - lit) / 30f;
+                    click[i] = 1f - (i - clickStart) / 30f;
                 }
             }
             env = Lowpass(env, 300f);
-            light = Lowpass(light, 2_500f);
+            click = Lowpass(click, 2_500f);
 
             // Roughness lowers the level by up to 2.5 dB × 0.6 = 1.5 dB, a factor of about 0.84.
             var peak = (Buzzy + 0.45f * k) * Mathf.Pow(10f, LevelDb * rough / 20f);
@@ -263,9 +263,9 @@ namespace PortalGun
             {
                 var s = i / (float)Rate;
                 // A 6 Hz tremolo, deeper at higher k.
-                var cramping = 1f - (0.15f + 0.35f * k) * (0.5f + 0.5f * Mathf.Sin(2f * Mathf.PI * 6f * s));
+                var tremolo = 1f - (0.15f + 0.35f * k) * (0.5f + 0.5f * Mathf.Sin(2f * Mathf.PI * 6f * s));
                 // Tremolo depth runs from 0.15 at k = 0 to 0.5 at k = 1.
-                buzz[i] = (buzz[i] * env[i] * cramping + light[i] * ClickGain * rough) * peak;
+                buzz[i] = (buzz[i] * env[i] * tremolo + click[i] * ClickGain * rough) * peak;
             }
             return buzz;
         }
