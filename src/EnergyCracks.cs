@@ -235,11 +235,11 @@ namespace PortalGun
             axis = axis.sqrMagnitude > 1e-6f ? axis.normalized : Vector3.forward;
             for (var i = 0; i < count; i++)
             {
-                var cracks = new List<Vector3>();
+                var points = new List<Vector3>();
                 var length = Random.Range(minLength, maxLength);
-                EnergyCracks.Wavy(cracks, Vector3.zero, EnergyCracks.OffAxis(axis, minAngle, maxAngle),
+                EnergyCracks.Wavy(points, Vector3.zero, EnergyCracks.OffAxis(axis, minAngle, maxAngle),
                     length, Mathf.Max(0.02f, length / 9f));
-                burst._cracks.Add(cracks);
+                burst._cracks.Add(points);
                 // A little width variation, so they don't all read as the same stroke.
                 burst._lines.Add(new Crack(go.transform, width * Random.Range(0.8f, 1.2f), colour));
             }
