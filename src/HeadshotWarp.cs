@@ -24,7 +24,7 @@ namespace PortalGun
         {
             _enabled = config.Bind("HeadshotWarp", "Enabled", true,
                 "A Portal Gun headshot sucks the player into a Portal of the shot's colour and throws them out of the shooter's other Portal (when it is placed). Decided by the shooter's client.");
-            _launchSpeed = config.Bind("HeadshotWarp", "LaunchSpeed", 16f,
+            _launchSpeed = config.Bind("HeadshotWarp", "LaunchSpeed", DefaultLaunchSpeed,
                 new ConfigDescription("How fast (m/s) a warped player is thrown out of the exit Portal. Read by the warped player's client.", new AcceptableValueRange<float>(3f, 40f)));
         }
 
