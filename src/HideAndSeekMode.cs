@@ -160,14 +160,14 @@ namespace PortalGun
 
             ForcedTaunts();
 
-            var packets = ModePlayers.All();
+            var players = ModePlayers.All();
             // At least 0.5 m, compared squared: a 1.5 m distance is checked against 2.25.
             var reach = Mathf.Max(0.5f, _catchDistance.Value);
-            foreach (var seeker in packets)
+            foreach (var seeker in players)
             {
                 if (!seeker.Alive || seeker.Body == null || !_seekers.Contains(seeker.Id)) continue;
                 var s = Centre(seeker.Body);
-                foreach (var hider in packets)
+                foreach (var hider in players)
                 {
                     if (!hider.Alive || hider.Body == null || !_hiders.Contains(hider.Id)) continue;
                     var h = Centre(hider.Body);
