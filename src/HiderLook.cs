@@ -137,8 +137,7 @@ internal sealed class HiderLook : MonoBehaviour
             }
             else if (mouse != null)
             {
-                Vector2 delta = mouse.delta.ReadValue();
-                _aim += new Vector2(delta.x, delta.y);
+                _aim += mouse.delta.ReadValue();
                 // Holding the aim on the rim makes moving back toward the centre respond at once.
                 if (_aim.magnitude > WheelRadius)
                     _aim = _aim.normalized * WheelRadius;
