@@ -226,14 +226,14 @@ sealed class HiderView : MonoBehaviour
         var state = ModeClient.State;
         // True for any Hider in Hide and Seek with a local body. The freeze itself (LocalFrozen)
         // is checked below and gates only the Freecam.
-        bool hiderFrozen = body != null && local >= 0 &&
+        bool isHider = body != null && local >= 0 &&
                            state.Mode == PortalModeKind.HideAndSeek && state.Hiders.Contains(local);
 
         var kb = Keyboard.current;
         var pause = PauseManager.Instance;
         bool blocked = pause != null && (pause.pause || pause.chatting);
         var mode = Mode.None;
-        if (hiderFrozen && !blocked)
+        if (isHider && !blocked)
         {
             // The wheel shows the body while it is open and for a moment after.
             if (HiderLook.WheelOpen)
@@ -246,7 +246,7 @@ sealed class HiderView : MonoBehaviour
             _selfFromWheel = wheel && _mode != Mode.Self;
             // wasPressedThisFrame flips the Freecam once per press, not once per held frame.
             bool pressed = kb != null && _freeKey.Value != Key.None && kb[_freeKey.Value].wasPressedThisFrame;
-            bool held = ModeClient.LocalFrozen;
+            bool frozen = ModeClient.LocalFrozen;
             bool free = _mode == Mode.Free;
             if (pressed)
                 free = !free;
@@ -255,14 +255,14 @@ sealed class HiderView : MonoBehaviour
             // "off" clears itself after one frame. "self" and "free" stay until replaced.
             if (DebugMode == "off") { free = false; DebugMode = null; }
             // The Freecam only lasts as long as the freeze.
-            if (!held)
+            if (!frozen)
                 free = false;
 
             // Outside this branch and the one below, mode stays None, so leaving the Hider role or
             // the mode closes any view.
             mode = free ? Mode.Free : (self ? Mode.Self : Mode.None);
         }
-        else if (hiderFrozen && _mode != Mode.None)
+        else if (isHider && _mode != Mode.None)
         {
             // Behind the pause menu or chat: keep the camera exactly where it is until the
             // screen closes.
