@@ -21,7 +21,7 @@ internal static class IrisMine
 
     /// <summary>Names of the model's core and emitter parts; they cast no shadow and glow.</summary>
     internal const string CoreName = "MineCore";
-    private const string LampsName = "Emitter";
+    private const string EmitterName = "Emitter";
 
     internal static readonly PortalGunModel.Spec Spec = new PortalGunModel.Spec(
         "Iris Dome",
@@ -48,7 +48,7 @@ internal static class IrisMine
         foreach (var r in dome.GetComponentsInChildren<Renderer>(true))
         {
             // Matched by the renderer's object name, exactly.
-            bool part = r.name == CoreName || r.name == LampsName;
+            bool part = r.name == CoreName || r.name == EmitterName;
             r.shadowCastingMode = part ? UnityEngine.Rendering.ShadowCastingMode.Off : shadows;
             if (part)
                 r.gameObject.AddComponent<PortalGlowPart>();
@@ -61,11 +61,11 @@ internal static class IrisMine
         for (int i = 0; i < 4; i++)
         {
             var node = dome.transform.Find("ArcTarget" + i);
-            var pole = dome.transform.Find("Petal" + i);
-            if (node == null || pole == null)
+            var petal = dome.transform.Find("Petal" + i);
+            if (node == null || petal == null)
                 continue;
             // worldPositionStays is true, so the node keeps its place when it is reparented.
-            node.SetParent(pole, true);  /* world preserved: the node already holds the model's position */
+            node.SetParent(petal, true);  /* world preserved: the node already holds the model's position */
             nodes.Add(node);
         }
 
@@ -95,7 +95,7 @@ internal static class IrisMine
         /* Only mesh renderers outside any preview count; the shallowest one decides where
          * the dome goes. */
         var renderers = new System.Collections.Generic.List<Renderer>();
-        Renderer parent = null;
+        Renderer shallowest = null;
         int depth = int.MaxValue;
         foreach (var r in gun.GetComponentsInChildren<Renderer>(true))
         {
@@ -110,39 +110,38 @@ internal static class IrisMine
             int d = Depth(r.transform, gun.transform);
             if (d < depth)
             {
-                parent = r;
+                shallowest = r;
                 depth = d;
             }
         }
 
-        if (parent == null)
+        if (shallowest == null)
             return false;
         // The dome becomes a sibling of that renderer, or a child of the gun when the renderer has
         // no parent.
-        var placement = parent.transform.parent != null ? parent.transform.parent : gun.transform;
+        var placement = shallowest.transform.parent != null ? shallowest.transform.parent : gun.transform;
 
         /* The dome is placed in the parent's space, fitted to the gun's meshes measured there. */
         Bounds bounds;
-        bool fit = BoundsIn(placement, renderers, out bounds);
         // Returns before any renderer is disabled, so a failed fit leaves the gun as it was.
-        if (!fit)
+        if (!BoundsIn(placement, renderers, out bounds))
             return false;
         foreach (var r in renderers)
             r.enabled = false;
 
-        var ring = Attach(placement, parent.gameObject.layer, parent.shadowCastingMode);
-        if (ring == null)
+        var dome = Attach(placement, shallowest.gameObject.layer, shallowest.shadowCastingMode);
+        if (dome == null)
             return false;
-        var ringT = ring.transform;
-        ringT.SetSiblingIndex(0);
-        ringT.localRotation = Quaternion.identity;
+        var domeT = dome.transform;
+        domeT.SetSiblingIndex(0);
+        domeT.localRotation = Quaternion.identity;
         // Example: meshes 0.2 × 0.1 × 0.25 give 1.5 × 0.25 / 0.316 ≈ 1.19. That makes the
         // footprint 0.375 m, which is 1.5 times the widest side.
-        ringT.localScale = Vector3.one * (Scale * Mathf.Max(bounds.size.x, bounds.size.z) / Diameter);
+        domeT.localScale = Vector3.one * (Scale * Mathf.Max(bounds.size.x, bounds.size.z) / Diameter);
         // Centred across the meshes, with the dome's base on their lowest point.
-        ringT.localPosition = new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
-        Plugin.Log.LogInfo($"Portal Mine: {Spec.Label} model under '{placement.name}' on layer {parent.gameObject.layer}, " +
-                           $"scale {ringT.localScale.x:F2} (the AP mine's meshes were {bounds.size.x:F3} x {bounds.size.y:F3} x {bounds.size.z:F3})");
+        domeT.localPosition = new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
+        Plugin.Log.LogInfo($"Portal Mine: {Spec.Label} model under '{placement.name}' on layer {shallowest.gameObject.layer}, " +
+                           $"scale {domeT.localScale.x:F2} (the AP mine's meshes were {bounds.size.x:F3} x {bounds.size.y:F3} x {bounds.size.z:F3})");
         return true;
     }
 
@@ -157,12 +156,12 @@ internal static class IrisMine
         if (prefab == null || preview.Find(ChildName) != null)
             return false;
 
-        Material colour = null;
+        Material ghostMaterial = null;
         foreach (var r in preview.GetComponentsInChildren<Renderer>(true))
         {
             // Taken from the first renderer, including inactive ones.
-            if (colour == null)
-                colour = r.sharedMaterial;
+            if (ghostMaterial == null)
+                ghostMaterial = r.sharedMaterial;
             /* The ghost's own meshes go. */
             if (r is SkinnedMeshRenderer skinned)
                 skinned.sharedMesh = null;
@@ -171,7 +170,7 @@ internal static class IrisMine
             r.enabled = false;
         }
 
-        if (colour == null)
+        if (ghostMaterial == null)
             return false;
         var dome = Object.Instantiate(prefab, preview, false);
         dome.name = ChildName;
@@ -184,7 +183,7 @@ internal static class IrisMine
             // The slot count is kept, and every slot gets the ghost's material.
             var slots = new Material[r.sharedMaterials.Length];
             for (int i = 0; i < slots.Length; i++)
-                slots[i] = colour;
+                slots[i] = ghostMaterial;
             r.sharedMaterials = slots;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }
