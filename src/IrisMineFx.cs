@@ -270,9 +270,8 @@ public sealed class IrisMineFx : MonoBehaviour
         transform.localScale = new Vector3(1.12f, 0.7f, 1.12f) * _baseScale;
     }
 
-    void Blast(float d)
+    void Blast(float k)
     {
-        var k = d;
         // 0 to 1 over three frames (0.125 s).
         var fade = Smooth(k / VanishFrames);
         // Core flattens and spreads while the light blows out.
@@ -391,11 +390,11 @@ public sealed class IrisMineFx : MonoBehaviour
     void ThrowChunks()
     {
         // Uses the first renderer's material, replaced by Body's when Body has one.
-        var colour = GetComponentInChildren<Renderer>()?.sharedMaterial;
+        var material = GetComponentInChildren<Renderer>()?.sharedMaterial;
         Transform body = transform.Find("Body");
         if (body != null)
         {
-            colour = body.GetComponent<Renderer>()?.sharedMaterial ?? colour;
+            material = body.GetComponent<Renderer>()?.sharedMaterial ?? material;
         }
         for (var i = 0; i < 6; ++i)
         {
@@ -407,9 +406,9 @@ public sealed class IrisMineFx : MonoBehaviour
             Destroy(c.GetComponent<Collider>());
             c.name = "MineChunk";
             c.layer = gameObject.layer;
-            if (colour != null)
+            if (material != null)
             {
-                c.GetComponent<Renderer>().sharedMaterial = colour;
+                c.GetComponent<Renderer>().sharedMaterial = material;
             }
             c.transform.position = transform.position + outward * (0.17f * _baseScale) + transform.up * 0.01f;
             c.transform.rotation = Random.rotation;
