@@ -144,15 +144,15 @@ public sealed class LaserRailFx : MonoBehaviour
             return 1f;
         }
 
-        var a = _gun.CooldownRemaining;
-        if (a <= 0f)
+        var remaining = _gun.CooldownRemaining;
+        if (remaining <= 0f)
         {
             return 1f;
         }
 
-        // 0.88 is 1 - DarkFraction, so fill reaches 1 as the cooldown ends. With a = 0.264 fill is
-        // 0 (12% elapsed); a = 0.15 gives 0.43. Anything from 0.3 up stays 0.
-        return Mathf.Clamp01((1f - a / 0.3f - DarkFraction) / 0.88f);
+        // 0.88 is 1 - DarkFraction, so fill reaches 1 as the cooldown ends. With remaining = 0.264 fill is
+        // 0 (12% elapsed); remaining = 0.15 gives 0.43. Anything from 0.3 up stays 0.
+        return Mathf.Clamp01((1f - remaining / PortalRailWeapon.Cooldown - DarkFraction) / 0.88f);
     }
 
     void Update()
