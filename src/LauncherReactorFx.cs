@@ -116,7 +116,7 @@ namespace PortalGun
                 // and "PipeB".
                 foreach (var c in _charges)
                 {
-                    string eye = c.IsB ? "B" : "A";
+                    string bank = c.IsB ? "B" : "A";
                     var r = t.GetComponent<Renderer>();
                     if (r == null)
                     {
@@ -124,18 +124,18 @@ namespace PortalGun
                         // cases were already handled above.
                         continue;
                     }
-                    if (t.name == "Charge" + eye)
+                    if (t.name == "Charge" + bank)
                     {
                         c.Ball = r;
                         // The authored scale is kept because Show rescales the ball from it every
                         // frame.
                         c.BallScale = t.localScale;
                     }
-                    else if (t.name == "Pipe" + eye)
+                    else if (t.name == "Pipe" + bank)
                     {
                         c.Pipe = r;
                     }
-                    else if (t.name == "Cap" + eye)
+                    else if (t.name == "Cap" + bank)
                     {
                         c.Cap = r;
                     }
@@ -233,11 +233,11 @@ namespace PortalGun
         private static void Step(Charge c, bool ready, float dt)
         {
             // A fresh charge: the pipe starts filling again from empty.
-            bool giddy = ready && !c.WasReady;
+            bool freshCharge = ready && !c.WasReady;
             // WasReady is updated every frame, so the reset fires only on the first ready frame
             // after a spent one.
             c.WasReady = ready;
-            if (giddy)
+            if (freshCharge)
             {
                 // Tail is cleared too, since it only rises while spent.
                 c.Fill = 0f;
