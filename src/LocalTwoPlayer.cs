@@ -81,23 +81,23 @@ namespace PortalGun
                 prefix: new HarmonyMethod(typeof(LocalTwoPlayer), nameof(BeforeStartConnection)));
             harmony.Patch(AccessTools.Method(typeof(CommonSocket), "GetIPBytes"),
                 postfix: new HarmonyMethod(typeof(LocalTwoPlayer), nameof(AfterGetIPBytes)));
-            var named = new HarmonyMethod(typeof(LocalTwoPlayer), nameof(AfterNameSet));
+            var nameSetPostfix = new HarmonyMethod(typeof(LocalTwoPlayer), nameof(AfterNameSet));
             // The same postfix runs after both name updates, so neither leaves the Steam name in
             // place.
             harmony.Patch(AccessTools.Method(typeof(ClientInstance), "RpcLogic___AddNewPlayer_2166193949"),
-                postfix: named);
+                postfix: nameSetPostfix);
             harmony.Patch(AccessTools.Method(typeof(ClientInstance), "RpcLogic___UpdateNameGradientClient_3316948804"),
-                postfix: named);
+                postfix: nameSetPostfix);
 
             // One persistent watcher keeps this copy windowed; the saved setting is never written.
-            var genesis = new GameObject("LocalTwoPlayerWindow")
+            var watcher = new GameObject("LocalTwoPlayerWindow")
             {
                 hideFlags = HideFlags.HideAndDontSave,
             };
             // HideAndDontSave keeps it out of the hierarchy and scene saves; DontDestroyOnLoad
             // keeps it across scene loads.
-            UnityEngine.Object.DontDestroyOnLoad(genesis);
-            genesis.AddComponent<StayWindowed>();
+            UnityEngine.Object.DontDestroyOnLoad(watcher);
+            watcher.AddComponent<StayWindowed>();
 
             Plugin.Log.LogInfo($"Local two player: on, localhost port {_port.Value}");
         }
