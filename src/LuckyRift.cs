@@ -79,8 +79,7 @@ internal static class LuckyRift
         // The marker makes a second Initialize on the same grenade skip all of this.
         grenade.gameObject.AddComponent<LuckyRiftCharge>();
 
-        GameObject projectile = grenade.gameObject;
-        if (RiftLooks.Dress(projectile, RiftKind.LuckyRift) is { } restyle)
+        if (RiftLooks.Dress(grenade.gameObject, RiftKind.LuckyRift) is { } restyle)
             Plugin.Log.LogInfo("Lucky Rift thrown, dressed late: " + restyle);
 
         // Switch the grenade's own blast off: no body hits, no frag, no stun, no blood, no
@@ -338,10 +337,10 @@ internal static class LuckyRift
         if (grenade == null) return "error: no grenade template";
 
         int parts = 0;
-        var renderers = new List<Component>(grenade.GetComponentsInChildren<Component>(true));
-        GameObject shell = RiftFamily.Prefab(RiftKind.LuckyRift);
-        if (shell != null) renderers.AddRange(shell.GetComponentsInChildren<Component>(true));
-        foreach (Component c in renderers)
+        var components = new List<Component>(grenade.GetComponentsInChildren<Component>(true));
+        GameObject luckyRiftPrefab = RiftFamily.Prefab(RiftKind.LuckyRift);
+        if (luckyRiftPrefab != null) components.AddRange(luckyRiftPrefab.GetComponentsInChildren<Component>(true));
+        foreach (Component c in components)
         {
             if (c is Transform) continue;
             string on = c is Renderer rc
@@ -467,7 +466,7 @@ internal sealed class LuckyRiftHole : MonoBehaviour
     /// With three items 0.8 s apart starting at 0.4 s, the last one comes out at 2.0 s, sealing
     /// starts at 2.4 s and the hole is gone at 2.6 s.
     /// </summary>
-    float LastItemAt => 0.4f + (LuckyRift.Items - 1) * LuckyRift.ItemGap;
+    float LastItemAt => LuckyRift.FirstItem + (LuckyRift.Items - 1) * LuckyRift.ItemGap;
 
     /// <param name="point">Where the grenade hit.</param>
     /// <param name="normal">The surface's normal there. Up when it is open air.</param>
