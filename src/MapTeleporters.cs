@@ -391,10 +391,10 @@ namespace PortalGun
             _recheckAt = now + RecheckEvery;
             // Rescans when the number of Teleporter components differs from the last scan, or when
             // a found teleporter or its trigger has been destroyed.
-            bool count = UnityEngine.Object.FindObjectsOfType<Teleporter>().Length != _componentsSeen;
-            for (int i = 0; !count && i < Found.Count; i++)     // a teleporter or its trigger going away
-                count = Found[i].Teleporter == null || Found[i].Trigger == null;
-            if (count) Scan();
+            bool rescan = UnityEngine.Object.FindObjectsOfType<Teleporter>().Length != _componentsSeen;
+            for (int i = 0; !rescan && i < Found.Count; i++)     // a teleporter or its trigger going away
+                rescan = Found[i].Teleporter == null || Found[i].Trigger == null;
+            if (rescan) Scan();
         }
 
         static void DebugKey()
@@ -682,10 +682,10 @@ namespace PortalGun
             Bolts.Colour(_core, Color.white, alpha);
             Bolts.Colour(_ring, _colour, alpha);
             // The halo is drawn at 0.35 of the ring's alpha.
-            Bolts.Colour(_halo, _colour, alpha * RingHeight);
+            Bolts.Colour(_halo, _colour, alpha * 0.35f);
             // And a light, brightest as the ring closes.
-            float dim = 1f - radius / 4f;
-            _flash.intensity = alpha * (1.5f + 10f * dim * dim);
+            float closeness = 1f - radius / 4f;
+            _flash.intensity = alpha * (1.5f + 10f * closeness * closeness);
         }
 
         void Hide()
@@ -714,10 +714,10 @@ namespace PortalGun
                 float age = (f - _start[i]) / (DustArrives - _start[i]);
                 if (f < _start[i] || age >= 1f) { d.positionCount = 0; continue; }
                 // Drawn in toward the mine, faster as it arrives.
-                float along = Mathf.Clamp01(age), across = along * along;
+                float along = Mathf.Clamp01(age), eased = along * along;
                 // Squaring the progress makes each mote speed up as it nears the centre.
-                Vector3 from = _dir[i] * (_from[i] * (1f - across)) + Vector3.up * (_height[i] * (1f - across));
-                Vector3 now = from + _dir[i] * (0.15f + 1.2f * across) + Vector3.up * (0.6f * across * _height[i] / Mathf.Max(_from[i], 0.1f));
+                Vector3 from = _dir[i] * (_from[i] * (1f - eased)) + Vector3.up * (_height[i] * (1f - eased));
+                Vector3 now = from + _dir[i] * (0.15f + 1.2f * eased) + Vector3.up * (0.6f * eased * _height[i] / Mathf.Max(_from[i], 0.1f));
                 d.positionCount = 2;
                 d.SetPosition(0, from);
                 d.SetPosition(1, now);
