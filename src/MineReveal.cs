@@ -77,7 +77,7 @@ namespace PortalGun
     /// </summary>
     public static PortalDims Revealed(PortalDims full, float front)
     {
-      float[] radii = new float[32];
+      float[] radii = new float[PortalDims.Directions];
       for (int i = 0; i < radii.Length; i++)
       {
         // Without per-direction radii, the window is a circle of HalfWidth. With them, Radii must
