@@ -43,7 +43,7 @@ namespace PortalGun
       float[] ra = Reach(owner, a, b, cap);
       float[] rb = Reach(owner, b, a, cap);
       float[] mirroredB = Mirrored(rb);
-      float[] shared = new float[32];
+      float[] shared = new float[PortalDims.Directions];
       for (int i = 0; i < shared.Length; i++)
       {
         // Keeping the smaller reach in each direction makes both sides of the window agree.
@@ -60,7 +60,7 @@ namespace PortalGun
       // Direction i reads B's direction n/2 − i, which reflects it across the local y-axis. Index
       // 0 reads 16, 8 reads 8, and 24 reads 24. The double modulo keeps the index non-negative,
       // since C# % can return negatives.
-      int n = 32;
+      int n = PortalDims.Directions;
       float[] m = new float[n];
       for (int i = 0; i < n; i++)
       {
@@ -92,7 +92,7 @@ namespace PortalGun
     /// </summary>
     private static float[] Reach(GameObject owner, PortalPose pose, PortalPose partner, float cap)
     {
-      int n = 32;
+      int n = PortalDims.Directions;
       float[] radii = new float[n];
       // Lifted off its own surface, so the line from the hub does not hit the surface itself.
       Vector3 lift = pose.Normal * PartnerGap;
