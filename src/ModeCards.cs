@@ -67,7 +67,7 @@ internal static class ModeCards
     private static FirstPersonController _body;
     private static bool _pendingIntro;
     private static float _pendingSince;
-    private static string _introScene;
+    private static string _introKey;
     private static PortalModeKind _lastMode;
 
     public static void Init(ConfigFile config)
@@ -110,8 +110,8 @@ internal static class ModeCards
             // new Round, which gets the full card; the same key means a later Take, which gets the
             // one-line card.
             string introKey = SceneManager.GetActiveScene().name + "|" + ModeClient.State.Mode;
-            bool newRound = introKey != _introScene;
-            _introScene = introKey;
+            bool newRound = introKey != _introKey;
+            _introKey = introKey;
             // Skip the one-line card while the full card for this same Round is still up and
             // unexpired, so a second Take start does not cut the full card short.
             if (!(!newRound && _fullUp && _root != null && _root.activeSelf && Time.unscaledTime < _until))
@@ -229,7 +229,7 @@ internal static class ModeCards
                     "Catch every Hider before the Seek time runs out: get within arm's reach.", taunt); }
                 return ("You are a <color=#7fe07a>Hider</color>",
                     "Hide during the Hide time, then stay hidden until the Seek time runs out.",
-                    $"{Key(HiderLook.WheelKey)} Pose wheel   ·   {Key(HiderView.SelfKey)} Self view   ·   {Key(HiderView.FreeKey)} Freecam once frozen");
+                    $"{KeyLabel(HiderLook.WheelKey)} Pose wheel   ·   {KeyLabel(HiderView.SelfKey)} Self view   ·   {KeyLabel(HiderView.FreeKey)} Freecam once frozen");
             case PortalModeKind.Territory:
                 // With no side this head is null, and the full card then has no head line.
                 return (Side(),
@@ -242,7 +242,7 @@ internal static class ModeCards
             case PortalModeKind.PocketPortals:
                 return (null,
                     "A normal fight, with a Portal Gun on a key whatever you hold.",
-                    $"{Key(PocketPortalsMode.Key)} Pocket Portal Gun");
+                    $"{KeyLabel(PocketPortalsMode.Key)} Pocket Portal Gun");
             case PortalModeKind.Dimension:
                 return (null,
                     $"Open a Door into the Pale for strong weapons. It drains you: at 1 HP you go back to Real.",
@@ -279,11 +279,11 @@ internal static class ModeCards
         return $"<b>{ModeName(state.Mode)}</b>  ·  {goal}";
     }
 
-    private static string Key(Key key)
+    private static string KeyLabel(Key key)
     {
         // Key.None reads "(unbound)"; any other key shows its enum name in capitals, for example
         // Key.F as "[F]".
-        return key == UnityEngine.InputSystem.Key.None ? "(unbound)" : "[" + key.ToString().ToUpperInvariant() + "]";
+        return key == Key.None ? "(unbound)" : "[" + key.ToString().ToUpperInvariant() + "]";
     }
 
     // ------------------------------------------------------------------ the card object
