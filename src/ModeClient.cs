@@ -182,10 +182,10 @@ internal static class ModeClient
             {
                 // The new spawn is only stored here and applied in Tick once a body exists. A pose
                 // that fails to decode is ignored.
-                if (ModePlayers.TryDecodePose(text, out var pose, out var rotation))
+                if (ModePlayers.TryDecodePose(text, out var position, out var rotation))
                 {
                     _pendingSpawn = true;
-                    _pendingSpawnPosition = pose;
+                    _pendingSpawnPosition = position;
                     _pendingSpawnRotation = rotation;
                 }
 
@@ -565,13 +565,13 @@ internal static class ModeClient
         bool leftFull = pickup.sync___get_value_hasObjectInLeftHand();
         // The left hand has to be free if the weapon needs both hands, goes to the left, or the
         // right hand is already taken.
-        bool wantBoth = bothHands || !rightHand || rightFull;
+        bool needLeftHand = bothHands || !rightHand || rightFull;
 
-        if (wantBoth && leftFull)  pickup.LeftHandDrop();
+        if (needLeftHand && leftFull)  pickup.LeftHandDrop();
         if ((bothHands || rightHand) && rightFull) pickup.RightHandDrop();
 
         // If a drop did not empty the needed hand yet, nothing is set and the caller retries.
-        if ((wantBoth && pickup.sync___get_value_hasObjectInLeftHand()) || ((bothHands || rightHand) && pickup.sync___get_value_hasObjectInHand()))
+        if ((needLeftHand && pickup.sync___get_value_hasObjectInLeftHand()) || ((bothHands || rightHand) && pickup.sync___get_value_hasObjectInHand()))
             return false;
 
         // The body itself stands in when there is no player camera.
