@@ -18,7 +18,7 @@ internal static class ModeNet
     private const byte KindState = 0;
     private const byte KindCommand = 1;
 
-    private static bool _serializers;
+    private static bool _serializersSet;
     private static NetworkManager _registeredWith;
     private static float _retryAt;
     private static bool _failureLogged;
@@ -52,7 +52,7 @@ internal static class ModeNet
         {
             // The generic serializers are static, so they are set once for the process, not once
             // per manager.
-            if (!_serializers)
+            if (!_serializersSet)
             {
                 // A state or command travels as one length-prefixed byte array; Apply decodes its
                 // content.
@@ -66,7 +66,7 @@ internal static class ModeNet
                 };
                 GenericReader<ModeRequestMessage>.Read = reader =>
                     new ModeRequestMessage { Request = reader.ReadByte(), Value = reader.ReadInt32(AutoPackType.Packed) };
-                _serializers = true;
+                _serializersSet = true;
             }
             m.ClientManager.RegisterBroadcast<ModeMessage>(OnMessage);
             // The last argument makes the server accept requests only from authenticated
