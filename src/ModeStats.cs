@@ -77,12 +77,12 @@ internal static class ModeStats
 
     public static void PortalShot(int shooter, int victim, int portals, bool kill)
     {
-        PlayerStats shot = Of(shooter);
-        shot.PortalHits++;
-        shot.BestPortals = Mathf.Max(shot.BestPortals, portals);
+        PlayerStats shooterStats = Of(shooter);
+        shooterStats.PortalHits++;
+        shooterStats.BestPortals = Mathf.Max(shooterStats.BestPortals, portals);
 
         if (!kill) return;
-        shot.PortalKills++;
+        shooterStats.PortalKills++;
         // One portal gives "shot through a Portal by A", three give "shot through 3 Portals by A".
         // The default highlights look for the "shot through" prefix.
         Of(victim).Death = $"shot through {(portals == 1 ? "a Portal" : $"{portals} Portals")} by {Name(shooter)}";
@@ -122,13 +122,13 @@ internal static class ModeStats
             case PortalModeKind.Territory:
                 foreach (KeyValuePair<int, PlayerStats> player in Players.Where(p => p.Value.Death != null))
                     yield return $"{Name(player.Key)} {player.Value.Death}";
-                ModeState ground = ModeServer.State;
+                ModeState state = ModeServer.State;
                 // Closing 0 means it had not started and 2 means the whole map. Otherwise the
                 // elapsed time is ClosingTime minus Remaining, floored at 0: 60 and 45.4 give "15
                 // s".
-                if (ground.Closing == 0) yield return "Ended before Closing";
-                else if (ground.Closing == 2) yield return "Ended with the whole map No man's land";
-                else yield return $"Ended {Mathf.RoundToInt(Mathf.Max(0f, ground.ClosingTime - PhaseClock.Remaining))} s into Closing";
+                if (state.Closing == 0) yield return "Ended before Closing";
+                else if (state.Closing == 2) yield return "Ended with the whole map No man's land";
+                else yield return $"Ended {Mathf.RoundToInt(Mathf.Max(0f, state.ClosingTime - PhaseClock.Remaining))} s into Closing";
                 break;
 
             case PortalModeKind.TrickShots:
