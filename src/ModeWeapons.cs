@@ -112,8 +112,7 @@ namespace PortalGun
         return weapons;
       }
       // Inactive children are included, and each object is listed only once.
-      ItemBehaviour[] items = player.Body.GetComponentsInChildren<ItemBehaviour>(true);
-      foreach (ItemBehaviour item in items)
+      foreach (ItemBehaviour item in player.Body.GetComponentsInChildren<ItemBehaviour>(true))
       {
         NetworkObject nob = item.GetComponent<NetworkObject>();
         if (nob != null && !weapons.Contains(nob))
