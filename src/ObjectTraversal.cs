@@ -369,11 +369,11 @@ internal static class ObjectTraversal
         var follow = grenade.GetComponent<BallisticPathFollow>();
         if (follow != null && follow.playing && follow.path != null && follow.path.Count > 0)
         {
-            var now = PathVelocityNow(follow);
-            var exitVelocity = PortalMaths.PushOut(turn * now, point.forward, MinExitSpeed);
+            var pathVelocity = PathVelocityNow(follow);
+            var exitVelocity = PortalMaths.PushOut(turn * pathVelocity, point.forward, MinExitSpeed);
             EndPathAt(follow, point.position, exitVelocity, turn);
             Plugin.Log.LogInfo(string.Format("Object Traversal {0} (planned path, teleporter): speed {1:F1} -> {2:F1} m/s",
-                grenade.name, now.magnitude, exitVelocity.magnitude));
+                grenade.name, pathVelocity.magnitude, exitVelocity.magnitude));
             return;
         }
 
