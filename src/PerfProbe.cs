@@ -98,8 +98,7 @@ namespace PortalGun
 
         public static string Command(string arg)
         {
-            string what = (arg ?? "").Trim();
-            switch (what)
+            switch ((arg ?? "").Trim())
             {
                 case "start":
                     Restart();
@@ -183,7 +182,7 @@ namespace PortalGun
                     PortalManager.All.Count, DimensionEffects.Needed ? "needed" : "idle");
         }
 
-        private static int Before(string type)
+        private static int LastCensusCount(string type)
         {
             int count;
             LastCensus.TryGetValue(type, out count);
@@ -227,9 +226,9 @@ namespace PortalGun
             IEnumerable<KeyValuePair<string, int>> gone = LastCensus
                 .Where(e => !now.ContainsKey(e.Key))
                 .Select(e => new KeyValuePair<string, int>(e.Key, 0));
-            foreach (KeyValuePair<string, int> entry in now.Concat(gone).OrderByDescending(e => Math.Abs(e.Value - Before(e.Key))))
+            foreach (KeyValuePair<string, int> entry in now.Concat(gone).OrderByDescending(e => Math.Abs(e.Value - LastCensusCount(e.Key))))
             {
-                int before = Before(entry.Key);
+                int before = LastCensusCount(entry.Key);
                 if (before == entry.Value) continue;
                 // The first census has nothing to compare against, so no changes are listed.
                 if (LastCensus.Count == 0) break;
