@@ -30,7 +30,7 @@ namespace PortalGun
         public static readonly List<Binding> All = new List<Binding>();
 
         /// <summary>Pairs of bindings that should not share a key.</summary>
-        private static readonly (string A, string B)[] TogetherPairs =
+        private static readonly (string A, string B)[] ExclusivePairs =
         {
             ("Door Gun: hold", "Door Gun: toggle"),
             ("Door Gun: hold", "Toggle with Pocket Portals"),
@@ -152,7 +152,7 @@ namespace PortalGun
         {
             List<string> labels = new List<string>();
             if (b.Value == Key.None) return labels;
-            foreach ((string a, string c) in TogetherPairs)
+            foreach ((string a, string c) in ExclusivePairs)
             {
                 // The other member of the pair when this binding is in it, otherwise null.
                 string other = b.Label == a ? c : b.Label == c ? a : null;
