@@ -79,12 +79,12 @@ internal sealed class Portal : IViewSurface
     public float HalfWidth => FullDims.HalfWidth;
     public float HalfHeight => FullDims.HalfHeight;
     public Vector2 ExitScale => Vector2.one;
-    public float ExitLift => Partner == null ? 0.03f : Partner.Lift;
+    public float ExitLift => Partner == null ? PortalVisuals.SurfaceOffset : Partner.Lift;
     // The frozen view's shape (PortalVisuals.SetViewWindow).
     private Vector4 _viewWindow = PortalVisuals.FullWindow;
 
     /// <summary>How far the portal sits off the surface.</summary>
-    public float Lift { get; private set; } = 0.03f;
+    public float Lift { get; private set; } = PortalVisuals.SurfaceOffset;
 
     /// <summary>Whether this end is open to the given dimension.</summary>
     public bool OpenTo(Dimension dimension) => IsDoor || Dimension == dimension;
@@ -170,8 +170,8 @@ internal sealed class Portal : IViewSurface
         var dims = minePortal && mineDims.HasValue ? mineDims.Value : PortalShape.For(minePortal);
         // A change of shape needs new meshes, not just a new scale: a
         // widths-only re-fit of a round portal stretches the circle into an oval.
-        bool shaped = !dims.Equals(FullDims);
-        // shaped must be taken before this overwrites FullDims.
+        bool shapeChanged = !dims.Equals(FullDims);
+        // shapeChanged must be taken before this overwrites FullDims.
         FullDims = dims;
         // Only a round mine portal grows in, starting after the landing delay. Any other end shows
         // its full size at once.
@@ -190,7 +190,7 @@ internal sealed class Portal : IViewSurface
         _go.transform.localScale = new Vector3(FullDims.HalfWidth, FullDims.HalfHeight, 1f);
         PlaceGhost();
 
-        if (shaped)
+        if (shapeChanged)
         {
             if (_filter != null) _filter.sharedMesh = SolidMesh(IsLinked);
             if (_viewMesh != null)
