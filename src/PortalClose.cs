@@ -78,9 +78,9 @@ internal sealed class PortalClose : MonoBehaviour
             // -2.
             int seam = (int)((edge.Length * (i + ((float)random.NextDouble() - 0.5f) * 0.5f)) / n + edge.Length) % edge.Length;
             Vector2 from = edge[seam];
-            _cracks.Add(FlatFx.Crack(random, from, -from, from.magnitude * 0.95f, 0.05f, 24f, FissureSpread));
+            _cracks.Add(FlatFx.Crack(random, from, -from, from.magnitude * 0.95f, 0.05f, 24f, 0.08f));
         }
-        _star = PortalMarks.Star(random, 7, 0.06f, PopFade);
+        _star = PortalMarks.Star(random, 7, 0.06f, 0.20f);
         _starGlow = PortalMarks.Star(random, 7, 0.12f, 0.34f);
 
         _material = PortalVisuals.NewMaterial(Color.white);
@@ -169,7 +169,7 @@ internal sealed class PortalClose : MonoBehaviour
         // The shrink speeds up toward the end. At t 0.11, s is 0.5 and scale is 0.75.
         float scale = 1f - s * s;
         // Flicker stays between about 0.8 and 1.0.
-        float jitter = 0.8f + PopFade * Mathf.PerlinNoise(t * 90f, 0.7f);
+        float jitter = 0.8f + 0.20f * Mathf.PerlinNoise(t * 90f, 0.7f);
 
         // From 0.16 on, the outline has shrunk to nothing and is skipped.
         if (scale > 0.02f)
@@ -187,7 +187,7 @@ internal sealed class PortalClose : MonoBehaviour
 
             // Depth offsets rise from 0 for this fill to 0.005 for the star, layering each later
             // part over the earlier ones.
-            _fx.Fan(Vector2.zero, outline, Hot(0.1f + GlowHold * s, 0.85f),
+            _fx.Fan(Vector2.zero, outline, Hot(0.1f + 0.6f * s, 0.85f),
                 Z, 0, 1);
 
             // Repeats the first point to close the ring.
@@ -207,7 +207,7 @@ internal sealed class PortalClose : MonoBehaviour
                 // Width never drops below 40% of full, so cracks stay visible as the outline
                 // closes.
                 _fx.Glow(line, 0.035f * Mathf.Max(scale, 0.4f), 0.015f,
-                    Hot(0.95f, jitter), Hot(PopGone, 0.45f * jitter), Z, 0.003f, !_plain);
+                    Hot(0.95f, jitter), Hot(0.30f, 0.45f * jitter), Z, 0.003f, !_plain);
             }
         }
 
@@ -215,7 +215,7 @@ internal sealed class PortalClose : MonoBehaviour
         if (t >= PopAt && t < PopGone)
         {
             // The star grows from 0.4 to 1.0 between 0.15 and 0.17.
-            float size = 0.4f + GlowHold * Ease(Ramp(t, PopAt, PopFull));
+            float size = 0.4f + 0.6f * Ease(Ramp(t, PopAt, PopFull));
             // Full strength until 0.20, gone by 0.30.
             float fade = 1f - Ramp(t, PopFade, PopGone);
 
