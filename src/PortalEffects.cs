@@ -383,9 +383,7 @@ namespace PortalGun
                     Vector3 dir = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), _dir)
                         * Quaternion.AngleAxis(UnityEngine.Random.Range(0f, _cone), axis.sqrMagnitude > 1e-6f ? axis : Vector3.right)
                         * _dir;
-                    // The 0.3 jitter here is SoundLift's value, so changing that constant also
-                    // changes how jagged these bolts are.
-                    Bolts.Jagged(l, Vector3.zero, dir * _reach * UnityEngine.Random.Range(0.5f, 1f), 7, SoundLift);
+                    Bolts.Jagged(l, Vector3.zero, dir * _reach * UnityEngine.Random.Range(0.5f, 1f), 7, 0.3f);
                 }
             }
         }
