@@ -208,16 +208,16 @@ namespace PortalGun
             {
                 return false;
             }
-            bool friendlyFire;
+            bool refused;
             try
             {
-                friendlyFire = FriendlyFireCheck(victim);
+                refused = FriendlyFireCheck(victim);
             }
             catch (Exception)
             {
-                friendlyFire = false;
+                refused = false;
             }
-            if (!friendlyFire)
+            if (!refused)
             {
                 return true;
             }
