@@ -36,8 +36,8 @@ namespace PortalGun
         readonly float _born;
         readonly Vector2 _hit;
         readonly Vector2[] _star, _starGlow;
-        Mesh _addMesh, _blendMesh;
-        Material _blend;
+        Mesh _cracksMesh, _blazeMesh;
+        Material _material;
         bool _flashed, _done;
         static bool _logged;
         float _crossing;
@@ -81,7 +81,7 @@ namespace PortalGun
             _hit = _round ? Vector2.zero : new Vector2(0f, Mathf.Min(0.25f, h * 0.2f));
             _end = _round ? 0.71000004f : Length;
             _star = Star(0.07f, 0.2f);
-            _starGlow = Star(BlazeFull, CalmTo);
+            _starGlow = Star(0.12f, 0.34f);
             Plan(w, h);
             Build();
             // The flag is static, so only the first impact of the process logs its counts.
@@ -170,7 +170,7 @@ namespace PortalGun
                 if (exit < 1) continue;
                 // The range takes exit + 1 points, so the inner line ends on the first point
                 // outside. The outer line starts on that same point, so the two join.
-                var inner = new Line { P = trunk.GetRange(0, exit + 1), W0 = 0.04f, W1 = Grow };
+                var inner = new Line { P = trunk.GetRange(0, exit + 1), W0 = 0.04f, W1 = 0.03f };
                 inner.Measure();
                 _inner.Add(inner);
                 int where = 0;
@@ -196,7 +196,7 @@ namespace PortalGun
                     var heading = (outer.P[Mathf.Min(at2 + 1, outer.P.Count - 1)] - outer.P[at2 - 1]).normalized;
                     Lichtenberg(outer.P[at2],
                         Rotate(heading, (R(0f, 1f) < 0.5f ? -1f : 1f) * R(25f, 55f)),
-                        (outer.Length - outer.Along[at2]) * R(0.5f, 0.8f) + 0.05f, Grow, 1, outer.Along[at2]);
+                        (outer.Length - outer.Along[at2]) * R(0.5f, 0.8f) + 0.05f, 0.03f, 1, outer.Along[at2]);
                 }
             }
             // Sorted so that neighbouring entries are neighbouring crossings along the outline.
@@ -235,10 +235,10 @@ namespace PortalGun
             while (run < 6f)
             {
                 var to = target - p;
-                // clipAt records the run at which the crack comes within BlazeFrom (0.08) of its
+                // clipAt records the run at which the crack comes within 0.08 of its
                 // target. Steering stops there, and the crack goes on for `extra` more. The 6-unit
                 // cap ends a crack that never gets close.
-                if (clipAt < 0f && to.magnitude < BlazeFrom) clipAt = run;
+                if (clipAt < 0f && to.magnitude < 0.08f) clipAt = run;
                 if (clipAt >= 0f && run > clipAt + extra) break;
                 if (clipAt < 0f)
                 {
@@ -293,14 +293,14 @@ namespace PortalGun
             var heading = (trunk[Mathf.Min(at + 1, trunk.Count - 1)] - trunk[at - 1]).normalized;
             var opp = Rotate(heading, (R(0f, 1f) < 0.5f ? -1f : 1f) * R(35f, 75f));
             var line = new Line {
-                P = Crack(trunk[at], opp, run, 0.045f, 30f, BlazeFull), W0 = w0, W1 = w1 };
+                P = Crack(trunk[at], opp, run, 0.045f, 30f, 0.12f), W0 = w0, W1 = w1 };
             line.Measure();
             return line;
         }
 
         void Lichtenberg(Vector2 start, Vector2 d, float run, float width, int depth, float dist0)
         {
-            var line = new Line { P = Crack(start, d, run, 0.045f, 32f, BlazeFull),
+            var line = new Line { P = Crack(start, d, run, 0.045f, 32f, 0.12f),
                 W0 = width, W1 = width * 0.3f, Depth = depth, Dist0 = dist0, Cross = _crossing };
             // Crack can return only its start point when the first step leaves both the portal and
             // the surface.
@@ -328,20 +328,19 @@ namespace PortalGun
         {
             // Both parts share this one material. Sorting order 5 puts the blaze under the cracks
             // at 6.
-            _blend = new Material(PortalVisuals.Shader) { name = "PortalImpactBlaze", color = Color.white };
-            var blend = _blend;
-            _addMesh = NewPart("ImpactCracks", blend, 6);
-            _blendMesh = NewPart("ImpactBlaze", _blend, 5);
+            _material = new Material(PortalVisuals.Shader) { name = "PortalImpactBlaze", color = Color.white };
+            _cracksMesh = NewPart("ImpactCracks", _material, 6);
+            _blazeMesh = NewPart("ImpactBlaze", _material, 5);
         }
 
         Mesh NewPart(string name, Material material, int order)
         {
-            var null_ = new GameObject(name) { layer = _holder.gameObject.layer };
-            null_.transform.SetParent(_holder, false);
+            var part = new GameObject(name) { layer = _holder.gameObject.layer };
+            part.transform.SetParent(_holder, false);
             var mesh = new Mesh { name = name, hideFlags = HideFlags.HideAndDontSave };
             mesh.MarkDynamic();
-            null_.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var r = null_.AddComponent<MeshRenderer>();
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var r = part.AddComponent<MeshRenderer>();
             r.sharedMaterial = material;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.receiveShadows = false;
@@ -351,9 +350,9 @@ namespace PortalGun
 
         public void Destroy()
         {
-            if (_addMesh != null) UnityEngine.Object.Destroy(_addMesh);
-            if (_blendMesh != null) UnityEngine.Object.Destroy(_blendMesh);
-            if (_blend != null) UnityEngine.Object.Destroy(_blend);
+            if (_cracksMesh != null) UnityEngine.Object.Destroy(_cracksMesh);
+            if (_blazeMesh != null) UnityEngine.Object.Destroy(_blazeMesh);
+            if (_material != null) UnityEngine.Object.Destroy(_material);
         }
 
         public void Tick()
@@ -395,9 +394,9 @@ namespace PortalGun
             // Holds 0.85 before 0.07, jumps to 1.0, then eases to 0.8 between SurgeTo and GlareTo.
             float eased = t >= 0.07f ? 0.8f + 0.2f * (1f - Ramp(t, SurgeTo, GlareTo)) : 0.85f;
             // The white mix falls from 0.95 to 0.1 between SurgeTo (0.105) and 0.15.
-            float thrownOff = 0.95f - 0.85f * Ramp(t, SurgeTo, 0.15f);
+            float whiteMix = 0.95f - 0.85f * Ramp(t, SurgeTo, CoolTo);
             float born = Ease(t / Burst), grow = Ease(t / Grow);
-            float ahead = Ease(Ramp(t, ToEdgeFrom, 0.075f));
+            float ahead = Ease(Ramp(t, ToEdgeFrom, ToEdgeTo));
             if (Ramp(t, StarFade, StarGone) < 1f)
             {
                 // The star grows with the burst and fades out.
@@ -405,7 +404,7 @@ namespace PortalGun
                 Fan(_starGlow, bigger, Hot(0.5f, 0.6f * fades, 0.5f * fades), 0.0045f);
                 Fan(_star, bigger, Hot(0.95f, fades, fades), 0.005f);
                 float glow = Mathf.Max(0.6f, eased) * flicker * fades,
-                    heat = Mathf.Max(0.85f, thrownOff);
+                    heat = Mathf.Max(0.85f, whiteMix);
                 foreach (var line in _inner)
                 {
                     float keep = Mathf.Min(1f, ImpactRun / line.Length);
@@ -430,8 +429,8 @@ namespace PortalGun
                     // and rip 0.5 that is 6 points from each end. At rip 1 the two arcs meet at
                     // the middle.
                     int count = Mathf.CeilToInt((to - from) / 2f * rip) + 1;
-                    EdgeArc(from, 1, count, width, Mathf.Max(thrownOff, 0.6f), heat, calm);
-                    EdgeArc(to, -1, count, width, Mathf.Max(thrownOff, 0.6f), heat, calm);
+                    EdgeArc(from, 1, count, width, Mathf.Max(whiteMix, 0.6f), heat, calm);
+                    EdgeArc(to, -1, count, width, Mathf.Max(whiteMix, 0.6f), heat, calm);
                 }
                 // Rises from 0.07 to BlazeFull with the rim band, then fades from BlazeOut to
                 // BlazeGone.
@@ -452,18 +451,18 @@ namespace PortalGun
                 if (shown <= 0.005f) continue;
                 float width = line.Corner ? line.W0 * (1f - 0.5f * cooling) : line.W0,
                     level = eased * flicker * (line.Depth == 0 ? 1f : line.Depth == 1 ? 0.8f : 0.6f);
-                Strip(line, shown, width, line.W1, thrownOff, level);
+                Strip(line, shown, width, line.W1, whiteMix, level);
             }
-            Fill(_addMesh, _v, _c, _t);
-            Fill(_blendMesh, _bv, _bc, _bt);
+            Fill(_cracksMesh, _v, _c, _t);
+            Fill(_blazeMesh, _bv, _bc, _bt);
         }
 
         /// <summary>The round (mine) variant: everything is clipped to the reveal front, and each outer
         /// crack starts once the front has reached the point where it crosses the edge.</summary>
         void DrawMine(float t)
         {
-            float finite = _dims.HalfWidth;
-            _front = MineReveal.Front(t, finite);
+            float fullRadius = _dims.HalfWidth;
+            _front = MineReveal.Front(t, fullRadius);
             float flicker = t < 0.53f ? 0.75f + 0.25f * Mathf.PerlinNoise(t * 90f, 0.30f) : 1f;
             float born = Ease(t / Burst);
 
@@ -482,11 +481,11 @@ namespace PortalGun
             float rip = Ease(Ramp(t, 0.41000003f, 0.55f));
             if (rip < 1f)
             {
-                float thrownOff = 0.95f - 0.85f * Ramp(t, 0.175f, 0.4f);
+                float whiteMix = 0.95f - 0.85f * Ramp(t, 0.175f, 0.4f);
                 float width = Mathf.Lerp(0.06f, 0.016f, rip), heat = flicker * (1f - rip);
                 // _edge.Length + 1 points from index 0 repeat the first point, which closes the
                 // ring.
-                EdgeArc(0, 1, _edge.Length + 1, width, Mathf.Max(thrownOff, 0.6f), heat, rip);
+                EdgeArc(0, 1, _edge.Length + 1, width, Mathf.Max(whiteMix, 0.6f), heat, rip);
                 float blaze = Ramp(t, 0f, 0.04f) * (1f - Ramp(t, 0.41000003f, 0.53f));
                 if (blaze > 0.01f) Blaze(blaze);
             }
@@ -494,7 +493,7 @@ namespace PortalGun
             foreach (var line in _outer)
             {
                 // Starts only once the reveal front has reached where the crack crosses the edge.
-                float local = t - MineReveal.ReachedAt(line.Cross, finite) + 0.1f;
+                float local = t - MineReveal.ReachedAt(line.Cross, fullRadius) + 0.1f;
                 if (local < SurgeFrom) continue;
                 float surge = Ease(Ramp(local, SurgeFrom, SurgeTo)),
                     cooling = Ease(Ramp(local, DieFrom, DieTo));
@@ -507,8 +506,8 @@ namespace PortalGun
                     level = lift * flicker * (line.Depth == 0 ? 1f : line.Depth == 1 ? 0.8f : 0.6f);
                 Strip(line, shown, width, line.W1, relax, level);
             }
-            Fill(_addMesh, _v, _c, _t);
-            Fill(_blendMesh, _bv, _bc, _bt);
+            Fill(_cracksMesh, _v, _c, _t);
+            Fill(_blazeMesh, _bv, _bc, _bt);
         }
 
         /// <summary>The along-distance where a line first crosses the front, else its whole length.</summary>
@@ -576,7 +575,7 @@ namespace PortalGun
                 // Points within 0.06 of the tip narrow, and the tip itself gets width 0. A point
                 // 0.04 behind the tip keeps 0.75 of its width.
                 widths.Add(Mathf.Lerp(w0, w1, l.Along[i] / l.Length)
-                    * Mathf.Clamp01((shown - l.Along[i]) / BlazeFrom + 0.25f));
+                    * Mathf.Clamp01((shown - l.Along[i]) / 0.08f + 0.25f));
             }
             // The soft band is 2.6× as wide at half alpha and lies 0.001 under the core.
             Band(pts, widths, 2.6f, Hot(white * 0.35f, 0.55f * level, 0.5f), 0f);
@@ -648,11 +647,11 @@ namespace PortalGun
                 // and for `to` values up to 2n − 1.
                 int j = ((((from + step * i) % n) + n) % n);
                 var p = MineReveal.Clip(_edge[j], _front);
-                var out_ = MineReveal.Clip(_edge[(j + 1) % n], _front) - MineReveal.Clip(_edge[(j + n - 1) % n], _front);
-                var g = new Vector2(out_.y, -out_.x).normalized;
-                // Jitters each point by up to ±Grow/2 (±0.015) across the outline, shrinking to
+                var tangent = MineReveal.Clip(_edge[(j + 1) % n], _front) - MineReveal.Clip(_edge[(j + n - 1) % n], _front);
+                var g = new Vector2(tangent.y, -tangent.x).normalized;
+                // Jitters each point by up to ±0.015 across the outline, shrinking to
                 // nothing as calm reaches 1.
-                p += g * ((Mathf.PerlinNoise(j * 0.7f, Time.time * 40f) - 0.5f) * Grow * (1f - calm));
+                p += g * ((Mathf.PerlinNoise(j * 0.7f, Time.time * 40f) - 0.5f) * 0.03f * (1f - calm));
                 pts.Add(p);
                 stroke.Add(width);
             }
@@ -696,7 +695,7 @@ namespace PortalGun
             int v0 = _v.Count;
             _v.Add(At(_hit, above));
             _c.Add(colour);
-            foreach (var star_ in star) { _v.Add(At(_hit + star_ * scale, above)); _c.Add(colour); }
+            foreach (var point in star) { _v.Add(At(_hit + point * scale, above)); _c.Add(colour); }
             for (int i = 0; i < star.Length; i++)
             {
                 _t.Add(v0);
