@@ -163,7 +163,7 @@ public sealed class PortalLook : MonoBehaviour
             _kind == Kind.Simple, Dims);
         // Only a round Opening grows, and only when built within 0.35 s of landing. A later build,
         // such as after a Restyle, reports the full Opening at once.
-        _growing = Dims.Round && Time.time - _landed < 0.35f;
+        _growing = Dims.Round && Time.time - _landed < MineReveal.Duration;
         if (_growing) { Grow(); return; }
         OpeningChanged?.Invoke(_tear.Opening);
     }
@@ -176,7 +176,7 @@ public sealed class PortalLook : MonoBehaviour
     {
         float age = Time.time - _landed;
         // Growing ends with one report of the full Opening, or null once the tear is gone.
-        if (age >= 0.35f || _tear == null)
+        if (age >= MineReveal.Duration || _tear == null)
         {
             _growing = false;
             OpeningChanged?.Invoke(_tear?.Opening);
