@@ -229,9 +229,9 @@ internal static class PortalManager
         // A dot below 0.8 means more than about 37 degrees apart, so Openings on walls at an
         // angle, or facing away, never overlap.
         if (Vector3.Dot(a.Normal, b.Normal) < 0.8f) return false;
-        const float HoleHalf = 0.5f;
+        const float MaxPlaneOffset = 0.5f;
         // More than 0.5 in front of or behind b's plane counts as another surface.
-        if (Mathf.Abs(b.ToLocal(a.Position).z) > HoleHalf) return false;
+        if (Mathf.Abs(b.ToLocal(a.Position).z) > MaxPlaneOffset) return false;
         // Nothing beyond the two rims: set far apart, nothing can touch.
         float reach = Mathf.Max(da.HalfWidth, da.HalfHeight)
                     + Mathf.Max(db.HalfWidth, db.HalfHeight);
