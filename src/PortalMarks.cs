@@ -200,20 +200,19 @@ internal static class PortalMarks
             float[] arc = FlatFx.Along(line, start);
             Draw(line, arc, 0.026f * size, 0.005f);
             reach = Mathf.Max(reach, arc[arc.Length - 1]);
-            // Five or more points keep at2 - 1 and at2 + 1 in range. With 5 points, at2 is 1 or 2.
+            // Five or more points keep forkIndex - 1 and forkIndex + 1 in range. With 5 points, forkIndex is 1 or 2.
             if (line.Count >= 5)
             {
-                int at2 = rnd.Next(line.Count / 3, 2 * line.Count / 3);
-                Vector2 along = line[at2 + 1] - line[at2 - 1];
+                int forkIndex = rnd.Next(line.Count / 3, 2 * line.Count / 3);
+                Vector2 along = line[forkIndex + 1] - line[forkIndex - 1];
                 float tilt = (R(0f, 1f) < 0.5f ? -1f : 1f) * R(25f, 55f);
-                var branch = FlatFx.Crack(rnd, line[at2], FlatFx.Rotate(along, tilt),
-                    (arc[arc.Length - 1] - arc[at2]) * R(0.4f, 0.7f), 0.035f, 26f, 0.1f);
-                float origin = arc[at2];
+                var branch = FlatFx.Crack(rnd, line[forkIndex], FlatFx.Rotate(along, tilt),
+                    (arc[arc.Length - 1] - arc[forkIndex]) * R(0.4f, 0.7f), 0.035f, 26f, 0.1f);
                 // Arc tags carry on from the fork's distance, so the branch continues the primary
                 // line's taper.
-                var ba = FlatFx.Along(branch, origin);
-                Draw(branch, ba, 0.015f * size, 0.004f);
-                reach = Mathf.Max(reach, ba[ba.Length - 1]);
+                var branchArc = FlatFx.Along(branch, arc[forkIndex]);
+                Draw(branch, branchArc, 0.015f * size, 0.004f);
+                reach = Mathf.Max(reach, branchArc[branchArc.Length - 1]);
             }
         }
         return reach;
