@@ -23,7 +23,7 @@ namespace PortalGun
         public const int MaxHops = 4;
 
         // The layer the trick shots sit on, and its mask bit.
-        private const int TrickLayer = 11;
+        private const int TrickLayer = TrickShots.PlayerLayer;
         private const int TrickMask = 1 << TrickLayer;
 
         // The mouths a ray could meet right now. The list is the shared buffer, so it is only valid
@@ -134,12 +134,12 @@ namespace PortalGun
                 if (end)
                 {
                     // A dimension wall: step just past it and cast again.
-                    if (hit && walls && pierced < 24 && DimensionDamage.Pierces(hitInfo.collider, doors))
+                    if (hit && walls && pierced < DimensionDamage.MaxPierce && DimensionDamage.Pierces(hitInfo.collider, doors))
                     {
                         // The step goes 2 cm past the surface so the next cast starts beyond the
                         // collider that was pierced. hitInfo.distance is measured from this leg's
                         // origin. At most 24 walls are pierced per shot.
-                        float onward = hitInfo.distance + 0.02f;
+                        float onward = hitInfo.distance + DimensionDamage.PierceGap;
                         origin    += direction * onward;
                         travelled += onward;
                         maxDistance -= onward;
@@ -355,9 +355,9 @@ namespace PortalGun
 
                 if (end)
                 {
-                    if (hit && walls && pierced < 24 && DimensionDamage.Pierces(hitInfo.collider, doors))
+                    if (hit && walls && pierced < DimensionDamage.MaxPierce && DimensionDamage.Pierces(hitInfo.collider, doors))
                     {
-                        float onward = hitInfo.distance + 0.02f;
+                        float onward = hitInfo.distance + DimensionDamage.PierceGap;
                         point1    += direction * onward;
                         point2    += direction * onward;
                         travelled += onward;
