@@ -122,8 +122,7 @@ namespace PortalGun
                     Vector3 exit = origin + dir * distance;
                     mouth.Carry(ref exit, ref dir);
                     // The Dimension the shot comes out in depends on whether the mouth is a Door.
-                    Dimension arrival = landedIn;
-                    landedIn = DimensionRule.Through(arrival, mouth is LinkedPortalMouth l && l.IsDoor);
+                    landedIn = DimensionRule.Through(landedIn, mouth is LinkedPortalMouth l && l.IsDoor);
                     origin = exit;
                     // The legs together never exceed maxDistance.
                     range -= distance;
@@ -335,7 +334,7 @@ namespace PortalGun
 
             // The clearance lines run 0.15 off the surface so they do not graze the surface the
             // frame stands on.
-            var pose = onSurface + normal * ReachLift;
+            var lifted = onSurface + normal * ReachLift;
             var samples = dims.Samples;
             for (int i = 0; i < samples.Length; i++)
             {
@@ -344,7 +343,7 @@ namespace PortalGun
                     return false;
 
                 // And nothing solid between the frame's centre and the sample, just off the surface.
-                if (Physics.Linecast(pose, pose + offset, _shotMask, QueryTriggerInteraction.Ignore))
+                if (Physics.Linecast(lifted, lifted + offset, _shotMask, QueryTriggerInteraction.Ignore))
                     return false;
             }
 
