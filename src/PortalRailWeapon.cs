@@ -84,8 +84,8 @@ namespace PortalGun
             if (!HeldByLocalPlayer() || !inRightHand)
                 return;
 
-            PollTwoButtons(out bool aHeld, out bool bHeld);
-            if (!aHeld && !bHeld)
+            PollTwoButtons(out bool pressedA, out bool pressedB);
+            if (!pressedA && !pressedB)
             {
                 return;
             }
@@ -95,7 +95,7 @@ namespace PortalGun
             if (!MayFire()) return;
 
             // The secondary button alone may be claimed by the variant's own action.
-            if (!aHeld && Secondary())
+            if (!pressedA && Secondary())
             {
                 // The secondary action uses up the cooldown even though nothing is fired.
                 CooldownLeft = Cooldown;
@@ -109,7 +109,7 @@ namespace PortalGun
 
             CooldownLeft = Cooldown;
             // With both buttons held, A wins. A one-role variant always opens A.
-            Fire(!OneRole && !aHeld);
+            Fire(!OneRole && !pressedA);
         }
 
         /// <summary>
