@@ -258,7 +258,7 @@ internal static class PortalRendering
         // Example: a 90° vertical, 16:9 view has tanY 1 and tanX 1.78, so corner is about 2.27; an
         // eye 0.1 m from a Portal gets near = 0.8 × 0.1 / 2.27 ≈ 0.035 m. The near plane's corners
         // then stay inside 80% of the distance to the Portal's plane.
-        float near = Mathf.Max(CloseNearPlane, CropBelow * nearest / corner);
+        float near = Mathf.Max(CloseNearPlane, 0.8f * nearest / corner);
         float saved = viewer.nearClipPlane;
         // The near plane is only ever lowered here, never raised.
         if (near >= saved) return;
@@ -580,7 +580,7 @@ internal static class PortalRendering
             {
                 // When the cropped window is wider than 0.8 of its height in world units, its
                 // width follows the viewer's aspect instead.
-                if ((window.y - window.x) * halfW / ((window.w - window.z) * halfH) > CropBelow)
+                if ((window.y - window.x) * halfW / ((window.w - window.z) * halfH) > 0.8f)
                     view.Width = Mathf.Clamp(Mathf.RoundToInt(view.Height * _viewerAspect), 32, 8192);
                 if (!_cropLogged)
                 {
