@@ -632,12 +632,12 @@ namespace PortalGun
                 }
                 if (shownText != null && row.NameText != null && row.NameText.text != shownText)
                 {
-                    TMP_Dropdown namer = row.NameBox != null ? row.NameBox.GetComponent<TMP_Dropdown>() : null;
-                    if (namer != null && namer.options.Count > 0)
+                    TMP_Dropdown nameDropdown = row.NameBox != null ? row.NameBox.GetComponent<TMP_Dropdown>() : null;
+                    if (nameDropdown != null && nameDropdown.options.Count > 0)
                     {
                         // The dropdown's single option is updated too, so its own caption refresh
                         // does not bring the old text back.
-                        namer.options[0].text = shownText;
+                        nameDropdown.options[0].text = shownText;
                     }
                     row.NameText.text = shownText;
                     FitLine(row);
@@ -875,8 +875,8 @@ namespace PortalGun
             // the bar's grandparent, inactive objects included.
             RectTransform bar = _swapper.parent as RectTransform;
             Transform barParent = bar != null ? bar.parent : null;
-            Transform row = barParent != null ? barParent.parent : null;
-            FirstToWinsText rounds = row != null ? row.GetComponentInChildren<FirstToWinsText>(true) : null;
+            Transform barGrandparent = barParent != null ? barParent.parent : null;
+            FirstToWinsText rounds = barGrandparent != null ? barGrandparent.GetComponentInChildren<FirstToWinsText>(true) : null;
             _roundsBox = rounds != null ? rounds.transform as RectTransform : null;
             if (_roundsBox == null || bar == null)
             {
@@ -959,8 +959,7 @@ namespace PortalGun
             }
             // A rounds box with top at 100 and height 40, and a button 30 high, gives 100 + 15 +
             // 14 = 129 for the button's centre.
-            Vector3 spot = new Vector3(rounds.center.x, rounds.yMax + mine.height * 0.5f + rounds.height * GuestGap, _guestButton.position.z);
-            _guestButton.position = spot;
+            _guestButton.position = new Vector3(rounds.center.x, rounds.yMax + mine.height * 0.5f + rounds.height * GuestGap, _guestButton.position.z);
             _guestPlaced = true;
         }
 
@@ -1018,11 +1017,11 @@ namespace PortalGun
         {
             Canvas.ForceUpdateCanvases();
             List<Rect> obstacles = Obstacles();
-            Rect wanted = WorldRect(_settingsRoot);
+            Rect area = WorldRect(_settingsRoot);
             Rect swapper = WorldRect(_swapper);
             // The area is checked only when it is clearly larger than the button, at 1.5 times
             // both sides. Otherwise every spot would fall outside it.
-            bool measure = wanted.width > swapper.width * 1.5f && wanted.height > swapper.height * 1.5f;
+            bool measure = area.width > swapper.width * 1.5f && area.height > swapper.height * 1.5f;
             foreach ((string name, Vector2 spot) in Spots)
             {
                 _spot = spot;
@@ -1032,7 +1031,7 @@ namespace PortalGun
                 // Shrunk by 4% on each side, so touching a neighbour's edge does not count as
                 // overlap: 8 and 2 units for a 200×50 button.
                 Rect mine = Shrink(WorldRect(_button), 0.04f);
-                if (measure && !Inside(wanted, mine))
+                if (measure && !Inside(area, mine))
                 {
                     continue;
                 }
@@ -1555,7 +1554,7 @@ namespace PortalGun
 
                 _stage = "hide the preset and map columns";
                 StringBuilder report = new StringBuilder();
-                Transform drop = null;
+                Transform firstHiddenColumn = null;
                 foreach ((string noun, Transform part) in new[] { ("preset column", (Transform)presetColumn), ("map column", (Transform)mapColumn) })
                 {
                     // ColumnOf never returns a part that holds the list, so hiding a column can
@@ -1565,9 +1564,9 @@ namespace PortalGun
                     {
                         continue;
                     }
-                    if (drop == null)
+                    if (firstHiddenColumn == null)
                     {
-                        drop = column;
+                        firstHiddenColumn = column;
                     }
                     column.gameObject.SetActive(false);
                     report.Append(noun + " '" + column.name + "' hidden; ");
@@ -1596,7 +1595,7 @@ namespace PortalGun
                 // The first hidden column's place holds the right-hand list.
                 _stage = "make the second column";
                 // Made after the list is emptied, so the copied column carries no old overrides.
-                RectTransform rightList = SecondColumn(list, drop, report);
+                RectTransform rightList = SecondColumn(list, firstHiddenColumn, report);
 
                 _stage = "rewire buttons and title";
                 report.Append(RewireButtons(copy.transform, source.transform, out List<Button> closers));
@@ -1635,10 +1634,10 @@ namespace PortalGun
                 // anything; the game's other scripts are kept and listed.
                 _stage = "remove the Swapper scripts";
                 SortedSet<string> kept = new SortedSet<string>();
-                Assembly ours = typeof(SteamLobby).Assembly;
+                Assembly gameAssembly = typeof(SteamLobby).Assembly;
                 foreach (MonoBehaviour part in copy.GetComponentsInChildren<MonoBehaviour>(true))
                 {
-                    if (part == null || part.GetType().Assembly != ours)
+                    if (part == null || part.GetType().Assembly != gameAssembly)
                     {
                         continue;
                     }
@@ -1702,8 +1701,8 @@ namespace PortalGun
             SetUpButton(close, "Close", delegate { Close("Close button"); });
             // Sized in the window's scale so it matches the Swapper button on
             // screen.
-            float stackScale = originalWindow.lossyScale.x;
-            Vector2 sizeDelta = WorldRect(_swapper).size / (stackScale > 0f ? stackScale : 1f);
+            float windowScale = originalWindow.lossyScale.x;
+            Vector2 sizeDelta = WorldRect(_swapper).size / (windowScale > 0f ? windowScale : 1f);
             close.anchorMin = close.anchorMax = close.pivot = new Vector2(1f, 1f);
             close.localScale = Vector3.one;
             close.localRotation = Quaternion.identity;
@@ -2447,59 +2446,58 @@ namespace PortalGun
                 return "(no key)";
             }
             // Left Alt shows as "ALT".
-            string text = key == Key.LeftAlt ? "ALT" : key.ToString().ToUpperInvariant();
-            return Cap(text);
+            return Cap(key == Key.LeftAlt ? "ALT" : key.ToString().ToUpperInvariant());
         }
 
         static string HelpText()
         {
             // The heading colour as hex, with a fixed green if it is the default (0, 0, 0, 0).
             string head = _headingColor != default(Color) ? "#" + ColorUtility.ToHtmlStringRGB(_headingColor) : "#9fdc8f";
-            string P(string text)
+            string Paragraph(string text)
             {
                 return text + BreakLine;
             }
-            string H(string title)
+            string Section(string title)
             {
                 return BreakLine + "<size=125%><color=" + head + "><b>" + title.ToUpperInvariant() + "</b></color></size>" + BreakLine;
             }
-            string E(string name, string what)
+            string Entry(string name, string what)
             {
                 // The indent lines the descriptions up in one column.
                 return "<color=" + head + "><b>" + name + "</b></color><indent=24%>" + what + "</indent>" + BreakLine;
             }
             StringBuilder text = new StringBuilder();
             text.Append("<size=150%><color=" + head + "><b>How to play</b></color></size>" + BreakLine);
-            text.Append(P("Everyone in the lobby needs this mod. The host sets the <b>left side</b> of this window; the <b>right side</b> is just for you."));
+            text.Append(Paragraph("Everyone in the lobby needs this mod. The host sets the <b>left side</b> of this window; the <b>right side</b> is just for you."));
 
-            text.Append(H("Portal Guns"));
-            text.Append(P(Cap("LEFT CLICK") + " opens Portal <color=#5fe3ff><b>A</b></color>, " + Cap("RIGHT CLICK") + " opens Portal <color=#ffb347><b>B</b></color>. Walk into one and come out of the other, keeping your speed. Shots and grenades go through too."));
-            text.Append(E("Launcher", "The main one. Fires a shell that opens a Portal where it lands."));
-            text.Append(E("Rail", "Opens each Portal instantly where you aim."));
-            text.Append(E("Portal Mine", "Place one mine, then a second. Together they blow open two Portals and pull in anyone within 4 m. Stand back!"));
-            text.Append(E("Headshot Warp", "Hit a player's head with a Portal shot to throw them out of your other Portal."));
-            text.Append(E("Try them", "On Training Ground: " + Cap("F8") + " Launcher, " + Cap("SHIFT") + "+" + Cap("F8") + " Rail, " + Cap("CTRL") + "+" + Cap("F8") + " Mine."));
-            text.Append(P("With no Portal mode, the host's <b>Portal Gun</b> row picks which one spawns on the map."));
+            text.Append(Section("Portal Guns"));
+            text.Append(Paragraph(Cap("LEFT CLICK") + " opens Portal <color=#5fe3ff><b>A</b></color>, " + Cap("RIGHT CLICK") + " opens Portal <color=#ffb347><b>B</b></color>. Walk into one and come out of the other, keeping your speed. Shots and grenades go through too."));
+            text.Append(Entry("Launcher", "The main one. Fires a shell that opens a Portal where it lands."));
+            text.Append(Entry("Rail", "Opens each Portal instantly where you aim."));
+            text.Append(Entry("Portal Mine", "Place one mine, then a second. Together they blow open two Portals and pull in anyone within 4 m. Stand back!"));
+            text.Append(Entry("Headshot Warp", "Hit a player's head with a Portal shot to throw them out of your other Portal."));
+            text.Append(Entry("Try them", "On Training Ground: " + Cap("F8") + " Launcher, " + Cap("SHIFT") + "+" + Cap("F8") + " Rail, " + Cap("CTRL") + "+" + Cap("F8") + " Mine."));
+            text.Append(Paragraph("With no Portal mode, the host's <b>Portal Gun</b> row picks which one spawns on the map."));
 
-            text.Append(H("Portal modes"));
-            text.Append(P("The host picks one. Each mode gives everyone a Portal Gun, so none spawn on the map."));
-            text.Append(E("Arena", "Place your Portals during Setup, when nobody can be hurt. Then fight through them."));
-            text.Append(E("Hide and Seek", "Hiders hide, then Seekers catch them by getting close. Hiders: " + KeyName(HiderLook.WheelKey) + " pose, " + KeyName(HiderView.SelfKey) + " see yourself, " + KeyName(HiderView.FreeKey) + " free camera once frozen."));
-            text.Append(E("Territory", "Two sides, each with its own ground. Enemy ground is red and kills you. It closes in; the last side alive wins."));
-            text.Append(E("Trick Shots", "Only shots that went through a Portal hurt. Set up your angles during Setup."));
-            text.Append(E("Pocket Portals", "A normal fight, but " + KeyName(PocketPortalsMode.Key) + " pulls out a Portal Gun at any time."));
-            text.Append(E("Dimension", "Your Door Gun: hold " + KeyName(DimensionMode.Key) + " or press " + KeyName(DimensionMode.ToggleKey) + ". Open a Door into the Pale for the strong weapons and powerups. It drains you; at 1 HP you go back for the rest of the Take."));
-            text.Append(E("Ghosts", "Players in the other dimension. Normal guns do 1 damage to them; Spirit guns (lilac glow) do full damage."));
+            text.Append(Section("Portal modes"));
+            text.Append(Paragraph("The host picks one. Each mode gives everyone a Portal Gun, so none spawn on the map."));
+            text.Append(Entry("Arena", "Place your Portals during Setup, when nobody can be hurt. Then fight through them."));
+            text.Append(Entry("Hide and Seek", "Hiders hide, then Seekers catch them by getting close. Hiders: " + KeyName(HiderLook.WheelKey) + " pose, " + KeyName(HiderView.SelfKey) + " see yourself, " + KeyName(HiderView.FreeKey) + " free camera once frozen."));
+            text.Append(Entry("Territory", "Two sides, each with its own ground. Enemy ground is red and kills you. It closes in; the last side alive wins."));
+            text.Append(Entry("Trick Shots", "Only shots that went through a Portal hurt. Set up your angles during Setup."));
+            text.Append(Entry("Pocket Portals", "A normal fight, but " + KeyName(PocketPortalsMode.Key) + " pulls out a Portal Gun at any time."));
+            text.Append(Entry("Dimension", "Your Door Gun: hold " + KeyName(DimensionMode.Key) + " or press " + KeyName(DimensionMode.ToggleKey) + ". Open a Door into the Pale for the strong weapons and powerups. It drains you; at 1 HP you go back for the rest of the Take."));
+            text.Append(Entry("Ghosts", "Players in the other dimension. Normal guns do 1 damage to them; Spirit guns (lilac glow) do full damage."));
 
-            text.Append(H("Rift weapons"));
-            text.Append(E("Lucky Rift", "Throw it like a grenade. Its Rift spits out three random weapons, sometimes a live grenade."));
-            text.Append(E("Rift Blade", "Its swing leaves a tear in the air for 2 s. Anyone who crosses it is hurt and pulled along."));
-            text.Append(P("The host can turn them off. They never spawn in a Portal mode."));
+            text.Append(Section("Rift weapons"));
+            text.Append(Entry("Lucky Rift", "Throw it like a grenade. Its Rift spits out three random weapons, sometimes a live grenade."));
+            text.Append(Entry("Rift Blade", "Its swing leaves a tear in the air for 2 s. Anyone who crosses it is hurt and pulled along."));
+            text.Append(Paragraph("The host can turn them off. They never spawn in a Portal mode."));
 
-            text.Append(H("Settings"));
-            text.Append(E("Portal look", "Simple is easier on slow PCs."));
-            text.Append(E("Your keys", "Click a key on the right, then press the new one."));
-            text.Append(E("More", "<b>Advanced Settings</b> has volume, recoil, Portal views and the rest."));
+            text.Append(Section("Settings"));
+            text.Append(Entry("Portal look", "Simple is easier on slow PCs."));
+            text.Append(Entry("Your keys", "Click a key on the right, then press the new one."));
+            text.Append(Entry("More", "<b>Advanced Settings</b> has volume, recoil, Portal views and the rest."));
             return text.ToString();
         }
 
@@ -2645,25 +2643,24 @@ namespace PortalGun
             valueBox.SetValueWithoutNotify(row.Current());
             valueBox.RefreshShownValue();
             KeepReadable(valueBox);
-            Row captured = row;
-            valueBox.onValueChanged.AddListener(delegate(int i) { OnPicked(captured, i); });
+            valueBox.onValueChanged.AddListener(delegate(int i) { OnPicked(row, i); });
             valueBox.gameObject.AddComponent<ClickLog>().Label = row.Id;
             row.Dropdown = valueBox;
             copy.SetActive(true);
         }
 
         // A heading or status line: no background, its own colour and size.
-        static void StyleAsHeading(Row row, TMP_Dropdown name)
+        static void StyleAsHeading(Row row, TMP_Dropdown nameBox)
         {
-            if (name == null || row.NameText == null)
+            if (nameBox == null || row.NameText == null)
             {
                 return;
             }
-            Image window = name.GetComponent<Image>();
-            if (window != null)
+            Image background = nameBox.GetComponent<Image>();
+            if (background != null)
             {
                 // The box's background goes, leaving only the text.
-                window.enabled = false;
+                background.enabled = false;
             }
             TMP_Text caption = row.NameText;
             caption.color = row.Kind == RowKind.Status ? (row.Dim ? new Color(0.58f, 0.66f, 0.56f) : _warnColor)
@@ -2706,23 +2703,23 @@ namespace PortalGun
 
         // Turns a row's value dropdown into a button that listens for a key,
         // keeping its look and its caption as the label.
-        static void MakeKeyButton(Row row, TMP_Dropdown value)
+        static void MakeKeyButton(Row row, TMP_Dropdown valueBox)
         {
             // The look is read before the dropdown is destroyed and handed to the new Button.
-            ColorBlock colors = value.colors;
-            Graphic background = value.targetGraphic;
-            if (value.template != null)
+            ColorBlock colors = valueBox.colors;
+            Graphic background = valueBox.targetGraphic;
+            if (valueBox.template != null)
             {
                 // The dropdown's list goes with it.
-                Object.DestroyImmediate(value.template.gameObject);
+                Object.DestroyImmediate(valueBox.template.gameObject);
             }
-            Transform arrow = value.transform.Find("Arrow");
+            Transform arrow = valueBox.transform.Find("Arrow");
             if (arrow != null)
             {
                 arrow.gameObject.SetActive(false);
             }
-            GameObject holder = value.gameObject;
-            Object.DestroyImmediate(value);
+            GameObject holder = valueBox.gameObject;
+            Object.DestroyImmediate(valueBox);
             if (row.ValueText != null)
             {
                 row.ValueText.alignment = TextAlignmentOptions.Center;
@@ -2730,8 +2727,7 @@ namespace PortalGun
             Button button = holder.AddComponent<Button>();
             button.targetGraphic = background;
             button.colors = colors;
-            Row captured = row;
-            button.onClick.AddListener(delegate { OnKeyClicked(captured); });
+            button.onClick.AddListener(delegate { OnKeyClicked(row); });
             ShowKey(row);
         }
 
