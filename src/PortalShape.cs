@@ -170,11 +170,11 @@ namespace PortalGun
             if (radii == null)
                 return new PortalDims(radius, null);
 
-            var floor = 0.01f;
+            var outerRadius = 0.01f;
             var tips = new float[Directions];
             for (int i = 0; i < Directions; i++)
-                floor = Mathf.Max(floor, tips[i] = Mathf.Max(0f, radii[i]));
-            return new PortalDims(floor, tips);
+                outerRadius = Mathf.Max(outerRadius, tips[i] = Mathf.Max(0f, radii[i]));
+            return new PortalDims(outerRadius, tips);
         }
 
         /// <summary>
@@ -348,8 +348,8 @@ namespace PortalGun
                     sample.Add(e);
                 }
 
-                var feet = sample.Count;
-                for (int i = 0; i < feet; i++)
+                var outerCount = sample.Count;
+                for (int i = 0; i < outerCount; i++)
                     sample.Add(sample[i] * 0.55f);
 
                 return SampleCache[key] = sample.ToArray();
