@@ -70,8 +70,8 @@ namespace PortalGun
 
             try
             {
-                GameObject block = Resources.Load<GameObject>("RandomWeapons/" + BlisterPrefab);
-                DualLauncher launcher = block != null ? block.GetComponent<DualLauncher>() : null;
+                GameObject prefab = Resources.Load<GameObject>("RandomWeapons/" + BlisterPrefab);
+                DualLauncher launcher = prefab != null ? prefab.GetComponent<DualLauncher>() : null;
                 if (launcher == null)
                 {
                     Plugin.Log.LogWarning(
@@ -85,7 +85,7 @@ namespace PortalGun
                 {
                     _fireInterval = launcher.timeBetweenFire;
                 }
-                ItemBehaviour item = block.GetComponent<ItemBehaviour>();
+                ItemBehaviour item = prefab.GetComponent<ItemBehaviour>();
                 string name = item != null ? item.weaponName : "?";
 
                 // The field is private, so it is read by reflection. A missing field or another
@@ -125,7 +125,7 @@ namespace PortalGun
         /// This starts equal to BlisterFireInterval. It stays there if the prefab is missing or
         /// unread, or gives 0.01 s or less.
         /// </summary>
-        private static float _fireInterval = 0.25f;
+        private static float _fireInterval = BlisterFireInterval;
         private static bool _blisterRead;
 
         private static T Read<T>(object instance, string field, T fallback)
