@@ -18,6 +18,7 @@ namespace PortalGun
         private const float GoneAt = 3.8f;
         private const float CrackGrow = 1.2f;
         private const float LayoutEvery = 0.4f;
+        private const float ProbeDepth = 0.4f;
         private const float PeelDelay = 0.35f;
         private const int StragglersMax = 3;
         private const float StragglerGap = 0.5f;
@@ -94,8 +95,8 @@ namespace PortalGun
         private readonly int Samples;
         private readonly Vector2[] _inner;
         private readonly Vector2[] _normal;
-        private readonly float[] _eat;
-        private readonly float[] _eat2;
+        private readonly float[] _frontWaves;
+        private readonly float[] _crazingWaves;
         private readonly float[] _finger;
         private Mesh _band;
         private Mesh _crazed;
@@ -142,8 +143,8 @@ namespace PortalGun
             _inner = new Vector2[Samples];
             _normal = new Vector2[Samples];
             _violence = new float[Samples];
-            _eat = new float[Samples];
-            _eat2 = new float[Samples];
+            _frontWaves = new float[Samples];
+            _crazingWaves = new float[Samples];
             _finger = new float[Samples];
             Vector3 at = portal.position;
             // Seeded from the portal's position, so a portal landing at the same spot tears the
@@ -156,7 +157,7 @@ namespace PortalGun
             // distance. A hit at 0.13 gives -0.03, the same as the default used when nothing is
             // hit.
             if (Physics.Raycast(portal.position + portal.forward * 0.1f, -portal.forward, out var hit,
-                                LayoutEvery, _mask, QueryTriggerInteraction.Ignore))
+                                ProbeDepth, _mask, QueryTriggerInteraction.Ignore))
                 _flat = 0.1f - hit.distance;
             // The plain tear has only the outline, seam, rim and impact. There are no chips,
             // cracks or wall material, and Tick returns early for it.
@@ -221,7 +222,7 @@ namespace PortalGun
             if (_surface.TryGetValue(key, out var cached)) return cached;
             Vector3 origin = _holder.TransformPoint(new Vector3(qx / 50f, qy / 50f, 0.15f));
             var s = new SurfacePoint { Z = Surface };
-            if (Physics.Raycast(origin, -_holder.forward, out var hit, LayoutEvery, _mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, -_holder.forward, out var hit, ProbeDepth, _mask, QueryTriggerInteraction.Ignore))
             {
                 s.Z = 0.15f - hit.distance; s.Hit = true;
                 Map(ref s, hit);
@@ -244,16 +245,16 @@ namespace PortalGun
         }
         private bool FaceAt(Vector2 p)
         {
-            bool was = Physics.Raycast(_holder.TransformPoint(new Vector3(p.x, p.y, 0.15f)), -_holder.forward,
-                out var h, LayoutEvery, _mask, QueryTriggerInteraction.Ignore);
-            return was && Mathf.Abs(0.15f - h.distance - _flat) <= OffFace;
+            bool hit = Physics.Raycast(_holder.TransformPoint(new Vector3(p.x, p.y, 0.15f)), -_holder.forward,
+                out var h, ProbeDepth, _mask, QueryTriggerInteraction.Ignore);
+            return hit && Mathf.Abs(0.15f - h.distance - _flat) <= OffFace;
         }
         // Finds the rim of the flat face between the tear and p, then looks sideways from it for
         // the surface that continues round the edge.
         private void Wrap(Vector2 p, ref SurfacePoint s)
         {
             // Read before the reset below clears Hit and Z.
-            bool wasHere = s.Hit && s.Z > _flat + OffFace;      // on a protrusion, seen from in front
+            bool protruding = s.Hit && s.Z > _flat + OffFace;   // on a protrusion, seen from in front
             s.Hit = false; s.Z = Surface; s.Mapped = false;
             Nearest(p, out int near);
             Vector2 outside = _inner[near];
@@ -273,7 +274,7 @@ namespace PortalGun
             if (depth < BoxSlack) return;
             along /= depth;
             Vector3 from, dir;
-            if (wasHere)                                      // the surface stands out in front
+            if (protruding)                                   // the surface stands out in front
             {
                 // For a protrusion: start 5 cm back over the face, raised by depth, and cast along
                 // the direction of p to meet its side.
@@ -288,7 +289,7 @@ namespace PortalGun
                 dir = new Vector3(-along.x, -along.y, 0f);
             }
             if (!Physics.Raycast(_holder.TransformPoint(from), _holder.TransformDirection(dir), out var h,
-                    LayoutEvery, _mask, QueryTriggerInteraction.Ignore)) return;
+                    ProbeDepth, _mask, QueryTriggerInteraction.Ignore)) return;
             s.Hit = s.Wrapped = true;
             // Kept in holder space; Place and UpAt use Pos and Up only for wrapped points.
             s.Pos = _holder.InverseTransformPoint(h.point);
@@ -395,7 +396,7 @@ namespace PortalGun
                 // Keeps the rim on the wall plane where the ray found something behind or in
                 // front.
                 if (Mathf.Abs(z - _flat) > OffFace) z = _flat;   // the wall, never what is behind it
-                const float corner = PeelDelay;
+                const float corner = 0.35f;
                 v.Add(new Vector3(on.x, on.y, 0.002f));       c.Add(Color.white);
                 v.Add(new Vector3(on.x, on.y, z + 0.001f));   c.Add(new Color(corner, corner, corner, 1f));
                 Vector3 underWall = SampleAt(off).Wrapped ? Place(off, 0.001f)
@@ -776,11 +777,11 @@ namespace PortalGun
             chip.Base = Place(chip.Centre, 0f);
             chip.Up = UpAt(chip.Centre);
             // A bent chip is built densely so it follows the surface.
-            bool wants = Bent(chip);
-            if (wants) shape = Dense(shape, out _);
+            bool bent = Bent(chip);
+            if (bent) shape = Dense(shape, out _);
             // Positions are relative to chip.Base, so the holder placed at Base turns the chip
             // about its own centre.
-            builder.Add(shape, chip.Centre, q => Place(q, 0f) - chip.Base, UpAt, wants ? FoldRings : 0);
+            builder.Add(shape, chip.Centre, q => Place(q, 0f) - chip.Base, UpAt, bent ? FoldRings : 0);
             var mesh = Own(new Mesh { name = "PortalChip", hideFlags = HideFlags.HideAndDontSave });
             builder.Fill(mesh, _holder, SampleAt, chip.Centre);
             GameObject holder = Part("Chip");
@@ -884,7 +885,7 @@ namespace PortalGun
             // Take the material of the wall the portal sits on; otherwise a plain standard one.
             Vector3 outward = portal.forward;
             if (Physics.Raycast(portal.position + outward * 0.1f, -outward, out var hit,
-                                LayoutEvery, PortalPlacement.SolidMask(null), QueryTriggerInteraction.Ignore))
+                                ProbeDepth, PortalPlacement.SolidMask(null), QueryTriggerInteraction.Ignore))
             {
                 var renderer = Owner(hit.collider);
                 var found = renderer != null ? renderer.sharedMaterial : null;
@@ -1004,8 +1005,8 @@ namespace PortalGun
                 float depth = R(_style.BreakDepth * 0.8f, _style.BreakDepth * 1.2f);
                 float tip = R(0.25f, 0.75f);
                 // The shoulder lies on the other side of the middle from the tip, at least
-                // CutInset away. A tip at 0.6 puts the shoulder in 0.2 to 0.48.
-                float shoulder = tip > 0.5f ? R(0.2f, tip - CutInset) : R(tip + CutInset, 0.8f);
+                // 0.12 away. A tip at 0.6 puts the shoulder in 0.2 to 0.48.
+                float shoulder = tip > 0.5f ? R(0.2f, tip - 0.12f) : R(tip + 0.12f, 0.8f);
                 // Roles: 0 for an end, 1 for the shoulder, 2 for the tip; teeth carry break -1.
                 marks.Add((start, R(0f, 0.3f) * _style.ToothDepth, 0.6f, b, 0));
                 marks.Add((start + width * shoulder, depth * R(0.3f, 0.55f), 0.85f, b, 1));
@@ -1108,16 +1109,16 @@ namespace PortalGun
             BoxSegments();
 
             // Uneven progress of the front round the rim, plus a few fingers that run ahead.
-            var eat = new[] { (3f, R(0f, 6.3f), 0.45f), (7f, R(0f, 6.3f), 0.3f), (17f, R(0f, 6.3f), 0.2f) };
-            var eat2 = new[] { (3f, R(0f, 6.3f), 0.45f), (7f, R(0f, 6.3f), 0.3f), (17f, R(0f, 6.3f), 0.2f) };
+            var frontWaves = new[] { (3f, R(0f, 6.3f), 0.45f), (7f, R(0f, 6.3f), 0.3f), (17f, R(0f, 6.3f), 0.2f) };
+            var crazingWaves = new[] { (3f, R(0f, 6.3f), 0.45f), (7f, R(0f, 6.3f), 0.3f), (17f, R(0f, 6.3f), 0.2f) };
             var fingers = new List<(float at, float width, float height)>();
             int fingerCount = 4 + _rnd.Next(3);
             for (int i = 0; i < fingerCount; i++) fingers.Add((R(0f, 1f), R(0.015f, 0.045f), R(0.06f, 0.2f)));
             for (int i = 0; i < Samples; i++)
             {
                 float u = i / (float)Samples;
-                _eat[i] = Waves(eat, u);
-                _eat2[i] = Waves(eat2, u + 0.37f);
+                _frontWaves[i] = Waves(frontWaves, u);
+                _crazingWaves[i] = Waves(crazingWaves, u + 0.37f);
                 foreach (var f in fingers)
                 {
                     // Distance round the ring: u 0.98 and a finger at 0.02 are 0.04 apart.
@@ -1279,7 +1280,7 @@ namespace PortalGun
             // when the pool cannot supply them.
             int n = 1 + _rnd.Next(3);
             var stragglers = new List<Chip>();
-            for (int tries = 0; tries < DetailedSamples && stragglers.Count < n && pool.Count > 0; tries++)
+            for (int tries = 0; tries < 200 && stragglers.Count < n && pool.Count > 0; tries++)
             {
                 Chip pick = pool[_rnd.Next(pool.Count)].chip;
                 if (pick.Straggler) continue;
@@ -1356,11 +1357,11 @@ namespace PortalGun
         /// 0.2 finger.
         /// </summary>
         private float Front(float age, int k) => Mathf.Max(0f,
-            (0.012f + 0.1f * age) * (1f + 0.25f * _eat[k]) + (0.03f + 0.1f * age) * _finger[k]);
+            (0.012f + 0.1f * age) * (1f + 0.25f * _frontWaves[k]) + (0.03f + 0.1f * age) * _finger[k]);
         /// <summary>
         /// The band is 0.05 wide at age 0 and 0.13 at age 1 with no wave or finger.
         /// </summary>
-        private float Crazing(float age, int k) => 0.05f + 0.08f * age * (1f + 0.3f * _eat2[k]) + (0.1f + 0.25f * age) * _finger[k];
+        private float Crazing(float age, int k) => 0.05f + 0.08f * age * (1f + 0.3f * _crazingWaves[k]) + (0.1f + 0.25f * age) * _finger[k];
 
         // -- The chips ----------------------------------------------------------------
 
@@ -1436,10 +1437,10 @@ namespace PortalGun
             var hits = new List<(float s, int seg, Vector2 p)>();
             var result = new List<Vector2>(n + 8);
             // Only outline segments near the cell's box are tested.
-            Vector2 bbB = cell[0], bbC = cell[0];
-            foreach (Vector2 v in cell) { bbB = Vector2.Min(bbB, v); bbC = Vector2.Max(bbC, v); }
+            Vector2 boxMin = cell[0], boxMax = cell[0];
+            foreach (Vector2 v in cell) { boxMin = Vector2.Min(boxMin, v); boxMax = Vector2.Max(boxMax, v); }
             var near = new List<int>();
-            for (int i = 0; i < Samples; i++) if (SegmentNear(i, bbB, bbC, BoxSlack)) near.Add(i);
+            for (int i = 0; i < Samples; i++) if (SegmentNear(i, boxMin, boxMax, BoxSlack)) near.Add(i);
             int enter = -1;
             bool entered = false;
             for (int u = 0; u < n; u++)
@@ -1460,8 +1461,8 @@ namespace PortalGun
                     int forward = (h.seg - enter + Samples) % Samples;
                     int back = (enter - h.seg + Samples) % Samples;
                     int inFwd = 0, inBack = 0;
-                    for (int k = 1; k <= forward; k++) if (InCellBox(cell, _inner[(enter + k) % Samples], bbB, bbC)) inFwd++;
-                    for (int k = 0; k < back; k++) if (InCellBox(cell, _inner[(enter - k + Samples) % Samples], bbB, bbC)) inBack++;
+                    for (int k = 1; k <= forward; k++) if (InCellBox(cell, _inner[(enter + k) % Samples], boxMin, boxMax)) inFwd++;
+                    for (int k = 0; k < back; k++) if (InCellBox(cell, _inner[(enter - k + Samples) % Samples], boxMin, boxMax)) inBack++;
                     // Takes the side of the outline with fewer samples lying outside the cell, and
                     // the shorter side on a tie. That way the cut follows the part of the hole
                     // that actually bites into this cell.
@@ -1502,8 +1503,8 @@ namespace PortalGun
         private static bool InCellBox(List<Vector2> poly, Vector2 p, Vector2 lo, Vector2 hi)
         {
             // A bounds test first; the slack keeps a point on the box's edge in.
-            const float ways = 0.0011f;
-            if (p.x < lo.x - ways || p.x > hi.x + ways || p.y < lo.y - ways || p.y > hi.y + ways) return false;
+            const float slack = 0.0011f;
+            if (p.x < lo.x - slack || p.x > hi.x + slack || p.y < lo.y - slack || p.y > hi.y + slack) return false;
             return InCell(poly, p);
         }
 
@@ -1731,7 +1732,7 @@ namespace PortalGun
         private static Renderer Render(GameObject go, Mesh mesh, Material[] materials, int order)
         {
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var r = (Renderer)go.AddComponent<MeshRenderer>();
+            Renderer r = go.AddComponent<MeshRenderer>();
             r.sharedMaterials = materials; r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.sortingOrder = order;
             return r;
