@@ -57,15 +57,15 @@ namespace PortalGun
 				return;
 			}
 
-			var owned = SpiritBullets.TryShotDimension(_weapon, out var shotDim, out var spirit) &&
+			var hasShotDimension = SpiritBullets.TryShotDimension(_weapon, out var shotDim, out var own) &&
 				DimensionEffects.Needed;
 
 			if (!FindBends(line.GetPosition(0), position))
 			{
 				line.SetPosition(index, position);
-				if (owned)
+				if (hasShotDimension)
 				{
-					SpiritBullets.Tag(line, shotDim, false, spirit);
+					SpiritBullets.Tag(line, shotDim, false, own);
 					SpiritBullets.NoteLanding(position, shotDim, false);
 				}
 
@@ -88,7 +88,7 @@ namespace PortalGun
 			{
 				// Counts the mouths met so far, checked 0.3 m round each entry point, so each
 				// piece is tagged with the dimension after every door before it.
-				if (owned && PortalPhysics.DoorAt(Bends[b - 1], 0.3f))
+				if (hasShotDimension && PortalPhysics.DoorAt(Bends[b - 1], MouthSlack))
 				{
 					doorsThere++;
 				}
@@ -103,17 +103,17 @@ namespace PortalGun
 
 				// The piece goes when the tracer it was copied from does.
 				piece.AddComponent<TracerPiece>().Tracer = tracer;
-				if (owned)
+				if (hasShotDimension)
 				{
-					SpiritBullets.Tag(pieceLine, DimensionRule.After(shotDim, doorsThere), doorsThere > 0, spirit);
+					SpiritBullets.Tag(pieceLine, DimensionRule.After(shotDim, doorsThere), doorsThere > 0, own);
 				}
 			}
 
 			// The tracer itself is cut short at the first mouth, and the pieces carry the rest.
 			line.SetPosition(1, Bends[0]);
-			if (owned)
+			if (hasShotDimension)
 			{
-				SpiritBullets.Tag(line, shotDim, false, spirit);
+				SpiritBullets.Tag(line, shotDim, false, own);
 				SpiritBullets.NoteLanding(position, DimensionRule.After(shotDim, doorsThere), doorsThere > 0);
 			}
 		}
@@ -152,14 +152,14 @@ namespace PortalGun
 				_solid = PortalPlacement.SolidMask(null) & ~(1 << 14);
 			}
 
-			// 0.09 is ReachSlack squared. This is true when the unbent line is blocked more than
+			// This is true when the unbent line is blocked more than
 			// 0.3 m short of the end, so the trace must have bent. Hitting nothing, or hitting
 			// within 0.3 m, leaves only the aim to decide.
-			var straight = Physics.Linecast(start, end, out var hit, _solid, QueryTriggerInteraction.Ignore) &&
-				(hit.point - end).sqrMagnitude > 0.09f;
+			var blockedShort = Physics.Linecast(start, end, out var hit, _solid, QueryTriggerInteraction.Ignore) &&
+				(hit.point - end).sqrMagnitude > ReachSlack * ReachSlack;
 
 			var aim = Vector3.zero;
-			if (!straight)
+			if (!blockedShort)
 			{
 				// Off into the air: nothing stopped the trace, so only the aim can say
 				// which Door it went through.
@@ -170,7 +170,7 @@ namespace PortalGun
 				}
 			}
 
-			var aimed = straight ? 0f : Vector3.Angle(aim, end - start);
+			var aimed = blockedShort ? 0f : Vector3.Angle(aim, end - start);
 			var best = float.MaxValue;
 			var bentEntry = Vector3.zero;
 			var bentExit = Vector3.zero;
@@ -186,7 +186,7 @@ namespace PortalGun
 					continue;
 				}
 
-				if (!straight && !(mouths[m] is LinkedPortalMouth linked && linked.IsDoor))
+				if (!blockedShort && !(mouths[m] is LinkedPortalMouth linked && linked.IsDoor))
 				{
 					continue;
 				}
@@ -212,7 +212,7 @@ namespace PortalGun
 				// A trace that hit nothing has no straight line to keep: the aim has to be
 				// through the mouth it aims for, or a Door across the room would find it.
 
-				if (!straight)
+				if (!blockedShort)
 				{
 					var through = Vector3.Angle(aim, toMouth);
 					if (DimensionDamage.Trace)
