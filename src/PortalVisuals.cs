@@ -211,11 +211,11 @@ namespace PortalGun
 			var idx = new List<int>(3 * n);
 
 			// Ear clipping copes with reflex corners, where a plain fan would cross itself.
-			var sign = 0f;
+			var twiceSignedArea = 0f;
 			// Shoelace sum: twice the signed area, positive when the ring runs counter-clockwise.
 			for (var i = 0; i < n; i++)
 			{
-				sign += Cross(ring[i], ring[(i + 1) % n]);
+				twiceSignedArea += Cross(ring[i], ring[(i + 1) % n]);
 			}
 
 			var keep = new List<int>(n);
@@ -223,7 +223,7 @@ namespace PortalGun
 			{
 				// A clockwise ring is walked backwards, so every convex corner has a non-negative
 				// cross.
-				keep.Add(sign >= 0f ? i : n - 1 - i);
+				keep.Add(twiceSignedArea >= 0f ? i : n - 1 - i);
 			}
 
 			// Bounds the passes, since each pass removes one vertex or gives up.
@@ -307,7 +307,7 @@ namespace PortalGun
 
 			var area = 0f;
 
-			// Each |cross| is twice a triangle's area, just as sign is twice the polygon's, and
+			// Each |cross| is twice a triangle's area, just as twiceSignedArea is twice the polygon's, and
 			// the two must agree within 1%. Fewer than three points give 0 against 0, so nothing
 			// is reported.
 			for (var k = 0; k + 2 < idx.Count; k += 3)
@@ -318,9 +318,9 @@ namespace PortalGun
 			}
 
 			// A fill that does not cover what it claims is a wall that shows through: say so.
-			if (Mathf.Abs(area - Mathf.Abs(sign)) > 0.01f * Mathf.Abs(sign))
+			if (Mathf.Abs(area - Mathf.Abs(twiceSignedArea)) > 0.01f * Mathf.Abs(twiceSignedArea))
 			{
-				Plugin.Log.LogWarning($"Opening triangulated badly: {area / 2f:F3} m2 of {Mathf.Abs(sign) / 2f:F3} m2 ({n} points)");
+				Plugin.Log.LogWarning($"Opening triangulated badly: {area / 2f:F3} m2 of {Mathf.Abs(twiceSignedArea) / 2f:F3} m2 ({n} points)");
 			}
 
 			return idx;
