@@ -37,24 +37,24 @@ namespace PortalGun
         /// them.
         /// </summary>
         private static readonly ValueTuple<string, float>[] StraightLegs = {
-            A("Left Upper Leg Front-Back", 0.25f), A("Right Upper Leg Front-Back", 0.25f),
-            A("Left Lower Leg Stretch", 1f), A("Right Lower Leg Stretch", 1f) };
+            Muscle("Left Upper Leg Front-Back", 0.25f), Muscle("Right Upper Leg Front-Back", 0.25f),
+            Muscle("Left Lower Leg Stretch", 1f), Muscle("Right Lower Leg Stretch", 1f) };
 
         private static readonly ValueTuple<string, float>[] ArmsDown = {
-            A("Left Arm Down-Up", -0.9f), A("Right Arm Down-Up", -0.9f),
-            A("Left Arm Front-Back", 0.15f), A("Right Arm Front-Back", 0.15f),
-            A("Left Forearm Stretch", 0.9f), A("Right Forearm Stretch", 0.9f) };
+            Muscle("Left Arm Down-Up", -0.9f), Muscle("Right Arm Down-Up", -0.9f),
+            Muscle("Left Arm Front-Back", 0.15f), Muscle("Right Arm Front-Back", 0.15f),
+            Muscle("Left Forearm Stretch", 0.9f), Muscle("Right Forearm Stretch", 0.9f) };
 
         private static readonly ValueTuple<string, float>[] Tucked = {
-            A("Left Upper Leg Front-Back", -1f), A("Right Upper Leg Front-Back", -1f),
-            A("Left Lower Leg Stretch", -1f), A("Right Lower Leg Stretch", -1f),
-            A("Spine Front-Back", -1f), A("Neck Nod Down-Up", -1f), A("Head Nod Down-Up", -0.6f),
-            A("Left Arm Down-Up", -0.3f), A("Right Arm Down-Up", -0.3f),
-            A("Left Arm Front-Back", -1f), A("Right Arm Front-Back", -1f),
-            A("Left Forearm Stretch", -0.6f), A("Right Forearm Stretch", -0.6f) };
+            Muscle("Left Upper Leg Front-Back", -1f), Muscle("Right Upper Leg Front-Back", -1f),
+            Muscle("Left Lower Leg Stretch", -1f), Muscle("Right Lower Leg Stretch", -1f),
+            Muscle("Spine Front-Back", -1f), Muscle("Neck Nod Down-Up", -1f), Muscle("Head Nod Down-Up", -0.6f),
+            Muscle("Left Arm Down-Up", -0.3f), Muscle("Right Arm Down-Up", -0.3f),
+            Muscle("Left Arm Front-Back", -1f), Muscle("Right Arm Front-Back", -1f),
+            Muscle("Left Forearm Stretch", -0.6f), Muscle("Right Forearm Stretch", -0.6f) };
 
         private static ValueTuple<string, float>[] Join(params ValueTuple<string, float>[][] parts) => parts.SelectMany(p => p).ToArray();
-        private static ValueTuple<string, float> A(string muscle, float value) => new ValueTuple<string, float>(muscle, value);
+        private static ValueTuple<string, float> Muscle(string muscle, float value) => new ValueTuple<string, float>(muscle, value);
 
         /// <summary>
         /// The index in this array is what NameOf takes, so the order matters. "Normal" sets no
@@ -67,42 +67,42 @@ namespace PortalGun
                 Muscles = Join(StraightLegs, ArmsDown) },
             new PoseDef { Name = "Crouched ball", Muscles = Tucked },
             new PoseDef { Name = "Lying on back", Pitch = 95, Muscles = Join(ArmsDown,
-                new[] { A("Left Upper Leg Front-Back", 0.35f), A("Right Upper Leg Front-Back", 0.35f),
-                        A("Left Lower Leg Stretch", 1f), A("Right Lower Leg Stretch", 1f) }) },
+                new[] { Muscle("Left Upper Leg Front-Back", 0.35f), Muscle("Right Upper Leg Front-Back", 0.35f),
+                        Muscle("Left Lower Leg Stretch", 1f), Muscle("Right Lower Leg Stretch", 1f) }) },
             new PoseDef { Name = "Lying face down", Pitch = -95,
                 Muscles = Join(ArmsDown,
-                    new[] { A("Left Upper Leg Front-Back", -0.1f), A("Right Upper Leg Front-Back", -0.1f),
-                        A("Left Lower Leg Stretch", 1f), A("Right Lower Leg Stretch", 1f),
-                        A("Neck Nod Down-Up", 0.6f),
-                        A("Left Foot Up-Down", -1f), A("Right Foot Up-Down", -1f) }) },
+                    new[] { Muscle("Left Upper Leg Front-Back", -0.1f), Muscle("Right Upper Leg Front-Back", -0.1f),
+                        Muscle("Left Lower Leg Stretch", 1f), Muscle("Right Lower Leg Stretch", 1f),
+                        Muscle("Neck Nod Down-Up", 0.6f),
+                        Muscle("Left Foot Up-Down", -1f), Muscle("Right Foot Up-Down", -1f) }) },
             new PoseDef { Name = "Sitting", Muscles = new[] {
-                A("Left Upper Leg Front-Back", -1f), A("Right Upper Leg Front-Back", -1f),
-                A("Left Lower Leg Stretch", -0.6f), A("Right Lower Leg Stretch", -0.6f),
-                A("Left Arm Down-Up", -0.9f), A("Right Arm Down-Up", -0.9f),
-                A("Left Arm Front-Back", -0.4f), A("Right Arm Front-Back", -0.4f),
-                A("Left Forearm Stretch", 0.3f), A("Right Forearm Stretch", 0.3f) } },
+                Muscle("Left Upper Leg Front-Back", -1f), Muscle("Right Upper Leg Front-Back", -1f),
+                Muscle("Left Lower Leg Stretch", -0.6f), Muscle("Right Lower Leg Stretch", -0.6f),
+                Muscle("Left Arm Down-Up", -0.9f), Muscle("Right Arm Down-Up", -0.9f),
+                Muscle("Left Arm Front-Back", -0.4f), Muscle("Right Arm Front-Back", -0.4f),
+                Muscle("Left Forearm Stretch", 0.3f), Muscle("Right Forearm Stretch", 0.3f) } },
             new PoseDef { Name = "Against a wall",
                 Muscles = Join(StraightLegs, new[] {
-                    A("Left Arm Down-Up", -0.1f), A("Right Arm Down-Up", -0.1f),
-                    A("Left Arm Front-Back", 0.7f), A("Right Arm Front-Back", 0.7f),
-                    A("Left Forearm Stretch", 1f), A("Right Forearm Stretch", 1f),
-                    A("Spine Front-Back", 0.6f), A("Head Nod Down-Up", 0.5f) }) },
+                    Muscle("Left Arm Down-Up", -0.1f), Muscle("Right Arm Down-Up", -0.1f),
+                    Muscle("Left Arm Front-Back", 0.7f), Muscle("Right Arm Front-Back", 0.7f),
+                    Muscle("Left Forearm Stretch", 1f), Muscle("Right Forearm Stretch", 1f),
+                    Muscle("Spine Front-Back", 0.6f), Muscle("Head Nod Down-Up", 0.5f) }) },
             new PoseDef { Name = "Curled on side", Roll = 90, Muscles = Tucked },
             new PoseDef { Name = "Folded over a ledge", Pitch = -90, Muscles = new[] {
-                A("Left Upper Leg Front-Back", -1f), A("Right Upper Leg Front-Back", -1f),
-                A("Left Lower Leg Stretch", 1f), A("Right Lower Leg Stretch", 1f),
-                A("Left Arm Front-Back", -1f), A("Right Arm Front-Back", -1f),
-                A("Left Arm Down-Up", -0.2f), A("Right Arm Down-Up", -0.2f),
-                A("Left Forearm Stretch", 1f), A("Right Forearm Stretch", 1f),
-                A("Neck Nod Down-Up", -1f), A("Head Nod Down-Up", -1f) } },
+                Muscle("Left Upper Leg Front-Back", -1f), Muscle("Right Upper Leg Front-Back", -1f),
+                Muscle("Left Lower Leg Stretch", 1f), Muscle("Right Lower Leg Stretch", 1f),
+                Muscle("Left Arm Front-Back", -1f), Muscle("Right Arm Front-Back", -1f),
+                Muscle("Left Arm Down-Up", -0.2f), Muscle("Right Arm Down-Up", -0.2f),
+                Muscle("Left Forearm Stretch", 1f), Muscle("Right Forearm Stretch", 1f),
+                Muscle("Neck Nod Down-Up", -1f), Muscle("Head Nod Down-Up", -1f) } },
             new PoseDef { Name = "Playing dead", Pitch = 95, Roll = 15, Muscles = new[] {
-                A("Left Arm Down-Up", 0.4f), A("Right Arm Down-Up", -0.5f),
-                A("Left Arm Front-Back", 0.2f), A("Right Arm Front-Back", -0.3f),
-                A("Left Forearm Stretch", -0.3f), A("Right Forearm Stretch", 0.8f),
-                A("Left Upper Leg Front-Back", -0.4f), A("Left Lower Leg Stretch", -0.4f),
-                A("Right Upper Leg Front-Back", 0.3f), A("Right Lower Leg Stretch", 1f),
-                A("Right Upper Leg In-Out", 0.6f),
-                A("Head Nod Down-Up", -0.3f), A("Neck Tilt Left-Right", 0.8f) } },
+                Muscle("Left Arm Down-Up", 0.4f), Muscle("Right Arm Down-Up", -0.5f),
+                Muscle("Left Arm Front-Back", 0.2f), Muscle("Right Arm Front-Back", -0.3f),
+                Muscle("Left Forearm Stretch", -0.3f), Muscle("Right Forearm Stretch", 0.8f),
+                Muscle("Left Upper Leg Front-Back", -0.4f), Muscle("Left Lower Leg Stretch", -0.4f),
+                Muscle("Right Upper Leg Front-Back", 0.3f), Muscle("Right Lower Leg Stretch", 1f),
+                Muscle("Right Upper Leg In-Out", 0.6f),
+                Muscle("Head Nod Down-Up", -0.3f), Muscle("Neck Tilt Left-Right", 0.8f) } },
         };
 
         /// <summary>A pose typed in through Try, to see it on the body.</summary>
