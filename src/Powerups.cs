@@ -322,8 +322,8 @@ namespace PortalGun
             _healing = true;
             try { player.Health.sync___set_value_health(healed, true); }
             finally { _healing = false; }
-            Plugin.Log.LogInfo($"Powerups: Siphon, player {attacker} dealt {dealt / 0.04f:0.#} HP and got back "
-                + $"{(healed - held) / 0.04f:0.#} HP ({held / 0.04f:0.#} -> {healed / 0.04f:0.#})");
+            Plugin.Log.LogInfo($"Powerups: Siphon, player {attacker} dealt {dealt / DamageRule.OneHp:0.#} HP and got back "
+                + $"{(healed - held) / DamageRule.OneHp:0.#} HP ({held / DamageRule.OneHp:0.#} -> {healed / DamageRule.OneHp:0.#})");
         }
 
         // ------------------------------------------------------------------
@@ -478,7 +478,7 @@ namespace PortalGun
             if (model == null) return "no meshes to replace";
             var parent = model.transform.parent != null ? model.transform.parent : root.transform;
             // Without usable bounds, the shape sits at the parent's origin.
-            var centre = IrisMine.BoundsIn(parent, meshes, out var blade) ? blade.center : Vector3.zero;
+            var centre = IrisMine.BoundsIn(parent, meshes, out var bounds) ? bounds.center : Vector3.zero;
             foreach (var m in meshes) m.enabled = false;
 
             var glow = kind == PowerupKind.Anchor ? AnchorGlow : SiphonGlow;
@@ -515,14 +515,14 @@ namespace PortalGun
                 mr.sharedMaterial = mat;
             }
 
-            var light = new GameObject("PowerupGlow");
-            light.transform.SetParent(shape.transform, false);
-            var l = light.AddComponent<Light>();
-            l.type = LightType.Point;
-            l.color = glow;
-            l.intensity = 1.8f;
-            l.range = 2.4f;
-            l.shadows = LightShadows.None;
+            var glowObject = new GameObject("PowerupGlow");
+            glowObject.transform.SetParent(shape.transform, false);
+            var light = glowObject.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = glow;
+            light.intensity = 1.8f;
+            light.range = 2.4f;
+            light.shadows = LightShadows.None;
             return $"{(kind == PowerupKind.Anchor ? "diamond" : "ball")} on '{parent.name}' ({meshes.Count} base mesh(es) hidden), shader {(shader != null ? "Standard" : "none: the primitive's own")}";
         }
 
