@@ -268,12 +268,12 @@ namespace PortalGun
             other.PartnerId = id;
             // The A half's id always goes first and the B half's second, whichever side arrived
             // last. MsgOpened relies on the same order to pick the plain and the mirrored shape.
-            var standardId = isB ? other.Id : id;
-            var mineId = isB ? id : other.Id;
+            var aId = isB ? other.Id : id;
+            var bId = isB ? id : other.Id;
             Announce(MsgPriming, w =>
             {
-                w.Write(standardId);
-                w.Write(mineId);
+                w.Write(aId);
+                w.Write(bId);
             });
         }
 
@@ -326,34 +326,34 @@ namespace PortalGun
                     continue;
                 }
 
-                if (!Rulings.TryGetValue(candidate, out var standard) || !Rulings.TryGetValue(standard.PartnerId, out var mine))
+                if (!Rulings.TryGetValue(candidate, out var aHalf) || !Rulings.TryGetValue(aHalf.PartnerId, out var bHalf))
                 {
                     continue;
                 }
 
                 // Both halves are dropped before anything else is checked, so the pair is never
                 // picked again on a later tick, even when no MsgOpened goes out.
-                Rulings.Remove(standard.Id);
-                Rulings.Remove(mine.Id);
+                Rulings.Remove(aHalf.Id);
+                Rulings.Remove(bHalf.Id);
 
                 // The shared shape is worked out here, once, and sent along with the message.
-                var ownerNob = standard.Owner != null ? standard.Owner.GetComponent<NetworkObject>() : null;
+                var ownerNob = aHalf.Owner != null ? aHalf.Owner.GetComponent<NetworkObject>() : null;
                 if (ownerNob == null)
                 {
                     continue;
                 }
 
                 var startedAt = Time.realtimeSinceStartup;
-                var sharedShape = MineShape.Pack(MineShape.Shared(standard.Owner, standard.Pose, mine.Pose));
+                var sharedShape = MineShape.Pack(MineShape.Shared(aHalf.Owner, aHalf.Pose, bHalf.Pose));
                 Plugin.Log.LogInfo($"Mine Portal shape worked out in {(Time.realtimeSinceStartup - startedAt) * 1000f:F1} ms");
 
                 Announce(MsgOpened, w =>
                 {
                     w.Write(ownerNob.ObjectId);
-                    w.Write(standard.Id);
-                    WritePose(w, standard.Pose);
-                    w.Write(mine.Id);
-                    WritePose(w, mine.Pose);
+                    w.Write(aHalf.Id);
+                    WritePose(w, aHalf.Pose);
+                    w.Write(bHalf.Id);
+                    WritePose(w, bHalf.Pose);
                     // The length travels as one byte. Apply accepts only 32 bytes, and any other
                     // length falls back to the plain Mine shape.
                     w.Write((byte)sharedShape.Length);
@@ -409,49 +409,49 @@ namespace PortalGun
                     case MsgOpened:
                     {
                         var owner = Player(reader.ReadInt32());
-                        var standardId = reader.ReadInt32();
-                        var standard = ReadPose(reader);
-                        var mineId = reader.ReadInt32();
-                        var mine = ReadPose(reader);
+                        var aId = reader.ReadInt32();
+                        var poseA = ReadPose(reader);
+                        var bId = reader.ReadInt32();
+                        var poseB = ReadPose(reader);
 
                         // The shared shape is carried by the Host, so every player opens the same one;
                         // without it, the plain Mine shape is used.
-                        float[] sharedSurface = null;
+                        float[] sharedRadii = null;
                         // A message that ends right after the two poses carries no shape. Checking
                         // the remaining length lets such a message apply without a read past the
                         // end.
                         if (reader.BaseStream.Position < reader.BaseStream.Length)
                         {
                             var length = reader.ReadByte();
-                            if (length == 32)
+                            if (length == PortalDims.Directions)
                             {
-                                sharedSurface = MineShape.Unpack(reader.ReadBytes(length));
+                                sharedRadii = MineShape.Unpack(reader.ReadBytes(length));
                             }
                         }
 
                         // Both halves go before the owner check, so the Mines vanish even when the
                         // owner is no longer spawned here.
-                        Detonate(standardId);
-                        Detonate(mineId);
+                        Detonate(aId);
+                        Detonate(bId);
                         if (owner == null)
                         {
                             break;
                         }
 
                         // The B half opens with the mirrored shape.
-                        var smallWay = sharedSurface != null ? PortalDims.Circle(0f, sharedSurface) : PortalShape.Mine;
-                        var smallWayMirrored = sharedSurface != null
-                            ? PortalDims.Circle(0f, MineShape.Mirrored(sharedSurface))
+                        var shapeA = sharedRadii != null ? PortalDims.Circle(0f, sharedRadii) : PortalShape.Mine;
+                        var shapeB = sharedRadii != null
+                            ? PortalDims.Circle(0f, MineShape.Mirrored(sharedRadii))
                             : PortalShape.Mine;
                         Plugin.Log.LogInfo(
-                            $"Primed Mines of {owner.name} detonated: Mine Portals open, {smallWay}"
-                            + (sharedSurface != null && !MineShape.HoldsStandard(sharedSurface)
+                            $"Primed Mines of {owner.name} detonated: Mine Portals open, {shapeA}"
+                            + (sharedRadii != null && !MineShape.HoldsStandard(sharedRadii)
                                 ? " (smaller than a Portal Gun's: the level changed since it was placed)"
                                 : ""));
 
-                        var dims = Dimensions.Of(owner);
-                        PortalManager.Place(owner, isB: false, standard, minePortal: true, smallWay, dims);
-                        PortalManager.Place(owner, isB: true, mine, minePortal: true, smallWayMirrored, dims);
+                        var dimension = Dimensions.Of(owner);
+                        PortalManager.Place(owner, isB: false, poseA, minePortal: true, shapeA, dimension);
+                        PortalManager.Place(owner, isB: true, poseB, minePortal: true, shapeB, dimension);
 
                         MinePull.Opened(owner);
                         break;
