@@ -49,62 +49,61 @@ internal static class ProjectileTraversal
         SpiritProjectiles.Look(__instance);
     }
 
-    private static void Carry(MonoBehaviour __instance)
+    private static void Carry(MonoBehaviour projectile)
     {
         var mouths = PortalPhysics.CurrentMouths();
         if (mouths.Count == 0) return;
-        if (!Kinds.TryGetValue(__instance.GetType(), out var k)) return;
+        if (!Kinds.TryGetValue(projectile.GetType(), out var k)) return;
 
         // The stored direction carries the speed as its length. A near-zero length is left alone
         // rather than normalised.
-        var speed = (Vector3)k.Direction.GetValue(__instance);
-        var speedScalar = speed.magnitude;
-        if (speedScalar < 0.0001f) return;
-        var direction = speed / speedScalar;
-        var meterPerSecond = speedScalar *
-            ((bool)k.UsePhysics.GetValue(__instance)
-                ? (float)k.Force.GetValue(__instance)
-                : (float)k.MoveRate.GetValue(__instance));
+        var scaledDirection = (Vector3)k.Direction.GetValue(projectile);
+        var speedFactor = scaledDirection.magnitude;
+        if (speedFactor < 0.0001f) return;
+        var direction = scaledDirection / speedFactor;
+        var meterPerSecond = speedFactor *
+            ((bool)k.UsePhysics.GetValue(projectile)
+                ? (float)k.Force.GetValue(projectile)
+                : (float)k.MoveRate.GetValue(projectile));
 
-        var radius = k.Radius != null ? (float)k.Radius.GetValue(__instance) : 0.2f;
+        var radius = k.Radius != null ? (float)k.Radius.GetValue(projectile) : 0.2f;
         // The look-ahead covers two frames of flight plus the radius and a 0.2 m margin. At 50
         // m/s, 0.02 s frames and radius 0.2: 50*0.02*2+0.2+0.2 = 2.4 m.
         var travel = Mathf.Max(meterPerSecond, 0f) * Time.deltaTime * 2f + radius + 0.2f;
 
-        var t = __instance.transform;
-        var dimension = TrickShotExplosions.DimensionOf(__instance);
+        var t = projectile.transform;
+        var dimension = TrickShotExplosions.DimensionOf(projectile);
 
         if (!PortalPhysics.NextMouth(mouths, t.position, direction, travel, out var mouth,
                 out var at, dimension))
             return;
 
         var position = t.position + direction * at;
-        var through = 0f;
+        var damage = 0f;
         // A map teleporter reports the shot at its entry and again at its exit, with the same
         // damage. Portals report nothing.
         if (mouth is MapTeleporter)
         {
-            through = k.Damage != null ? (float)k.Damage.GetValue(__instance) : 0f;
-            MapTeleporters.ShotThrough(position, through);
+            damage = k.Damage != null ? (float)k.Damage.GetValue(projectile) : 0f;
+            MapTeleporters.ShotThrough(position, damage);
         }
         mouth.Carry(ref position, ref direction);
         if (mouth is MapTeleporter)
         {
-            MapTeleporters.ShotThrough(position, through);
+            MapTeleporters.ShotThrough(position, damage);
         }
 
-        const float lead = ExitLead;
         // The shot is put 1.05 m past the exit mouth rather than on it.
-        var exit = position + direction * lead;
+        var exit = position + direction * ExitLead;
 
         // The speed keeps its size; only its heading turns.
-        k.Direction.SetValue(__instance, direction * speedScalar);
+        k.Direction.SetValue(projectile, direction * speedFactor);
         // The previous position is moved just behind the exit, so it no longer lies back on the
         // entry side.
-        k.LastPosition?.SetValue(__instance, exit - direction * 0.01f);
+        k.LastPosition?.SetValue(projectile, exit - direction * 0.01f);
         t.SetPositionAndRotation(exit, Quaternion.LookRotation(direction));
 
-        var portal = TrickShotExplosions.Mark(__instance, (mouth as LinkedPortalMouth)?.IsDoor == true);
-        Plugin.Log.LogInfo($"Shoot-through: {__instance.name} went through a {(mouth is MapTeleporter ? "Map Teleporter" : "Portal")} at {meterPerSecond:F1} m/s (Portal {portal} of its flight)");
+        var portalCount = TrickShotExplosions.Mark(projectile, (mouth as LinkedPortalMouth)?.IsDoor == true);
+        Plugin.Log.LogInfo($"Shoot-through: {projectile.name} went through a {(mouth is MapTeleporter ? "Map Teleporter" : "Portal")} at {meterPerSecond:F1} m/s (Portal {portalCount} of its flight)");
     }
 }
