@@ -62,8 +62,7 @@ internal static class RailBolt
             return;
         }
         var go = new GameObject("RailBoltLater");
-        var d = go.AddComponent<Delayed>();
-        d.Set(delay, action);
+        go.AddComponent<Delayed>().Set(delay, action);
     }
 
     private sealed class Delayed : MonoBehaviour
@@ -254,7 +253,7 @@ internal static class RailBolt
                 _halo.Add(Line(transform, 0.16f));
                 _channel.Add(Line(transform, 0.045f));
             }
-            for (var i = 0; i < 6; i++) _forks.Add(Line(transform, Redraw));
+            for (var i = 0; i < 6; i++) _forks.Add(Line(transform, 0.02f));
             for (var i = 0; i < 5; i++) _head.Add(Line(transform, 0.03f));
 
             // Fixed widths, set once rather than remapping every redraw.
@@ -284,20 +283,20 @@ internal static class RailBolt
 
             // Alpha falls with the square of the time gone: halfway through the afterglow it is
             // 0.75. A dark flicker holds it at 0.12.
-            var fade = _dark ? 0.12f : 1f - gone * gone;
+            var alpha = _dark ? 0.12f : 1f - gone * gone;
             // The width shrinks to 35% over the afterglow.
             var width = flying ? 1f : Mathf.Lerp(1f, 0.35f, gone);
             foreach (var c in _channel)
             {
-                Paint(c, Color.Lerp(Colour, Color.white, 0.7f), fade);
+                Paint(c, Color.Lerp(Colour, Color.white, 0.7f), alpha);
                 c.widthMultiplier = width;
             }
             foreach (var h in _halo)
             {
-                Paint(h, Colour, fade * 0.4f);
+                Paint(h, Colour, alpha * 0.4f);
                 h.widthMultiplier = width;
             }
-            foreach (var f in _forks) Bolts.Colour(f, Colour, fade * 0.85f);
+            foreach (var f in _forks) Bolts.Colour(f, Colour, alpha * 0.85f);
             foreach (var h in _head) Bolts.Colour(h, Colour, flying ? 1f : 0f);
 
             var at = At(head, out _);
@@ -346,8 +345,8 @@ internal static class RailBolt
                 var at = parent.GetPosition(i);
                 var along = parent.GetPosition(i + 1) - parent.GetPosition(i - 1);
                 var dir = (along.normalized * Random.Range(0.2f, 0.7f) + Random.onUnitSphere);
-                var perp = dir.normalized * Random.Range(0.3f, 0.9f);
-                Bolts.Jagged(fork, at, at + perp, 5, 0.3f);
+                var offset = dir.normalized * Random.Range(0.3f, 0.9f);
+                Bolts.Jagged(fork, at, at + offset, 5, 0.3f);
             }
 
             // Sparks off the tip while it flies.
@@ -356,8 +355,8 @@ internal static class RailBolt
             {
                 if (!flying) { part.positionCount = 0; continue; }
                 var skew = fwd * Random.Range(-0.2f, 0.8f) + Random.onUnitSphere;
-                var len = skew.normalized * Random.Range(0.15f, 0.4f);
-                Bolts.Jagged(part, tip, tip + len, 4, 0.35f);
+                var offset = skew.normalized * Random.Range(0.15f, 0.4f);
+                Bolts.Jagged(part, tip, tip + offset, 4, 0.35f);
             }
         }
 
