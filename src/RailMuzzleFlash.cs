@@ -150,24 +150,23 @@ namespace PortalGun
                 // A few sparks that did not make the tongue: a real one sprays whatever boils off.
                 foreach (LineRenderer c in _corona)
                 {
-                    if (Random.value < Life) { c.positionCount = 0; continue; }
+                    if (Random.value < 0.20f) { c.positionCount = 0; continue; }
                     float ang = Random.Range(0f, 2f * Mathf.PI);
                     // The spark leaves the root 0.25 to 0.55 sideways and 0.05 to 0.3 ahead.
-                    Vector3 out2 = (_side * Mathf.Cos(ang) + _up * Mathf.Sin(ang)) * Random.Range(0.25f, 0.55f)
+                    Vector3 spray = (_side * Mathf.Cos(ang) + _up * Mathf.Sin(ang)) * Random.Range(0.25f, 0.55f)
                         + _dir * Random.Range(0.05f, 0.3f);
-                    Bolts.Jagged(c, _at, _at + out2, 6, 0.30f);
+                    Bolts.Jagged(c, _at, _at + spray, 6, 0.30f);
                 }
 
                 // The crackling halo about the root.
                 foreach (LineRenderer l in _ring)
                 {
-                    if (Random.value < Life) { l.positionCount = 0; continue; }
+                    if (Random.value < 0.20f) { l.positionCount = 0; continue; }
                     float a0 = Random.Range(0f, 2f * Mathf.PI);
                     float a1 = a0 + Random.Range(0.6f, 1.4f);
                     Vector3 p0 = _at + (_side * Mathf.Cos(a0) + _up * Mathf.Sin(a0)) * 0.10f;
-                    // Reach also serves as the outer radius factor here. Each arc starts on a 0.10
-                    // circle and ends 0.10 to 0.16 out, 0.6 to 1.4 radians round.
-                    Vector3 p1 = _at + (_side * Mathf.Cos(a1) + _up * Mathf.Sin(a1)) * 0.10f * Random.Range(1f, Reach);
+                    // Each arc starts on a 0.10 circle and ends 0.10 to 0.16 out, 0.6 to 1.4 radians round.
+                    Vector3 p1 = _at + (_side * Mathf.Cos(a1) + _up * Mathf.Sin(a1)) * 0.10f * Random.Range(1f, 1.6f);
                     Bolts.Jagged(l, p0, p1, 4, 0.35f);
                 }
 
