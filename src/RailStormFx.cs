@@ -160,7 +160,7 @@ namespace PortalGun
             if (left <= 0f) return 1f; // no cooldown running: full
             // The 0.999 keeps any running cooldown below 1, so "ready" only ever comes from the
             // early return above.
-            return Mathf.Clamp01(((1f - left / 0.3f) - DarkFraction) / (1f - DarkFraction)) * 0.999f;
+            return Mathf.Clamp01(((1f - left / PortalRailWeapon.Cooldown) - DarkFraction) / (1f - DarkFraction)) * 0.999f;
         }
 
         /// <summary>
@@ -248,9 +248,9 @@ namespace PortalGun
             Bolts.Jagged(c.SparkB, b, Vector3.Lerp(b, a, power), 4, 0.35f);
 
             // Spark brightness grows with the level, 0.4..1.0.
-            float bright2 = 0.4f + 0.6f * level;
-            LiveLines.Paint(c.SparkA, bright, bright2);
-            LiveLines.Paint(c.SparkB, bright, bright2);
+            float sparkAlpha = 0.4f + 0.6f * level;
+            LiveLines.Paint(c.SparkA, bright, sparkAlpha);
+            LiveLines.Paint(c.SparkB, bright, sparkAlpha);
         }
 
         /// <summary>A crawling discharge, drawn in model space between the endpoint transforms'
