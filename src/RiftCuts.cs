@@ -606,8 +606,8 @@ namespace PortalGun
             {
                 // With Length 1.5, points run from -0.75 to +0.75 m along the swing.
                 float along = (i / (float)(Points - 1) - 0.5f) * RiftCuts.Length;
-                // The bow peaks midway at SealTime, 0.18 m, and is zero at both ends.
-                float forward = Mathf.Sin(i / (float)(Points - 1) * Mathf.PI) * SealTime;
+                // The bow peaks midway at 0.18 m, and is zero at both ends.
+                float forward = Mathf.Sin(i / (float)(Points - 1) * Mathf.PI) * 0.18f;
                 // The ends stay pinned. Wander reaches up to ±0.045 m near the ends and ±0.09 m in
                 // the middle. The shared Seed gives every client the same path.
                 float wander = i == 0 || i == Points - 1 ? 0f
