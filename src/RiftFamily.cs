@@ -81,7 +81,7 @@ internal static class RiftFamily
         try
         {
             // The true argument creates the collection when the manager has none under this id.
-            SinglePrefabObjects rift = network.GetPrefabObjects<SinglePrefabObjects>(CollectionId, true);
+            SinglePrefabObjects collection = network.GetPrefabObjects<SinglePrefabObjects>(CollectionId, true);
             foreach (var m in Members)
             {
                 // Prefab ids follow the order of AddObject, so a skipped member moves the ids of
@@ -93,7 +93,7 @@ internal static class RiftFamily
                     continue;
                 }
                 var nob = m.Prefab.GetComponent<NetworkObject>();
-                rift.AddObject(nob, true);
+                collection.AddObject(nob, true);
                 Plugin.Log.LogInfo($"{m.PrefabName} registered with FishNet: collection {nob.SpawnableCollectionId}, " +
                     $"prefab id {nob.PrefabId}, {nob.NetworkBehaviours.Length} NetworkBehaviours");
             }
@@ -102,7 +102,7 @@ internal static class RiftFamily
             if (LuckyRift.Projectile != null)
             {
                 var nob = LuckyRift.Projectile.GetComponent<NetworkObject>();
-                rift.AddObject(nob, true);
+                collection.AddObject(nob, true);
                 Plugin.Log.LogInfo("LuckyRiftProjectile registered with FishNet: collection " +
                     $"{nob.SpawnableCollectionId}, prefab id {nob.PrefabId}");
             }
@@ -189,7 +189,7 @@ internal static class RiftFamily
 
         var item = prefab.GetComponent<ItemBehaviour>();
         // This is the base weapon's own name, kept only for the build log.
-        string grenadeName = item.weaponName;
+        string baseWeaponName = item.weaponName;
         item.weaponName = m.DisplayName;
 
         // The model; without one, the violet recolour is the fallback.
@@ -211,7 +211,7 @@ internal static class RiftFamily
 
         Weapon weapon = prefab.GetComponent<Weapon>();
         Plugin.Log.LogInfo($"{m.PrefabName} prefab built from '{baseline.name}' (a {weapon.GetType().Name}, " +
-            $"weaponName '{grenadeName}'), " + (weapon.requireBothHands ? "two-handed" : "one-handed") + ", " +
+            $"weaponName '{baseWeaponName}'), " + (weapon.requireBothHands ? "two-handed" : "one-handed") + ", " +
             "look: " + (look ?? "violet placeholder"));
     }
 
