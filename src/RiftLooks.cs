@@ -85,7 +85,7 @@ internal static class RiftLooks
 
         // The weapon's own enabled mesh renderers; the one nearest the root sets the space.
         var weaponRenderers = new List<Renderer>();
-        Renderer weapon = null;
+        Renderer nearestRenderer = null;
         int weaponDepth = int.MaxValue;
         foreach (var r in root.GetComponentsInChildren<Renderer>(true))
         {
@@ -98,10 +98,10 @@ internal static class RiftLooks
             int depth = 0;
             // Counts the steps up to the root. On a tie, the first renderer found keeps its place.
             for (var t = r.transform; t != null && t != root.transform; t = t.parent) depth++;
-            if (depth < weaponDepth) { weapon = r; weaponDepth = depth; }
+            if (depth < weaponDepth) { nearestRenderer = r; weaponDepth = depth; }
         }
-        if (weapon == null) return null;
-        Transform space = weapon.transform != root.transform && weapon.transform.parent != null ? weapon.transform.parent : root.transform;
+        if (nearestRenderer == null) return null;
+        Transform space = nearestRenderer.transform != root.transform && nearestRenderer.transform.parent != null ? nearestRenderer.transform.parent : root.transform;
         // This is checked before the base renderers are switched off, so a failure leaves the
         // weapon as it was.
         if (!IrisMine.BoundsIn(space, weaponRenderers, out Bounds measured)) return null;
@@ -111,12 +111,12 @@ internal static class RiftLooks
         dressed.name = ChildName;
         dressed.AddComponent<RiftLookTag>();
         dressed.transform.SetSiblingIndex(0);
-        foreach (Transform t in dressed.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = weapon.gameObject.layer;
+        foreach (Transform t in dressed.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = nearestRenderer.gameObject.layer;
         foreach (var r in dressed.GetComponentsInChildren<Renderer>(true))
         {
             // Parts of the model that cast no shadow keep it that way, and the rest follow the
             // weapon's setting.
-            if (r.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.Off) r.shadowCastingMode = weapon.shadowCastingMode;
+            if (r.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.Off) r.shadowCastingMode = nearestRenderer.shadowCastingMode;
         }
 
         Vector3 size = measured.size;
@@ -141,24 +141,24 @@ internal static class RiftLooks
         if (wear && Vector3.Dot(measured.center - gripPoint, along) < 0) along = -along;
 
         string placement = "";
-        if (wear && HandleCentre(weaponRenderers, space, along, measured, out Vector3 seam, out int seamVertices))
+        if (wear && HandleCentre(weaponRenderers, space, along, measured, out Vector3 handleCentre, out int handleVertices))
         {
             float fist = Vector3.Dot(gripPoint, along) + FistAlong;
-            // Keeps the seam's position across the axis and sets its position along the axis to
+            // Keeps the handle centre's position across the axis and sets its position along the axis to
             // the grip plus FistAlong.
-            origin = seam - along * Vector3.Dot(seam, along) + along * fist;
-            placement = $", handle from {seamVertices} vertices";
+            origin = handleCentre - along * Vector3.Dot(handleCentre, along) + along * fist;
+            placement = $", handle from {handleVertices} vertices";
         }
         else if (wear) { origin = gripPoint + FistFromWrist; placement = ", handle measured on the Couperet"; }
         if (wear)
         {
             // Turns the blade from its long axis toward its side axis.
             float lean = BladeLean * Mathf.Deg2Rad;
-            var a2 = along; var s = side;
+            var oldAlong = along; var s = side;
             // This is a 30° turn within the along–side plane (cos 0.866, sin 0.5), and both
             // vectors stay unit length and at right angles.
-            along = (a2 * Mathf.Cos(lean) + s * Mathf.Sin(lean)).normalized;
-            side = (s * Mathf.Cos(lean) - a2 * Mathf.Sin(lean)).normalized;
+            along = (oldAlong * Mathf.Cos(lean) + s * Mathf.Sin(lean)).normalized;
+            side = (s * Mathf.Cos(lean) - oldAlong * Mathf.Sin(lean)).normalized;
         }
 
         // The blade model runs along its z axis and the grenade model along its y axis, which
@@ -198,7 +198,7 @@ internal static class RiftLooks
         // on the measured centre.
         if (wear && grip != null) dressed.transform.localPosition = origin - rotation * (grip.localPosition * scale);
         else dressed.transform.localPosition = measured.center - rotation * (modelBounds.center * scale);
-        return $"{spec.Label} model under '{space.name}' on layer {weapon.gameObject.layer}, scale {scale:F3}{sizing}, " +
+        return $"{spec.Label} model under '{space.name}' on layer {nearestRenderer.gameObject.layer}, scale {scale:F3}{sizing}, " +
             $"base meshes {size.x:F3} x {size.y:F3} x {size.z:F3} (long side {"xyz"[alongM]}, then {"xyz"[sideM]})" +
             (wear ? $", grip at {origin.x:F3}, {origin.y:F3}, {origin.z:F3}{placement} (bounds centre {measured.center.x:F3}, {measured.center.y:F3}, {measured.center.z:F3})" : "");
     }
