@@ -96,7 +96,7 @@ namespace PortalGun
                 catch (Exception e) { Plugin.Log.LogWarning($"Spirit bullets: NOT patched {weapon.Name}'s impact effects (they are drawn in both dimensions): {e.Message}"); }
             }
             // every weapon kind in the game's assembly that has a fire-effect RPC gets it wrapped
-            var fired = 0;
+            var wrappedFireEffects = 0;
             foreach (var type in typeof(Weapon).Assembly.GetTypes())
             {
                 // Weapon itself and every subclass are checked. DeclaredOnly means an inherited
@@ -109,11 +109,11 @@ namespace PortalGun
                     harmony.Patch(effects, new HarmonyMethod(typeof(SpiritBullets), nameof(SpiritBullets.BeforeFireEffect)),
                         finalizer: new HarmonyMethod(typeof(SpiritBullets), nameof(SpiritBullets.AfterFireEffect)));
                     // Counts only RPCs that were patched successfully.
-                    fired++;
+                    wrappedFireEffects++;
                 }
                 catch (Exception e) { Plugin.Log.LogWarning($"Spirit bullets: NOT patched {type.Name}'s fire effects (its muzzle flash is drawn in both dimensions): {e.Message}"); }
             }
-            Plugin.Log.LogInfo($"Spirit bullets: {fired} weapon kind(s) name their dimension for their fire effects");
+            Plugin.Log.LogInfo($"Spirit bullets: {wrappedFireEffects} weapon kind(s) name their dimension for their fire effects");
             // the held weapon's placement: only some of its Physics calls are swapped
             Transpile(harmony, new HarmonyMethod(typeof(ShootThroughPatches).GetMethod(nameof(SwapCameraCalls), Declared)),
                 typeof(WeaponHandSpawner), typeof(WeaponHandSpawner).GetMethod(PlacementMethod, Declared), PlacementMethod, PlacementCameraCalls.Length);
