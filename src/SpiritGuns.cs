@@ -248,19 +248,19 @@ namespace PortalGun
                 }
             }
 
-            GameObject light = new GameObject("SpiritGlow");
+            GameObject lightObject = new GameObject("SpiritGlow");
             // Parented without keeping world position, so the light sits at the body's local
             // origin.
-            light.transform.SetParent(body != null ? body.transform : go.transform, false);
-            Light source = light.AddComponent<Light>();
-            source.type = LightType.Point;
-            source.color = DimensionLook.SpiritGlow;
-            source.intensity = LightIntensity;
-            source.range = LightRange;
-            source.shadows = LightShadows.None;
+            lightObject.transform.SetParent(body != null ? body.transform : go.transform, false);
+            Light light = lightObject.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = DimensionLook.SpiritGlow;
+            light.intensity = LightIntensity;
+            light.range = LightRange;
+            light.shadows = LightShadows.None;
 
-            return string.Format(
-                $"{emissive} glowing, a light on '{light.transform.parent.name}', shader(s): {string.Join("; ", lit)}");
+            return
+                $"{emissive} glowing, a light on '{lightObject.transform.parent.name}', shader(s): {string.Join("; ", lit)}";
         }
 
         private static string Describe(Shader shader)
@@ -295,7 +295,7 @@ namespace PortalGun
             // Out-of-range input changes neither the look nor any gun.
             if (look < 1 || look > SpiritGuns.Looks)
             {
-                return string.Format($"error: spirit-gun-look <1..{Looks}> [coat fill] [coat rim]; now {Look} ({LookName(Look)})");
+                return $"error: spirit-gun-look <1..{Looks}> [coat fill] [coat rim]; now {Look} ({LookName(Look)})";
             }
             Look = look;
 
@@ -318,7 +318,7 @@ namespace PortalGun
                 ApplyLook(mark.gameObject, look);
                 changed++;
             }
-            return string.Format($"ok Spirit gun look {look}: {LookName(look)} (coat fill {CoatFill:0.##}, rim {CoatRim:0.##}); {changed} gun(s) in the scene changed");
+            return $"ok Spirit gun look {look}: {LookName(look)} (coat fill {CoatFill:0.##}, rim {CoatRim:0.##}); {changed} gun(s) in the scene changed";
         }
 
         private static void ApplyLook(GameObject gun, int look)
