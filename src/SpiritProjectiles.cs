@@ -10,7 +10,7 @@ namespace PortalGun
     {
         // The projectile scripts whose Awake is patched, so every one of them is
         // tracked and given its shooter's dimension.
-        private static readonly Type[] Scanned =
+        private static readonly Type[] PatchedTypes =
         {
             typeof(PhysicsGrenade),
             typeof(HandGrenade),
@@ -70,7 +70,7 @@ namespace PortalGun
         public static void ApplyPatches(Harmony harmony)
         {
             HarmonyMethod after = new HarmonyMethod(typeof(SpiritProjectiles), nameof(AfterAwake));
-            foreach (Type type in Scanned)
+            foreach (Type type in PatchedTypes)
             {
                 // Only a parameterless Awake declared on the type itself. An inherited one is not
                 // found, and that type is then not patched.
