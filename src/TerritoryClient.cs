@@ -173,10 +173,10 @@ namespace PortalGun
         {
             if (body == _deadBody) { return; }
             float dist = Distance(point);
-            float nml = NoMansLandReach();
+            float noMansLandReach = NoMansLandReach();
             // No man's land is checked before the side, so a watcher with side 0 can still be
             // knocked out there.
-            if (nml >= 0f && Mathf.Abs(dist) <= nml)
+            if (noMansLandReach >= 0f && Mathf.Abs(dist) <= noMansLandReach)
             {
                 Die(body, "No man's land", point);
                 return;
