@@ -573,14 +573,14 @@ internal static class TerritoryLook
         }
         // Segments shorter than 0.1 mm (1e-8 squared) are dropped.
         if ((p - q).sqrMagnitude < 1e-8f) return;
-        var top = glow;
-        var bottom = glow;
-        top.a = 200;
-        bottom.a = 0;
+        var groundColour = glow;
+        var fadedColour = glow;
+        groundColour.a = 200;
+        fadedColour.a = 0;
         Quad(p, q, StripCoreHeight, glow, glow);
         // Quad takes the bottom colour first, so the fade has alpha 200 at the ground and 0 at
         // StripHeight. The core quad is opaque throughout.
-        Quad(p, q, StripHeight, top, bottom);
+        Quad(p, q, StripHeight, groundColour, fadedColour);
     }
 
     /// <summary>One quad of the strip, between p and q rising by height, coloured one way at the bottom and the other
@@ -649,7 +649,7 @@ internal static class TerritoryLook
         {
             // Only the pieces between the old and the new reach change colour
             foreach (var chunk in Chunks)
-                if (chunk.Near <= reach + 0.5f && chunk.Far >= _shownReach)
+                if (chunk.Near <= reach + BandWidth && chunk.Far >= _shownReach)
                     Recolour(chunk, enemy, reach, tint);
         }
         if (_borderStrip != null && _borderStrip.activeSelf != (stage == 0)) _borderStrip.SetActive(stage == 0);
