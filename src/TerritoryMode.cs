@@ -50,8 +50,8 @@ namespace PortalGun
             PauseManager pause = PauseManager.Instance;
             // While chat or the pause menu is open the key is ignored, so typing its letter in
             // chat toggles nothing.
-            bool chatting = pause != null && (pause.chatting || pause.pause);
-            if (keyboard == null || chatting || !keyboard[_testKey.Value].wasPressedThisFrame
+            bool chatOrPaused = pause != null && (pause.chatting || pause.pause);
+            if (keyboard == null || chatOrPaused || !keyboard[_testKey.Value].wasPressedThisFrame
                 || !GameAccess.InExplorationMap())
             {
                 return;
