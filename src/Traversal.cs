@@ -169,12 +169,12 @@ namespace PortalGun
                     if (!enters && thinFace && local.z <= inRange + BlockedSlack && Time.deltaTime > 0)
                     {
                         // pushing in but hardly getting closer: after a few such frames, go through anyway
-                        float backVel = -Vector3.Dot(v, normal);
+                        float inwardSpeed = -Vector3.Dot(v, normal);
                         // A frame counts when the same Portal is pushed at 0.2 m/s or more and the
                         // player got closer by under a quarter of the expected distance (4 m/s at
                         // 60 fps expects 0.067 m, so under 0.017 m counts); any other frame starts
                         // the count again.
-                        _blockedCount = portal == _blockedPortal && backVel >= 0.2f && _blockedDepth - local.z < (0.25f * backVel) * Time.deltaTime
+                        _blockedCount = portal == _blockedPortal && inwardSpeed >= MinEnterSpeed && _blockedDepth - local.z < (0.25f * inwardSpeed) * Time.deltaTime
                             ? _blockedCount + 1 : 0;
                         _blockedPortal = portal;
                         _blockedDepth = local.z;
@@ -572,13 +572,13 @@ namespace PortalGun
 
             // The search follows the Portal's centre line at the mapped depth: out from 0 to 1 m
             // and up from 0 to 0.4 m, 55 spots in all.
-            Vector3 depth = to.ToWorld(new Vector3(0f, 0f, exitLocal.z));
+            Vector3 lineStart = to.ToWorld(new Vector3(0f, 0f, exitLocal.z));
             for (int i = 0; i <= 10; i++)
             {
                 Vector3 outward = to.Normal * (i * 0.1f);
                 for (int j = 0; j <= 4; j++)
                 {
-                    Vector3 candidate = depth + outward + Vector3.up * (j * 0.1f);
+                    Vector3 candidate = lineStart + outward + Vector3.up * (j * 0.1f);
                     if (CapsuleFree(cc, candidate, radius, mask))
                     {
                         return candidate;
