@@ -112,27 +112,27 @@ internal static class TrickShotExplosions
         return true;
     }
 
-    private static readonly Dictionary<Type, Kind> Kinds = new();
+    private static readonly Dictionary<Type, ProjectileFields> FieldsByType = new();
 
-    private sealed class Kind
+    private sealed class ProjectileFields
     {
         public FieldInfo Shooter;
         public FieldInfo IsOwner;
     }
 
-    private static Kind KindOf(Type type)
+    private static ProjectileFields FieldsOf(Type type)
     {
         // Reflection runs once per type. A type lacking either field is cached with null, so later
         // calls skip that lookup.
-        if (Kinds.TryGetValue(type, out Kind kind)) return kind;
+        if (FieldsByType.TryGetValue(type, out ProjectileFields kind)) return kind;
         FieldInfo shooter = type.GetField("_rootObject", AnyInstance);
         FieldInfo isOwner = type.GetField("isOwner", AnyInstance);
-        kind = new Kind
+        kind = new ProjectileFields
         {
             Shooter = shooter != null && shooter.FieldType == typeof(GameObject) ? shooter : null,
             IsOwner = isOwner != null && isOwner.FieldType == typeof(bool) ? isOwner : null
         };
-        Kinds[type] = kind;
+        FieldsByType[type] = kind;
         return kind;
     }
 
@@ -140,7 +140,7 @@ internal static class TrickShotExplosions
     internal static Transform ShooterOf(Component projectile)
     {
         if (projectile == null) return null;
-        Kind kind = KindOf(projectile.GetType());
+        ProjectileFields kind = FieldsOf(projectile.GetType());
         GameObject shooter = kind.Shooter?.GetValue(projectile) as GameObject;
         return shooter != null ? shooter.transform.root : null;
     }
@@ -157,7 +157,7 @@ internal static class TrickShotExplosions
         // For a spawned network object, ownership decides. That way only one game reports a hit
         // and chips a player.
         if (projectile is FishNet.Object.NetworkBehaviour network && network.IsSpawned) return network.IsOwner;
-        FieldInfo isOwner = KindOf(projectile.GetType()).IsOwner;
+        FieldInfo isOwner = FieldsOf(projectile.GetType()).IsOwner;
         if (isOwner != null) return (bool)isOwner.GetValue(projectile);
         // Otherwise the shooter's own game decides.
         FirstPersonController locally = GameAccess.LocalPlayer();
@@ -371,10 +371,10 @@ internal static class TrickShotExplosions
         // A method that was never registered gets all-zero expectations.
         _ = Wanted.TryGetValue(original, out var expected);
         int rays = list.Count(c => Calls(c, _unityRaycast));
-        bool markVanished = expected.carried && rays == expected.rays;
+        bool swapRay = expected.carried && rays == expected.rays;
         int overlaps = 0;
         int raycasts = 0;
-        int outOfRange = 0;
+        int raysSeen = 0;
         for (int i = 0; i < list.Count; i++)
         {
             MethodInfo standIn = null;
@@ -383,7 +383,7 @@ internal static class TrickShotExplosions
                 standIn = overlaps < expected.direct ? _overlapStandIn : _overlapAreaStandIn;
                 overlaps++;
             }
-            else if (Calls(list[i], _unityRaycast) && outOfRange++ == 0 && markVanished)
+            else if (Calls(list[i], _unityRaycast) && raysSeen++ == 0 && swapRay)
             {
                 standIn = expected.carriedOnly ? _raycastStandIn : _raycastAreaStandIn;
                 raycasts++;
