@@ -32,7 +32,7 @@ internal static class TrickShots
     /// </summary>
     private const float IgnoredCooldown = 0.3f;
     /// <summary>
-    /// Also sets how far the callout pops in Tick, so changing it changes both.
+    /// How long, in seconds, a marker stays shown.
     /// </summary>
     private const float MarkerLife = 0.35f;
     private const float CalloutLife = 1.5f;
@@ -183,7 +183,7 @@ internal static class TrickShots
             if (left <= 0f) { _callout.enabled = false; return; }
             float age = CalloutLife - left;
             // Pops in, then settles.
-            _callout.transform.localScale = Vector3.one * (1f + MarkerLife * Mathf.Exp(-age * 10f));
+            _callout.transform.localScale = Vector3.one * (1f + 0.35f * Mathf.Exp(-age * 10f));
             var shown = _callout.color;
             // Fades over the last 0.4 s: with 0.2 s left, alpha is 0.5. Before that it is clamped
             // to 1.
