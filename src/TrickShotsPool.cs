@@ -47,7 +47,7 @@ internal static class TrickShotsPool
         => !DimensionMode.Chosen ? IsAllowed(prefab) : AllowedInReal(prefab);
 
     /// <summary>Weapon classes that count as shooting weapons.</summary>
-    private static readonly Type[] Allowed =
+    private static readonly Type[] ShootingWeaponTypes =
     {
         typeof(Gun),
         typeof(Shotgun),
@@ -102,7 +102,7 @@ internal static class TrickShotsPool
             && !PortalGunFamily.IsFamily(prefab.name, out _)
             && !SpiritGuns.IsName(prefab.name)
             && prefab.name != "PortalGun"
-            && Allowed.Any(t => prefab.GetComponentInChildren(t, true) != null)
+            && ShootingWeaponTypes.Any(t => prefab.GetComponentInChildren(t, true) != null)
             && TrickShotExplosions.CanMakeTrickShots(prefab);
         Verdicts[prefab.name] = shoots;
         return shoots;
@@ -187,13 +187,13 @@ internal static class TrickShotsPool
     {
         __state = null;
         if (!Any || RandomOn() || __instance.itemToSpawn == null) return;
-        var spirit = SpiritRoll();
-        if (spirit == null && Permitted(__instance.itemToSpawn)) return;
-        if (spirit == null) spirit = Substitute();
-        if (spirit == null) return;
+        var replacement = SpiritRoll();
+        if (replacement == null && Permitted(__instance.itemToSpawn)) return;
+        if (replacement == null) replacement = Substitute();
+        if (replacement == null) return;
         // A Harmony finalizer runs even when Spawn throws, so the original is always put back.
         __state = __instance.itemToSpawn;
-        __instance.itemToSpawn = spirit;
+        __instance.itemToSpawn = replacement;
     }
 
     private static void ItemSpawnerFinalizer(ItemSpawner __instance, GameObject __state)
