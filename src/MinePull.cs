@@ -57,11 +57,6 @@ namespace PortalGun
       {
         return;
       }
-      // A portal that is not open to the local player's dimension does not pull them.
-      if (!close.OpenTo(Dimensions.OfLocal))
-      {
-        return;
-      }
 
       FirstPersonController local = GameAccess.LocalPlayer();
       CharacterController cc = local != null ? local.characterController : null;
@@ -88,6 +83,11 @@ namespace PortalGun
         Portal swap = close;
         close = far;
         far = swap;
+      }
+      // A portal that is not open to the local player's dimension does not pull them.
+      if (!close.OpenTo(Dimensions.OfLocal))
+      {
+        return;
       }
       float gap = Mathf.Min(gapClose, gapFar);
       if (gap > Radius)
