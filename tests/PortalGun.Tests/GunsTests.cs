@@ -34,11 +34,12 @@ namespace PortalGun.Tests
         static int Mark() { World.Boot(); return World.Log.Length; }
         static string Since(int mark) => World.Log.Substring(mark);
 
-        // The last shot's recoil has settled (in game time) before the aim is set.
+        // The last shot's recoil has settled (in game time) before the aim is set: a mine's kick and camera
+        // recoil come to 7.2 degrees, and come back at 10 degrees a second.
         static void Aim(float x, float z, float yaw, float pitch)
         {
             Assert.StartsWith("ok", World.Cmd($"tp {x} 0.1 {z}"));
-            World.Frames(0.3f);
+            World.Frames(1f);
             Assert.StartsWith("ok", World.Cmd($"look {yaw} {pitch}"));
             World.Frames(0.4f);
         }
