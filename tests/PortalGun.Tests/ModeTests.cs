@@ -16,11 +16,12 @@ namespace PortalGun.Tests
         static string Row(string row) => "LobbyMenu/PortalSettingsPanel/Selectors/PortalSettings " + row + "/NewWeapon";
 
         // No mode running, time at its pace, on the map with the local player alive (a decided Take starts over within
-        // seconds).
+        // seconds, and that start is waited out).
         static void Fresh()
         {
             World.Cmd("timescale 1");
             World.Cmd("mode-run stop");
+            World.Until(() => !PauseManager.BetweenRounds, 10f);
             if (SceneManager.GetActiveScene().name != "Arena") World.Cmd("explore Arena");
             for (int i = 0; i < 40 && World.Cmd("where").StartsWith("error"); i++) World.Frames(0.5f);
         }
@@ -93,8 +94,8 @@ namespace PortalGun.Tests
             Fresh();
             int from = World.Log.Length;
             Assert.Equal("ok running Arena", World.Cmd("mode-run Arena"));
-            World.Frames(0.5f);
-            Assert.Matches("right PortalLauncher.*left PortalLauncher", World.Cmd("hands"));
+            // A give left from a Take that was stopped at once can hold this one back for its 6 s.
+            Assert.True(World.Until(() => Regex.IsMatch(World.Cmd("hands"), "right PortalLauncher.*left PortalLauncher"), 7f));
             Assert.Contains("Portal modes: gave player 1 a PortalLauncher", Since(from));
             World.Cmd("tp 5 0.1 5");
             Fast(16f);
